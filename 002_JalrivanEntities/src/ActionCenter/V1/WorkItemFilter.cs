@@ -1,0 +1,10 @@
+using Newtonsoft.Json;
+
+namespace Jalrivan.Entities.ActionCenter.V1;
+
+/// <summary>
+/// Empty type with no filter members.
+/// </summary>
+public class WorkItemFilter
+{
+}

@@ -1,0 +1,8 @@
+namespace Jalrivan.Entities.Connector.V1;
+
+public enum TravisServerType
+{
+    OpenSource = 0,
+
+    Pro = 1
+}

@@ -1,0 +1,9 @@
+namespace Web.Models;
+
+public class ConnectionSettingsModelBase
+{
+    /// <summary>
+    /// Settable with no default, so it is null unless assigned.
+    /// </summary>
+    public string AfterUpdateAction { get; set; }
+}

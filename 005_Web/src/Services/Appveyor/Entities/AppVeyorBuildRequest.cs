@@ -1,0 +1,16 @@
+using Newtonsoft.Json;
+
+namespace Web.Services.Appveyor.Entities
+{
+    public class AppVeyorBuildRequest
+    {
+        /// <summary>
+        /// Names match the camelCase fields of the JSON body posted to api/builds.
+        /// </summary>
+        [JsonProperty("accountName")]
+        public string AccountName { get; set; }
+
+        [JsonProperty("projectSlug")]
+        public string ProjectSlug { get; set; }
+    }
+}

@@ -1,0 +1,53 @@
+using System.Net.Http;
+using Jalrivan.Common;
+using Web.Common;
+using Web.Services.Builds;
+
+namespace Web.Services.Gitlab
+{
+    /// <summary>
+    /// GitLab settings. ServerUrl defaults to the public GitLab host.
+    /// </summary>
+    public class GitlabConnectionSettings : IConnectionSettings
+    {
+        public ConnectionSettingType Type => ConnectionSettingType.Gitlab;
+
+        public string ServerUrl { get; set; } = "https://gitlab.com";
+
+        public TokenCredentials Token
+        { get; set; }
+
+        /// <summary>
+        /// Any two GitLab settings count as the same connection, even if their ServerUrl values
+        /// differ.
+        /// </summary>
+        public bool EqualsWithoutCredentials(IConnectionSettings other)
+        {
+            return other is GitlabConnectionSettings;
+        }
+
+        public ISettingsBase Clone()
+        {
+            return this.ShalowClone();
+        }
+
+        /// <summary>
+        /// Always reports Token, even after ClearCredentials has set Token to null.
+        /// </summary>
+        public CredentialsType GetCredentialsType()
+        {
+            return CredentialsType.Token;
+        }
+
+        public void ClearCredentials()
+        {
+            this.Token = null;
+        }
+
+        public string LoginName
+        { get; set; }
+
+        public string Email
+        { get; set; }
+    }
+}

@@ -1,0 +1,18 @@
+using System;
+using Jalrivan.Entities;
+using Jalrivan.Entities.Connector.V1;
+using Microsoft.VisualStudio.Services.Common;
+using Microsoft.VisualStudio.Services.Location;
+
+namespace Web.Services.Tfs
+{
+    /// <summary>
+    /// Groups the current user, the user's Guid and the server instance id for one connection.
+    /// </summary>
+    public class ConnectionInfo
+    {
+        public User CurrentUser { get; set; }
+        public Guid CurrentUserUuid { get; set; }
+        public string ServerInstanceId { get; set; }
+    }
+}

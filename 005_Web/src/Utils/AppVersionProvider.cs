@@ -1,0 +1,15 @@
+using System;
+using System.Reflection;
+
+namespace Web.Utils
+{
+    public static class AppVersionProvider
+    {
+        public static string GetVersion(Assembly assembly)
+        {
+            var version = assembly.GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion
+            ?? assembly.GetName().Version?.ToString() ?? "unknown";
+            return version;
+        }
+    }
+}

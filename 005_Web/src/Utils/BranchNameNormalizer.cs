@@ -1,0 +1,18 @@
+using System.Text.RegularExpressions;
+
+namespace Web.Utils
+{
+    public static class BranchNameNormalizer
+    {
+        public static string GetNormalizedBranchName(string name)
+        {
+            if (string.IsNullOrEmpty(name))
+            {
+                return name;
+            }
+
+            var result = Regex.Replace(name, @"^(refs\/)?(remotes\/)?(heads\/|origin\/)?(.+)?$", "$4", RegexOptions.IgnoreCase);
+            return result;
+        }
+    }
+}
