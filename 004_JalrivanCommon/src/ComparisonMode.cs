@@ -1,12 +1,13 @@
 namespace Jalrivan.Common
 {
     /// <summary>
-    /// Names the three comparison modes; this file defines no behaviour for them.
+    /// Names the comparison modes of ComparisonUtils.DeepEqualsSlow.
     /// </summary>
     public enum ComparisonMode
     {
         SystemJson,
         NewtonsoftJson,
-        CompareNetObjects
+        CompareNetObjects,
+        Equals
     }
 }

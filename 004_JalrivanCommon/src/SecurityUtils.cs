@@ -10,7 +10,7 @@ namespace Jalrivan.Common
         /// Hashes the ASCII bytes of the text, so each non-ASCII character becomes '?' first. The
         /// result is 64 upper-case hex characters.
         /// </summary>
-        public static string GetSha256(string text)
+        public static string GetSha256(this string text)
         {
             using (SHA256 SHA256 = SHA256.Create())
             {

@@ -35,7 +35,7 @@ namespace Jalrivan.Service.Clients.Events
 
         Task SendAsync<T1>(string methodName, T1 arg1);
 
-        Task SendAsync<T1, T2>(string methodName, T2 arg1, T2 arg2);
+        Task SendAsync<T1, T2>(string methodName, T1 arg1, T2 arg2);
     }
 
     /// <summary>

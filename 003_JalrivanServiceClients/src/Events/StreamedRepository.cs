@@ -207,7 +207,7 @@ namespace Jalrivan.Service.Clients.Events
                 reloadingSnapshot = true;
                 // Subscribes before the snapshot is requested, so no event made after the snapshot
                 // is missed. Events that came before it are dropped later by the revision check.
-                this.EnsureSubscribedToEventsInReloadLock();
+                await this.EnsureSubscribedToEventsInReloadLock();
 
                 Log.Debug("Loading snapshot for {Type}", typeof(T).FullName);
                 IRevisioned<T[]> snapshot;
@@ -313,7 +313,7 @@ namespace Jalrivan.Service.Clients.Events
             this.Changed?.Invoke(this, args);
         }
 
-        private void EnsureSubscribedToEventsInReloadLock()
+        private async Task EnsureSubscribedToEventsInReloadLock()
         {
             // Runs only under snapshotReloadLock, so the subscription happens once.
             if (subscriptionDisposable == null)
@@ -321,9 +321,7 @@ namespace Jalrivan.Service.Clients.Events
                 Log.Debug("Subscribing to events for {Type}", typeof(T).FullName);
 
                 hub.Reconnected += HubOnReconnected;
-                // SubscribeAndWatchEvent returns Task<IDisposable>, and that task is what is
-                // stored here.
-                subscriptionDisposable = hub.SubscribeAndWatchEvent<Event>(
+                subscriptionDisposable = await hub.SubscribeAndWatchEvent<Event>(
                     connection => connection.SendAsync("SubscribeToTeamEvents"),
                     "ReceiveTeamEvent",
                     this.HandleEvent);

@@ -70,7 +70,7 @@ namespace Jalrivan.Entities.ActionCenter.V1
             set;
         }
    
-        public Jalrivan.Entities.User.V1.JalrivanUser? User
+        public Jalrivan.Entities.JalrivanUser? User
         {
             get;
             set;
@@ -144,7 +144,7 @@ namespace Jalrivan.Entities.ActionCenter.V1
             get;
             set;
         }
-        public Jalrivan.Entities.User.V1.JalrivanUser? Author
+        public Jalrivan.Entities.JalrivanUser? Author
         {
             get;
             set;
@@ -197,12 +197,12 @@ namespace Jalrivan.Entities.ActionCenter.V1
             get;
             set;
         }
-        public Jalrivan.Entities.User.V1.JalrivanUser? LastSettingsChangeBy
+        public Jalrivan.Entities.JalrivanUser? LastSettingsChangeBy
         {
             get;
             set;
         }
-        public Jalrivan.Entities.User.V1.JalrivanUser Owner { get; set; }
+        public Jalrivan.Entities.JalrivanUser Owner { get; set; }
     }
     
     [SettingsKey("Dashboard")]
@@ -246,7 +246,7 @@ namespace Jalrivan.Entities.ActionCenter.V1
             set;
         }
         
-        public Jalrivan.Entities.Common.V1.ISettingsBase Clone()
+        public Jalrivan.Entities.ISettingsBase Clone()
         {
             return CloneUtils.DeepCloneUsingSerialization(this);
         }

@@ -1,5 +1,4 @@
 using Jalrivan.Entities.Common.V1;
-using Jalrivan.Entities.Monitoring.V3;
 using Newtonsoft.Json;
 
 namespace Jalrivan.Entities.ActionCenter.V1;

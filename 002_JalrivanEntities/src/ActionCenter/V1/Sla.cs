@@ -1,6 +1,5 @@
 using System;
 using Jalrivan.Entities.Common.V1;
-using Jalrivan.Entities.Monitoring.V3;
 using Newtonsoft.Json;
 
 namespace Jalrivan.Entities.ActionCenter.V1;

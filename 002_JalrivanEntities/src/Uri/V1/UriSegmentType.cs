@@ -1,5 +1,4 @@
 using System;
-using Jalrivan.Entities.Monitoring.V3;
 
 namespace Jalrivan.Entities.Uri.V1;
 

@@ -1,4 +1,4 @@
-namespace Web.Services
+namespace Jalrivan.Entities.Uri.V1
 {
     /// <summary>
     /// Path segment for a space under a server. Each section method creates a fixed section segment

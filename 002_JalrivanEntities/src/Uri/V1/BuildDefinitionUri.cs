@@ -1,6 +1,6 @@
 using System;
 
-namespace Web.Services
+namespace Jalrivan.Entities.Uri.V1
 {
     /// <summary>
     /// Path segment for one build definition inside a space's build section.

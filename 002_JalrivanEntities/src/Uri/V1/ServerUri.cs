@@ -1,4 +1,4 @@
-namespace Web.Services
+namespace Jalrivan.Entities.Uri.V1
 {
     /// <summary>
     /// Second path segment, below a server type; spaces hang beneath it.

@@ -1,4 +1,4 @@
-namespace Web.Services
+namespace Jalrivan.Entities.Uri.V1
 {
     /// <summary>
     /// Root segment of an entity path; servers are added beneath it.

@@ -1,4 +1,4 @@
-namespace Web.Services
+namespace Jalrivan.Entities.Monitoring.V2
 {
     /// <summary>
     /// Per-branch monitoring settings nested under a build definition.
@@ -7,6 +7,13 @@ namespace Web.Services
     {
         public BuildBranchMonitoringSettings()
         {
+        }
+
+        protected override EntitySettings Merge(EntitySettings other)
+        {
+            var m = new BuildBranchMonitoringSettings();
+            MergeTo(other, m);
+            return m;
         }
     }
 }

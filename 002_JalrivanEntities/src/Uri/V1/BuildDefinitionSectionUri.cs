@@ -1,6 +1,6 @@
 using System;
 
-namespace Web.Services
+namespace Jalrivan.Entities.Uri.V1
 {
     public class BuildDefinitionSectionUri : EntityUri
     {
