@@ -12,7 +12,7 @@ namespace Jalrivan.Common
         /// Logs a message at most once in each period for the same logger and message format;
         /// repeats within the period are dropped.
         /// </summary>
-        public static void LogOnce(this Logger logger, TimeSpan period, LogLevel level, Exception exception, string message, params object[] args)
+        public static void LogOnce(this Logger logger, TimeSpan period, LogLevel level, Exception exception, string message, params object[] arguments)
         {
             var now = DateTime.UtcNow;
             var key = logger.Name + "|" + level + "|" + message;
@@ -22,12 +22,12 @@ namespace Jalrivan.Common
                 return;
             }
 
-            logger.Log(level, exception, message, args);
+            logger.Log(level, exception, message, arguments);
         }
 
-        public static void LogOnce(this Logger logger, TimeSpan period, LogLevel level, string message, params object[] args)
+        public static void LogOnce(this Logger logger, TimeSpan period, LogLevel level, string message, params object[] arguments)
         {
-            LogOnce(logger, period, level, null, message, args);
+            LogOnce(logger, period, level, null, message, arguments);
         }
     }
 
@@ -47,30 +47,30 @@ namespace Jalrivan.Common
 
         public bool IsTraceEnabled => logger.IsTraceEnabled;
 
-        public void Trace(string message, params object[] args) => Log(LogLevel.Trace, null, message, args);
-        public void Trace(Exception exception, string message, params object[] args) => Log(LogLevel.Trace, exception, message, args);
-        public void Debug(string message, params object[] args) => Log(LogLevel.Debug, null, message, args);
-        public void Debug(Exception exception, string message, params object[] args) => Log(LogLevel.Debug, exception, message, args);
-        public void Info(string message, params object[] args) => Log(LogLevel.Info, null, message, args);
-        public void Info(Exception exception, string message, params object[] args) => Log(LogLevel.Info, exception, message, args);
-        public void Warn(string message, params object[] args) => Log(LogLevel.Warn, null, message, args);
-        public void Warn(Exception exception, string message, params object[] args) => Log(LogLevel.Warn, exception, message, args);
-        public void Error(string message, params object[] args) => Log(LogLevel.Error, null, message, args);
-        public void Error(Exception exception, string message, params object[] args) => Log(LogLevel.Error, exception, message, args);
+        public void Trace(string message, params object[] arguments) => Log(LogLevel.Trace, null, message, arguments);
+        public void Trace(Exception exception, string message, params object[] arguments) => Log(LogLevel.Trace, exception, message, arguments);
+        public void Debug(string message, params object[] arguments) => Log(LogLevel.Debug, null, message, arguments);
+        public void Debug(Exception exception, string message, params object[] arguments) => Log(LogLevel.Debug, exception, message, arguments);
+        public void Info(string message, params object[] arguments) => Log(LogLevel.Info, null, message, arguments);
+        public void Info(Exception exception, string message, params object[] arguments) => Log(LogLevel.Info, exception, message, arguments);
+        public void Warn(string message, params object[] arguments) => Log(LogLevel.Warn, null, message, arguments);
+        public void Warn(Exception exception, string message, params object[] arguments) => Log(LogLevel.Warn, exception, message, arguments);
+        public void Error(string message, params object[] arguments) => Log(LogLevel.Error, null, message, arguments);
+        public void Error(Exception exception, string message, params object[] arguments) => Log(LogLevel.Error, exception, message, arguments);
 
-        public void LogOnce(TimeSpan period, LogLevel level, Exception exception, string message, params object[] args)
+        public void LogOnce(TimeSpan period, LogLevel level, Exception exception, string message, params object[] arguments)
         {
-            logger.LogOnce(period, level, exception, Prefix(message), args);
+            logger.LogOnce(period, level, exception, Prefix(message), arguments);
         }
 
-        public void LogOnce(TimeSpan period, LogLevel level, string message, params object[] args)
+        public void LogOnce(TimeSpan period, LogLevel level, string message, params object[] arguments)
         {
-            logger.LogOnce(period, level, null, Prefix(message), args);
+            logger.LogOnce(period, level, null, Prefix(message), arguments);
         }
 
-        private void Log(LogLevel level, Exception exception, string message, params object[] args)
+        private void Log(LogLevel level, Exception exception, string message, params object[] arguments)
         {
-            logger.Log(level, exception, Prefix(message), args);
+            logger.Log(level, exception, Prefix(message), arguments);
         }
 
         private string Prefix(string message)

@@ -1,3 +1,4 @@
+using Jalrivan.Entities;
 using System;
 using System.Collections.Generic;
 using System.Collections.Immutable;

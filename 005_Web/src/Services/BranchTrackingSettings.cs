@@ -1,3 +1,5 @@
+using Jalrivan.Entities.Common.V1;
+using Jalrivan.Entities;
 using System;
 using System.Collections.Generic;
 using Jalrivan.Common;

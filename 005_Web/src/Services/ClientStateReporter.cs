@@ -58,7 +58,7 @@ public class ClientStateReporter : IClientStateReporter, IService
         foreach (var dashboard in dashboardCollection.Dashboards)
         {
             IEnumerable<IMonitorableEntityViewModel> monitoredPropertyMonitors = dashboard.Panels.OfType<EntityListPanelViewModel>()
-                .SelectMany(p => p.Entities).Where(e => e.Type != MonitorableEntityType.Team);
+                .SelectMany(p => p.Entities).Where(e => e.Type != MonitorableEntityType.TeamMember);
             foreach (var monitor in monitoredPropertyMonitors)
             {
                 MonitorCounter counter;
@@ -88,7 +88,7 @@ public class ClientStateReporter : IClientStateReporter, IService
 
                 if (monitor is not null)
                 {
-                    if (monitor.Activities.Any(a => a.InProgress && a.Type == ActivityType.Investigation))
+                    if (monitor.Activities.Any(a => a.InProgress && a.Type == ActivityType.Investigate))
                     {
                         counter.Investigating++;
                     }

@@ -1,3 +1,4 @@
+using System.Net;
 using Jalrivan.Common;
 using Jalrivan.Entities;
 using Jalrivan.Entities.Connector.V1;

@@ -6,7 +6,6 @@ using System.Net.NetworkInformation;
 using System.Reflection;
 using Jalrivan.Common;
 using Jalrivan.Entities;
-using Microsoft.VisualStudio.Services.Common;
 using Web.Common;
 
 namespace Web.Services
@@ -155,7 +154,7 @@ namespace Web.Services
         {
             lock (settingsKeyCache)
             {
-                return settingsKeyCache.GetOrAddValue(typeof(T), () => typeof(T).GetCustomAttribute<SettingsKeyAttribute>());
+                return settingsKeyCache.GetOrAdd(typeof(T), type => type.GetCustomAttribute<SettingsKeyAttribute>());
             }
         }
 

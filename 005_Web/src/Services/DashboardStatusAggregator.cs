@@ -31,8 +31,8 @@ namespace Web.Services
             }
 
             // Both maxima start at OK, so an empty sequence yields OK with needs-attention false.
-            var highestSeverity = Severity.OK;
-            var highestNeedsAttentionSeverity = Severity.OK;
+            var highestSeverity = Severity.Ok;
+            var highestNeedsAttentionSeverity = Severity.Ok;
 
             foreach (var item in items)
             {
@@ -50,7 +50,7 @@ namespace Web.Services
 
             // Needs-attention wins only when such an item is above OK; e.g. items (Error, no
             // attention) and (Warning, attention) give Warning with true.
-            if (highestNeedsAttentionSeverity > Severity.OK)
+            if (highestNeedsAttentionSeverity > Severity.Ok)
             {
                 return new DashboardCollectionStatus(highestNeedsAttentionSeverity, true);
             }

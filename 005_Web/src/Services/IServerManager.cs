@@ -4,6 +4,7 @@ using System.Threading.Tasks;
 using Jalrivan.Entities;
 using Jalrivan.Entities.Connector.V1;
 using Jalrivan.Entities.Monitoring.V2;
+using Jalrivan.Entities.Messages;
 using Jalrivan.Entities.Uri.V1;
 using Web.Common;
 using Web.Models;

@@ -1,4 +1,5 @@
 using System;
+using Jalrivan.Common;
 using System.Collections.Generic;
 using System.Linq;
 using Web.Common;
@@ -50,13 +51,13 @@ namespace Web.Utils
         /// Pairs old and new items by key; a key present on one side only gets default for the
         /// other.
         /// </summary>
-        public static IEnumerable<ValuePair<T>> FullOuterJoinPreserveOrder<T, TKey>
+        public static IEnumerable<OldNewValuePair<T>> FullOuterJoinPreserveOrder<T, TKey>
         (
             this ICollection<T> oldCollection,
             ICollection<T> newCollection,
             Func<T, TKey> keySelector)
         {
-            return oldCollection.FullOuterJoinPreserveOrder(newCollection, keySelector, keySelector, (o, n, k) => new ValuePair<T> { Old = o, New = n });
+            return oldCollection.FullOuterJoinPreserveOrder(newCollection, keySelector, keySelector, (o, n, k) => new OldNewValuePair<T> { Old = o, New = n });
         }
     }
 }

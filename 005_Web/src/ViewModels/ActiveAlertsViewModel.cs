@@ -21,7 +21,7 @@ namespace Web.ViewModels
             Entities = EntitySorter.Sort(entities, entitySortOptions).ToImmutableList();
             // With no entities the overall severity is Success rather than an exception from Max
             // on an empty sequence.
-            Severity = Entities.Select(e => e.Severity).DefaultIfEmpty(Severity.Success).Max();
+            Severity = Entities.Select(e => e.Severity).DefaultIfEmpty(Severity.Ok).Max();
         }
 
         public ImmutableList<MonitorableEntityViewModelBase> Entities { get; }

@@ -67,7 +67,7 @@ namespace Web.ViewModels
             }
             else
             {
-                Severity = Severity.Success;
+                Severity = Severity.Ok;
             }
             if (LastBuild != null)
             {
@@ -134,7 +134,7 @@ namespace Web.ViewModels
             }
             else
             {
-                NeedsAttention = Severity != Severity.Success && !IsAcknowledged && !IsWorkedOn;
+                NeedsAttention = Severity != Severity.Ok && !IsAcknowledged && !IsWorkedOn;
             }
             
             CanQueueNewBuild = ServerContext.CurrentUser != null;
@@ -205,13 +205,13 @@ namespace Web.ViewModels
         {
             switch (severity)
             {
-                case Severity.Success:
+                case Severity.Ok:
                     return DashboardIconType.GreenSquareCheck;
-                case Severity.Running:
+                case Severity.Info:
                     return DashboardIconType.BlueInfo;
                 case Severity.Warning:
                     return DashboardIconType.YellowSquareCheck;
-                case Severity.Error:
+                case Severity.Critical:
                     return DashboardIconType.RedCross;
                 default:
                     throw new ArgumentOutOfRangeException();
@@ -345,7 +345,7 @@ namespace Web.ViewModels
                 case BuildStatus.Failed:
                     return GetMessageWhenBuildFailed(build, builds, entityExtensions, forNotification);
                 case BuildStatus.Canceled:
-                    if (!forNotification && entityExtensions.GetActivitiesInProgress(ActivityType.Fix).Any())
+                    if (!forNotification && entityExtensions.GetActivitiesInProgress(ActivityType.WorkOn).Any())
                     {
                         return GetActivitiesMessage(entityExtensions);
                     }
@@ -358,7 +358,7 @@ namespace Web.ViewModels
         private static string GetMessageWhenBuildIsRunning(BuildState build, IList<BuildState> builds, EntityExtensions entityExtensions, DateTime? estimatedCompletionTime, bool forNotification)
         {
             string m;
-            if (!forNotification && entityExtensions.GetActivitiesInProgress(ActivityType.Fix).Any())
+            if (!forNotification && entityExtensions.GetActivitiesInProgress(ActivityType.WorkOn).Any())
             {
                 // Fix activities are shown only when the last completed build did not succeed, so
                 // a fix note does not cover a normal run.
@@ -398,12 +398,12 @@ namespace Web.ViewModels
                 case BuildStatus.Queued:
                 case BuildStatus.Running:
                 case BuildStatus.Succeeded:
-                    return Severity.Success;
+                    return Severity.Ok;
                 case BuildStatus.PartiallySucceeded:
                     return Severity.Warning;
                 case BuildStatus.Failed:
                 case BuildStatus.Canceled:
-                    return Severity.Error;
+                    return Severity.Critical;
                 default:
                     throw new ArgumentOutOfRangeException();
             }
@@ -431,7 +431,7 @@ namespace Web.ViewModels
 
         private static string GetMessageWhenBuildFailed(BuildState build, IList<BuildState> builds, EntityExtensions entityExtensions, bool forNotification)
         {
-            if (!forNotification && entityExtensions.GetActivitiesInProgress(ActivityType.Fix).Any())
+            if (!forNotification && entityExtensions.GetActivitiesInProgress(ActivityType.WorkOn).Any())
             {
                 return GetActivitiesMessage(entityExtensions);
             }

@@ -1,3 +1,5 @@
+using Web.Services.ActionCenter;
+using Jalrivan.Entities.Common.V1;
 using System;
 using System.Collections.Generic;
 using System.Collections.Immutable;
@@ -50,7 +52,7 @@ namespace Web.ViewModels
                     .Where(s => s.State != null)
                     .Where(s => s.State.Entities != null)
                     .SelectMany(s => s.State.Entities)
-                    .Where(e => e.Severity != Jalrivan.Entities.Severity.None);
+                    .Where(e => e.Severity != Jalrivan.Entities.Severity.Ok);
 
             ActiveAlerts = new ActiveAlertsViewModel(entityList, entitySortOptions);
         }
@@ -84,7 +86,7 @@ namespace Web.ViewModels
         {
             switch (severity)
             {
-                case Jalrivan.Entities.Severity.None:
+                case Jalrivan.Entities.Severity.Ok:
                     return DashboardIconType.GreenSquareCheck;
                 case Jalrivan.Entities.Severity.Info:
                     return DashboardIconType.BlueInfo;
@@ -133,12 +135,12 @@ namespace Web.ViewModels
             }
             else
             {
-                Severity = Jalrivan.Entities.Severity.None;
+                Severity = Jalrivan.Entities.Severity.Ok;
                 NeedsAttention = false;
             }
 
             // Only None or Info are raised; Warning and Critical already outrank this.
-            if (Severity == Jalrivan.Entities.Severity.None || Severity == Jalrivan.Entities.Severity.Info)
+            if (Severity == Jalrivan.Entities.Severity.Ok || Severity == Jalrivan.Entities.Severity.Info)
             {
                 if (Servers.Any(s => s.ServerStatus == ServerStatus.NeedConfiguration || s.ServerStatus == ServerStatus.Offline))
                 {
@@ -163,7 +165,7 @@ namespace Web.ViewModels
             // Focus mode hides everything unless some server reports a focus breaker.
             if (InFocusMode && !HasFocusBreaker)
             {
-                Severity = Jalrivan.Entities.Severity.None;
+                Severity = Jalrivan.Entities.Severity.Ok;
                 NeedsAttention = false;
             }
         }

@@ -15,9 +15,9 @@ namespace Web.ViewModels
             { MonitorableEntityType.BuildDefinition, "Builds" },
             { MonitorableEntityType.PullRequest, "Pull requests" },
             { MonitorableEntityType.ReleaseDefinition, "Releases" },
-            { MonitorableEntityType.WorkItemsQuery, "Work item queries" },
+            { MonitorableEntityType.WorkItemQuery, "Work item queries" },
             { MonitorableEntityType.WorkItem, "Work items" },
-            { MonitorableEntityType.TeamStatus, "Team status" },
+            { MonitorableEntityType.TeamMember, "Team status" },
         };
 
         public EntityLimitViewModel(MonitorableEntityType type, int current, int limit)

@@ -60,7 +60,7 @@ namespace Web.ViewModels
                         return GetStatusKey(buildVm);
                     case EntitySortField.Name:
                         return buildVm.Name;
-                    case EntitySortField.Time:
+                    case EntitySortField.LastChange:
                         var lastBuild = buildVm.LastBuild;
                         // Uses the most recent timestamp the last build has, finishing first, then
                         // start, then queue. Builds with none get MinValue and sort last.
@@ -91,7 +91,7 @@ namespace Web.ViewModels
                         return GetStatusKey(releaseVm);
                     case EntitySortField.Name:
                         return releaseVm.Name;
-                    case EntitySortField.Time:
+                    case EntitySortField.LastChange:
                         // Long ticks keep this key comparable with the build key for the same
                         // field.
                         var ticks = releaseVm.LastRelease?.LastChangeDate.Ticks ?? DateTime.MinValue.Ticks;
@@ -115,7 +115,7 @@ namespace Web.ViewModels
                         return GetStatusKey(queryVm);
                     case EntitySortField.Name:
                         return queryVm.Name;
-                    case EntitySortField.Time:
+                    case EntitySortField.LastChange:
                         // The newest work item change decides the position. An empty or null list
                         // falls back to MinValue and sorts last.
                         var lastChange = queryVm.WorkItems?.OrderByDescending(w => w.LastChange).FirstOrDefault()?.LastChange.Ticks ?? DateTime.MinValue.Ticks;
@@ -139,7 +139,7 @@ namespace Web.ViewModels
                         return GetStatusKey(pullRequestVm);
                     case EntitySortField.Name:
                         return pullRequestVm.Name;
-                    case EntitySortField.Time:
+                    case EntitySortField.LastChange:
                         // Created is used even though pull requests carry no later change time.
                         return -pullRequestVm.Created.Ticks;
                     case EntitySortField.Category:
@@ -225,8 +225,6 @@ namespace Web.ViewModels
             {
                 case Jalrivan.Entities.Severity.Critical:
                     return 100;
-                case Jalrivan.Entities.Severity.Error:
-                    return 200;
                 case Jalrivan.Entities.Severity.Warning:
                     return 300;
                 case Jalrivan.Entities.Severity.Info:
@@ -241,8 +239,6 @@ namespace Web.ViewModels
             {
                 case Jalrivan.Entities.Severity.Critical:
                     return 100;
-                case Jalrivan.Entities.Severity.Error:
-                    return 200;
                 case Jalrivan.Entities.Severity.Warning:
                     return 300;
                 case Jalrivan.Entities.Severity.Info:

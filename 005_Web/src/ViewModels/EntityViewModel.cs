@@ -1,3 +1,4 @@
+using Jalrivan.Entities.Uri.V1;
 using System;
 using System.Collections.Generic;
 using Web.Services;

@@ -83,7 +83,7 @@ namespace Web.ViewModels
                 [MonitorableEntityType.BuildDefinition] = 5,
                 [MonitorableEntityType.ReleaseDefinition] = 2,
                 [MonitorableEntityType.WorkItemQuery] = 2,
-                [MonitorableEntityType.GitRepository] = 5,
+                [MonitorableEntityType.PullRequest] = 5,
                 [MonitorableEntityType.Dashboard] = 0
             });
         }
@@ -95,7 +95,7 @@ namespace Web.ViewModels
                 [MonitorableEntityType.BuildDefinition] = 100_000,
                 [MonitorableEntityType.ReleaseDefinition] = 100_000,
                 [MonitorableEntityType.WorkItemQuery] = 100_000,
-                [MonitorableEntityType.GitRepository] = 100_000,
+                [MonitorableEntityType.PullRequest] = 100_000,
                 [MonitorableEntityType.Dashboard] = 100_000
             });
         }

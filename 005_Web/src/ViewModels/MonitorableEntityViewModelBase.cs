@@ -75,7 +75,7 @@ namespace Web.ViewModels
         }
 
         /// <inheritdoc />
-        public virtual bool CanInvestigate => Severity >= Severity.Error && !CanStopInvestigation;
+        public virtual bool CanInvestigate => Severity >= Severity.Critical && !CanStopInvestigation;
 
         /// <inheritdoc />
         public virtual bool CanStopInvestigation
@@ -86,7 +86,7 @@ namespace Web.ViewModels
                 // Without a signed-in user nothing can be stopped. Users are compared by Id rather
                 // than by reference.
                 return currentJalriVanUserId.HasValue &&
-                       Activities.Any(i => i.Type == ActivityType.Investigation &&
+                       Activities.Any(i => i.Type == ActivityType.Investigate &&
                                            i.User.Id == currentJalriVanUserId &&
                                            i.InProgress);
             }
@@ -94,7 +94,7 @@ namespace Web.ViewModels
 
         /// <inheritdoc />
         public virtual bool IsInvestigatedByMe => Activities.Any(i =>
-            i.InProgress && i.Type == ActivityType.Investigation && i.User.Id == DashboardContext.JalrivanUser?.Id);
+            i.InProgress && i.Type == ActivityType.Investigate && i.User.Id == DashboardContext.JalrivanUser?.Id);
 
         public ImmutableList<Activity> Activities => EntityExtensions.Activities;
 
@@ -154,9 +154,9 @@ namespace Web.ViewModels
             {
                 case ActivityType.Unknown:
                     return "doing unknown activity";
-                case ActivityType.Work:
+                case ActivityType.WorkOn:
                     return "working on this";
-                case ActivityType.Investigation:
+                case ActivityType.Investigate:
                     return "investigating";
                 case ActivityType.Review:
                     return "reviewing";

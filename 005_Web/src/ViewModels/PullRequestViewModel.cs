@@ -61,7 +61,7 @@ namespace Web.ViewModels
         /// <summary>
         /// Pull requests are counted against the git repository limit.
         /// </summary>
-        public override MonitorableEntityType Type => MonitorableEntityType.GitRepository;
+        public override MonitorableEntityType Type => MonitorableEntityType.PullRequest;
         public override DashboardIconType IconType { get; protected init; }
         public override bool HasUniqueName { get; }
         public override string Category { get; }

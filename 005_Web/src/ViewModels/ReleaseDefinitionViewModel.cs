@@ -60,7 +60,7 @@ namespace Web.ViewModels
 			}
 			else
 			{
-				Severity = Severity.None;
+				Severity = Severity.Ok;
 				IconType = DashboardIconType.GreySquareQuestion;
 			}
 
@@ -73,7 +73,7 @@ namespace Web.ViewModels
 			{
 				// For warning or worse, a release activity already in progress is shown instead of
 				// the stale failure message.
-				if (Severity >= Severity.Warning && EntityExtensions.GetActivitiesInProgress(ActivityType.Release).Any())
+				if (Severity >= Severity.Warning && EntityExtensions.GetActivitiesInProgress(ActivityType.WorkOn).Any())
 				{
 					StatusMessage = GetActivitiesMessage(EntityExtensions);
 				}
@@ -89,7 +89,7 @@ namespace Web.ViewModels
 			}
 
 			// Acknowledged or worked-on items never need attention, whatever their severity.
-			NeedsAttention = Severity != Severity.None && !IsAcknowledged && !IsWorkedOn;
+			NeedsAttention = Severity != Severity.Ok && !IsAcknowledged && !IsWorkedOn;
 
 			// DateTime.MinValue marks a definition with no releases so it sorts as oldest.
 			LastChange = LastRelease?.LastChangeDate ?? DateTime.MinValue;
@@ -101,7 +101,7 @@ namespace Web.ViewModels
 		/// false.
 		/// </summary>
 		public override bool HasTransitiveSeverity => LastRelease?.IsInFinalState == false;
-		public override MonitorableEntityType Type => MonitorableEntityType.Release;
+		public override MonitorableEntityType Type => MonitorableEntityType.ReleaseDefinition;
 
 		public ReleaseDefinitionUri Uri => (ReleaseDefinitionUri)base.Uri;
 		public override DashboardIconType IconType { get; protected init; }
@@ -139,13 +139,13 @@ namespace Web.ViewModels
 			{
 				case ReleaseStatus.InProgress:
 				{
-					severity = Severity.None;
+					severity = Severity.Ok;
 					icontType = DashboardIconType.GreenPlay;
 					break;
 				}
 				case ReleaseStatus.Succeeded:
 				{
-					severity = Severity.None;
+					severity = Severity.Ok;
 					icontType = DashboardIconType.GreenSquareCheck;
 					break;
 				}
@@ -157,19 +157,19 @@ namespace Web.ViewModels
 				}
 				case ReleaseStatus.Rejected:
 				{
-					severity = Severity.Error;
+					severity = Severity.Critical;
 					icontType = DashboardIconType.RedHand;
 					break;
 				}
 				case ReleaseStatus.Failed:
 				{
-					severity = Severity.Error;
+					severity = Severity.Critical;
 					icontType = DashboardIconType.RedCross;
 					break;
 				}
 				case ReleaseStatus.Canceled:
 				{
-					severity = Severity.Error;
+					severity = Severity.Critical;
 					icontType = DashboardIconType.RedStop;
 					break;
 				}
@@ -177,12 +177,12 @@ namespace Web.ViewModels
 				{
 					if (release.PendingCurrentUserApproval)
 					{
-						severity = Severity.Information;
+						severity = Severity.Info;
 						icontType = DashboardIconType.BlueSquarePerson;
 					}
 					else
 					{
-						severity = Severity.None;
+						severity = Severity.Ok;
 						icontType = DashboardIconType.GreySquarePerson;
 					}
 
@@ -190,13 +190,13 @@ namespace Web.ViewModels
 				}
 				case ReleaseStatus.Queued:
 				{
-					severity = Severity.None;
+					severity = Severity.Ok;
 					icontType = DashboardIconType.GreenQueue;
 					break;
 				}
 				case ReleaseStatus.Scheduled:
 				{
-					severity = Severity.None;
+					severity = Severity.Ok;
 					icontType = DashboardIconType.GreyClock;
 					break;
 				}
@@ -205,7 +205,7 @@ namespace Web.ViewModels
 				default:
 				case ReleaseStatus.None:
 				{
-					severity = Severity.None;
+					severity = Severity.Ok;
 					icontType = DashboardIconType.GreySquare;
 					break;
 				}

@@ -17,7 +17,7 @@ namespace Web.ViewModels
 											string id,
 											ReleaseEnvironmentState state,
 											User currentUser)
-			: base(id, state.Name, url: null, parentUri.AddEnvironment(id))
+			: base(id, state.Name, webUrl: null, parentUri.AddEnvironment(id))
 		{
 			Status = state.Status;
 			PendingApprovals = state.PendingApprovals;

@@ -1,8 +1,6 @@
 using System;
 using Jalrivan.Entities;
 using Jalrivan.Entities.Connector.V1;
-using Jalrivan.Entities.Remoting;
-using Jalrivan.ServiceClient;
 
 namespace Web.ViewModels
 {

@@ -108,7 +108,7 @@ namespace Web.ViewModels
             // throw on an empty sequence.
             var maxSeverityOfNeedsAttention = Entities.Where(e => e.NeedsAttention).Select(e => e.Severity).DefaultIfEmpty().Max();
             var maxSeverityOfRestOfEntities = Entities.Where(e => !e.NeedsAttention).Select(e => e.Severity).DefaultIfEmpty().Max();
-            if (maxSeverityOfNeedsAttention == Severity.None)
+            if (maxSeverityOfNeedsAttention == Severity.Ok)
             {
                 NeedsAttention = false;
                 Severity = maxSeverityOfRestOfEntities;
@@ -308,7 +308,7 @@ namespace Web.ViewModels
             // path too.
             if (entities.All(e => e is TeamMemberViewModel))
             {
-                return EntitySorter.Sort(entities, new EntitySortOptions() { FirstSort = EntitySortField.Severity })
+                return EntitySorter.Sort(entities, new EntitySortOptions() { FirstSort = EntitySortField.Status })
                     .ToList();
             }
             return EntitySorter.Sort(entities, this.entitySortOptions).ToList();

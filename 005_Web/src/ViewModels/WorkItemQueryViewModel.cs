@@ -47,11 +47,11 @@ namespace Web.ViewModels
 
             List<WorkItemViewModel> workItemViewModels;
 
-            if (settings.Mode == WorkItemQueryMode.AllResults)
+            if (settings.Mode == WorkItemQueryMode.ShowWorkItems)
             {
                 workItemViewModels = allWorkItems;
             }
-            else if (settings.Mode == WorkItemQueryMode.TrackChangesInResults)
+            else if (settings.Mode == WorkItemQueryMode.ShowChanges)
             {
                 workItemViewModels = allWorkItems
                     .Where(i => !i.IsAcknowledged && !(hideMyWorkItemChanges && i.LastChangeBy?.Id == serverContext.CurrentUser?.Id))
@@ -108,9 +108,9 @@ namespace Web.ViewModels
             return severity switch
             {
                 Severity.Info => DashboardIconType.GreenInfo,
-                Severity.Success => DashboardIconType.BlueInfo,
+                Severity.Ok => DashboardIconType.BlueInfo,
                 Severity.Warning => DashboardIconType.YellowWarning,
-                Severity.Error => DashboardIconType.RedWarning,
+                Severity.Critical => DashboardIconType.RedWarning,
                 _ => throw new ArgumentOutOfRangeException()
             };
         }

@@ -10,5 +10,6 @@ public enum MonitorableEntityType
     ReleaseDefinition = 2,
     TeamMember = 3,
     PullRequest = 4,
-    WorkItem = 5
+    WorkItem = 5,
+    Dashboard = 6
 }

@@ -1,5 +1,6 @@
 using System;
 using Jalrivan.Common;
+using Jalrivan.Entities.Connector.V1;
 using Web.Services;
 using Web.Services.Travis;
 

@@ -1,3 +1,4 @@
+using System.Collections.Immutable;
 using System.Text.RegularExpressions;
 using Jalrivan.Entities.ActionCenter.V1;
 using Web.Models;
@@ -94,7 +95,7 @@ public class EntityRuleFilter : IEntityRuleFilter
                 .Where(b => 
                     ((DateTimeOffset?)b.Date ?? DateTimeOffset.MinValue) >= earliestTime || 
                     b.IsRunningOrQueued)
-                .ToList();
+                .ToImmutableList();
             if (builds.Count == 0)
             {
                 return FilterEvaluationResult.NoMatch($"No builds found since {commonEntityFilter.LastActivitySince.Value} ago");
@@ -163,8 +164,8 @@ public class EntityRuleFilter : IEntityRuleFilter
         {
             PullRequestFilterMode.Unknown => FilterEvaluationResult.NoMatch("Unknown pull request filter mode"),
             PullRequestFilterMode.NeedsAttention when pr.NeedsAttention == false => FilterEvaluationResult.NoMatch("Pull request does not need attention"),
-            PullRequestFilterMode.OutgoingChanges when pr.IsOutgoing == false => FilterEvaluationResult.NoMatch("Pull request is not outgoing"),
-            PullRequestFilterMode.NeedsAttention or PullRequestFilterMode.OutgoingChanges => FilterEvaluationResult.Match(),
+            PullRequestFilterMode.Outgoing when pr.IsOutgoing == false => FilterEvaluationResult.NoMatch("Pull request is not outgoing"),
+            PullRequestFilterMode.NeedsAttention or PullRequestFilterMode.Outgoing => FilterEvaluationResult.Match(),
             _ => FilterEvaluationResult.NoMatch($"Unsupported pull request filter mode: {filter.Mode}")
         };
     }
@@ -192,7 +193,7 @@ public class EntityRuleFilter : IEntityRuleFilter
             var earliestTime = context.Clock.UtcNow.Subtract(commonEntityFilter.LastActivitySince.Value);
             releases = releases
                 .Where(b => b.LastChangeDate >= earliestTime)
-                .ToList();
+                .ToImmutableList();
             
             if (releases.Count == 0)
             {

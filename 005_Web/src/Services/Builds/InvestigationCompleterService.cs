@@ -49,7 +49,7 @@ namespace Web.Services.Builds
 			if (entityModel.Severity == Severity.Ok)
 			{
 				var inProgress = entityModel.Activities.Where(a
-					=> a.InProgress && a.Type == ActivityType.Investigation && a.User.Id == currentUser.Id);
+					=> a.InProgress && a.Type == ActivityType.Investigate && a.User.Id == currentUser.Id);
 				foreach (var activity in inProgress)
 				{
 					yield return activity;

@@ -1,5 +1,4 @@
 using Microsoft.AspNetCore.Authentication;
-using Web.Services.JalrivanProtocol;
 using Web.Services.PushMonitoring;
 
 namespace Web.Services.Builds

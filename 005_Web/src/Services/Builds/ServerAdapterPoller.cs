@@ -369,7 +369,7 @@ namespace Web.Services.Builds
 					using (pollingTime.Measure())
 						newState = await serverAdapter.GetState(stateRequest, CancellationToken.None);
 				else
-					newState = new ServerState(serverMonitoringSettings.ServerUri.Id, serverMonitoringSettings.ServerUri.ServerType.ToString());
+					newState = new ServerState(serverMonitoringSettings.ServerUri.Id, serverMonitoringSettings.ServerUri.ServerType.ToString(), new SpaceState[0]);
 
 
 				if (fullUpdate || cachedState == null)

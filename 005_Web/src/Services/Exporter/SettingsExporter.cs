@@ -2,7 +2,6 @@ using System;
 using Jalrivan.Entities.Monitoring.V2;
 using Newtonsoft.Json;
 using NLog;
-using Web.Services.Monitoring;
 using Web.Services.Notification;
 using Web.Utils;
 

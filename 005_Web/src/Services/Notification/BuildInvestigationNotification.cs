@@ -15,7 +15,7 @@ namespace Web.Services.Notification
     {
         public BuildInvestigationNotification(string message, NotificationType type, NotificationIconType icon, 
                                               BuildDefinitionViewModel definition, Investigation investigation) 
-            : base(                                                                                               definition.UniqueName, message, type, icon, definition.Uri
+            : base(                                                                                               definition.UniqueName, message, type, icon, definition.Uri, definition.WebUrl
             )
         {
             if(definition == null)

@@ -1,3 +1,5 @@
+using Web.Services.ActionCenter;
+using Jalrivan.Entities.Uri.V1;
 using Jalrivan.Common;
 using Jalrivan.Entities;
 using Jalrivan.Entities.Messages;

@@ -16,7 +16,7 @@ namespace Web.ViewModels.V3
             Dashboards = dashboards.ToImmutableList();
 
             MonitorableEntitiesCounts limits;
-            if (subscriptionInfo is { FeatureLevel: FeatureLevel.CommunityEdition})
+            if (subscriptionInfo is { FeatureLevel: FeatureLevel.Community})
             {
                 limits = MonitorableEntitiesCounts.GetCommunityEditionLimits();
             }

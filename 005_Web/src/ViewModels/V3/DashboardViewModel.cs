@@ -50,10 +50,10 @@ public class DashboardViewModel
     {
         return severity switch
         {
-            Severity.Info => DashboardIconType.GreenSquareCheck,
-            Severity.Success => DashboardIconType.BlueInfo,
+            Severity.Ok => DashboardIconType.GreenSquareCheck,
+            Severity.Info => DashboardIconType.BlueInfo,
             Severity.Warning => DashboardIconType.YellowWarning,
-            Severity.Error => DashboardIconType.RedWarning,
+            Severity.Critical => DashboardIconType.RedWarning,
             _ => throw new ArgumentOutOfRangeException()
         };
     }
@@ -61,7 +61,7 @@ public class DashboardViewModel
     private void SetSeverity()
     {
         var trackedEntities = Panels.OfType<EntityListPanelViewModel>()
-            .Where(p => p.Mode == EntityListPanelMode.Montior)
+            .Where(p => p.Mode == EntityListPanelMode.WatchList)
             .SelectMany(p => p.Entities);
 
         var item = DashboardStatusAggregator.Aggregate(GetEntitiesAffectingStatus(trackedEntities), entity => entity.Severity,

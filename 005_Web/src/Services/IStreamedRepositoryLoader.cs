@@ -1,0 +1,8 @@
+using Jalrivan.Common;
+
+namespace Web.Services
+{
+    public interface IStreamedRepositoryLoader : IService
+    {
+    }
+}
