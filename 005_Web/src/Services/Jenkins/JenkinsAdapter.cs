@@ -11,7 +11,6 @@ using System.Web;
 using Jalrivan.Common;
 using Jalrivan.Entities;
 using Jalrivan.Entities.Connector.V1;
-using Dasync.Collections;
 using NLog;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
@@ -258,7 +257,7 @@ namespace Web.Services.Jenkins
             // The lock protects both dictionaries, which are written from concurrent callbacks.
             // The shared cache is only written after all loads finish, so a failed load leaves it
             // unchanged, although the exception still propagates.
-            await jobIdsToLoad.ParallelForEachAsync(async id =>
+            await Parallel.ForEachAsync(jobIdsToLoad, new ParallelOptions { MaxDegreeOfParallelism = adapterSettings.DegreeOfParallelism }, async (id, _) =>
             {
                 var jobDto = await GetJobDto(id);
                 lock (jobs)
@@ -266,7 +265,7 @@ namespace Web.Services.Jenkins
                     jobs[id] = jobDto;
                     newJobs[id] = jobDto;
                 }
-            }, adapterSettings.DegreeOfParallelism);
+            });
 
             foreach (var newJob in newJobs)
                 jobsCache[newJob.Key] = newJob.Value;

@@ -1,0 +1,7 @@
+namespace Jalrivan.Protocol.V1.Requests
+{
+	public class BuildDefinitionRequest
+	{
+		public string Id { get; set; }
+	}
+}

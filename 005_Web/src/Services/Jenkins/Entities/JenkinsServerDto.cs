@@ -1,0 +1,7 @@
+namespace Web.Services.Jenkins.Entities
+{
+    public class JenkinsServerDto
+    {
+        public JenkinsJobDto[] Jobs { get; set; }
+    }
+}
