@@ -44,7 +44,7 @@ internal static class TestJson
 {
     private static readonly Lazy<bool> Initialized = new(() =>
     {
-        JsonSerializerUtils.Initialize(new[] { typeof(Activity).Assembly, typeof(JsonSerializerUtils).Assembly });
+        JsonSerializerUtils.Initialize(new[] { typeof(global::Web.Services.ConfigurationManager).Assembly, typeof(Activity).Assembly });
         return true;
     });
 
