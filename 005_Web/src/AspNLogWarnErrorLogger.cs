@@ -1,7 +1,5 @@
 using System;
 using Microsoft.Extensions.Logging;
-using NLog;
-using NLog.Targets;
 
 namespace Web
 {

@@ -13,9 +13,6 @@ using Jalrivan.Entities;
 using Jalrivan.Service.Clients;
 using Jalrivan.Service.Clients.Events;
 using Jalrivan.Service.Common;
-using CacheCow.Client;
-using CacheCow.Common;
-using JsonKnownTypes.Swashbuckle;
 using Microsoft.AspNetCore.Authentication;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Cors;
@@ -43,7 +40,9 @@ using Web.Services.Notification;
 using Web.Services.PushMonitoring;
 using Web.Services.Tfs;
 using Web.Utils;
+using Web.Common;
 using Web.Utils.Logging;
+using IConfigurationManager = Web.Services.IConfigurationManager;
 namespace Web
 {
 	public class Startup
@@ -108,6 +107,7 @@ namespace Web
 					ConfigureCommandLineOverrides(array);
 				}
 				Configuration = configurationBuilder.Build();
+				HostSettings.Load(Configuration.GetSection("Hosts"));
 			}
 		}
 
@@ -162,6 +162,7 @@ namespace Web
 			global::Microsoft.Extensions.DependencyInjection.ServiceCollectionServiceExtensions.AddSingleton<global::Web.Services.IClientDiagnosticService,global::Web.Services.ClientDiagnosticService>(services);
 			global::Microsoft.Extensions.DependencyInjection.ServiceCollectionServiceExtensions.AddSingleton<global::Web.Services.PushMonitoring.ISpaceNotificationManager,global::Web.Services.PushMonitoring.SpaceNotificationManager>(services);
 			global::Microsoft.Extensions.DependencyInjection.ServiceCollectionServiceExtensions.AddSingleton<global::Web.Services.IDashboardContextManager,global::Web.Services.DashboardContextManager>(services);
+			global::Microsoft.Extensions.DependencyInjection.ServiceCollectionServiceExtensions.AddSingleton<global::Web.Services.Spaces.ISharedStateManager,global::Web.Services.Spaces.SharedStateManager>(services);
 			global::Microsoft.Extensions.DependencyInjection.ServiceCollectionServiceExtensions.AddSingleton<global::Web.Services.IJalrivanServiceClientFactory,global::Web.Services.JalrivanServiceClientFactory>(services);
 			global::Microsoft.Extensions.DependencyInjection.ServiceCollectionServiceExtensions.AddSingleton<global::Web.Services.IJalrivanServiceClient>(services, (IServiceProvider p) => global::Microsoft.Extensions.DependencyInjection.ServiceProviderServiceExtensions.GetService<global::Web.Services.IJalrivanServiceClientFactory>(p).CreateGenericClient());
 			global::Microsoft.Extensions.DependencyInjection.ServiceCollectionServiceExtensions.AddSingleton<IDashboardsClient>(services, GenerateServiceClient<DashboardsClient>);
@@ -207,7 +208,6 @@ namespace Web
 				}
 			});
 			global::Microsoft.Extensions.DependencyInjection.NewtonsoftServiceCollectionExtensions.AddSwaggerGenNewtonsoftSupport(services);
-			global::JsonKnownTypes.Swashbuckle.JsonKnownTypesExtensions.AddSwaggerGenJsonKnownTypesSupport(services);
 		}
 
 		private T GenerateServiceClient<T>(IServiceProvider provider) where T : ServiceClientBase
@@ -321,7 +321,7 @@ namespace Web
 
 		private void InitLogging(string webRootPath)
 		{
-			ConfigurationItemFactory.Default.Targets.RegisterDefinition("HttpTarget", typeof(HttpTarget));
+			LogManager.Setup().SetupExtensions(extensions => extensions.RegisterTarget<HttpTarget>("HttpTarget"));
 			XmlLoggingConfiguration logFactory = new XmlLoggingConfiguration(Path.Combine(webRootPath, "NLog.config"));
 			LogManager.Configuration = logFactory;
 			string appVersion = AppVersionProvider.GetVersion(typeof(Startup).Assembly);

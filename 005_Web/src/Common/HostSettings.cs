@@ -1,3 +1,5 @@
+using Microsoft.Extensions.Configuration;
+
 namespace Web.Common
 {
     /// <summary>
@@ -12,5 +14,15 @@ namespace Web.Common
         public static string VstsProfileUrl { get; set; } = "https://app.vssps.visualstudio.com/_apis/profile/profiles/me?api-version=1.0";
         public static string OAuthBrokerUrl { get; set; } = "https://service.jalrivan.io/api/oauth/RequestAuthorization";
         public static string UpdatesUrl { get; set; } = "https://jalrivan.io/api/updates/notification";
+
+        public static void Load(IConfiguration hosts)
+        {
+            TravisOrgApiUrl = hosts[nameof(TravisOrgApiUrl)] ?? TravisOrgApiUrl;
+            TravisComApiUrl = hosts[nameof(TravisComApiUrl)] ?? TravisComApiUrl;
+            AppVeyorApiUrl = hosts[nameof(AppVeyorApiUrl)] ?? AppVeyorApiUrl;
+            VstsProfileUrl = hosts[nameof(VstsProfileUrl)] ?? VstsProfileUrl;
+            OAuthBrokerUrl = hosts[nameof(OAuthBrokerUrl)] ?? OAuthBrokerUrl;
+            UpdatesUrl = hosts[nameof(UpdatesUrl)] ?? UpdatesUrl;
+        }
     }
 }
