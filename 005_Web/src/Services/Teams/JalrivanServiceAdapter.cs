@@ -62,7 +62,7 @@ namespace Web.Services.Teams
 		public async Task<ServerMetadata> GetMetadata(CancellationToken cancellationToken)
 		{
 			// A null team yields metadata with no spaces rather than an error.
-			var team = await teamManager.GetMyTeam(includeDetails: false);
+			var team = await teamManager.GetMyTeam(forceRefresh: false);
 
 			var spaces = new List<SpaceMetadata>();
 			if (team != null)
