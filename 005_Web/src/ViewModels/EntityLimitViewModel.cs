@@ -18,6 +18,7 @@ namespace Web.ViewModels
             { MonitorableEntityType.WorkItemQuery, "Work item queries" },
             { MonitorableEntityType.WorkItem, "Work items" },
             { MonitorableEntityType.TeamMember, "Team status" },
+            { MonitorableEntityType.Dashboard, "Dashboards" },
         };
 
         public EntityLimitViewModel(MonitorableEntityType type, int current, int limit)
