@@ -85,6 +85,8 @@ namespace Web.Services
             this.serviceProvider.GetService<Web.Services.Builds.IInvestigationCompleterService>().Start();
             this.serviceProvider.GetService<IDashboardService>().Start();
             this.serviceProvider.GetService<IClientStateReporter>().Start();
+            this.serviceProvider.GetService<Web.Services.Spaces.ISharedStateManager>().Start();
+            this.serviceProvider.GetService<Web.Services.Builds.IFocusEnderService>().Start();
             this.subscriptionManager = this.serviceProvider.GetService<ISubscriptionManager>();
             this.dashboardService = this.serviceProvider.GetService<IDashboardService>();
             // First tick after 5 seconds, then every 10 seconds. The 30-minute gate in the
@@ -111,6 +113,8 @@ namespace Web.Services
             // The timer is disposed first so no registration tick runs while the services below
             // are stopping.
             this.updateClientRegistrationTimer.Dispose();
+            this.serviceProvider.GetService<Web.Services.Builds.IFocusEnderService>().Stop();
+            this.serviceProvider.GetService<Web.Services.Spaces.ISharedStateManager>().Stop();
             this.serviceProvider.GetService<IClientStateReporter>().Stop();
             this.serviceProvider.GetService<IDashboardService>().Stop();
             this.serviceProvider.GetService<Web.Services.Builds.IInvestigationCompleterService>().Stop();
