@@ -68,7 +68,7 @@ namespace Web.Services.Appveyor
 
             var user = await GetCurrentUser();
             // The final flag is true only when the session returned a user.
-            return new ServerMetadata("appveyor", "appveyor", "AppVeyor", null, user, spaces, user != null);
+            return new ServerMetadata("appveyor", "appveyor", "AppVeyor", null, user, spaces, user != null, null);
         }
 
         public override async Task<ServerState> GetState(ServerStateRequest stateRequest, System.Threading.CancellationToken cancellationToken)
@@ -149,7 +149,7 @@ namespace Web.Services.Appveyor
                 AccountName = spaceName,
                 ProjectSlug = buildDefinitionId
             };
-            await ApiPost<AppVeyorBuildRequest>("/api/builds", postData, connectionSettings);
+            await ApiPost<AppVeyorBuildRequest>("builds", postData, connectionSettings);
         }
 
         public override string DisplayName => "AppVeyor";
@@ -216,7 +216,7 @@ namespace Web.Services.Appveyor
                     var user = GetUser(buildDto);
                     var buildState = new BuildState(buildDto.BuildId.ToString(), status, buildDto.Created,
                         buildDto.Started, buildDto.Finished, user,
-                        reasonIsCheckIn: false, url: buildUrl);
+                        isPrivateBuild: false, webUrl: buildUrl);
                     buildStates.Add(buildState);
                 }
 
@@ -347,7 +347,7 @@ namespace Web.Services.Appveyor
 
         private void ConfigureHttpClient()
         {
-            cachedHttpClient = httpClientFactory.CreateCachedHttpClient(
+            cachedHttpClient = httpClientFactory.CreateCachedHttpClient<AppVeyorConnectionSettings>(
                 (handler, httpClient, settings) =>
                 {
                     handler.PreAuthenticate = true;
@@ -360,7 +360,7 @@ namespace Web.Services.Appveyor
                         new MediaTypeWithQualityHeaderValue("application/json"));
                     // The trailing slash makes relative paths such as "projects" resolve under
                     // /api/.
-                    httpClient.BaseAddress = new Uri("https://ci.appveyor.com/api/");
+                    httpClient.BaseAddress = new Uri(Web.Common.HostSettings.AppVeyorApiUrl);
                 });
         }
 

@@ -70,12 +70,12 @@ public class ServerAdapterFactory(
         // The enum member name is lowered too, so its spelling in any casing is accepted alongside
         // the short alias. Checks run top to bottom and the first match wins, so an enum name
         // equal to an earlier literal would never get here.
-        if (typeString == "cs" || typeString == ConnectionSettingType.JalrivanServerV1.ToString().ToLower())
+        if (typeString == "cs" || typeString == ConnectionSettingType.CompatibleServer.ToString().ToLower())
         {
             return new CompatibleServerAdapter(this.configurationManager, loggingInstanceId, httpClientFactory);
 
         }
-        if (typeString == "jalrivan" || typeString == ConnectionSettingType.Jalrivan.ToString().ToLower())
+        if (typeString == "jalrivan" || typeString == ConnectionSettingType.JalrivanService.ToString().ToLower())
         {
             // This adapter takes only the team service client and team manager, not the logging id
             // or HTTP factory.

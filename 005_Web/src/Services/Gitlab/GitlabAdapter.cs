@@ -19,6 +19,7 @@ using Newtonsoft.Json.Converters;
 using NLog;
 using Web.Common;
 using Web.Models;
+using Web.Services.Builds;
 using Web.Services.Gitlab.Entities;
 using Web.Services.Travis.Entities;
 using Web.Utils;
@@ -354,9 +355,9 @@ namespace Web.Services.Gitlab
                                 status: Convert(buildState.StatusTyped),
                                 startTime: buildState.StartedAt,
                                 finishTime: buildState.FinishedAt,
-                                user: ConvertUser(buildState.User),
-                                isQueued: false,
-                                url: buildUrl
+                                triggeredByUser: ConvertUser(buildState.User),
+                                isPrivateBuild: false,
+                                webUrl: buildUrl
                             );
 
                             states.Add(build);
@@ -367,7 +368,7 @@ namespace Web.Services.Gitlab
                         // pipeline if one exists, otherwise the one that finished latest.
                         var builds = states.OrderBy(b => b.FinishTime ?? DateTime.MaxValue);
                         // A null or blank ref is reported under the name "~default".
-                        var branch = new BuildBranchState(name: string.IsNullOrWhiteSpace(grp.Key) ? "~default" : grp.Key, builds);
+                        var branch = new BuildBranchState(id: string.IsNullOrWhiteSpace(grp.Key) ? "~default" : grp.Key, builds);
                         branches.Add(branch);
                     }
 
@@ -462,14 +463,14 @@ namespace Web.Services.Gitlab
             bool hasVote = mergeRequest.UpVotes > 0 || mergeRequest.DownVotes > 0;
             var pr = new PullRequestState(id, name,
                 status,
-                creationTime: creationTime,
+                created: creationTime,
                 prUrl,
                 createdBy: createdBy,
                 reviewers!,
                 isIncoming: isIncominLocal,
                 isOutgoing: isOutgoing,
-                hasVote: hasVote,
-                vote: PullRequestVote.None);
+                hasReviews: hasVote,
+                myVote: PullRequestVote.None);
 
             return pr;
         }

@@ -107,7 +107,7 @@ namespace Web.Services.JalrivanProtocol
 				serverType: "cs",
 				id: serverEntity.Id,
 				name: serverEntity.Name,
-				url: serverEntity.WebUrl,
+				webUrl: serverEntity.WebUrl,
 				currentUser: currentUser,
 				spaces: spaceMetadata,
 				canDetectUsers: serverEntity.CanDetectUsers,
@@ -251,7 +251,7 @@ namespace Web.Services.JalrivanProtocol
 				startTime: build.StartTime,
 				finishTime: build.FinishTime,
 				triggeredByUser: ConvertUser(build.TriggeredByUser),
-				triggeredSchedule: false,
+				isPrivateBuild: false,
 				webUrl: build.WebUrl,
 				contributors: contributors);
 			return buildState;
@@ -330,7 +330,7 @@ namespace Web.Services.JalrivanProtocol
 			var httpRequestMessage = new HttpRequestMessage(method, uri);
 			if (body != null)
 			{
-				var json = JsonConvert.SerializeObject(body, JsonFormattingUtils.FormattedSettings);
+				var json = JsonConvert.SerializeObject(body, JsonSerializerUtils.FormattedSettings);
 				httpRequestMessage.Content = new StringContent(json, Encoding.UTF8, "application/json");
 			}
 			// An If-None-Match header is sent only when a previous ETag exists, so the first
@@ -409,7 +409,7 @@ namespace Web.Services.JalrivanProtocol
 		private async Task<T> GetJson<T>(HttpContent httpContent)
 		{
 			var content = await httpContent.ReadAsStringAsync();
-			return JsonConvert.DeserializeObject<T>(content, JsonFormattingUtils.FormattedSettings);
+			return JsonConvert.DeserializeObject<T>(content, JsonSerializerUtils.FormattedSettings);
 		}
 
 		private class ServerResponse<T>

@@ -349,7 +349,7 @@ namespace Web.Services.Jenkins
             }
         }
 
-        private void OnDeserializationError(object sender, ErrorEventArgs errorEventArgs)
+        private void OnDeserializationError(object sender, Newtonsoft.Json.Serialization.ErrorEventArgs errorEventArgs)
         {
             Log.LogOnce(TimeSpan.FromMinutes(30), LogLevel.Warn, "Got deserialization error. Path: {0}. Error:{1}",
                 errorEventArgs.ErrorContext.Path, errorEventArgs.ErrorContext.Error);
@@ -601,15 +601,15 @@ namespace Web.Services.Jenkins
         {
             var status = GetBuildStatus(buildDto);
             var triggeredBy = GetTriggeredByUser(buildDto);
-            var isVoted = false; // Jenkins doesn't support voting
             var buildState = new BuildState(
                 buildDto.Number.ToString(),
                 status,
-                enquedTime: null,
+                queueTime: null,
                 startTime: buildDto.TimeStamp,
-                endTime: buildDto.TimeStamp + buildDto.Duration,
-                triggeredBy: triggeredBy,
-                isVotedByCurrentUser: isVoted,
+                // A running build reports a duration of 0, so it has no finish time yet.
+                finishTime: buildDto.IsBuilding ? null : buildDto.TimeStamp + buildDto.Duration,
+                triggeredByUser: triggeredBy,
+                isPrivateBuild: false,
                 webUrl: buildDto.Url,
                 contributors: GetContributors(buildDto));
             return buildState;

@@ -376,6 +376,11 @@ namespace Web.Services.Jira
             };
         }
 
+        public override Task QueueNewBuild(string spaceName, string buildDefinitionId, string branchName = null)
+        {
+            throw new NotSupportedException();
+        }
+
         public override async Task<User> GetCurrentUser()
         {
             await EnsureCurrentUserAndServerInfoLoaded();

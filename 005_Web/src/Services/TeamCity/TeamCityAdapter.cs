@@ -125,7 +125,7 @@ namespace Web.Services.TeamCity
                 }
 
                 var definitions = buildConfigs[project.Value.Id].Select(ConvertBuildConfig).ToList();
-                var spaceMetadata = new SpaceMetadata(project.Value.Id, projectFullName + project.Value.Name, project.Value.WebUrl, definitions: definitions);
+                var spaceMetadata = new SpaceMetadata(project.Value.Id, projectFullName + project.Value.Name, project.Value.WebUrl, buildDefinitions: definitions);
                 spaces.Add(spaceMetadata);
             }
 
@@ -347,8 +347,9 @@ namespace Web.Services.TeamCity
                 build.StartDate,
                 build.FinishDate,
                 author,
+                isPrivateBuild: false,
                 webUrl: build.WebUrl,
-                committers: committers);
+                contributors: committers);
         }
 
         /// <summary>
@@ -418,7 +419,7 @@ namespace Web.Services.TeamCity
                     isV10OrNewer = false;
                 }
 
-                Log.Debug("Jenkins version: {0}. Instance Id: {1}", teamCityVersion.ToString(2), instanceId);
+                Log.Debug("TeamCity version: {0}. Instance Id: {1}", teamCityVersion.ToString(2), instanceId);
             }
 
         }

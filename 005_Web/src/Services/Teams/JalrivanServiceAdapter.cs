@@ -62,7 +62,7 @@ namespace Web.Services.Teams
 		public async Task<ServerMetadata> GetMetadata(CancellationToken cancellationToken)
 		{
 			// A null team yields metadata with no spaces rather than an error.
-			var team = await teamManager.GetMyTeam(includeDetails: false);
+			var team = await teamManager.GetMyTeam(forceRefresh: false);
 
 			var spaces = new List<SpaceMetadata>();
 			if (team != null)
@@ -76,7 +76,7 @@ namespace Web.Services.Teams
 				spaces.Add(space);
 			}
 
-			var serverMetadata = new ServerMetadata("jalrivan", "jalrivan.io", "Jalrivan", null, null, spaces, true);
+			var serverMetadata = new ServerMetadata("jalrivan", "jalrivan.io", "Jalrivan", null, null, spaces, true, null);
 
 			return serverMetadata;
 		}

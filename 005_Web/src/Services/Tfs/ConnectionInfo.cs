@@ -1,8 +1,6 @@
 using System;
 using Jalrivan.Entities;
 using Jalrivan.Entities.Connector.V1;
-using Microsoft.VisualStudio.Services.Common;
-using Microsoft.VisualStudio.Services.Location;
 
 namespace Web.Services.Tfs
 {

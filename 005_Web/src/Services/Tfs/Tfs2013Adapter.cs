@@ -160,22 +160,19 @@ namespace Web.Services.Tfs
             return null;
         }
 
-        /// <summary>
-        /// This returns a null Task itself, not a Task whose result is null, so awaiting it throws.
-        /// </summary>
         protected override Task<List<ReleaseDefinitionState>> GetReleaseDefintionState(List<ReleaseDefinitionRequest> requests, string projectName)
         {
-            return null;
+            return Task.FromResult<List<ReleaseDefinitionState>>(null);
         }
 
         protected override Task<List<ReleaseDefinitionMetadata>> GetReleaseDefinitionMetadata(string projectName)
         {
-            return null;
+            return Task.FromResult<List<ReleaseDefinitionMetadata>>(null);
         }
 
         protected override Task<List<PullRequestState>> GetPullRequestState(string projectName)
         {
-            return null;
+            return Task.FromResult<List<PullRequestState>>(null);
         }
 
         protected override bool HasPullRequests => false;

@@ -7,7 +7,6 @@ using Newtonsoft.Json.Converters;
 using NLog;
 using Web.Common;
 using Web.Models;
-using Web.Services.App;
 using Web.Services.Builds;
 using Web.Services.Tfs.Entities;
 using LogLevel = NLog.LogLevel;
@@ -180,13 +179,13 @@ public abstract class TfsAdapterBase : ServerAdapterBase<TfsConnectionSettings>
 
 		var metadata = new ServerMetadata(
 			ServerType,
-			InstanceId: InstanceId,
-			DisplayAddress: serverDisplayAddress,
-			CollectionAddress: ConnectionSettings.CollectionUrl,
-			CurrentUser: CurrentUser,
-			Spaces: spaces,
-			SupportsPersonalBuilds: true,
-			ServerVersion: GetServerVersion());
+			id: InstanceId,
+			name: serverDisplayAddress,
+			webUrl: ConnectionSettings.CollectionUrl,
+			currentUser: CurrentUser,
+			spaces: spaces,
+			canDetectUsers: true,
+			serverVersion: GetServerVersion());
 
 		return metadata;
 	}
@@ -348,7 +347,7 @@ public abstract class TfsAdapterBase : ServerAdapterBase<TfsConnectionSettings>
 		try
 		{
 			Log.Debug("Getting user info using AzureDevops apps endpoint");
-			var userDto = await TfsGet<UserDto>("https://app.vssps.visualstudio.com/_apis/profile/profiles/me?api-version=1.0", settings);
+			var userDto = await TfsGet<UserDto>(HostSettings.VstsProfileUrl, settings);
 
 			return new ConnectionInfo()
 			{
@@ -612,8 +611,8 @@ public abstract class TfsAdapterBase : ServerAdapterBase<TfsConnectionSettings>
 
 	private void ConfigureHttpClient()
 	{
-		CachedHttpClient = HttpClientFactory.CreateCachedHttpClient(
-			httpMessageHandlerConfigureAction: (httpMessageHandler, httpClient, settings) =>
+		CachedHttpClient = HttpClientFactory.CreateCachedHttpClient<TfsConnectionSettings>(
+			configurator: (httpMessageHandler, httpClient, settings) =>
 			{
 				if (settings == null) throw new ArgumentNullException(nameof(settings));
 

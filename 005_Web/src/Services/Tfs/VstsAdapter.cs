@@ -1,7 +1,5 @@
-using Microsoft.VisualStudio.Services.Identity;
 using System.Net.Http;
 using System.Net.Http.Headers;
-using Jalrivan.Common.Configuration;
 
 namespace Web.Services.Tfs
 {

@@ -68,8 +68,8 @@ namespace Web.Services.Travis
                     var buildDefinition = new BuildDefinitionMetadata(
                         id: fullRepoName.LocalRepoName,
                         name: localRepoName,
-                        webAccessUrl: WebUiAddressBase + repo.Slug,
-                        fullName: fullRepoName.AccountName
+                        webUrl: WebUiAddressBase + repo.Slug,
+                        category: fullRepoName.AccountName
                     );
                     buildDefinitions.Add(buildDefinition);
                 }
@@ -91,7 +91,8 @@ namespace Web.Services.Travis
                 null,
                 currentUser: currentUser,
                 spaces: spaces,
-                isAuthenticated: currentUser != null
+                canDetectUsers: currentUser != null,
+                serverVersion: null
             );
 
             return serverMetadata;
@@ -170,11 +171,11 @@ namespace Web.Services.Travis
                                     var buildState = new BuildState(
                                         id: build.Id.ToString(),
                                         status: build.Status,
-                                        started: build.StartedAt,
-                                        finished: build.FinishedAt,
-                                        triggeredBy: triggeredBy,
-                                        isQueued: false,
-                                        webui: webui
+                                        startTime: build.StartedAt,
+                                        finishTime: build.FinishedAt,
+                                        triggeredByUser: triggeredBy,
+                                        isPrivateBuild: false,
+                                        webUrl: webui
                                     );
                                     buildsOnBranch.Add(buildState);
                                 }
@@ -331,9 +332,9 @@ namespace Web.Services.Travis
             switch (connectionSettings.ServerType)
             {
                 case TravisServerType.OpenSource:
-                    return "https://api.travis-ci.org/";
+                    return HostSettings.TravisOrgApiUrl;
                 case TravisServerType.Pro:
-                    return "https://api.travis-ci.com/";
+                    return HostSettings.TravisComApiUrl;
                 default:
                     throw new ArgumentException("Unknown server type");
             }
@@ -390,7 +391,7 @@ namespace Web.Services.Travis
         private void ConfigureHttpClient()
         {
             cachedHttpClient = httpClientFactory.CreateCachedHttpClient<TravisConnectionSettings>(
-                httpMessageHandlerConfigurator: (httpMessageHandler, httpClient, settings) =>
+                configurator: (httpMessageHandler, httpClient, settings) =>
                 {
                     if (settings == null) throw new ArgumentNullException(nameof(settings));
                     // The Accept header selects Travis API v2 response shapes, which the DTOs are
