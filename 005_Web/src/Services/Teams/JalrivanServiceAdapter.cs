@@ -76,7 +76,7 @@ namespace Web.Services.Teams
 				spaces.Add(space);
 			}
 
-			var serverMetadata = new ServerMetadata("jalrivan", "jalrivan.io", "Jalrivan", null, null, spaces, true);
+			var serverMetadata = new ServerMetadata("jalrivan", "jalrivan.io", "Jalrivan", null, null, spaces, true, null);
 
 			return serverMetadata;
 		}
