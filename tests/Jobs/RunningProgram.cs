@@ -53,6 +53,30 @@ internal sealed class RunningProgram : IDisposable
     public static RunningProgram Jalrivan(string serviceUrl, string home = null, string extra = "") =>
         new("005_Web", "Web.dll", port => $"--port {port} --in-test-mode --service-base-url {serviceUrl} {extra}", home, "api/app/GetAppStatus");
 
+    /// <summary>
+    /// The stand-ins of the outside servers (stubs/StandIns), the cloud service among them.
+    /// </summary>
+    public static RunningProgram StandIns() =>
+        new(Path.Combine("stubs", "StandIns"), "StandIns.dll", port => $"--urls http://127.0.0.1:{port}", null, "");
+
+    /// <summary>
+    /// Waits for a printed line that matches pattern and returns the first group of the last such line.
+    /// </summary>
+    public string WaitForOutput(string pattern)
+    {
+        string found = null;
+        WaitUntil(() =>
+        {
+            lock (Output)
+            {
+                found = Output.Select(line => System.Text.RegularExpressions.Regex.Match(line ?? "", pattern)).LastOrDefault(m => m.Success)?.Groups[1].Value;
+            }
+
+            return found != null;
+        }, TimeSpan.FromSeconds(10), pattern);
+        return found;
+    }
+
     public static void WaitUntil(Func<bool> condition, TimeSpan timeout, string what)
     {
         var until = DateTime.UtcNow + timeout;
