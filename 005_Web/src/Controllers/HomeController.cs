@@ -22,7 +22,7 @@ namespace Web.Controllers
 	/// </summary>
 	[ResponseCache(NoStore = true)]
 	[ApiExplorerSettings(IgnoreApi = true)]
-	public class HomeController : Controller
+	public partial class HomeController : Controller
 	{
 		private readonly IConfigurationManager configurationManager;
 		private readonly JsonSerializerSettings jsonSerializerSettings;
@@ -33,13 +33,15 @@ namespace Web.Controllers
 
 		public HomeController(IServerCollectionManager serverCollectionManager,
 			IConfigurationManager configurationManager, ISubscriptionManager subscriptionManager,
-			IJalrivanAccountManager accountManager, IDashboardService dashboardService)
+			IJalrivanAccountManager accountManager, IDashboardService dashboardService,
+			IDashboardManager dashboardManager)
 		{
 			this.serverCollectionManager = serverCollectionManager;
 			this.configurationManager = configurationManager;
 			this.subscriptionManager = subscriptionManager;
 			this.accountManager = accountManager;
 			this.dashboardService = dashboardService;
+			this.dashboardManager = dashboardManager;
 			this.jsonSerializerSettings = new JsonSerializerSettings
 			{
 				Converters = {new StringEnumConverter { CamelCaseText = true }},

@@ -1,137 +1,24 @@
 using System;
-using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using Jalrivan;
-using Jalrivan.Common;
-using Jalrivan.Entities;
+using Jalrivan.Entities.Uri.V1;
 using Microsoft.AspNetCore.Mvc;
-using NLog;
 using Web.Models.Build;
 using Web.Models.Servers;
 using Web.Services;
-using Web.Services.Spaces;
 using Web.Utils;
-using Web.ViewModels;
 
 namespace Web.Controllers {
-    [Route("/servers/{instanceId}/[action]", Order = 1)]
-    [Route("/servers/[action]", Order = 2)]
     [Route("/api/servers/{instanceId}/[action]", Order = 3)]
     [Route("/api/servers/[action]", Order = 4)]
     public partial class ServersController : Controller {
-        private static Logger Log = LogManager.GetCurrentClassLogger();
+        private readonly IClientStateReporter clientStateReporter;
 
         public ServersController(
-            IConfigurationManager configurationManager,
             IServerCollectionManager serverCollectionManager,
-            ISharedStateManager sharedStateManager,
             IClientStateReporter clientStateReporter) {
-            this.configurationManager = configurationManager;
             this.serverCollectionManager = serverCollectionManager;
-            this.sharedStateManager = sharedStateManager;
             this.clientStateReporter = clientStateReporter;
-        }
-
-        /// <summary>
-        /// Only an Online server goes to build settings; any other status opens connection
-        /// settings, so a server that cannot be reached lands where its address or credentials can
-        /// be changed.
-        /// </summary>
-        public async Task<IActionResult> Edit(Guid instanceId) {
-            var serverManager = GetServerManager(instanceId);
-            var viewModel =
-                await serverManager.GetServerViewModel();
-            if (viewModel.ServerStatus == ServerStatus.Online)
-                return await EditBuildSettings(instanceId);
-            return EditConnectionSettings(instanceId);
-        }
-
-        public async Task<IActionResult> EditBuildSettings(Guid instanceId) {
-            var serverManager = GetServerManager(instanceId);
-            EventLogger.Log("Builds.EditBuildSettings", new {serverManager.ServerType});
-            return Redirect($"/app.html?page=ServerSettings&instanceId={instanceId}");
-        }
-
-        public IActionResult EditConnectionSettings(Guid instanceId) {
-            var serverManager = GetServerManager(instanceId);
-            // ServerType is lowercased first, so "TeamCity" and "teamcity" reach the same
-            // controller. A type not listed here falls through to the ArgumentException below.
-            switch (serverManager.ServerType.ToLower()) {
-                case "tfs": return RedirectToAction("EditConnectionSettings", "Tfs");
-                case "vsts": return RedirectToAction("EditConnectionSettings", "Vsts");
-                case "appveyor": return RedirectToAction("EditConnectionSettings", "AppVeyor");
-                case "jenkins": return RedirectToAction("EditConnectionSettings", "Jenkins");
-                case "travis": return RedirectToAction("EditConnectionSettings", "Travis");
-                case "teamcity": return RedirectToAction("EditConnectionSettings", "TeamCity");
-                case "cs": return RedirectToAction("EditConnectionSettings", "CompatibleServer");
-                // The "jalrivan" type has no connection page, so the user is sent to the root
-                // after a warning instead of getting an exception.
-                case "jalrivan":
-                    Log.Warn("Team status configuration problem. Try hiding/showing it again.");
-                    return Redirect("/");
-            }
-
-            throw new ArgumentException("Unknown module type: " + serverManager.ServerType);
-        }
-
-        public async Task<IActionResult> GetServerConnectionInfo(Guid instanceId) {
-            var serverManager = GetServerManager(instanceId);
-            var connectionInfo = await serverManager.GetServerConnectionInfo();
-            // A null connection info becomes an empty ServerConnectionInfo, so the client always
-            // receives a JSON object rather than null.
-            return Json(connectionInfo ?? new ServerConnectionInfo(), JsonSerializerUtils.FormattedSettings);
-        }
-
-        public async Task<IActionResult> GetMonitoringSettings(Guid instanceId, bool forceRefresh = false) {
-            var serverManager = GetServerManager(instanceId);
-            EventLogger.Log("Builds.EditMonitoringSettings", new {serverManager.ServerType, forceRefresh});
-            var settings = await serverManager.GetMonitoringSettings(forceRefresh);
-            return Json(settings, JsonSerializerUtils.FormattedSettings);
-        }
-
-        [HttpPost]
-        public async Task<IActionResult> SetMonitoringSettings(
-            Guid instanceId,
-            [FromBody] ServerMonitoringSettings settings) {
-            if (settings == null)
-                throw new ArgumentNullException(nameof(settings));
-            if (settings.ServerUri == null)
-                throw new ArgumentNullException(nameof(ServerMonitoringSettings.ServerUri));
-
-            var serverManager = GetServerManager(instanceId);
-            EventLogger.Log("Builds.SetMonitoringSettings", new {serverManager.ServerType});
-            // Settings are validated before any server manager is resolved, so a missing body or a
-            // body without ServerUri fails with ArgumentNullException and nothing is looked up or
-            // logged.
-            await serverManager.SetMonitoringSettings(settings);
-            return Ok();
-        }
-
-        [HttpPost]
-        public async Task<IActionResult> SetServerSettings(
-            Guid instanceId,
-            [FromBody] ServerMonitoringSettings settings) {
-            if (settings == null)
-                throw new ArgumentNullException(nameof(settings));
-            // Same checks and the same downstream call as SetMonitoringSettings; the event is
-            // logged under the monitoring-settings name, so both routes count as one event.
-            if (settings.ServerUri == null)
-                throw new ArgumentNullException(nameof(ServerMonitoringSettings.ServerUri));
-
-            var serverManager = GetServerManager(instanceId);
-            EventLogger.Log("Builds.SetMonitoringSettings", new { serverManager.ServerType });
-            await serverManager.SetMonitoringSettings(settings);
-            return Ok();
-        }
-
-        [HttpPost]
-        public IActionResult SetOrder([FromBody] List<Guid> instanceOrder) {
-            // Only a null list is rejected; an empty or partial list is passed to SetOrder as is.
-            if (instanceOrder == null)
-                throw new ArgumentNullException(nameof(instanceOrder));
-            serverCollectionManager.SetOrder(instanceOrder);
-            return Ok();
         }
 
         [HttpPost]
@@ -231,7 +118,7 @@ namespace Web.Controllers {
             // Every server refreshes at once and the request returns only after all have finished.
             // Task.WaitAll blocks the request thread rather than awaiting, and a failure in any
             // server surfaces as an AggregateException after the rest complete.
-            Task.WaitAll(serverCollectionManager.GetServers().Select(s => s.Refresh()).ToArray());
+            Task.WaitAll(serverCollectionManager.GetServersIncludingNotConfigured().Select(s => s.Refresh()).ToArray());
             return Ok();
         }
 
@@ -241,14 +128,8 @@ namespace Web.Controllers {
             await TryUpdateClientState();
             // Same as Refresh but calls ForceRefresh on each server, with the same blocking wait
             // and AggregateException behaviour.
-            Task.WaitAll(serverCollectionManager.GetServers().Select(s => s.ForceRefresh()).ToArray());
+            Task.WaitAll(serverCollectionManager.GetServersIncludingNotConfigured().Select(s => s.ForceRefresh()).ToArray());
             return Ok();
-        }
-
-        private IServerManager GetServerManager(Guid instanceId) {
-            // Every action resolves its server through here, so what happens on an unknown
-            // instanceId is decided by the collection manager.
-            return serverCollectionManager.GetServerManager(instanceId);
         }
 
         private async Task TryUpdateClientState() {

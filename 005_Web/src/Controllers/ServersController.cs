@@ -21,14 +21,9 @@ namespace Web.Controllers
     [ApiExplorerSettings(IgnoreApi = true)]
     [Route("/servers/{instanceId}/[action]", Order = 1)]
     [Route("/servers/[action]", Order = 2)]
-    public class ServersController : Controller
+    public partial class ServersController : Controller
     {
         private readonly IServerCollectionManager serverCollectionManager;
-
-        public ServersController(IServerCollectionManager serverCollectionManager)
-        {
-            this.serverCollectionManager = serverCollectionManager;
-        }
 
         /// <summary>
         /// Entry point for editing one server: an online server goes to build selection, and any
@@ -109,7 +104,7 @@ namespace Web.Controllers
             }
             // Team status has no connection form, so the user only gets a warning in the log and
             // is sent back to the start page.
-            if (serverType == "jalrivan" || serverType == ConnectionSettingType.Jalrivan.ToString().ToLower())
+            if (serverType == "jalrivan" || serverType == ConnectionSettingType.JalrivanService.ToString().ToLower())
             {
                 Log.Warn("Team status configuration problem. Try hiding/showing it again.");
                 return Redirect("/");

@@ -65,6 +65,11 @@ namespace Web.Services
         Task Refresh();
         Task ForceRefresh();
 
+        Task StartInvestigation(EntityUri uri);
+        Task StopMyInvestigations(EntityUri uri);
+        Task ResumeInvestigation(EntityUri uri, Guid investigationId);
+        Task SetInvestigationComment(EntityUri uri, Guid investigationId, string comment);
+
         /// <summary>
         /// Enable and Disable both take space URIs together with team ids.
         /// </summary>

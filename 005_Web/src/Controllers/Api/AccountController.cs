@@ -21,20 +21,13 @@ namespace Web.Controllers.Api
 {
   [ResponseCache(NoStore = true)]
   [Route("/api/account/[Action]")]
-  public class AccountController : Controller
+  public partial class AccountController : Controller
   {
     private static readonly NLog.Logger Log = NLog.LogManager.GetCurrentClassLogger();
 
     private readonly IJalrivanAccountManager accountManager;
     private readonly IConfigurationManager configurationManager;
     private readonly ISubscriptionManager subscriptionManager;
-
-    public AccountController(IJalrivanAccountManager accountManager, IConfigurationManager configurationManager, ISubscriptionManager subscriptionManager)
-    {
-      this.accountManager = accountManager;
-      this.configurationManager = configurationManager;
-      this.subscriptionManager = subscriptionManager;
-    }
 
     [HttpPost]
     public async Task<IActionResult> StartSignIn([FromBody] StartSigninViewModel model)

@@ -15,6 +15,8 @@ using System.Net.Http.Headers;
 using Web.Services;
 using Jalrivan.Common;
 using System.IO;
+using Web.Common;
+using IHttpClientFactory = Web.Services.IHttpClientFactory;
 
 namespace Web.Controllers.Api
 {
@@ -78,7 +80,7 @@ namespace Web.Controllers.Api
         for (int i = 0; i < 10; i++)
         {
           var testChannelFilePath = Path.Combine(basePath, "update_channel.txt");
-          if (File.Exists(testChannelFilePath))
+          if (System.IO.File.Exists(testChannelFilePath))
           {
             channelFilePath = testChannelFilePath;
             break;
@@ -86,13 +88,13 @@ namespace Web.Controllers.Api
           
           basePath = Path.GetDirectoryName(basePath);
         }
-        var channel = File.ReadAllText(channelFilePath).Trim();
+        var channel = System.IO.File.ReadAllText(channelFilePath).Trim();
         
         var query = $"platform={platform}&channel={channel}&" +
                     $"version={configurationManager.AppVersion}&eap={appSettings.Eap}&" + 
                     $"clientId={appSettings.ClientId}";
 
-        var response = await http.GetAsync("https://jalrivan.io/api/updates/notification?" + query);
+        var response = await http.GetAsync(HostSettings.UpdatesUrl + "?" + query);
         if (response.StatusCode == System.Net.HttpStatusCode.NoContent)
         {
           return Json(null);

@@ -10,6 +10,9 @@ namespace Web.Controllers.Api
     [Route("/api/modules/{instanceId}", Order = 2)]
     public partial class ModulesController : Controller
     {
+        private readonly IConfigurationManager configurationManager;
+        private readonly IServerCollectionManager serverCollectionManager;
+
         public ModulesController(
             IConfigurationManager configurationManager,
             IServerCollectionManager serverCollectionManager
@@ -24,8 +27,8 @@ namespace Web.Controllers.Api
         {
             // Delete is served by both routes; on the bare /api/modules route instanceId has no
             // value, so model binding leaves it as Guid.Empty and the removal runs with that id.
-            serverCollectionManager.RemoveServer(instanceId);
-            // The event is logged and Ok returned whatever RemoveServer did with the id.
+            serverCollectionManager.DeleteServer(instanceId);
+            // The event is logged and Ok returned whatever DeleteServer did with the id.
             EventLogger.Log("App.RemoveServer", null);
             return Ok();
         }

@@ -23,7 +23,7 @@ namespace Web.Controllers.Api
     /// </summary>
     [Route("/api/settings/[Action]")]
     [ResponseCache(NoStore = true)]
-    public class SettingsController : Controller
+    public partial class SettingsController : Controller
     {
         private static readonly Logger Log = LogManager.GetCurrentClassLogger();
 

@@ -1,0 +1,7 @@
+namespace Web.Models.Account
+{
+    public class CompleteSigninViewModel
+    {
+        public string VerificationCode { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace Web.Models.Account
+{
+    public class InviteTeamMembersModel
+    {
+        public string Emails { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace Web.Models.Account
+{
+    public class SubscriptionInfoModel
+    {
+        public string SubscriptionMessage { get; set; }
+    }
+}

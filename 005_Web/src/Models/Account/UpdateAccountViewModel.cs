@@ -1,0 +1,8 @@
+namespace Web.Models.Account
+{
+    public class UpdateAccountViewModel
+    {
+        public string FirstName { get; set; }
+        public string LastName { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace Web.Models.Account
+{
+    public class UrlModel
+    {
+        public string Url { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace Web.Models.Build
+{
+    public class HideEntityRequestModel
+    {
+        public string EntityUri { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace Web.Models.Build
+{
+    public class RestoreHiddenBranchesRequestModel
+    {
+        public string BuildUri { get; set; }
+    }
+}

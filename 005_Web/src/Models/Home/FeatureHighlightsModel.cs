@@ -1,0 +1,7 @@
+namespace Web.Models.Home
+{
+    public class FeatureHighlightsModel
+    {
+        public bool ShowTfsWorkItemTip { get; set; }
+    }
+}

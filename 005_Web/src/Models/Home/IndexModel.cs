@@ -1,0 +1,7 @@
+namespace Web.Models.Home
+{
+    public class IndexModel
+    {
+        public bool HotReload { get; set; }
+    }
+}

@@ -1,0 +1,10 @@
+using System;
+
+namespace Web.Models.Services
+{
+    public class CommentDeleteRequest
+    {
+        public string EntityUri { get; set; }
+        public Guid CommentId { get; set; }
+    }
+}

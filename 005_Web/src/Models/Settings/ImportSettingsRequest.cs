@@ -1,0 +1,10 @@
+using Web.Services.Exporter;
+
+namespace Web.Models.Settings
+{
+    public class ImportSettingsRequest
+    {
+        public ExportedSettings Settings { get; set; }
+        public ImportExportOptions ImportOptions { get; set; }
+    }
+}
