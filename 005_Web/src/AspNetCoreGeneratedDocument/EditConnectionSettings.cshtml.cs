@@ -90,13 +90,13 @@ using Web.Models
                                    // posted. A button renders checked only when its enum value
                                    // equals the model's current value, so with a null model
                                    // neither is checked.
-                                   Write(Html.RadioButtonFor(m => m.ServerType, global::Jalrivan.Entities.Connector.V1.TravisServerType.TravisCiOpenSource));
+                                   Write(Html.RadioButtonFor(m => m.ServerType, global::Jalrivan.Entities.Connector.V1.TravisServerType.OpenSource));
 
 #nullable disable
             WriteLiteral("\r\n                                        Travis CI for open source\r\n                                    </label>\r\n                                </div>\r\n\r\n                                <div class=\"radio\">\r\n                                    <label>\r\n                                        ");
 #nullable restore
 #line 54 "/Views/Travis/EditConnectionSettings.cshtml"
-                                   Write(Html.RadioButtonFor(m => m.ServerType, global::Jalrivan.Entities.Connector.V1.TravisServerType.TravisCiPro));
+                                   Write(Html.RadioButtonFor(m => m.ServerType, global::Jalrivan.Entities.Connector.V1.TravisServerType.Pro));
 
 #nullable disable
             WriteLiteral("\r\n                                        Travis Pro\r\n                                    </label>\r\n                                </div>\r\n                            </div>\r\n                        </div>\r\n\r\n                        <div style=\"margin-top: 10px\">\r\n                            <p>\r\n                                Travis <a href=\"https://docs.travis-ci.com/user/github-oauth-scopes/\" target=\"_blank\">\r\n                                    uses Github for authentication</a>\r\n                            </p>\r\n                        </div>\r\n\r\n                        <div class=\"action-panel\">\r\n                            <input type=\"submit\" class=\"btn btn-accent\" value=\"Connect\" />\r\n                            ");

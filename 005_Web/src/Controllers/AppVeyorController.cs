@@ -1,6 +1,7 @@
 using System;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.Mvc;
+using Jalrivan.Entities.Connector.V1;
 using NLog;
 using Web.Common;
 using Web.Services;
@@ -15,6 +16,9 @@ namespace Web.Controllers
     public partial class AppVeyorController : Controller
     {
         private static Logger Log = LogManager.GetCurrentClassLogger();
+
+        private readonly IConfigurationManager configurationManager;
+        private readonly IServerCollectionManager serverCollectionManager;
 
         public AppVeyorController(IConfigurationManager configurationManager, IServerCollectionManager serverCollectionManager)
         {

@@ -1,12 +1,12 @@
 using System;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.Mvc;
+using Jalrivan.Entities.Connector.V1;
 using NLog;
 using Newtonsoft.Json;
 using Web.Common;
 using Web.Models.JalriVanCompatible;
 using Web.Services;
-using Web.Services.JalrivanProtocol;
 using Web.Utils;
 
 namespace Web.Controllers
@@ -16,6 +16,9 @@ namespace Web.Controllers
     public partial class CompatibleServerController : Controller
     {
         private static Logger Log = LogManager.GetCurrentClassLogger();
+
+        private readonly IConfigurationManager configurationManager;
+        private readonly IServerCollectionManager serverCollectionManager;
 
         public CompatibleServerController(IConfigurationManager configurationManager, IServerCollectionManager serverCollectionManager)
         {

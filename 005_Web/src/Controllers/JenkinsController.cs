@@ -61,7 +61,7 @@ namespace Web.Controllers
 				};
 				// Anonymous access stores no credentials at all; HTTP access requires both user
 				// name and password.
-				if (fixedSettings.CredentialsType == CredentialsType.Http)
+				if (fixedSettings.CredentialsType == CredentialsType.Password)
 				{
 					if (string.IsNullOrEmpty(fixedSettings.Username))
 					{
@@ -127,7 +127,7 @@ namespace Web.Controllers
 				if (appIdentitySettings.Credentials != null)
 				{
 					var passwordCredentials = appIdentitySettings.Credentials;
-					model.CredentialsType = CredentialsType.Http;
+					model.CredentialsType = CredentialsType.Password;
 					model.Username = passwordCredentials.UserName;
 					model.HasPassword = passwordCredentials.Password != null;
 				}

@@ -106,7 +106,7 @@ namespace Web.Controllers
 				// Stored Jira settings are expected to always hold password credentials; null
 				// credentials would throw on UserName.
 				var passwordCredentials = (PasswordCredentials)appIdentitySettings.Credentials;
-				model.CredentialsType = CredentialsType.Http;
+				model.CredentialsType = CredentialsType.Password;
 				model.Username = passwordCredentials.UserName;
 				model.HasPassword = passwordCredentials.Password != null;
 			}

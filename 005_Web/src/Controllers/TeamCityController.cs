@@ -55,7 +55,7 @@ namespace Web.Controllers
 
                 teamCityConnectionSettings.ServerUrl = fixedSettings.Url;
                 // Any type other than Password leaves Credentials null. EditConnectionSettings
-                // reads null credentials back as Guest.
+                // reads null credentials back as Anonymous.
                 if (fixedSettings.CredentialsType == CredentialsType.Password)
                 {
                     teamCityConnectionSettings.Credentials = new PasswordCredentials
@@ -121,7 +121,7 @@ namespace Web.Controllers
                 }
                 else
                 {
-                    model.CredentialsType = CredentialsType.Guest;
+                    model.CredentialsType = CredentialsType.Anonymous;
                 }
             }
             else

@@ -9,6 +9,7 @@ using Web.Utils;
 using Web.Services;
 using Web.Services.Tfs;
 using NLog;
+using IHttpClientFactory = Web.Services.IHttpClientFactory;
 
 namespace Web.Controllers
 {
@@ -64,7 +65,7 @@ namespace Web.Controllers
                 tfsConnectionSettings.CollectionUrl = fixedSettings.Url;
                 // A null or unrecognized credentials type throws, so the catch shows "Choose
                 // authentication type" as the error.
-                if (fixedSettings.CredentialsType == CredentialsType.Windows)
+                if (fixedSettings.CredentialsType == CredentialsType.WindowsIntegrated)
                 {
                     tfsConnectionSettings.Credentials = new WindowsIntergratedCredentials();
                 }
@@ -143,7 +144,7 @@ namespace Web.Controllers
                 model.Url = connectionSettings.CollectionUrl;
                 if (connectionSettings.Credentials is WindowsIntergratedCredentials)
                 {
-                    model.CredentialsType = CredentialsType.Windows;
+                    model.CredentialsType = CredentialsType.WindowsIntegrated;
                 }
                 else if (connectionSettings.Credentials is PasswordCredentials)
                 {
@@ -175,7 +176,7 @@ namespace Web.Controllers
 
             if (connectionSettingsModel.AutoDetectSettings)
             {
-                fixedSettings.CredentialsType = CredentialsType.Windows;
+                fixedSettings.CredentialsType = CredentialsType.WindowsIntegrated;
             }
 
             fixedSettings.Url = uriBuilder.ToString();

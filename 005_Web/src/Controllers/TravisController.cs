@@ -2,6 +2,7 @@ using System;
 using System.Threading.Tasks;
 using Jalrivan.Entities.Connector.V1;
 using Microsoft.AspNetCore.Mvc;
+using Web.Common;
 using Web.Models;
 using Web.Models.Travis;
 using Web.Utils;
@@ -10,6 +11,7 @@ using Web.Services.Github;
 using Web.Services.Travis;
 using Octokit;
 using NLog;
+using IHttpClientFactory = Web.Services.IHttpClientFactory;
 using Action = System.Action;
 
 namespace Web.Controllers
@@ -44,8 +46,8 @@ namespace Web.Controllers
 
             // This lookup sits outside the try, so if it throws, the page gets no failure view and
             // the workflow redirect is not updated.
-            TravisGithubTokenObtainingWorkflow workflow =
-                workflowManager.GetWorkflow<TravisGithubTokenObtainingWorkflow>(workflowId);
+            GithubTokenObtainignWorkflow workflow =
+                workflowManager.GetWorkflow<GithubTokenObtainignWorkflow>(workflowId);
             try
             {
                 // A workflow cancelled from the progress page is not saved, even if a token
@@ -141,7 +143,7 @@ namespace Web.Controllers
                 EventLogger.Log("Travis.UpdatingSettings", new { connectionSettingsModel.ServerType });
 
                 // create pending workflow
-                var workflow = new TravisGithubTokenObtainingWorkflow
+                var workflow = new GithubTokenObtainignWorkflow
                 {
                     InstanceId = serverManager.InstanceId,
                     AfterUpdateAction = connectionSettingsModel.AfterUpdateAction,
@@ -153,14 +155,14 @@ namespace Web.Controllers
                 };
                 int workflowId = workflowManager.RegisterWorkflow(workflow);
 
-                // Private CI asks for the "travis:pro" service; every other server type uses
+                // Pro asks for the "travis:pro" service; every other server type uses
                 // "travis".
-                string serviceName = connectionSettingsModel.ServerType == TravisServerType.PrivateCI
+                string serviceName = connectionSettingsModel.ServerType == TravisServerType.Pro
                     ? "travis:pro"
                     : "travis";
 
                 Log.Debug("Starting token request {0}. Service name: {1}", workflowId, serviceName);
-                string requestUrl = $"https://auth-service.example/api/oauth/RequestAuthorization?" +
+                string requestUrl = HostSettings.OAuthBrokerUrl + "?" +
                                     $"service={serviceName}" +
                                     $"&localport={configurationManager.WebPort}" +
                                     $"&requestid={workflowId}" +
@@ -171,7 +173,7 @@ namespace Web.Controllers
                     new
                     {
                         workflowId,
-                        callbackUrl = requestUrl
+                        openExternalUrl = requestUrl
                     });
             }
             catch (Exception ex)

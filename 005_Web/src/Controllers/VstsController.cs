@@ -1,27 +1,23 @@
 using System;
-using System;
 using System.Linq;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Security;
- using System.Security;
 using System.Threading.Tasks;
 using Jalrivan.Entities;
 using Jalrivan.Entities.Connector.V1;
 using Jalrivan.Entities.Common.V1;
-using Jalrivan.Entities.Connector.V1;
  using Microsoft.AspNetCore.Mvc;
 using Newtonsoft.Json;
 using NLog;
+using Web.Common;
 using Web.Models;
  using Web.Models.Vsts;
 using Web.Services;
- using Web.Services;
 using Web.Services.Tfs;
- using Web.Services.Tfs;
 using Web.Services.Tfs.Entities;
- using Web.Services.Tfs.Entities;
 using Web.Utils;
+using IHttpClientFactory = Web.Services.IHttpClientFactory;
 
 namespace Web.Controllers
 {
@@ -66,7 +62,7 @@ namespace Web.Controllers
       var connectionSettings = new TfsConnectionSettings();
       connectionSettings.CollectionUrl = "https://dev.azure.com/" + workflow.AccountName;
       connectionSettings.Credentials = new OAuthCredentials() {AccessToken = new ProtectedString(tokenResponse.AccessToken), RefreshToken = new ProtectedString(tokenResponse.RefreshToken)};
-      connectionSettings.TokenPermissions = VstsTokenPermissions.WorkItemsRead | VstsTokenPermissions.HasBuilds;
+      connectionSettings.TokenPermissions = VstsTokenPermissions.BuildReleaseWorkItemPullRequestTeams;
 
       try
       {
@@ -75,7 +71,7 @@ namespace Web.Controllers
         Log.Debug("Loading server connection info");
         var serverInfo = await serverManager.GetServerConnectionInfo();
 
-        workflow.RedirectToUrl = Url.Action("ServerConnectionUpdated", "Home", new {afterAction = workflow.AfterUpdateAction});
+        workflow.RedirectToUrl = Url.Action("ServerConnectionUpdated", "Home", new {afterUpdateAction = workflow.AfterUpdateAction});
         workflowManager.UpdateWorkflow(workflowId, workflow);
 
         return RedirectToAction("AuthorizationComplete", new {userName = serverInfo.UserName});
@@ -157,7 +153,7 @@ namespace Web.Controllers
         var workflowId = workflowManager.RegisterWorkflow(workflow);
         Log.Debug("Starting token request {0}", workflowId);
 
-        string tokenRequestUrl = "https://service.jalrivan.io/api/oauth/RequestAuthorization?service=vsts" 
+        string tokenRequestUrl = HostSettings.OAuthBrokerUrl + "?service=vsts" 
                                  + $"&localport={configurationManager.WebPort}"
                                  + $"&requestid={workflowId}"
                                  + $"&apiVersion=4";
@@ -227,7 +223,7 @@ namespace Web.Controllers
       httpClient.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
       httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", accessToken);
 
-      var response = await httpClient.GetAsync("https://app.vssps.visualstudio.com/_apis/profile/profiles/me?api-version=1.0");
+      var response = await httpClient.GetAsync(HostSettings.VstsProfileUrl);
       response.EnsureSuccessStatusCode();
       string responseString = await response.Content.ReadAsStringAsync();
       var user = JsonConvert.DeserializeObject<UserDto>(responseString);

@@ -46,7 +46,7 @@ namespace Web.Controllers
         await Task.Delay(1000);
       }
 
-      return Json(new {isCompleted});
+      return Json(new {completed = isCompleted});
     }
   }
 }

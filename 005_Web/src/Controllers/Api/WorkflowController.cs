@@ -7,10 +7,10 @@ namespace Web.Controllers.Api
 {
     /// <summary>
     /// Hidden from API description because these actions render a view or poll rather than serve as
-    /// part of the JSON API.
+    /// part of the JSON API. Order 1 leaves links to the "Workflow" actions to the /Workflow routes.
     /// </summary>
     [ApiExplorerSettings(IgnoreApi = true)]
-    [Route("/api/[controller]/[action]")]
+    [Route("/api/[controller]/[action]", Order = 1)]
     [ResponseCache(NoStore = true)]
     public class WorkflowController : Controller
     {

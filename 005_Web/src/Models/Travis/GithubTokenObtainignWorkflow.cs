@@ -13,6 +13,8 @@ namespace Web.Models.Travis
     {
         public Guid InstanceId { get; set; }
 
+        public string AfterUpdateAction { get; set; }
+
         public TravisServerType ServerType { get; set; }
 
         public override IWorkflow Clone()

@@ -1,0 +1,7 @@
+namespace Web.Models.AppVeyor
+{
+    public class AppVeyorConnectionSettingsModel
+    {
+        public string ApiToken { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace Web.Models.Travis
+{
+    public class FailedTravisAuthenticationModel
+    {
+        public string ErrorMessage { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace Web.Models.Vsts
+{
+    public class CompletedVstsAuthenticationModel
+    {
+        public string UserName { get; set; }
+    }
+}
