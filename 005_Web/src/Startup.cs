@@ -189,6 +189,8 @@ namespace Web
 				checked
 				{
 					global::Microsoft.Extensions.DependencyInjection.SwaggerGenOptionsExtensions.UseOneOfForPolymorphism(options);
+					// Actions that answer any verb (pages and forms) have no single operation to describe.
+					options.DocInclusionPredicate((string documentName, global::Microsoft.AspNetCore.Mvc.ApiExplorer.ApiDescription description) => description.HttpMethod != null);
 					global::Microsoft.Extensions.DependencyInjection.SwaggerGenOptionsExtensions.SelectDiscriminatorValueUsing(options, KnownTypesBinder.GetSerializedTypeName);
 					global::Microsoft.Extensions.DependencyInjection.SwaggerGenOptionsExtensions.CustomSchemaIds(options, (Type type) => ((MemberInfo)type).Name);
 					Lazy<Type[]> assemblyTypes = new Lazy<Type[]>(() => typeof(Program).Assembly.GetTypes().Union(typeof(JalrivanUser).Assembly.GetTypes()).ToArray());

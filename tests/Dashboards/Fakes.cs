@@ -76,6 +76,10 @@ internal class FakeServer : IServerManager
     public Task RestoreHiddenBranches(BuildUri uri) => throw new NotImplementedException();
     public Task EnableNotifications(List<SpaceUri> spaceUris, List<Guid> teamIds) => throw new NotImplementedException();
     public Task DisableNotifications(List<SpaceUri> spaceUris, List<Guid> teamIds) => throw new NotImplementedException();
+    public Task StartInvestigation(EntityUri uri) => throw new NotImplementedException();
+    public Task StopMyInvestigations(EntityUri uri) => throw new NotImplementedException();
+    public Task ResumeInvestigation(EntityUri uri, Guid investigationId) => throw new NotImplementedException();
+    public Task SetInvestigationComment(EntityUri uri, Guid investigationId, string comment) => throw new NotImplementedException();
 }
 
 internal class FakeServerCollection : IServerCollectionManager
