@@ -12,7 +12,7 @@ internal sealed class RunningProgram : IDisposable
 {
     private readonly Process process;
 
-    private RunningProgram(string project, string dll, Func<int, string> arguments, string home, string readyPath)
+    private RunningProgram(string project, string dll, Func<int, string> arguments, string home, string readyPath, IDictionary<string, string> environment = null)
     {
         Port = FreePort();
         Home = home ?? Directory.CreateTempSubdirectory("jalrivan-home").FullName;
@@ -32,6 +32,11 @@ internal sealed class RunningProgram : IDisposable
 
         start.Environment["HOME"] = Home;
         start.Environment.Remove("JALRIVAN_PARAMS");
+        foreach (var variable in environment ?? new Dictionary<string, string>())
+        {
+            start.Environment[variable.Key] = variable.Value;
+        }
+
         process = Process.Start(start)!;
         process.OutputDataReceived += (_, e) => { lock (Output) Output.Add(e.Data); };
         process.ErrorDataReceived += (_, e) => { lock (Output) Output.Add(e.Data); };
@@ -50,8 +55,8 @@ internal sealed class RunningProgram : IDisposable
     /// <summary>
     /// The program, as the tray app starts it, talking to the cloud service at serviceUrl.
     /// </summary>
-    public static RunningProgram Jalrivan(string serviceUrl, string home = null, string extra = "") =>
-        new("005_Web", "Web.dll", port => $"--port {port} --in-test-mode --service-base-url {serviceUrl} {extra}", home, "api/app/GetAppStatus");
+    public static RunningProgram Jalrivan(string serviceUrl, string home = null, string extra = "", IDictionary<string, string> environment = null) =>
+        new("005_Web", "Web.dll", port => $"--port {port} --in-test-mode --service-base-url {serviceUrl} {extra}", home, "api/app/GetAppStatus", environment);
 
     /// <summary>
     /// The stand-ins of the outside servers (stubs/StandIns), the cloud service among them.

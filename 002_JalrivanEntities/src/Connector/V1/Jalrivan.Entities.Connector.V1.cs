@@ -194,6 +194,8 @@ namespace Jalrivan.Entities.Connector.V1
         public override object ReadJson(JsonReader reader, Type objectType, object existingValue,
             JsonSerializer serializer)
         {
+            if (reader.TokenType == JsonToken.Null)
+                return null;
             // The whole object is buffered so Type can be read before any property is applied.
             var jObject = JObject.Load(reader);
             var target = Create(objectType, jObject);
