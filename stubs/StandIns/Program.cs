@@ -17,5 +17,8 @@ var app = builder.Build();
 // Answers once the program listens: the ready address of tests and scripts.
 app.MapGet("/", () => "Jalrivan stand-ins");
 app.MapCloudService();
+app.MapTfs();
+app.MapJenkins();
+app.MapTeamCity();
 
 app.Run();
