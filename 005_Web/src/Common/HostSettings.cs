@@ -11,6 +11,7 @@ namespace Web.Common
         public static string TravisOrgApiUrl { get; set; } = "https://api.travis-ci.org/";
         public static string TravisComApiUrl { get; set; } = "https://api.travis-ci.com/";
         public static string AppVeyorApiUrl { get; set; } = "https://ci.appveyor.com/api/";
+        public static string AzureDevOpsUrl { get; set; } = "https://dev.azure.com/";
         public static string VstsProfileUrl { get; set; } = "https://app.vssps.visualstudio.com/_apis/profile/profiles/me?api-version=1.0";
         public static string OAuthBrokerUrl { get; set; } = "https://service.jalrivan.io/api/oauth/RequestAuthorization";
         public static string UpdatesUrl { get; set; } = "https://jalrivan.io/api/updates/notification";
@@ -20,6 +21,7 @@ namespace Web.Common
             TravisOrgApiUrl = hosts[nameof(TravisOrgApiUrl)] ?? TravisOrgApiUrl;
             TravisComApiUrl = hosts[nameof(TravisComApiUrl)] ?? TravisComApiUrl;
             AppVeyorApiUrl = hosts[nameof(AppVeyorApiUrl)] ?? AppVeyorApiUrl;
+            AzureDevOpsUrl = hosts[nameof(AzureDevOpsUrl)] ?? AzureDevOpsUrl;
             VstsProfileUrl = hosts[nameof(VstsProfileUrl)] ?? VstsProfileUrl;
             OAuthBrokerUrl = hosts[nameof(OAuthBrokerUrl)] ?? OAuthBrokerUrl;
             UpdatesUrl = hosts[nameof(UpdatesUrl)] ?? UpdatesUrl;

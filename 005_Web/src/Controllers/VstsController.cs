@@ -60,7 +60,7 @@ namespace Web.Controllers
       var serverManager = serverCollectionManager.GetServerManager(workflow.InstanceId);
 
       var connectionSettings = new TfsConnectionSettings();
-      connectionSettings.CollectionUrl = "https://dev.azure.com/" + workflow.AccountName;
+      connectionSettings.CollectionUrl = HostSettings.AzureDevOpsUrl + workflow.AccountName;
       connectionSettings.Credentials = new OAuthCredentials() {AccessToken = new ProtectedString(tokenResponse.AccessToken), RefreshToken = new ProtectedString(tokenResponse.RefreshToken)};
       connectionSettings.TokenPermissions = VstsTokenPermissions.BuildReleaseWorkItemPullRequestTeams;
 
@@ -186,9 +186,9 @@ namespace Web.Controllers
         return name;
       }
 
-      if (uri.Host.ToLower() == "dev.azure.com")
+      if (collectionUrl.StartsWith(HostSettings.AzureDevOpsUrl, StringComparison.OrdinalIgnoreCase))
       {
-        var name = uri.PathAndQuery.Split('/', StringSplitOptions.RemoveEmptyEntries).First().ToLower();
+        var name = collectionUrl.Substring(HostSettings.AzureDevOpsUrl.Length).Split('/', StringSplitOptions.RemoveEmptyEntries).First().ToLower();
         return name;
       }
 
