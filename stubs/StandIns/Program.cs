@@ -17,5 +17,11 @@ var app = builder.Build();
 // Answers once the program listens: the ready address of tests and scripts.
 app.MapGet("/", () => "Jalrivan stand-ins");
 app.MapCloudService();
+app.MapTravisStandIn();
+app.MapGithubStandIn();
+app.MapAppVeyorStandIn();
+app.MapGitlabStandIn();
+app.MapJiraStandIn();
+app.MapCompatibleServerStandIn();
 
 app.Run();
