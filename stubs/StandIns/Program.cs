@@ -20,5 +20,11 @@ app.MapCloudService();
 app.MapTfs();
 app.MapJenkins();
 app.MapTeamCity();
+app.MapTravisStandIn();
+app.MapGithubStandIn();
+app.MapAppVeyorStandIn();
+app.MapGitlabStandIn();
+app.MapJiraStandIn();
+app.MapCompatibleServerStandIn();
 
 app.Run();

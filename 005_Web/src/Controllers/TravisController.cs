@@ -68,6 +68,7 @@ namespace Web.Controllers
                 GithubAdapter githubAdapter = new GithubAdapter(configurationManager, "travis-connector", httpClientFactory);
                 githubAdapter.SetConnectionSettings(new Jalrivan.Entities.Connector.V1.GithubConnectionSettings()
                 {
+                    ServerUrl = HostSettings.GithubApiUrl,
                     Credentials = new TokenCredentials(tokenResponse.AccessToken)
                 });
 
