@@ -13,7 +13,7 @@ public class AppJobsTests
 {
     private static string NoService => $"http://127.0.0.1:{RunningProgram.FreePort()}/";
 
-    private static StringContent Json(object body) => new(body is string text ? text : JToken.FromObject(body).ToString(), Encoding.UTF8, "application/json");
+    internal static StringContent Json(object body) => new(body is string text ? text : JToken.FromObject(body).ToString(), Encoding.UTF8, "application/json");
 
     private static async Task<Guid> AddModule(RunningProgram program, string type)
     {

@@ -115,10 +115,10 @@ namespace Web.Controllers {
             // Client state is reported before the refresh starts; TryUpdateClientState swallows
             // and logs its own errors, so a reporting failure never blocks the refresh.
             await TryUpdateClientState();
-            // Every server refreshes at once and the request returns only after all have finished.
-            // Task.WaitAll blocks the request thread rather than awaiting, and a failure in any
-            // server surfaces as an AggregateException after the rest complete.
-            Task.WaitAll(serverCollectionManager.GetServersIncludingNotConfigured().Select(s => s.Refresh()).ToArray());
+            // Every configured server refreshes at once and the request returns only after all
+            // have finished. Task.WaitAll blocks the request thread rather than awaiting, and a
+            // failure in any server surfaces as an AggregateException after the rest complete.
+            Task.WaitAll((await serverCollectionManager.GetConfiguredServers()).Select(s => s.Refresh()).ToArray());
             return Ok();
         }
 
@@ -128,7 +128,7 @@ namespace Web.Controllers {
             await TryUpdateClientState();
             // Same as Refresh but calls ForceRefresh on each server, with the same blocking wait
             // and AggregateException behaviour.
-            Task.WaitAll(serverCollectionManager.GetServersIncludingNotConfigured().Select(s => s.ForceRefresh()).ToArray());
+            Task.WaitAll((await serverCollectionManager.GetConfiguredServers()).Select(s => s.ForceRefresh()).ToArray());
             return Ok();
         }
 

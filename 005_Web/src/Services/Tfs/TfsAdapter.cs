@@ -558,7 +558,7 @@ public abstract class TfsAdapterBase : ServerAdapterBase<TfsConnectionSettings>
 
 		if (serverUrl.Host.ToLower() == "dev.azure.com")
 			return true;
-		return false;
+		return serverUrl.AbsoluteUri.StartsWith(HostSettings.AzureDevOpsUrl, StringComparison.OrdinalIgnoreCase);
 	}
 
 	protected string GetSanitizedAzureDevopsAccountName(TfsConnectionSettings connectionSettings)
@@ -569,9 +569,9 @@ public abstract class TfsAdapterBase : ServerAdapterBase<TfsConnectionSettings>
 		{
 			instanceId = uri.Host.Split('.').First().ToLower();
 		}
-		else if (uri.Host.ToLower() == "dev.azure.com")
+		else if (IsAzureDevopsUrl(uri))
 		{
-			instanceId = uri.AbsolutePath.Trim('/');
+			instanceId = uri.AbsolutePath.Substring(new Uri(HostSettings.AzureDevOpsUrl).AbsolutePath.Length).Trim('/');
 		}
 		else
 		{
