@@ -6,7 +6,8 @@ using Microsoft.AspNetCore.SignalR.Client;
 namespace Web.Services;
 
 /// <summary>
-/// Sends hub methods over a SignalR connection.
+/// Calls hub methods over a SignalR connection; each call completes once the server has run it, so
+/// a subscription is in place before what follows it.
 /// </summary>
 public class HubSender : IHubSender
 {
@@ -17,13 +18,13 @@ public class HubSender : IHubSender
         this.hub = hub;
     }
 
-    public Task SendAsyncCore(string methodName, object[] args) => hub.SendCoreAsync(methodName, args);
+    public Task SendAsyncCore(string methodName, object[] args) => hub.InvokeCoreAsync(methodName, args);
 
-    public Task SendAsync(string methodName) => hub.SendAsync(methodName);
+    public Task SendAsync(string methodName) => hub.InvokeAsync(methodName);
 
-    public Task SendAsync<T1>(string methodName, T1 arg1) => hub.SendAsync(methodName, arg1);
+    public Task SendAsync<T1>(string methodName, T1 arg1) => hub.InvokeAsync(methodName, arg1);
 
-    public Task SendAsync<T1, T2>(string methodName, T1 arg1, T2 arg2) => hub.SendAsync(methodName, arg1, arg2);
+    public Task SendAsync<T1, T2>(string methodName, T1 arg1, T2 arg2) => hub.InvokeAsync(methodName, arg1, arg2);
 }
 
 /// <summary>
