@@ -13,9 +13,9 @@ public class AppJobsTests
 {
     private static string NoService => $"http://127.0.0.1:{RunningProgram.FreePort()}/";
 
-    private static StringContent Json(object body) => new(body is string text ? text : JToken.FromObject(body).ToString(), Encoding.UTF8, "application/json");
+    internal static StringContent Json(object body) => new(body is string text ? text : JToken.FromObject(body).ToString(), Encoding.UTF8, "application/json");
 
-    private static async Task<Guid> AddModule(RunningProgram program, string type)
+    internal static async Task<Guid> AddModule(RunningProgram program, string type)
     {
         var response = await program.Client.GetAsync($"Home/AddModule?moduleType={type}");
         response.EnsureSuccessStatusCode();
@@ -23,7 +23,7 @@ public class AppJobsTests
         return Guid.Parse(query["instanceId"]!);
     }
 
-    private static async Task TrackAll(RunningProgram program, Guid module)
+    internal static async Task TrackAll(RunningProgram program, Guid module)
     {
         var settings = JObject.Parse(await program.Client.GetStringAsync($"servers/{module}/GetMonitoringSettings"));
         foreach (var definition in settings.SelectTokens("spaces[*].buildDefinitions[*]"))

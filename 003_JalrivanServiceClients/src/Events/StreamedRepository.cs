@@ -204,10 +204,11 @@ namespace Jalrivan.Service.Clients.Events
                     return;
                 }
 
-                reloadingSnapshot = true;
                 // Subscribes before the snapshot is requested, so no event made after the snapshot
                 // is missed. Events that came before it are dropped later by the revision check.
+                // A failed subscription (the hub not started yet) leaves no reload in progress.
                 await this.EnsureSubscribedToEventsInReloadLock();
+                reloadingSnapshot = true;
 
                 Log.Debug("Loading snapshot for {Type}", typeof(T).FullName);
                 IRevisioned<T[]> snapshot;
@@ -320,11 +321,11 @@ namespace Jalrivan.Service.Clients.Events
             {
                 Log.Debug("Subscribing to events for {Type}", typeof(T).FullName);
 
-                hub.Reconnected += HubOnReconnected;
                 subscriptionDisposable = await hub.SubscribeAndWatchEvent<Event>(
                     connection => connection.SendAsync("SubscribeToTeamEvents"),
                     "ReceiveTeamEvent",
                     this.HandleEvent);
+                hub.Reconnected += HubOnReconnected;
             }
         }
 

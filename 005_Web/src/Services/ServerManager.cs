@@ -70,6 +70,7 @@ namespace Web.Services
 
             if (settings.Monitoring != null)
             {
+                TrackSpaces(settings.Monitoring);
                 adapter.SetMonitoringSettings(settings.Monitoring).GetAwaiter().GetResult();
             }
         }
@@ -179,8 +180,7 @@ namespace Web.Services
             settings.Monitoring = serverMonitoringSettings;
             configurationManager.SaveSettings(GetSettingsKey(ServerType, InstanceId), settings);
 
-            collaborationManager.SetTrackedSpacesForServer(serverMonitoringSettings.ServerUri,
-                serverMonitoringSettings.Spaces.Select(s => serverMonitoringSettings.ServerUri.AddSpace(s.Id)).ToArray());
+            TrackSpaces(serverMonitoringSettings);
             await adapter.SetMonitoringSettings(serverMonitoringSettings);
             adapter.ScheduleRecheck();
         }
@@ -391,6 +391,22 @@ namespace Web.Services
 
         public Task SetInvestigationComment(EntityUri uri, Guid investigationId, string comment) =>
             sharedStateManager.SetInvestigationComment(uri.GetAncestorOfType<SpaceUri>(), investigationId, comment);
+
+        /// <summary>
+        /// The team's activities and the investigations of the shared state follow the spaces
+        /// monitored; saved settings that name no server yet track nothing.
+        /// </summary>
+        private void TrackSpaces(ServerMonitoringSettings monitoring)
+        {
+            if (monitoring.ServerUri == null)
+            {
+                return;
+            }
+
+            var spaces = monitoring.Spaces.Select(s => monitoring.ServerUri.AddSpace(s.Id)).ToArray();
+            collaborationManager.SetTrackedSpacesForServer(monitoring.ServerUri, spaces);
+            sharedStateManager.SetTrackedSpacesForServer(monitoring.ServerUri, spaces);
+        }
 
         private ServerSettings GetSettings()
         {

@@ -149,9 +149,14 @@ namespace Web.ViewModels
                 }
             }
 
-            // Types not listed above share key 0 for every field, including Name. Comparing that
-            // int against string keys from other items would throw.
-            return 0;
+            // Other types (team members) give keys of the same kinds, so they sort among the others.
+            return field switch
+            {
+                EntitySortField.Name => entity.Name,
+                EntitySortField.LastChange => -entity.LastChange.Ticks,
+                EntitySortField.Category => entity.Category,
+                _ => 0,
+            };
         }
 
         /// <summary>

@@ -96,6 +96,7 @@ namespace Web.ViewModels
                 [MonitorableEntityType.ReleaseDefinition] = 100_000,
                 [MonitorableEntityType.WorkItemQuery] = 100_000,
                 [MonitorableEntityType.PullRequest] = 100_000,
+                [MonitorableEntityType.TeamMember] = 100_000,
                 [MonitorableEntityType.Dashboard] = 100_000
             });
         }

@@ -202,13 +202,13 @@ namespace Web.ViewModels
         }
 
         /// <summary>
-        /// Counts every entity, so each shown branch of a build definition adds one to the
-        /// BuildDefinition count.
+        /// Counts as ApplyLimits takes from the budget: the branches of a build definition count
+        /// once, as their build definition.
         /// </summary>
         public MonitorableEntitiesCounts GetEntitiesCounts()
         {
             var result = new MonitorableEntitiesCounts();
-            foreach (var monitorableEntityViewModelBase in Entities)
+            foreach (var monitorableEntityViewModelBase in Entities.DistinctBy(e => e is BuildDefinitionViewModel b ? b.Uri.GetAncestorOfType<BuildDefinitionUri>() : e.Uri))
             {
                 result[monitorableEntityViewModelBase.Type]++;
             }
