@@ -101,7 +101,7 @@ namespace Web.Services.Github
                 : Octokit.Credentials.Anonymous;
             var connection = new Connection(
                 new ProductHeaderValue("Jalrivan"),
-                new Uri(settings.ServerUrl),
+                new Uri(settings.ServerUrl.TrimEnd('/') + "/"),
                 new InMemoryCredentialStore(credentials),
                 new HttpClientAdapter(httpClientFactory.CreateHandler),
                 new SimpleJsonSerializer());

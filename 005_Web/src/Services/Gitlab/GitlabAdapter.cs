@@ -639,7 +639,7 @@ namespace Web.Services.Gitlab
 
                     httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", settings.Token.Token.GetValue());
 
-                    httpClient.BaseAddress = new Uri(settings.ServerUrl);
+                    httpClient.BaseAddress = new Uri(settings.ServerUrl.TrimEnd('/') + "/");
                 },
                 baseHandler =>
                 {
