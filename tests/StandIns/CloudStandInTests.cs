@@ -58,9 +58,6 @@ public class CloudStandInTests : IClassFixture<StandInsFixture>
 
         var activities = new ActivityStreamedRepository(bob.StartHub(), bob.Factory.CreateClient<ActivitiesClient>());
         await activities.Load();
-        // The subscription goes out without waiting for the service to take it: an activity started
-        // at once may reach the team's group before this client joins it (seen with a busy CI).
-        await Task.Delay(TimeSpan.FromSeconds(1));
         var target = new ServerTypeUri("tfs").AddServer("ci").AddSpace("Web").AddBuildDefinitionSection().AddBuildDefinition("42");
         var started = await ann.Factory.CreateClient<ActivitiesClient>().CreateActivityAsync(new Activity { Type = ActivityType.Investigate, TargetUri = target });
 
