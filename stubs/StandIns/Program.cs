@@ -1,5 +1,5 @@
 // The stand-ins: one program that plays, on 127.0.0.1, the outside servers Jalrivan talks to and that
-// can't be had here (see shared GUIDE "Stand-ins"). Each area lives in its own file and is added below
+// can't be had here (see the README's "Stand-ins"). Each area lives in its own file and is added below
 // with one Map call; start it with `dotnet run --project stubs/StandIns -- --urls http://127.0.0.1:5020`.
 using Jalrivan.Common;
 using Jalrivan.Entities.ActionCenter.V1;

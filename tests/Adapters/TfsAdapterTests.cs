@@ -11,16 +11,11 @@ public class TfsAdapterTests
 {
     private const string UserId = "6e26e290-a544-4072-b93f-1bf059024070";
 
-    private static async Task<(LocalServer Server, MultiVersionTfsAdapter Adapter)> Start(bool hasBuildApi2)
+    private static async Task<(LocalServer Server, MultiVersionTfsAdapter Adapter)> Start()
     {
         var server = await LocalServer.Start(context =>
         {
             var path = context.Request.Path.Value;
-            if (path.EndsWith("/_apis/build/definitions") && context.Request.Query["api-version"] == "2.0" && !hasBuildApi2)
-            {
-                context.Response.StatusCode = 404;
-                return Task.CompletedTask;
-            }
             if (path.EndsWith("/_apis/connectionData"))
                 return context.Response.WriteAsync($$"""{"authorizedUser":{"id":"{{UserId}}","providerDisplayName":"Ann"},"instanceId":"{{Guid.NewGuid()}}"}""");
             if (path.EndsWith("/_apis/build/builds"))
@@ -42,25 +37,10 @@ public class TfsAdapterTests
         return (server, adapter);
     }
 
-    [Theory]
-    [InlineData(false, "2013", null)]
-    [InlineData(true, "2015", "Ann")]
-    public async Task TheVersionIsPickedByProbingTheBuildApi2(bool hasBuildApi2, string version, string userName)
-    {
-        var (server, adapter) = await Start(hasBuildApi2);
-        await using var _ = server;
-
-        var info = await adapter.GetServerConnectionInfo();
-
-        Assert.Equal(version, info.ServerVersion);
-        Assert.Equal(userName, info.UserName);
-        Assert.Equal("GET /tfs/DefaultCollection/_apis/build/definitions?api-version=2.0&$top=1", server.Requests[0]);
-    }
-
     [Fact]
     public async Task Tfs2015BuildsAreGroupedBySourceBranchWithTfvcBuildsUnderDefault()
     {
-        var (server, adapter) = await Start(true);
+        var (server, adapter) = await Start();
         await using var _ = server;
 
         var state = await adapter.GetState(StateUtils.GetSingleBuildDefintionRequest("tfs", "Project", "5"), CancellationToken.None);

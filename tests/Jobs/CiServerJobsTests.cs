@@ -1,6 +1,5 @@
 using System.Net.Http.Json;
 using System.Web;
-using Jalrivan.Tests.StandIns;
 using Newtonsoft.Json.Linq;
 using Xunit;
 

@@ -1,7 +1,6 @@
 using System.Net;
 using System.Text.RegularExpressions;
 using Jalrivan.Entities.Uri.V1;
-using Jalrivan.Tests.StandIns;
 using Newtonsoft.Json.Linq;
 using Xunit;
 using static Jalrivan.Tests.Jobs.AppJobsTests;

@@ -1,7 +1,6 @@
 using System.Net;
 using System.Text;
 using System.Web;
-using Jalrivan.Tests.StandIns;
 using Newtonsoft.Json.Linq;
 using Xunit;
 

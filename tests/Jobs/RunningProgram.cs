@@ -125,3 +125,13 @@ internal sealed class RunningProgram : IDisposable
         }
     }
 }
+
+/// <summary>
+/// The stand-ins started once for a class of job tests.
+/// </summary>
+public sealed class StandInsFixture : IDisposable
+{
+    internal RunningProgram StandIns { get; } = RunningProgram.StandIns();
+
+    public void Dispose() => StandIns.Dispose();
+}

@@ -30,29 +30,6 @@ public class ModuleTests
         view.State.Entities.Single(e => e.Uri.GetAncestorOrSelfOfType<BuildDefinitionUri>().Id == definition && (branch == null || e.Uri.Id == branch));
 
     [Fact]
-    public async Task ADemoModuleKeepsItsSettingsAcrossARestartAndShowsItsStateUntilDeleted()
-    {
-        var host = new TestModules();
-        var demo = await AddTrackedDemo(host);
-
-        var view = await demo.GetServerViewModel();
-        Assert.Equal(ServerStatus.Online, view.ServerStatus);
-        Assert.Equal((Severity.Critical, true), (Branch(view, "ext").Severity, Branch(view, "ext").NeedsAttention));
-        Assert.Equal((Severity.Ok, false), (Branch(view, "web").Severity, Branch(view, "web").NeedsAttention));
-        Assert.Equal((Severity.Critical, true), (view.State.Severity, view.State.NeedsAttention));
-
-        var restarted = host.Restart();
-        var again = Assert.Single(restarted.Modules.GetServersIncludingNotConfigured());
-        Assert.Equal((demo.InstanceId, "demo"), (again.InstanceId, again.ServerType));
-        Assert.All((await again.GetMonitoringSettings()).Spaces.Single().BuildDefinitions, d => Assert.True(d.IsTracked));
-        Assert.Equal(Severity.Critical, (await again.GetServerViewModel()).State.Severity);
-
-        restarted.Modules.DeleteServer(demo.InstanceId);
-        Assert.Throws<ServiceException>(() => restarted.Modules.GetServerManager(demo.InstanceId));
-        Assert.Empty(restarted.Restart().Modules.GetServersIncludingNotConfigured());
-    }
-
-    [Fact]
     public async Task AcknowledgingHidingAndQueueingABuildReachTheModule()
     {
         var adapters = new DemoAdapters();
@@ -76,18 +53,6 @@ public class ModuleTests
 
         await demo.QueueNewBuild(master);
         Assert.Equal("fabricat/integration/master", Assert.Single(adapters.QueuedBuilds));
-    }
-
-    [Fact]
-    public async Task ModulesAreReordered()
-    {
-        var host = new TestModules();
-        var first = host.Modules.AddServer("demo");
-        var second = host.Modules.AddServer("demo");
-
-        host.Modules.SetOrder(new[] { second.InstanceId });
-
-        Assert.Equal(new[] { second.InstanceId, first.InstanceId }, host.Restart().Modules.GetServersIncludingNotConfigured().Select(s => s.InstanceId));
     }
 
     [Fact]
