@@ -61,7 +61,7 @@ public class HostedServerJobsTests : IClassFixture<StandInsFixture>
     }
 
     [Fact]
-    public async Task GithubConnectsAtAnApiAddressWithoutATrailingSlashAndShowsItsUser()
+    public async Task GithubConnectsAtAnApiAddressWithoutATrailingSlashShowsItsUserPullRequestsAndRunsByBranchAndRunsAgain()
     {
         using var program = Start();
         var (github, saved) = await Connect(program, "github", "github", ("Url", url + "github"), ("Token", "ghp_bob"));
@@ -69,6 +69,17 @@ public class HostedServerJobsTests : IClassFixture<StandInsFixture>
         await TrackAll(program, github);
 
         RunningProgram.WaitUntil(() => (string)Server(program).Result["state"]!["currentUser"]!["displayName"] == "Bob Fixer", TimeSpan.FromSeconds(30), "the GitHub user");
+        const string ci = "github/github/github/BuildDefinitionSection/41/", release = "github/github/github/BuildDefinitionSection/42/main";
+        var entities = await Entities(program);
+        Assert.Equal(("Critical", "Failed"), Branch(entities, ci + "main"));
+        Assert.Equal([(true, false), (false, true), (true, false)], new[] { "301/PullRequestSection/4", "301/PullRequestSection/5", "302/PullRequestSection/1" }
+            .Select(p => ((bool)entities["github/github/" + p]["isIncoming"], (bool)entities["github/github/" + p]["isOutgoing"])));
+
+        await Post("standin/github/repos/bob/tools/runs", """{"workflow_id":42,"head_branch":"main","status":"completed","conclusion":"failure","actor":"ann"}""");
+        await Refresh(program);
+        Assert.Equal(("Critical", "Failed"), Branch(await Entities(program), release));
+        (await program.Client.GetAsync($"servers/{github}/QueueNewBuild?branchUri={Uri.EscapeDataString(ci + "pay-by-card")}")).EnsureSuccessStatusCode();
+        Assert.Equal("Queued", Branch(await Entities(program), ci + "pay-by-card").Build);
     }
 
     [Fact]

@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Jalrivan.Common;
@@ -13,11 +15,19 @@ using User = Jalrivan.Entities.User;
 namespace Web.Services.Github
 {
     /// <summary>
-    /// Reads the signed-in GitHub user through Octokit with the token of the connection settings.
-    /// The module has no spaces: its metadata carries only the user, and its state is empty.
+    /// Reads through Octokit, with the token of the connection settings, the repositories the user
+    /// can reach with their open pull requests, and their Actions workflows with their runs; can run
+    /// a workflow run again.
     /// </summary>
     public class GithubAdapter : ServerAdapterBase<GithubConnectionSettings>
     {
+        public static readonly string BuildSpaceId = "github";
+
+        /// <summary>
+        /// The newest 30 runs of each repository, as GitLab reads the newest 30 pipelines of a project.
+        /// </summary>
+        private static readonly ApiOptions RunsPage = new ApiOptions { PageSize = 30, PageCount = 1 };
+
         private readonly IHttpClientFactory httpClientFactory;
         private readonly InstanceLogger Log;
         private GithubConnectionSettings connectionSettings;
@@ -30,16 +40,115 @@ namespace Web.Services.Github
             Log.InstanceId = loggingInstanceId;
         }
 
+        /// <summary>
+        /// One space per repository offers its pull requests; the build space lists the repositories'
+        /// workflows as build definitions, in the category of their repository.
+        /// </summary>
         public override async Task<ServerMetadata> GetMetadata(CancellationToken cancellationToken)
         {
+            var spaces = new List<SpaceMetadata>();
+            var buildDefinitions = new List<BuildDefinitionMetadata>();
+            foreach (var repository in await client.Repository.GetAllForCurrent())
+            {
+                var workflows = await client.Actions.Workflows.List(repository.Owner.Login, repository.Name);
+                buildDefinitions.AddRange(workflows.Workflows.Select(w => new BuildDefinitionMetadata(w.Id.ToString(), w.Name, w.HtmlUrl, repository.FullName)));
+                spaces.Add(new SpaceMetadata(repository.Id.ToString(), repository.Name, repository.HtmlUrl, repository.Owner.Login, null, null, null, null, true));
+            }
+
+            spaces.Add(new SpaceMetadata(BuildSpaceId, "github", null, null, buildDefinitions, null, null, null, false));
             var user = await GetCurrentUser();
-            return new ServerMetadata("github", "github", "GitHub", connectionSettings.ServerUrl, user, Array.Empty<SpaceMetadata>(), true, null);
+            return new ServerMetadata("github", "github", "GitHub", connectionSettings.ServerUrl, user, spaces, true, null);
         }
 
-        public override Task<ServerState> GetState(ServerStateRequest stateRequest, CancellationToken cancellationToken)
+        /// <summary>
+        /// The requested workflows' runs by branch in the build space, and per requested repository
+        /// space the open pull requests the user is asked to review or is assigned (incoming) or has
+        /// authored (outgoing).
+        /// </summary>
+        public override async Task<ServerState> GetState(ServerStateRequest stateRequest, CancellationToken cancellationToken)
         {
-            return Task.FromResult(new ServerState("github", "github", Array.Empty<SpaceState>()));
+            var spaces = new List<SpaceState>();
+            var repositories = await client.Repository.GetAllForCurrent();
+            var buildSpace = stateRequest.Spaces.SingleOrDefault(s => s.Id == BuildSpaceId);
+            if (buildSpace != null)
+            {
+                var runs = await GetRuns(repositories);
+                spaces.Add(new SpaceState(BuildSpaceId, buildDefinitions: buildSpace.BuildDefinitions.Select(d => new BuildDefinitionState(d.Id,
+                    GroupByBranch(runs.Where(r => r.Run.WorkflowId.ToString() == d.Id).Select(r => (r.Run.HeadBranch, ConvertRun(r.Run)))))).ToList()));
+            }
+
+            var login = (await GetCurrentGithubUser()).Login;
+            foreach (var repository in repositories.Where(r => stateRequest.Spaces.Any(s => s.Id == r.Id.ToString() && s.PullRequest != null)))
+            {
+                var pullRequests = new List<PullRequestState>();
+                foreach (var pullRequest in await client.PullRequest.GetAllForRepository(repository.Owner.Login, repository.Name))
+                {
+                    // Being asked to review or assigned wins over having authored, as in GitLab.
+                    var isIncoming = pullRequest.RequestedReviewers.Concat(pullRequest.Assignees).Any(u => u.Login == login);
+                    if (isIncoming || pullRequest.User.Login == login)
+                    {
+                        pullRequests.Add(await ConvertPr(repository, pullRequest, isIncoming));
+                    }
+                }
+
+                spaces.Add(new SpaceState(repository.Id.ToString(), pullRequests: pullRequests));
+            }
+
+            return new ServerState("github", "github", spaces);
         }
+
+        async Task<List<(Repository Repository, WorkflowRun Run)>> GetRuns(IEnumerable<Repository> repositories)
+        {
+            var runs = new List<(Repository, WorkflowRun)>();
+            foreach (var repository in repositories)
+            {
+                var response = await client.Actions.Workflows.Runs.List(repository.Owner.Login, repository.Name, new WorkflowRunsRequest(), RunsPage);
+                runs.AddRange(response.WorkflowRuns.Select(r => (repository, r)));
+            }
+
+            return runs;
+        }
+
+        /// <summary>
+        /// A run that is not completed has no finish time; its result, once completed, gives the status.
+        /// </summary>
+        static BuildState ConvertRun(WorkflowRun run) => new BuildState(run.Id.ToString(), Convert(run), run.CreatedAt.UtcDateTime, run.RunStartedAt.UtcDateTime,
+            run.Status.StringValue == "completed" ? run.UpdatedAt.UtcDateTime : null, ConvertUser(run.TriggeringActor ?? run.Actor), false, run.HtmlUrl);
+
+        /// <summary>
+        /// Results that are neither success nor failure (cancelled, skipped, neutral, ...) are None, as
+        /// GitLab's canceled and skipped pipelines.
+        /// </summary>
+        static BuildStatus Convert(WorkflowRun run) => (run.Conclusion?.StringValue ?? run.Status.StringValue) switch
+        {
+            "in_progress" => BuildStatus.Running,
+            "queued" or "requested" or "waiting" or "pending" => BuildStatus.Queued,
+            "success" => BuildStatus.Succeeded,
+            "failure" or "timed_out" or "startup_failure" => BuildStatus.Failed,
+            _ => BuildStatus.None
+        };
+
+        /// <summary>
+        /// The reviewers are those asked and those who reviewed; a pull request with a review has
+        /// reviews, as a merge request with a vote.
+        /// </summary>
+        async Task<PullRequestState> ConvertPr(Repository repository, PullRequest pullRequest, bool isIncoming)
+        {
+            var reviews = await client.PullRequest.Review.GetAll(repository.Owner.Login, repository.Name, pullRequest.Number);
+            var reviewers = pullRequest.RequestedReviewers.Concat(reviews.Select(r => r.User)).DistinctBy(u => u.Login).Select(ConvertUser).ToList();
+            return new PullRequestState(pullRequest.Number.ToString(), pullRequest.Title,
+                PullRequestStatus.Active,
+                created: pullRequest.CreatedAt.UtcDateTime,
+                pullRequest.HtmlUrl,
+                createdBy: ConvertUser(pullRequest.User),
+                reviewers,
+                isIncoming: isIncoming,
+                isOutgoing: !isIncoming,
+                hasReviews: reviews.Count > 0,
+                myVote: PullRequestVote.None);
+        }
+
+        static User ConvertUser(Octokit.User user) => user == null ? null : new User(user.Login, user.Name ?? user.Login);
 
         public override async Task VerifyConnectionSettings(GithubConnectionSettings settings)
         {
@@ -53,15 +162,20 @@ namespace Web.Services.Github
             Log.Debug("Configuring adapter for '{0}'.", settings.ServerUrl);
         }
 
-        public override Task QueueNewBuild(string spaceName, string buildDefinitionId, string branchName = null)
+        /// <summary>
+        /// Runs again the latest run of the workflow on the branch, as GitLab retries the last
+        /// pipeline; throws when the workflow has no run there.
+        /// </summary>
+        public override async Task QueueNewBuild(string spaceName, string buildDefinitionId, string branchName = null)
         {
-            throw new NotSupportedException();
+            var (repository, run) = (await GetRuns(await client.Repository.GetAllForCurrent()))
+                .Where(r => r.Run.WorkflowId.ToString() == buildDefinitionId && r.Run.HeadBranch == branchName).OrderBy(r => r.Run.CreatedAt).Last();
+            await client.Actions.Workflows.Runs.Rerun(repository.Owner.Login, repository.Name, run.Id);
         }
 
         public override async Task<User> GetCurrentUser()
         {
-            var githubUser = await GetCurrentGithubUser();
-            return new User(githubUser.Login, githubUser.Name ?? githubUser.Login);
+            return ConvertUser(await GetCurrentGithubUser());
         }
 
         /// <summary>
@@ -84,14 +198,16 @@ namespace Web.Services.Github
 
         public override string DisplayName => "GitHub";
 
-        public override Task<ServerConnectionInfo> GetServerConnectionInfo()
+        public override async Task<ServerConnectionInfo> GetServerConnectionInfo()
         {
-            return Task.FromResult(new ServerConnectionInfo
+            var user = await GetCurrentGithubUser();
+            return new ServerConnectionInfo
             {
                 ServerType = "github",
                 AuthenticationType = connectionSettings?.CredentialsType.ToString(),
-                Url = connectionSettings?.ServerUrl
-            });
+                Url = connectionSettings?.ServerUrl,
+                UserName = user.Login
+            };
         }
 
         private GitHubClient CreateClient(GithubConnectionSettings settings)
