@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Jalrivan.Entities;
@@ -58,26 +57,6 @@ namespace Web.Services.Builds
         public virtual bool NotificationsSupported => false;
 
         #endregion
-
-        /// <summary>
-        /// Builds grouped by branch, each branch with its history. Unfinished builds have no finish
-        /// time and sort as DateTime.MaxValue, so they come last: the last build of a branch is a
-        /// running one if one exists, otherwise the one that finished latest. A null or blank branch is
-        /// reported under the name "~default", and with no builds at all one empty "~default" branch
-        /// is reported, so every requested definition has a branch.
-        /// </summary>
-        protected static List<BuildBranchState> GroupByBranch(IEnumerable<(string Branch, BuildState Build)> builds)
-        {
-            var branches = builds.GroupBy(b => b.Branch)
-                .Select(grp => new BuildBranchState(string.IsNullOrWhiteSpace(grp.Key) ? "~default" : grp.Key, grp.Select(b => b.Build).OrderBy(b => b.FinishTime ?? DateTime.MaxValue)))
-                .ToList();
-            if (branches.Count == 0)
-            {
-                branches.Add(new BuildBranchState("~default", new BuildState[0]));
-            }
-
-            return branches;
-        }
 
         /// <summary>
         /// Lets an adapter publish changed settings, for example refreshed credentials, to

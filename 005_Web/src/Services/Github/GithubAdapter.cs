@@ -110,6 +110,23 @@ namespace Web.Services.Github
         }
 
         /// <summary>
+        /// Runs grouped by branch as GitLab groups pipelines by ref: unfinished runs sort last, a blank
+        /// branch is "~default", and a workflow without runs has one empty "~default" branch.
+        /// </summary>
+        static List<BuildBranchState> GroupByBranch(IEnumerable<(string Branch, BuildState Build)> builds)
+        {
+            var branches = builds.GroupBy(b => b.Branch)
+                .Select(grp => new BuildBranchState(string.IsNullOrWhiteSpace(grp.Key) ? "~default" : grp.Key, grp.Select(b => b.Build).OrderBy(b => b.FinishTime ?? DateTime.MaxValue)))
+                .ToList();
+            if (branches.Count == 0)
+            {
+                branches.Add(new BuildBranchState("~default", new BuildState[0]));
+            }
+
+            return branches;
+        }
+
+        /// <summary>
         /// A run that is not completed has no finish time; its result, once completed, gives the status.
         /// </summary>
         static BuildState ConvertRun(WorkflowRun run) => new BuildState(run.Id.ToString(), Convert(run), run.CreatedAt.UtcDateTime, run.RunStartedAt.UtcDateTime,

@@ -338,26 +338,47 @@ namespace Web.Services.Gitlab
 
                     var pipelines = project.Pipelines?.Nodes ?? Enumerable.Empty<GitlabPipeline>();
 
+                    var branches = new List<BuildBranchState>();
                     // Pipelines are grouped by ref, so each branch gets its own history; at most
                     // 30 pipelines per project are fetched, so a branch with older runs may have
                     // fewer entries or be absent.
-                    var branches = GroupByBranch(pipelines.Select(buildState =>
+                    foreach (var grp in pipelines.GroupBy(p => p.Ref))
                     {
-                        string buildId = buildState.Id.Split("/", StringSplitOptions.None).Last();
-                        string buildUrl = project.WebUrl + "/-/pipelines/" + buildId;
+                        var states = new List<BuildState>();
+                        foreach (var buildState in grp)
+                        {
+                            string buildId = buildState.Id.Split("/", StringSplitOptions.None).Last();
+                            string buildUrl = project.WebUrl + "/-/pipelines/" + buildId;
 
-                        var build = new BuildState(
-                            id: buildId,
-                            status: Convert(buildState.StatusTyped),
-                            startTime: buildState.StartedAt,
-                            finishTime: buildState.FinishedAt,
-                            triggeredByUser: ConvertUser(buildState.User),
-                            isPrivateBuild: false,
-                            webUrl: buildUrl
-                        );
+                            var build = new BuildState(
+                                id: buildId,
+                                status: Convert(buildState.StatusTyped),
+                                startTime: buildState.StartedAt,
+                                finishTime: buildState.FinishedAt,
+                                triggeredByUser: ConvertUser(buildState.User),
+                                isPrivateBuild: false,
+                                webUrl: buildUrl
+                            );
 
-                        return (buildState.Ref, build);
-                    }));
+                            states.Add(build);
+                        }
+
+                        // Unfinished pipelines have no finish time and sort as DateTime.MaxValue,
+                        // so they come last; the last entry of a branch is therefore a running
+                        // pipeline if one exists, otherwise the one that finished latest.
+                        var builds = states.OrderBy(b => b.FinishTime ?? DateTime.MaxValue);
+                        // A null or blank ref is reported under the name "~default".
+                        var branch = new BuildBranchState(id: string.IsNullOrWhiteSpace(grp.Key) ? "~default" : grp.Key, builds);
+                        branches.Add(branch);
+                    }
+
+                    // Every requested project reports at least one branch, even without pipelines,
+                    // so an empty "~default" branch is added.
+                    if (branches.Count == 0)
+                    {
+                        // Api fix, so I don't have to change state check logic
+                        branches.Add(new BuildBranchState("~default", new BuildState[0]));
+                    }
 
                     var buildDefinition = new BuildDefinitionState(id: GetShortId(project.Id), branches);
                     buildDefinitions.Add(buildDefinition);
