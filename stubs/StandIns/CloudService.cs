@@ -161,7 +161,8 @@ public static partial class CloudService
             : new SubscriptionInfo { FeatureLevel = FeatureLevel.Community, StatusDescription = "Community edition: no active subscription" };
 
     /// <summary>
-    /// A user is in one team at most; an invitation is a member without a user yet.
+    /// A user is in one team at most; an invitation is a member without a user yet. Each change of
+    /// a team's members goes to the team's hub group as a team event carrying the team.
     /// </summary>
     private static void MapTeams(IEndpointRouteBuilder api)
     {
@@ -175,7 +176,7 @@ public static partial class CloudService
             }
 
             var user = c.User;
-            Leave(user);
+            Leave(c);
             var team = new TeamRecord { Name = request.Name.Trim(), Domain = request.AutoApprovedDomain?.Trim() };
             team.Members.Add(new TeamMember { User = user, Email = user.Email, Role = TeamRole.Administrator });
             Teams.Add(team);
@@ -197,10 +198,11 @@ public static partial class CloudService
 
             if (TeamOf(user) != team)
             {
-                Leave(user);
+                Leave(c);
                 team.Members.RemoveAll(m => SameText(m.Email, user.Email));
                 team.Members.Add(new TeamMember { User = user, Email = user.Email, Role = TeamRole.User });
                 team.Requests.Remove(user.Email);
+                c.Send(team, EventAction.Updated, team.ToTeam());
             }
 
             return null;
@@ -213,7 +215,7 @@ public static partial class CloudService
         api.Serve(teams + "LeaveTeam", c =>
         {
             _ = c.Team;
-            Leave(c.User);
+            Leave(c);
             return null;
         });
         api.Serve(teams + "InviteTeamMember", c =>
@@ -227,6 +229,7 @@ public static partial class CloudService
             if (!team.Members.Any(m => SameText(m.Email, email)))
             {
                 team.Members.Add(new TeamMember { Email = email, Role = TeamRole.User });
+                c.Send(team, EventAction.Updated, team.ToTeam());
             }
 
             return null;
@@ -243,7 +246,15 @@ public static partial class CloudService
     private static bool MayJoin(TeamRecord team, JalrivanUser user) =>
         team.Members.Any(m => m.User == null && SameText(m.Email, user.Email)) || (team.Domain != null && SameText(team.Domain, Domain(user.Email)));
 
-    private static void Leave(JalrivanUser user) => TeamOf(user)?.Members.RemoveAll(m => m.User?.Id == user.Id);
+    private static void Leave(Call c)
+    {
+        var team = TeamOf(c.User);
+        if (team != null)
+        {
+            team.Members.RemoveAll(m => m.User?.Id == c.User.Id);
+            c.Send(team, EventAction.Updated, team.ToTeam());
+        }
+    }
 
     private static string Domain(string email) => email?[(email.IndexOf('@') + 1)..];
 

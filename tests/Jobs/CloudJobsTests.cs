@@ -113,16 +113,19 @@ public class CloudJobsTests : IClassFixture<StandInsFixture>
         await Team(ann, bob);
         Assert.Equal([("Administrator", true), ("User", true)], Get(ann, "api/team/GetMyTeam")["members"]!.Select(m => ((string)m["role"], m["user"]!.HasValues)));
 
+        // Ann's team, read before, follows Bob's leaving and joining again without a restart.
         await PostOk(bob, "api/team/LeaveTeam");
+        RunningProgram.WaitUntil(() => Get(ann, "api/team/GetMyTeam")["members"]!.Count() == 1, Arrival, "Bob's leaving on Ann's team");
         Assert.Equal(JTokenType.Null, Get(bob, "api/team/GetMyTeam").Type);
         var suggestion = Get(bob, "api/team/DiscoverTeams").Single();
         var refused = await Post(bob, "api/team/JoinTeam", new { teamId = suggestion["id"] });
         Assert.Equal((true, HttpStatusCode.Forbidden, "TeamMembershipApprovalRequired"), ((bool)suggestion["requiresApproval"], refused.StatusCode, await ErrorCode(refused)));
         await PostOk(bob, "api/team/RequestTeamMembership", new { teamId = suggestion["id"] });
         await PostOk(ann, "api/team/InviteTeamMembers", new { emails = $"bob@{domain}, carl@{domain}" });
+        Assert.Equal(3, Get(ann, "api/team/GetMyTeam")["members"]!.Count());
         await PostOk(bob, "api/team/JoinTeam", new { teamId = suggestion["id"] });
         Assert.Equal("Builders", (string)Get(bob, "api/account/GetAccountInfo")["teamName"]);
-        Assert.Equal(3, Get(ann, "api/team/GetMyTeam")["members"]!.Count());
+        RunningProgram.WaitUntil(() => Get(ann, "api/team/GetMyTeam")["members"]!.Count(m => m["user"]!.HasValues) == 2, Arrival, "Bob's joining on Ann's team");
 
         // Unpaid, the team status counts the two members and hides them.
         await PostOk(ann, "api/team/AddTeamStatusToDashboard");
@@ -186,6 +189,14 @@ public class CloudJobsTests : IClassFixture<StandInsFixture>
     [Fact]
     public async Task PresenceReachesTheTeamTheSubscriptionSetsTheLimitsAndADiagnosticsRequestIsAnswered()
     {
+        // Started before its service, a program registers on the next tick once the service is up.
+        var port = RunningProgram.FreePort();
+        using (var early = RunningProgram.Jalrivan($"http://127.0.0.1:{port}/"))
+        using (RunningProgram.StandIns(port))
+        {
+            RunningProgram.WaitUntil(() => (int)Get(early, "Dashboard/GetDashboard").SelectToken("featureLimits.entityLimits[?(@.id == 'BuildDefinition')].limit") == 5, TimeSpan.FromSeconds(15), "the registration");
+        }
+
         using RunningProgram ann = Start(), bob = Start();
         var (_, bobId) = await Team(ann, bob);
 

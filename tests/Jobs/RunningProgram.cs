@@ -12,9 +12,9 @@ internal sealed class RunningProgram : IDisposable
 {
     private readonly Process process;
 
-    private RunningProgram(string project, string dll, Func<int, string> arguments, string home, string readyPath, IDictionary<string, string> environment = null)
+    private RunningProgram(string project, string dll, Func<int, string> arguments, string home, string readyPath, IDictionary<string, string> environment = null, int port = 0)
     {
-        Port = FreePort();
+        Port = port == 0 ? FreePort() : port;
         Home = home ?? Directory.CreateTempSubdirectory("jalrivan-home").FullName;
         var folder = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "..", project));
         var start = new ProcessStartInfo("dotnet")
@@ -59,10 +59,11 @@ internal sealed class RunningProgram : IDisposable
         new("005_Web", "Web.dll", port => $"--port {port} --in-test-mode --service-base-url {serviceUrl} {extra}", home, "api/app/GetAppStatus", environment);
 
     /// <summary>
-    /// The stand-ins of the outside servers (stubs/StandIns), the cloud service among them.
+    /// The stand-ins of the outside servers (stubs/StandIns), the cloud service among them, on port
+    /// where one is given.
     /// </summary>
-    public static RunningProgram StandIns() =>
-        new(Path.Combine("stubs", "StandIns"), "StandIns.dll", port => $"--urls http://127.0.0.1:{port}", null, "");
+    public static RunningProgram StandIns(int port = 0) =>
+        new(Path.Combine("stubs", "StandIns"), "StandIns.dll", p => $"--urls http://127.0.0.1:{p}", null, "", port: port);
 
     /// <summary>
     /// Waits for a printed line that matches pattern and returns the first group of the last such line.

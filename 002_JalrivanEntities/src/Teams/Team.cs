@@ -1,8 +1,12 @@
 using System;
+using Jalrivan.Entities.Events.V1;
 
 namespace Jalrivan.Entities.Teams;
 
-public class Team
+/// <summary>
+/// Also the content of the team event the hub sends when the team's members change.
+/// </summary>
+public class Team : IEventContent
 {
     public Guid Id { get; set; }
     public string Name { get; set; }

@@ -76,6 +76,7 @@ namespace Web.Services
             // callback and LogStats use them.
             this.OnUpdateClientRegistrationTimer(null);
             this.serviceProvider.GetService<ClientHubConnection>().Start();
+            this.serviceProvider.GetService<IJalrivanTeamManager>().Start();
             this.serviceProvider.GetService<IClientDiagnosticService>().Start();
             this.serviceProvider.GetService<ISubscriptionManager>().Start();
             this.serviceProvider.GetService<IStreamedRepositoryLoader>().Start();
@@ -125,6 +126,7 @@ namespace Web.Services
             this.serviceProvider.GetService<IStreamedRepositoryLoader>().Stop();
             this.serviceProvider.GetService<ISubscriptionManager>().Stop();
             this.serviceProvider.GetService<IClientDiagnosticService>().Stop();
+            this.serviceProvider.GetService<IJalrivanTeamManager>().Stop();
             this.serviceProvider.GetService<ClientHubConnection>().Stop();
             // The configuration manager stops last because it was started first and the other
             // services read settings from it.
@@ -198,8 +200,8 @@ namespace Web.Services
                 // On the first call from Start, accountManager is already assigned but
                 // subscriptionManager is still null, so registration happens without stats. Moving
                 // this call above line 72 would throw here; the catch below would only log the
-                // error.
-                this.accountManager.UpdateClientRegistration();
+                // error. Waited for, so a failure reaches the catch and the next tick retries.
+                this.accountManager.UpdateClientRegistration().ConfigureAwait(false).GetAwaiter().GetResult();
 
                 if (this.subscriptionManager != null)
                 {

@@ -1,11 +1,15 @@
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
+using Jalrivan.Common;
 using Jalrivan.Entities.Teams;
 
 namespace Web.Services
 {
-    public interface IJalrivanTeamManager
+    /// <summary>
+    /// Started after the hub, whose team events drop the team it keeps.
+    /// </summary>
+    public interface IJalrivanTeamManager : IService
     {
         Task<List<TeamSuggestion>> DiscoverTeams();
         /// <summary>

@@ -2,7 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using Jalrivan.Entities;
+using Jalrivan.Entities.Events.V1;
 using Jalrivan.Entities.Teams;
+using Jalrivan.Service.Clients.Events;
 using Web.Common;
 
 namespace Web.Services
@@ -16,17 +18,44 @@ namespace Web.Services
         private const string Route = "/api/v1.0/teams/";
         private readonly IJalrivanServiceClient serviceClient;
         private readonly IConfigurationManager configurationManager;
+        private readonly IClientHubConnection hubConnection;
+        private IDisposable hubSubscription;
 
         /// <summary>
-        /// The last team read, kept until a forced refresh, a change of TeamId or an invitation.
+        /// The last team read, kept until a forced refresh, a change of TeamId, an invitation, a
+        /// change of the team's members on the service (a team event from the hub) or a reconnect.
         /// </summary>
         private volatile Team myTeam;
 
-        public JalrivanTeamManager(IJalrivanServiceClient serviceClient, IConfigurationManager configurationManager)
+        public JalrivanTeamManager(IJalrivanServiceClient serviceClient, IConfigurationManager configurationManager, IClientHubConnection hubConnection = null)
         {
             this.serviceClient = serviceClient;
             this.configurationManager = configurationManager;
+            this.hubConnection = hubConnection;
             configurationManager.SettingsChanged += this.ConfigurationManagerOnSettingsChanged;
+        }
+
+        public void Start()
+        {
+            this.hubSubscription = this.hubConnection.SubscribeAndWatchEvent<Event>(
+                hub => hub.SendAsync("SubscribeToTeamEvents"),
+                "ReceiveTeamEvent",
+                ev =>
+                {
+                    if (ev.Content is Team)
+                    {
+                        this.myTeam = null;
+                    }
+
+                    return Task.CompletedTask;
+                }).GetAwaiter().GetResult();
+            this.hubConnection.Reconnected += this.HubOnReconnected;
+        }
+
+        public void Stop()
+        {
+            this.hubConnection.Reconnected -= this.HubOnReconnected;
+            this.hubSubscription?.Dispose();
         }
 
         public Task<List<TeamSuggestion>> DiscoverTeams()
@@ -89,6 +118,11 @@ namespace Web.Services
                 this.configurationManager.SaveSettings(settings);
             }
         }
+
+        /// <summary>
+        /// Team events may have been missed while the hub was disconnected.
+        /// </summary>
+        private void HubOnReconnected(object sender, EventArgs e) => this.myTeam = null;
 
         private void ConfigurationManagerOnSettingsChanged(object sender, ValueChangedEventArgs<ISettingsBase> e)
         {
