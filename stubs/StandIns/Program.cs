@@ -26,5 +26,6 @@ app.MapAppVeyorStandIn();
 app.MapGitlabStandIn();
 app.MapJiraStandIn();
 app.MapCompatibleServerStandIn();
+app.MapUpdatesStandIn();
 
 app.Run();

@@ -1,6 +1,5 @@
 using System.Net;
 using System.Text;
-using Jalrivan.Tests.Adapters;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -62,13 +61,16 @@ public class AppJobsTests
     [Fact]
     public async Task SettingsAreKeptAcrossARestartAndABadProxyIsRefused()
     {
-        await using var updates = await LocalServer.Start(context => Microsoft.AspNetCore.Http.HttpResponseWritingExtensions.WriteAsync(context.Response, "{\"message\":\"Version 2 is out\"}"));
-        var hosts = new Dictionary<string, string> { ["Hosts__UpdatesUrl"] = updates.Url + "notification" };
+        // The updates server's stand-in names its seeded newer version, and none once the latest is the program's.
+        using var standIns = RunningProgram.StandIns();
+        var hosts = new Dictionary<string, string> { ["Hosts__UpdatesUrl"] = $"http://127.0.0.1:{standIns.Port}/api/updates/notification" };
         var program = RunningProgram.Jalrivan(NoService, environment: hosts);
 
-        Assert.Equal("ok", (string)JObject.Parse(await program.Client.GetStringAsync("api/app/GetAppStatus"))["status"]);
-        Assert.Contains("Version 2 is out", await program.Client.GetStringAsync("api/app/GetAppUpdateNotification"));
-        Assert.Matches("GET /notification\\?platform=linux&channel=stable&version=", Assert.Single(updates.Requests));
+        var status = JObject.Parse(await program.Client.GetStringAsync("api/app/GetAppStatus"));
+        Assert.Equal("ok", (string)status["status"]);
+        Assert.Equal("1.1.0", (string)JObject.Parse(await program.Client.GetStringAsync("api/app/GetAppUpdateNotification"))["version"]);
+        (await standIns.Client.PostAsync("standin/updates?channel=stable", Json(new { version = status["appVersion"], notes = "This one" }))).EnsureSuccessStatusCode();
+        Assert.Equal("null", await program.Client.GetStringAsync("api/app/GetAppUpdateNotification"));
 
         var settings = JObject.Parse(await program.Client.GetStringAsync("api/settings/GetAppSettings"));
         settings["proxyUrl"] = "ftp://proxy.local/";
