@@ -112,9 +112,16 @@ public class CloudJobsTests : IClassFixture<StandInsFixture>
         await Team(ann, bob);
         Assert.Equal([("Administrator", true), ("User", true)], Get(ann, "api/team/GetMyTeam")["members"]!.Select(m => ((string)m["role"], m["user"]!.HasValues)));
 
-        // Ann's team, read before, follows Bob's leaving and joining again without a restart.
+        // Unpaid, the team status counts the members and hides them; it and Ann's team, read before,
+        // follow Bob's leaving and joining again without a restart.
+        void WaitForMembers(int users, int inTeam, string what) => RunningProgram.WaitUntil(() =>
+            Get(ann, "api/team/GetMyTeam")["members"]!.Count() == inTeam &&
+            Get(ann, "Dashboard/GetDashboard").SelectToken("featureLimits.entityLimits[?(@.id == 'TeamMember')]") is { } limit &&
+            ((int)limit["current"], (int)limit["hidden"]) == (users, users), Arrival, what);
+        await PostOk(ann, "api/team/AddTeamStatusToDashboard");
+        WaitForMembers(2, 2, "the team status module");
         await PostOk(bob, "api/team/LeaveTeam");
-        RunningProgram.WaitUntil(() => Get(ann, "api/team/GetMyTeam")["members"]!.Count() == 1, Arrival, "Bob's leaving on Ann's team");
+        WaitForMembers(1, 1, "Bob's leaving on Ann's team");
         Assert.Equal(JTokenType.Null, Get(bob, "api/team/GetMyTeam").Type);
         var suggestion = Get(bob, "api/team/DiscoverTeams").Single();
         var refused = await Post(bob, "api/team/JoinTeam", new { teamId = suggestion["id"] });
@@ -124,12 +131,8 @@ public class CloudJobsTests : IClassFixture<StandInsFixture>
         Assert.Equal(3, Get(ann, "api/team/GetMyTeam")["members"]!.Count());
         await PostOk(bob, "api/team/JoinTeam", new { teamId = suggestion["id"] });
         Assert.Equal("Builders", (string)Get(bob, "api/account/GetAccountInfo")["teamName"]);
-        RunningProgram.WaitUntil(() => Get(ann, "api/team/GetMyTeam")["members"]!.Count(m => m["user"]!.HasValues) == 2, Arrival, "Bob's joining on Ann's team");
+        WaitForMembers(2, 3, "Bob's joining on Ann's team");
 
-        // Unpaid, the team status counts the two members and hides them.
-        await PostOk(ann, "api/team/AddTeamStatusToDashboard");
-        RunningProgram.WaitUntil(() => Get(ann, "Dashboard/GetDashboard").SelectToken("featureLimits.entityLimits[?(@.id == 'TeamMember')]") is { } limit &&
-                                       ((int)limit["current"], (int)limit["hidden"]) == (2, 2), Arrival, "the team status module");
         Assert.Contains(Get(ann, "Dashboard/GetDashboard")["servers"]!, s => (string)s["name"] == "My Team");
         await PostOk(ann, "api/team/HideTeamStatusOnDashboard");
         Assert.DoesNotContain(Get(ann, "Dashboard/GetDashboard")["servers"]!, s => (string)s["name"] == "My Team");

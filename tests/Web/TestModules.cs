@@ -37,7 +37,7 @@ internal sealed class TestModules
         var pollers = new SelfUpdatingServerAdapterFactory(Configuration, adapters ?? new DemoAdapters(),
             new SpaceNotificationManager(hub), new SystemClock());
         Modules = new ServerCollectionManager(Configuration, pollers, new DashboardContextManager(Configuration),
-            collaboration, new SharedStateManager(Configuration, httpClients));
+            collaboration, new SharedStateManager(Configuration, httpClients), null);
         Modules.Start();
     }
 

@@ -11,6 +11,11 @@ namespace Web.Services
     /// </summary>
     public interface IJalrivanTeamManager : IService
     {
+        /// <summary>
+        /// The team's members changed on the service; GetMyTeam reads them again.
+        /// </summary>
+        event EventHandler TeamChanged;
+
         Task<List<TeamSuggestion>> DiscoverTeams();
         /// <summary>
         /// autoApprovedDomain is passed along with the team name when the team is created.

@@ -27,13 +27,15 @@ namespace Web.Services
         /// </summary>
         private volatile Team myTeam;
 
-        public JalrivanTeamManager(IJalrivanServiceClient serviceClient, IConfigurationManager configurationManager, IClientHubConnection hubConnection = null)
+        public JalrivanTeamManager(IJalrivanServiceClient serviceClient, IConfigurationManager configurationManager, IClientHubConnection hubConnection)
         {
             this.serviceClient = serviceClient;
             this.configurationManager = configurationManager;
             this.hubConnection = hubConnection;
             configurationManager.SettingsChanged += this.ConfigurationManagerOnSettingsChanged;
         }
+
+        public event EventHandler TeamChanged;
 
         public void Start()
         {
@@ -45,6 +47,7 @@ namespace Web.Services
                     if (ev.Content is Team)
                     {
                         this.myTeam = null;
+                        this.TeamChanged?.Invoke(this, EventArgs.Empty);
                     }
 
                     return Task.CompletedTask;

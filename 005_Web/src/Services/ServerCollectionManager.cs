@@ -22,12 +22,14 @@ namespace Web.Services
     public class ServerCollectionManager : IServerCollectionManager
     {
         private const string SettingsKey = "Modules";
+        private static readonly NLog.Logger Log = NLog.LogManager.GetCurrentClassLogger();
 
         private readonly IConfigurationManager configurationManager;
         private readonly ISelfUpdatingServerAdapterFactory adapterFactory;
         private readonly IDashboardContextManager dashboardContextManager;
         private readonly ICollaborationManager collaborationManager;
         private readonly ISharedStateManager sharedStateManager;
+        private readonly IJalrivanTeamManager teamManager;
         private readonly object syncRoot = new object();
         private List<ServerManager> servers = new List<ServerManager>();
         private long stateRevision;
@@ -36,13 +38,15 @@ namespace Web.Services
             ISelfUpdatingServerAdapterFactory adapterFactory,
             IDashboardContextManager dashboardContextManager,
             ICollaborationManager collaborationManager,
-            ISharedStateManager sharedStateManager)
+            ISharedStateManager sharedStateManager,
+            IJalrivanTeamManager teamManager)
         {
             this.configurationManager = configurationManager;
             this.adapterFactory = adapterFactory;
             this.dashboardContextManager = dashboardContextManager;
             this.collaborationManager = collaborationManager;
             this.sharedStateManager = sharedStateManager;
+            this.teamManager = teamManager;
         }
 
         public long StateRevision => Interlocked.Read(ref stateRevision);
@@ -58,11 +62,22 @@ namespace Web.Services
                 servers = settings.ModuleList.Select(m => CreateServer(m.TypeName, m.InstanceId)).ToList();
             }
 
+            if (teamManager != null)
+            {
+                teamManager.TeamChanged += OnTeamChanged;
+            }
+
             OnServerListChanged();
         }
 
         public void Stop()
         {
+            if (teamManager != null)
+            {
+                teamManager.TeamChanged -= OnTeamChanged;
+            }
+
+
             foreach (var server in GetServers())
             {
                 server.Stop();
@@ -193,6 +208,34 @@ namespace Web.Services
         {
             Interlocked.Increment(ref stateRevision);
             ServerListChanged?.Invoke(this, EventArgs.Empty);
+        }
+
+        /// <summary>
+        /// The team status module reads the team's members again; a member new to it is tracked, as
+        /// TeamController.AddTeamStatusToDashboard tracks every member, and one who left drops out.
+        /// </summary>
+        private async void OnTeamChanged(object sender, EventArgs e)
+        {
+            var teamStatus = GetServers().FirstOrDefault(s => s.ServerType == "jalrivan");
+            if (teamStatus == null)
+            {
+                return;
+            }
+
+            try
+            {
+                var settings = await teamStatus.GetMonitoringSettings(true);
+                foreach (var member in settings.Spaces.Where(s => s.TeamMembers != null).SelectMany(s => s.TeamMembers).Where(m => m.IsTracked == null))
+                {
+                    member.IsTracked = true;
+                }
+
+                await teamStatus.SetMonitoringSettings(settings);
+            }
+            catch (Exception ex)
+            {
+                Log.Warn(ex, "Cannot update the team status module");
+            }
         }
     }
 }
