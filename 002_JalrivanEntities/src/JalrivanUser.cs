@@ -15,7 +15,7 @@ namespace Jalrivan.Entities
     }
 
     /// <summary>
-    /// A user as a monitored server names it.
+    /// A user as a monitored server names it; two are equal when their Id and DisplayName are.
     /// </summary>
     public class User
     {
@@ -27,5 +27,13 @@ namespace Jalrivan.Entities
 
         public string Id { get; }
         public string DisplayName { get; }
+
+        public override bool Equals(object obj) => obj is User other && other.Id == Id && other.DisplayName == DisplayName;
+
+        public override int GetHashCode() => (Id, DisplayName).GetHashCode();
+
+        public static bool operator ==(User left, User right) => Equals(left, right);
+
+        public static bool operator !=(User left, User right) => !Equals(left, right);
     }
 }

@@ -1,5 +1,7 @@
 using System.Net.Http.Json;
+using System.Text.RegularExpressions;
 using System.Web;
+using Jalrivan.Entities.Uri.V1;
 using Jalrivan.Tests.StandIns;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -73,6 +75,37 @@ public class CiServerJobsTests : IClassFixture<StandInsFixture>
         var entities = await MonitorFailAcknowledgeQueueHide(program, module, "web/main", "standin/jenkins/builds", new { job = "web", build = new { result = "FAILURE", branch = "main", by = "bo" } });
         Assert.Equal(["app/feature%2Flogin", "app/main", "tools%2Fcli/main", "web/main"], entities.Select(Branch).Order());
         Assert.Equal("2.440.3", (string)(await Info(program, module))["serverVersion"]);
+
+        // At "only my builds", Ann's failing build notifies and Bo's does not.
+        var settings = JObject.Parse(await program.Client.GetStringAsync("api/settings/GetAppSettings"));
+        settings["notificationSettings"]!["buildNotificationLevel"] = "MyBuilds";
+        (await program.Client.PostAsync("api/settings/SetAppSettings", AppJobsTests.Json(settings))).EnsureSuccessStatusCode();
+        var builds = new List<string>();
+        foreach (var by in new[] { "bo", "ann" })
+        {
+            var added = await standIns.Client.PostAsJsonAsync("standin/jenkins/builds", new { job = "tools/cli", build = new { result = "FAILURE", branch = "main", by } });
+            builds.Add($"/cli/{JObject.Parse(await added.Content.ReadAsStringAsync())["number"]}/");
+        }
+
+        var notifications = WaitForNotification(program, n => ((string)n["webUrl"]).EndsWith(builds[1]), "Ann's failing build");
+        Assert.DoesNotContain(notifications, n => ((string)n["webUrl"]).EndsWith(builds[0]));
+
+        // Signed in, Ann investigates the multibranch job: its branches show it, once notified, until she stops.
+        var email = $"ann@{Guid.NewGuid():N}.example";
+        (await program.Client.PostAsync("api/account/StartSignIn", AppJobsTests.Json(new { email }))).EnsureSuccessStatusCode();
+        var code = standIns.WaitForOutput($"Verification code for {Regex.Escape(email)}: (\\d+)");
+        (await program.Client.PostAsync("api/account/CompleteSignIn", AppJobsTests.Json(new { verificationCode = code }))).EnsureSuccessStatusCode();
+        var app = entities.Where(e => Branch(e).StartsWith("app/")).Select(e => (string)e["uri"]).ToArray();
+        var query = "buildDefinitionUri=" + Uri.EscapeDataString(EntityUri.Create(app[0]).GetAncestorOfType<BuildDefinitionUri>().ToString());
+        (await program.Client.PostAsync($"servers/{module}/StartInvestigation?{query}", null)).EnsureSuccessStatusCode();
+        Until(program, () => Entities(program, module).Count(e => app.Contains((string)e["uri"]) && (bool)e["canStopInvestigation"] &&
+                                                                  (string)e["activities"]!.Single()["user"]!["displayName"] == email) == 2, "the investigation");
+        Assert.Single(WaitForNotification(program, n => (string)n["icon"] == "blueSquarePerson", "the investigation's notification"), n => (string)n["icon"] == "blueSquarePerson");
+        var token = (string)JObject.Parse(await program.Client.GetStringAsync("Home/GetStatusChanged?waitTime=0"))["newStatusToken"];
+        var pending = program.Client.GetStringAsync($"Home/GetStatusChanged?statusToken={token}");
+        (await program.Client.PostAsync($"servers/{module}/StopMyInvestigations?{query}", null)).EnsureSuccessStatusCode();
+        Assert.True((bool)JObject.Parse(await pending)["changed"]);
+        Assert.DoesNotContain(Entities(program, module), e => (bool)e["canStopInvestigation"]);
     }
 
     [Fact]
@@ -88,6 +121,13 @@ public class CiServerJobsTests : IClassFixture<StandInsFixture>
         Assert.Equal(["Web_Api_Test/main", "Web_Build/feature%2Flogin", "Web_Build/main"], entities.Select(Branch).Order());
         var info = await Info(program, module);
         Assert.Equal(("Password", "2024.3"), ((string)info["authenticationType"], (string)info["serverVersion"]));
+
+        // An acknowledgement is kept across a restart with the same HOME.
+        var test = (string)entities.Single(e => Branch(e) == "Web_Api_Test/main")["uri"];
+        (await program.Client.PostAsync($"servers/{module}/AcknowledgeEntities", AppJobsTests.Json(new { entityUris = new[] { test } }))).EnsureSuccessStatusCode();
+        program.Dispose();
+        using var restarted = RunningProgram.Jalrivan(Url(""), program.Home);
+        Until(restarted, () => Entities(restarted, module).Any(e => (string)e["uri"] == test && (bool)e["isAcknowledged"]), "the acknowledgement after the restart");
     }
 
     [Fact]
@@ -177,6 +217,16 @@ public class CiServerJobsTests : IClassFixture<StandInsFixture>
         (await program.Client.PostAsync($"servers/{module}/HideEntity", AppJobsTests.Json(new { entityUri = uri }))).EnsureSuccessStatusCode();
         Assert.Null(Entity());
         return entities;
+    }
+
+    /// <summary>
+    /// Waits for a notification that matches and returns all that the program keeps.
+    /// </summary>
+    private static JToken[] WaitForNotification(RunningProgram program, Func<JToken, bool> match, string what)
+    {
+        JToken[] notifications = null;
+        Until(program, () => (notifications = JObject.Parse(program.Client.GetStringAsync("Notifications/GetNotifications?sinceRevision=0").Result)["notifications"]!.ToArray()).Any(match), what);
+        return notifications;
     }
 
     private static JToken[] Entities(RunningProgram program, Guid module)

@@ -21,7 +21,7 @@ namespace Web.Services
     /// Keeps the user's dashboards (DashboardCollectionSettings lists them, each DashboardSettings
     /// is stored under its own id) and builds their view models from the module states within the
     /// subscription's edition limits. It is also the tray's IDashboardManager. StateRevision grows
-    /// on every module, focus, subscription or dashboard change.
+    /// on every module, focus, shared space, subscription or dashboard change.
     /// </summary>
     public class DashboardService : ServiceBase, IDashboardService, IDashboardManager
     {
@@ -291,6 +291,7 @@ namespace Web.Services
             this.serverCollectionManager.ServerStateChanged += OnStateChanged;
             this.serverCollectionManager.ServerListChanged += OnStateChanged;
             this.sharedStateManager.UserStatesChanged += OnStateChanged;
+            this.sharedStateManager.SpaceChanged += OnStateChanged;
             this.subscriptionManager.SubscriptionInfoChanged += OnStateChanged;
             this.sharedDashboards.Changed += OnStateChanged;
         }
@@ -300,6 +301,7 @@ namespace Web.Services
             this.serverCollectionManager.ServerStateChanged -= OnStateChanged;
             this.serverCollectionManager.ServerListChanged -= OnStateChanged;
             this.sharedStateManager.UserStatesChanged -= OnStateChanged;
+            this.sharedStateManager.SpaceChanged -= OnStateChanged;
             this.subscriptionManager.SubscriptionInfoChanged -= OnStateChanged;
             this.sharedDashboards.Changed -= OnStateChanged;
         }

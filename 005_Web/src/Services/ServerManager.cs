@@ -4,6 +4,7 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Jalrivan.Entities;
+using Jalrivan.Entities.ActionCenter.V1;
 using Jalrivan.Entities.Connector.V1;
 using Jalrivan.Entities.Messages;
 using Jalrivan.Entities.Monitoring.V2;
@@ -31,7 +32,7 @@ namespace Web.Services
         private readonly ICollaborationManager collaborationManager;
         private readonly ISharedStateManager sharedStateManager;
         private readonly ISelfUpdatingServerAdapter adapter;
-        private readonly EntityStatesDictionary entityStates = new EntityStatesDictionary();
+        private readonly EntityStatesDictionary entityStates;
         private ServerViewModel lastViewModel;
 
         public ServerManager(string serverType, Guid instanceId,
@@ -47,6 +48,7 @@ namespace Web.Services
             this.dashboardContextManager = dashboardContextManager;
             this.collaborationManager = collaborationManager;
             this.sharedStateManager = sharedStateManager;
+            entityStates = configurationManager.GetOrCreateSettings<EntityStatesDictionary>(EntityStatesKey);
 
             adapter = adapterFactory.CreateAdapter(serverType, instanceId.ToString("N"));
             adapter.ServerStateChanged += (sender, args) => OnStateChanged();
@@ -87,6 +89,11 @@ namespace Web.Services
         {
             return $"Server-{typeName}-{instanceId:N}";
         }
+
+        /// <summary>
+        /// The acknowledgements are kept beside the module's settings, so they outlive a restart.
+        /// </summary>
+        private string EntityStatesKey => GetSettingsKey(ServerType, InstanceId) + "-EntityStates";
 
         public void Start() => adapter.Start();
 
@@ -205,6 +212,8 @@ namespace Web.Services
                         },
                     };
                 }
+
+                configurationManager.SaveSettings(EntityStatesKey, entityStates);
             }
 
             OnStateChanged();
@@ -218,6 +227,8 @@ namespace Web.Services
                 {
                     entityStates.Remove(uri);
                 }
+
+                configurationManager.SaveSettings(EntityStatesKey, entityStates);
             }
 
             OnStateChanged();
@@ -264,7 +275,8 @@ namespace Web.Services
                 }
 
                 var stateViewModel = new ServerStateViewModel(state, metadata, settings.Monitoring,
-                    await collaborationManager.GetTeamState(), localStates, uiSettings.SortOptions,
+                    AddInvestigations(await collaborationManager.GetTeamState(), state, new ServerTypeUri(metadata.ServerType).AddServer(metadata.Id)),
+                    localStates, uiSettings.SortOptions,
                     uiSettings.HideMyWorkItemChanges,
                     configurationManager.GetOrCreateSettings<BranchTrackingSettings>(BranchTrackingSettings.Key),
                     dashboardContextManager.GetDashboardContext());
@@ -391,6 +403,40 @@ namespace Web.Services
 
         public Task SetInvestigationComment(EntityUri uri, Guid investigationId, string comment) =>
             sharedStateManager.SetInvestigationComment(uri.GetAncestorOfType<SpaceUri>(), investigationId, comment);
+
+        /// <summary>
+        /// The team state with each active investigation of the shared state laid over it as an
+        /// Investigate activity on every branch of the investigated build definition.
+        /// </summary>
+        private TeamState AddInvestigations(TeamState teamState, ServerState state, ServerUri serverUri)
+        {
+            var extensions = teamState.EntityExtensions;
+            foreach (var space in state.Spaces)
+            {
+                var spaceUri = serverUri.AddSpace(space.Id);
+                foreach (var investigation in sharedStateManager.GetSpaceState(spaceUri)?.Investigations.Where(i => i.IsActive && i.InvestigatedBy != null) ?? [])
+                {
+                    var activity = new Activity
+                    {
+                        Id = investigation.Id,
+                        TargetUri = investigation.EntityUri,
+                        Type = ActivityType.Investigate,
+                        User = new JalrivanUser { Id = Guid.Parse(investigation.InvestigatedBy.Id), DisplayName = investigation.InvestigatedBy.DisplayName },
+                        Started = investigation.Created,
+                        ExpiresAt = investigation.ExpiresAt,
+                        InProgress = true,
+                    };
+                    var definition = space.BuildDefinitions?.FirstOrDefault(d => spaceUri.AddBuildDefinitionSection().AddBuildDefinition(d.Id).Equals(investigation.EntityUri));
+                    foreach (var branchUri in definition?.Branches.Select(b => ((BuildDefinitionUri)investigation.EntityUri).AddBranch(b.Id)) ?? [])
+                    {
+                        var extension = extensions.GetValueOrDefault(branchUri, EntityExtensions.Empty);
+                        extensions = extensions.SetItem(branchUri, extension with { Activities = extension.Activities.Add(activity) });
+                    }
+                }
+            }
+
+            return teamState with { EntityExtensions = extensions };
+        }
 
         /// <summary>
         /// The team's activities and the investigations of the shared state follow the spaces

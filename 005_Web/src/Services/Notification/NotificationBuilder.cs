@@ -14,7 +14,8 @@ namespace Web.Services.Notification
     /// <summary>
     /// Compares the entities on the dashboards' panels before and after a change. Only entities on
     /// both sides give notifications: a build that started or ended, an activity that started, a
-    /// release whose last release changed status and a work item query whose severity changed.
+    /// release whose last release changed status and a work item query whose severity changed. An
+    /// investigation of a build shows as its activity and gives a BuildInvestigationNotification.
     /// </summary>
     public class NotificationBuilder : INotificationBuilder
     {
@@ -57,6 +58,7 @@ namespace Web.Services.Notification
         {
             var oldEntities = GetEntities(oldModels);
             var notifications = new List<Notification>();
+            var startedActivities = new HashSet<System.Guid>();
             foreach (var entity in GetEntities(newModels).Values)
             {
                 if (!oldEntities.TryGetValue(entity.Uri, out var old))
@@ -65,12 +67,16 @@ namespace Web.Services.Notification
                 }
 
                 var oldActivities = old.Activities.Where(a => a.InProgress).Select(a => a.Id).ToHashSet();
-                foreach (var activity in entity.Activities.Where(a => a.InProgress && !oldActivities.Contains(a.Id)))
+                // An investigation shows on each branch of its definition, and is told about once.
+                foreach (var activity in entity.Activities.Where(a => a.InProgress && !oldActivities.Contains(a.Id) && startedActivities.Add(a.Id)))
                 {
                     if (ActivityNotifications.TryGetValue(activity.Type, out var n))
                     {
                         var message = $"{activity.User?.DisplayName} is {MonitorableEntityViewModelBase.GetActivityInProgressText(activity.Type)}";
-                        notifications.Add(new ActivityNotification(message, n.Type, n.Icon, entity, activity));
+                        notifications.Add(entity is BuildDefinitionViewModel investigated && activity.Type == ActivityType.Investigate
+                            ? new BuildInvestigationNotification(message, n.Type, n.Icon, investigated, new Investigation { Id = activity.Id, EntityUri = activity.TargetUri,
+                                InvestigatedBy = new User(activity.User?.Id.ToString("N"), activity.User?.DisplayName), Created = activity.Started, ExpiresAt = activity.ExpiresAt, IsActive = true })
+                            : new ActivityNotification(message, n.Type, n.Icon, entity, activity));
                     }
                 }
 
