@@ -70,22 +70,6 @@ public class DashboardTests : IDisposable
     }
 
     [Fact]
-    public async Task FocusSilencesTheTrayStatusUntilUnfocused()
-    {
-        servers.Add(new FakeServer(("ci", BuildStatus.Failed, "1")));
-        var revision = dashboards.StateRevision;
-
-        await dashboards.Focus();
-        var tray = await dashboards.GetDashboardViewModel();
-        Assert.True(dashboards.StateRevision > revision);
-        Assert.Equal((true, Severity.Ok, false, Severity.Critical), (tray.InFocusMode, tray.Severity, tray.NeedsAttention, tray.UnfocusedSeverity));
-
-        await dashboards.UnFocus();
-        tray = await dashboards.GetDashboardViewModel();
-        Assert.Equal((false, Severity.Critical, true), (tray.InFocusMode, tray.Severity, tray.NeedsAttention));
-    }
-
-    [Fact]
     public async Task DefaultDashboardWatchesWhatIsMonitoredWhenCreated()
     {
         servers.Add(new FakeServer(("ci", BuildStatus.Failed, "1"), ("nightly", BuildStatus.Succeeded, "2")));

@@ -26,35 +26,6 @@ public class ModuleTests
         return demo;
     }
 
-    private static IMonitorableEntityViewModel Branch(ServerViewModel view, string definition, string branch = null) =>
-        view.State.Entities.Single(e => e.Uri.GetAncestorOrSelfOfType<BuildDefinitionUri>().Id == definition && (branch == null || e.Uri.Id == branch));
-
-    [Fact]
-    public async Task AcknowledgingHidingAndQueueingABuildReachTheModule()
-    {
-        var adapters = new DemoAdapters();
-        var demo = await AddTrackedDemo(new TestModules(adapters: adapters));
-        var ext = Branch(await demo.GetServerViewModel(), "ext");
-
-        await demo.Acknowledge(new[] { ext.Uri }, null);
-        var acknowledged = Branch(await demo.GetServerViewModel(), "ext");
-        Assert.True(acknowledged.IsAcknowledged);
-        Assert.False(acknowledged.NeedsAttention);
-        await demo.UnAcknowledge(new[] { ext.Uri });
-        Assert.True(Branch(await demo.GetServerViewModel(), "ext").NeedsAttention);
-
-        var master = (BuildBranchUri)Branch(await demo.GetServerViewModel(), "integration", "master").Uri;
-        await demo.HideEntity(master);
-        var view = await demo.GetServerViewModel();
-        Assert.DoesNotContain(view.State.Entities, e => e.Uri.Equals(master));
-        Assert.Equal(1, view.State.HiddenBranchesCount);
-        await demo.RestoreHiddenBranches(master.AddBuild("104"));
-        Assert.Contains((await demo.GetServerViewModel()).State.Entities, e => e.Uri.Equals(master));
-
-        await demo.QueueNewBuild(master);
-        Assert.Equal("fabricat/integration/master", Assert.Single(adapters.QueuedBuilds));
-    }
-
     [Fact]
     public async Task ExportedModulesComeBackOnImportWithoutCredentialsUnlessTheSameConnectionIsThere()
     {

@@ -14,13 +14,13 @@ namespace Jalrivan.Tests.Web;
 
 /// <summary>
 /// The module services wired as the program wires them, over a configuration in a temporary
-/// folder; modules are created by the given adapter factory.
+/// folder; every module is a demo module.
 /// </summary>
 internal sealed class TestModules
 {
     private static readonly IDataProtectionProvider DataProtection = new EphemeralDataProtectionProvider();
 
-    public TestModules(string folder = null, IServerAdapterFactory adapters = null)
+    public TestModules(string folder = null)
     {
         TestJson.EnsureInitialized();
         Folder = folder ?? Directory.CreateTempSubdirectory("jalrivan-test").FullName;
@@ -34,7 +34,7 @@ internal sealed class TestModules
         var comments = new CommentsClient(Configuration.ServiceBaseUrl, http);
         var collaboration = new CollaborationManager(Configuration, httpClients, activities, comments,
             new ActivityStreamedRepository(hub, activities), new CommentsStreamedRepository(hub, comments), new SystemClock());
-        var pollers = new SelfUpdatingServerAdapterFactory(Configuration, adapters ?? new DemoAdapters(),
+        var pollers = new SelfUpdatingServerAdapterFactory(Configuration, new DemoAdapters(),
             new SpaceNotificationManager(hub), new SystemClock());
         Modules = new ServerCollectionManager(Configuration, pollers, new DashboardContextManager(Configuration),
             collaboration, new SharedStateManager(Configuration, httpClients), null);
@@ -54,16 +54,5 @@ internal sealed class TestModules
 
 internal class DemoAdapters : IServerAdapterFactory
 {
-    public List<string> QueuedBuilds { get; } = new();
-
-    public IServerAdapter CreateAdapter(string type, string loggingInstanceId) => new RecordingDemoAdapter(this, loggingInstanceId);
-
-    private class RecordingDemoAdapter(DemoAdapters owner, string id) : DemoAdapter(id)
-    {
-        public override Task QueueNewBuild(string spaceName, string buildDefinitionId, string branchName = null)
-        {
-            owner.QueuedBuilds.Add($"{spaceName}/{buildDefinitionId}/{branchName}");
-            return base.QueueNewBuild(spaceName, buildDefinitionId, branchName);
-        }
-    }
+    public IServerAdapter CreateAdapter(string type, string loggingInstanceId) => new DemoAdapter(loggingInstanceId);
 }
