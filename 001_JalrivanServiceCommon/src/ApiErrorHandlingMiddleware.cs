@@ -45,11 +45,12 @@ namespace Jalrivan.Service.Common
                 {
                     Log.Warn(ex, "API exception");
                     // Any exception that is not a ServiceException becomes a 500 with error code
-                    // "Internal", keeping the original as the inner exception.
+                    // "Internal" and a generic message (the original is logged above and kept as the
+                    // inner exception, but its text is not sent to the client).
                     ServiceException dtoException = new ServiceException(
                         System.Net.HttpStatusCode.InternalServerError,
                         "Internal",
-                        $"Internal error: {ex.Message}",
+                        "Internal error",
                         ex);
 
                     await WriteExceptionAsync(context, dtoException);

@@ -15,7 +15,7 @@ namespace Jalrivan.Common
         {
             try
             {
-                CancellationTokenSource tokenSource = new CancellationTokenSource(waitTime);
+                using CancellationTokenSource tokenSource = new CancellationTokenSource(waitTime);
                 await ev.WaitAsync(tokenSource.Token);
                 return true;
             }
@@ -33,7 +33,7 @@ namespace Jalrivan.Common
         {
             try
             {
-                CancellationTokenSource tokenSource = new CancellationTokenSource(waitTime);
+                using CancellationTokenSource tokenSource = new CancellationTokenSource(waitTime);
                 await ev.WaitAsync(tokenSource.Token);
                 return true;
             }

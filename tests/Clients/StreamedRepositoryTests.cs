@@ -1,5 +1,6 @@
 using System.Net;
 using Jalrivan.Entities.ActionCenter.V1;
+using Jalrivan.Entities.Common.V1;
 using Jalrivan.Entities.Events.V1;
 using Jalrivan.Service.Clients;
 using Jalrivan.Service.Clients.Events;
@@ -27,6 +28,39 @@ public class StreamedRepositoryTests
         }
 
         public Task Raise(long revision, EventAction action, Guid id, string message) => handler(new Event(revision, action, new Comment { Id = id, Message = message }));
+    }
+
+    private class Repository(FakeHub hub, Func<Task<IRevisioned<Comment[]>>> snapshot) : StreamedRepository<Comment, Guid>(hub)
+    {
+        protected override Task<IRevisioned<Comment[]>> GetSnapshot() => snapshot();
+
+        protected override Guid GetKey(Comment entity) => entity.Id;
+    }
+
+    [Fact]
+    public async Task AFailedReloadOrAnUnknownQueuedEventLeavesTheRepositoryLoadable()
+    {
+        Guid a = Guid.NewGuid(), b = Guid.NewGuid();
+        var hub = new FakeHub();
+        Comment[] comments = { new() { Id = a, Message = "a" } };
+        var repository = new Repository(hub, async () =>
+        {
+            await hub.Raise(6, (EventAction)9, a, "unknown");
+            await hub.Raise(7, EventAction.Updated, b, "b");
+            return new Revisioned<Comment[]>(comments, 5);
+        });
+        string Messages() => string.Join(",", repository.GetAllOrEmptyIfNotLoaded().Select(c => c.Message).Order());
+
+        await repository.Load();
+        Assert.Equal("a,b", Messages());
+
+        comments = new Comment[] { new() { Id = a, Message = "a1" }, new() { Id = a, Message = "a2" } };
+        await Assert.ThrowsAsync<ArgumentException>(() => repository.Load(forceReload: true));
+        Assert.Equal("a,b", Messages());
+
+        comments = new Comment[] { new() { Id = a, Message = "a3" } };
+        await repository.Load(forceReload: true);
+        Assert.Equal("a3,b", Messages());
     }
 
     [Fact]

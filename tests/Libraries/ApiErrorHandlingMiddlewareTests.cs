@@ -52,7 +52,9 @@ public class ApiErrorHandlingMiddlewareTests
 
         Assert.Equal(HttpStatusCode.InternalServerError, response.StatusCode);
         Assert.False(response.Headers.Contains("X-Request-Id"));
-        Assert.Equal("Internal", (string)JObject.Parse(await response.Content.ReadAsStringAsync())["error"]["code"]);
+        var error = JObject.Parse(await response.Content.ReadAsStringAsync())["error"];
+        Assert.Equal("Internal", (string)error["code"]);
+        Assert.DoesNotContain("boom", (string)error["message"]);
         await Assert.ThrowsAsync<InvalidOperationException>(() => client.GetAsync("/apis"));
     }
 }

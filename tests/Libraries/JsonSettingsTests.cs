@@ -1,6 +1,8 @@
 using Jalrivan.Common;
 using Jalrivan.Entities.ActionCenter.V1;
 using Jalrivan.Entities.Events.V1;
+using Jalrivan.Entities.Monitoring.V2;
+using Jalrivan.Entities.Uri.V1;
 using Newtonsoft.Json;
 using Xunit;
 
@@ -28,6 +30,21 @@ public class JsonSettingsTests
         var fallback = JsonConvert.DeserializeObject<Event>(unknown, JsonSerializerUtils.DefaultApiSettings);
         Assert.IsType<UnknownEventContent>(fallback.Content);
         Assert.Equal(5, fallback.Revision);
+    }
+
+    [Fact]
+    public void SpaceNotificationSettingsReadBackEqualAndHashAlike()
+    {
+        var settings = new SpaceNotificationSettings
+        {
+            SpaceUri = new ServerTypeUri("tfs").AddServer("s").AddSpace("p"),
+            TypesWithNotifications = new[] { MonitorableEntityType.BuildDefinition, MonitorableEntityType.WorkItemQuery },
+        };
+        var json = JsonConvert.SerializeObject(new Event(1, EventAction.Updated, settings), JsonSerializerUtils.DefaultApiSettings);
+        var read = JsonConvert.DeserializeObject<Event>(json, JsonSerializerUtils.DefaultApiSettings).Content;
+
+        Assert.Equal<object>(settings, read);
+        Assert.Contains(read, new HashSet<object> { settings });
     }
 
     [Fact]

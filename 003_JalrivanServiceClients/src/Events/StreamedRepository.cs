@@ -212,9 +212,12 @@ namespace Jalrivan.Service.Clients.Events
 
                 Log.Debug("Loading snapshot for {Type}", typeof(T).FullName);
                 IRevisioned<T[]> snapshot;
+                Dictionary<TKey, T> snapshotEntities;
                 try
                 {
                     snapshot = await GetSnapshot();
+                    // Duplicate keys fail here, so such a snapshot unwinds like a failed load.
+                    snapshotEntities = snapshot.Content.ToDictionary(GetKey);
                 }
                 catch (Exception ex)
                 {
@@ -229,7 +232,7 @@ namespace Jalrivan.Service.Clients.Events
                             var pendingEvent = this.pendingEvents.Dequeue();
 
                             // Because we're async and don't pause events, we can receive events that arrived prior to the snapshot
-                            hasChanged |= this.ApplyEventInLock(pendingEvent);
+                            hasChanged |= this.ApplyPendingEventInLock(pendingEvent);
                         }
 
                         // If the load fails, the old entities (if any) stay in place. Queued
@@ -258,7 +261,7 @@ namespace Jalrivan.Service.Clients.Events
                     Log.Debug("Loaded snapshot for {Type}. Has {ItemCount} items and {EventCount} pending events. Revision: {Revision}", typeof(T).FullName, snapshot.Content.Length, this.pendingEvents.Count, snapshot.Revision);
 
                     // Apply the changes
-                    entities = snapshot.Content.ToDictionary(GetKey);
+                    entities = snapshotEntities;
 
                     // A reload that returns the same or an older revision raises Changed only if
                     // queued events advance it.
@@ -277,7 +280,7 @@ namespace Jalrivan.Service.Clients.Events
                         var pendingEvent = this.pendingEvents.Dequeue();
 
                         // Because we're async and don't pause events, we can receive events that arrived prior to the snapshot
-                        hasChanged |= this.ApplyEventInLock(pendingEvent);
+                        hasChanged |= this.ApplyPendingEventInLock(pendingEvent);
                     }
 
                     args = new RevisionEventArgs(currentRevision);
@@ -337,6 +340,24 @@ namespace Jalrivan.Service.Clients.Events
             {
                 await this.UnLoad();
             });
+        }
+
+        /// <summary>
+        /// Applies a queued event as a live one is applied: an event of an unknown action is
+        /// dropped (for a live one the hub only logs the handler's exception), so the drain goes
+        /// on and the reload ends.
+        /// </summary>
+        private bool ApplyPendingEventInLock(Event ev)
+        {
+            try
+            {
+                return this.ApplyEventInLock(ev);
+            }
+            catch (ArgumentOutOfRangeException ex)
+            {
+                Log.Warn(ex, "Dropping queued event of unknown action. Revision: {Revison}, EventAction: {EventAction}, Type: {Type}", ev.Revision, ev.EventAction, typeof(T).FullName);
+                return false;
+            }
         }
 
         /// <summary>

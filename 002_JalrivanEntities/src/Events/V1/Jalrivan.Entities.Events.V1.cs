@@ -95,9 +95,17 @@ namespace Jalrivan.Entities.Events.V1
             return Equals((SpaceNotificationSettings) obj);
         }
 
+        /// <summary>
+        /// Hashes the array by its elements, as Equals compares it, so equal settings held in
+        /// separate arrays hash alike.
+        /// </summary>
         public override int GetHashCode()
         {
-            return HashCode.Combine(SpaceUri, TypesWithNotifications);
+            var hash = new HashCode();
+            hash.Add(SpaceUri);
+            foreach (var type in TypesWithNotifications ?? Array.Empty<Monitoring.V2.MonitorableEntityType>())
+                hash.Add(type);
+            return hash.ToHashCode();
         }
 
         /// <summary>
