@@ -37,4 +37,36 @@ public class CompatibleServerAdapterTests
         Assert.Equal(BuildStatus.Failed, second.Spaces.Single().BuildDefinitions.Single().Branches.Single().Builds.Single().Status);
         Assert.Equal(new[] { "", "", "\"v1\"" }, server.RequestHeaders.Select(h => h.IfNoneMatch.ToString()));
     }
+
+    [Fact]
+    public async Task ADynamicServerGetsEachChangedRequestInFullAndASpaceWithoutDefinitionsIsNoFault()
+    {
+        await using var server = await LocalServer.Start(context =>
+        {
+            if (context.Request.Headers.IfNoneMatch == "\"v1\"")
+            {
+                context.Response.StatusCode = 304;
+                return Task.CompletedTask;
+            }
+            context.Response.Headers.ETag = "\"v1\"";
+            return context.Response.WriteAsync("""
+                {"protocol":"https://cib-protocol.example/protocol/v1.0/dynamic","id":"cs1","name":"CS","spaces":[
+                 {"id":"s","name":"S","buildDefinitions":[{"id":"d","name":"D"},{"id":"e","name":"E"}]},{"id":"t","name":"T","buildDefinitions":[]}]}
+                """);
+        });
+        var (configuration, httpClients) = LocalServer.AdapterServices();
+        var adapter = new CompatibleServerAdapter(configuration, "cs-test", httpClients);
+        adapter.SetConnectionSettings(new CompatibleServerConnectionSettings { Url = server.Url + "state" });
+        ServerStateRequest Request(params string[] definitions) => new()
+        {
+            Id = "cs1",
+            Spaces = [new() { Id = "s", BuildDefinitions = definitions.Select(d => new BuildDefinitionRequest { Id = d }).ToList() }, new() { Id = "t" }]
+        };
+
+        await adapter.GetState(Request("d"), CancellationToken.None);
+        var state = await adapter.GetState(Request("d", "e"), CancellationToken.None);
+
+        Assert.Equal(new[] { "d", "e" }, state.Spaces.Single(s => s.Id == "s").BuildDefinitions.Select(d => d.Id));
+        Assert.Equal(new[] { "GET /state", "POST /state", "POST /state" }, server.Requests);
+    }
 }

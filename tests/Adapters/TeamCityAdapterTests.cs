@@ -27,4 +27,28 @@ public class TeamCityAdapterTests
         Assert.Equal(start.AddMinutes(6).LocalDateTime, build.FinishTime);
         Assert.StartsWith("GET /guestAuth/app/rest/builds?locator=count:", server.Requests.Last());
     }
+
+    [Fact]
+    public async Task AfterTheSettingsMoveToAnotherServerItsIdentityVersionAndUserAreRead()
+    {
+        static Task<LocalServer> Serve(string id, int major, string name) => LocalServer.Start(context =>
+        {
+            var path = context.Request.Path.Value;
+            return context.Response.WriteAsync(path.EndsWith("/server") ? $$"""{"versionMajor":{{major}},"versionMinor":1,"internalId":"{{id}}"}"""
+                : path.EndsWith("/projects") ? """{"project":[]}""" : path.EndsWith("/buildTypes") ? """{"buildType":[]}""" : $$"""{"username":"ann","name":"{{name}}"}""");
+        });
+        await using var old = await Serve("old", 9, "Ann Old");
+        await using var current = await Serve("new", 2024, "Ann New");
+        var (configuration, httpClients) = LocalServer.AdapterServices();
+        var adapter = new TeamCityAdapter(configuration, "teamcity-test", httpClients);
+        adapter.SetConnectionSettings(new TeamCityConnectionSettings { ServerUrl = old.Url, Credentials = new PasswordCredentials("ann", "pw") });
+        await adapter.GetMetadata(CancellationToken.None);
+
+        adapter.SetConnectionSettings(new TeamCityConnectionSettings { ServerUrl = current.Url, Credentials = new PasswordCredentials("ann", "pw") });
+        var metadata = await adapter.GetMetadata(CancellationToken.None);
+        await adapter.GetState(StateUtils.GetSingleBuildDefintionRequest("new", "project", "bt"), CancellationToken.None);
+
+        Assert.Equal(("new", "2024.1", "Ann New"), (metadata.Id, metadata.ServerVersion, metadata.CurrentUser.DisplayName));
+        Assert.Contains(",failedToStart:any", current.Requests.Last());
+    }
 }

@@ -53,4 +53,18 @@ public class TfsAdapterTests
         Assert.Equal(BuildStatus.Succeeded, branches.Single(b => b.Id == "~default").Builds.Single().Status);
         Assert.Contains("GET /tfs/DefaultCollection/Project/_apis/build/builds?api-version=2.0&definitions=5&$top=25", server.Requests);
     }
+
+    [Fact]
+    public async Task NotificationsCallsSetUpTheVersionAdapterLikeEveryOtherCall()
+    {
+        var (server, adapter) = await Start();
+        await using var _ = server;
+
+        // The version adapters leave notifications to the base adapter, which throws; what counts is that each call probed its server.
+        await Record.ExceptionAsync(() => adapter.EnableNotifications([], []));
+        adapter.SetConnectionSettings(new TfsConnectionSettings { CollectionUrl = server.Url + "tfs/Other", Credentials = new PasswordCredentials("", "token") });
+        await Record.ExceptionAsync(() => adapter.DisableNotifications([]));
+
+        Assert.Equal(new[] { "/tfs/DefaultCollection/", "/tfs/Other/" }, server.Requests.Select(r => r.Split(' ')[1].Split("_apis")[0]).Distinct());
+    }
 }

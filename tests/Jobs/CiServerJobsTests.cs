@@ -78,7 +78,10 @@ public class CiServerJobsTests : IClassFixture<StandInsFixture>
         // At "only my builds", Ann's failing build notifies and Bo's does not.
         var settings = JObject.Parse(await program.Client.GetStringAsync("api/settings/GetAppSettings"));
         settings["notificationSettings"]!["buildNotificationLevel"] = "MyBuilds";
+        var transforms = settings["branchTrackingSettings"]!["branchDisplayNameTransforms"]!;
+        transforms.First!.Remove();
         (await program.Client.PostAsync("api/settings/SetAppSettings", AppJobsTests.Json(settings))).EnsureSuccessStatusCode();
+        Assert.Equal(transforms, JObject.Parse(await program.Client.GetStringAsync("api/settings/GetAppSettings"))["branchTrackingSettings"]!["branchDisplayNameTransforms"]!, JToken.EqualityComparer);
         var builds = new List<string>();
         foreach (var by in new[] { "bo", "ann" })
         {

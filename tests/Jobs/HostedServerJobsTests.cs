@@ -46,6 +46,7 @@ public class HostedServerJobsTests : IClassFixture<StandInsFixture>
         var entities = await Entities(program);
         Assert.Equal(("Critical", "Failed"), Branch(entities, main));
         Assert.Contains(pullRequest, entities.Keys);
+        Assert.Equal("ann/shop", (string)entities[main]["category"]);
 
         await Post("standin/travis/repos/ann/shop/builds", """{"branch":"main","state":"failed","committer_name":"Bob Fixer"}""");
         Assert.Equal("redCross", (string)(await Notified(program, main))["icon"]);
@@ -91,6 +92,8 @@ public class HostedServerJobsTests : IClassFixture<StandInsFixture>
         const string master = "appveyor/appveyor/ann/BuildDefinitionSection/shop/master";
         Assert.Equal(("Critical", "Failed"), Branch(await Entities(program), master));
 
+        // The newest build is on another branch, so a build queued without its branch lands there.
+        await Post("standin/appveyor/projects/ann/shop/builds", """{"status":"success","branch":"release"}""");
         (await program.Client.GetAsync($"servers/{appveyor}/QueueNewBuild?branchUri={Uri.EscapeDataString(master)}")).EnsureSuccessStatusCode();
         Assert.Equal("Queued", Branch(await Entities(program), master).Build);
     }

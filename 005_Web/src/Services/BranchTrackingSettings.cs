@@ -64,9 +64,9 @@ namespace Web.Services
         public string IgnoredBranchRegex { get; set; }
 
         /// <summary>
-        /// Reuse makes deserialization add into the existing list instead of replacing it.
+        /// Replace makes deserialization take the saved list instead of adding it to the defaults.
         /// </summary>
-        [JsonProperty(ObjectCreationHandling = ObjectCreationHandling.Reuse)]
+        [JsonProperty(ObjectCreationHandling = ObjectCreationHandling.Replace)]
         public List<RegexTransform> BranchDisplayNameTransforms { get; set; }
     }
 }

@@ -147,7 +147,9 @@ namespace Web.Services.Appveyor
             var postData = new AppVeyorBuildRequest
             {
                 AccountName = spaceName,
-                ProjectSlug = buildDefinitionId
+                ProjectSlug = buildDefinitionId,
+                // The placeholder branch of a project without builds names no branch.
+                Branch = branchName == BuildBranchState.DefaultBranchId ? null : branchName
             };
             await ApiPost<AppVeyorBuildRequest>("builds", postData, connectionSettings);
         }

@@ -214,7 +214,8 @@ namespace Web.Services.Demo
                 for (var releaseNum = 1; releaseNum <= 5; releaseNum++)
                 {
                     var environments = new List<ReleaseEnvironmentState>();
-                    for (var envIndex = 0; envIndex < random.Next(1, 15); envIndex++)
+                    var environmentCount = random.Next(1, 15);
+                    for (var envIndex = 0; envIndex < environmentCount; envIndex++)
                     {
                         // Next(1, 11) yields 1 to 10, which is then cast to ReleaseStatus.
                         ReleaseStatus status = (ReleaseStatus)random.Next(1,11);

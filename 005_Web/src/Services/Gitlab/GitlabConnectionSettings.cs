@@ -18,12 +18,13 @@ namespace Web.Services.Gitlab
         { get; set; }
 
         /// <summary>
-        /// Any two GitLab settings count as the same connection, even if their ServerUrl values
-        /// differ.
+        /// Matches on ServerUrl only, without regard to case.
         /// </summary>
         public bool EqualsWithoutCredentials(IConnectionSettings other)
         {
-            return other is GitlabConnectionSettings;
+            if (other is GitlabConnectionSettings s)
+                return StringUtils.UrlEqualsCI(s.ServerUrl, ServerUrl);
+            return false;
         }
 
         public ISettingsBase Clone()

@@ -41,6 +41,7 @@ namespace Web.Services.JalrivanProtocol
 		private bool metadataLoaded;
 		private ServerState previousState;
 		private string previousStateEtag;
+		private string previousStateRequestHash;
 		private string serverVersion;
 		private bool usePostRequestToGetState;
 
@@ -144,6 +145,7 @@ namespace Web.Services.JalrivanProtocol
 		{
 			previousStateEtag = null;
 			previousState = null;
+			previousStateRequestHash = null;
 			currentUser = null;
 			metadataLoaded = false;
 		}
@@ -166,6 +168,11 @@ namespace Web.Services.JalrivanProtocol
 				previousState = null;
 				throw new InvalidOperationException("We don't have previous state, but have etag. This is a bug.");
 			}
+			// The cached state was converted for the request it came with, so a changed request
+			// is sent without the ETag and gets a full answer.
+			var requestHash = stateRequest.GetHash();
+			if (requestHash != previousStateRequestHash)
+				previousStateEtag = null;
 			ServerResponse<Jalrivan.Protocol.V1.Responses.Server> response;
 			if (usePostRequestToGetState)
 			{
@@ -191,6 +198,7 @@ namespace Web.Services.JalrivanProtocol
 			var state = ConvertServerState(stateRequest, response.Data);
 			previousState = state;
 			previousStateEtag = response.ETag;
+			previousStateRequestHash = requestHash;
 			return state;
 		}
 
@@ -198,8 +206,9 @@ namespace Web.Services.JalrivanProtocol
 		{
 			var spaceStates = new List<SpaceState>();
 			// The output follows the request, not the server. Spaces missing on the server are
-			// dropped, and requested definitions the server lacks are skipped. A server space with
-			// a repeated definition Id makes ToDictionary throw.
+			// dropped, requested definitions the server lacks are skipped, and a requested space
+			// without definitions gets none. A server space with a repeated definition Id makes
+			// ToDictionary throw.
 			foreach (var requestedSpace in stateRequest.Spaces)
 			{
 				var buildDefinitionStates = new List<BuildDefinitionState>();
@@ -207,7 +216,7 @@ namespace Web.Services.JalrivanProtocol
 				if (space != null)
 				{
 					var index = space.BuildDefinitions.ToDictionary(d => d.Id);
-					foreach (var requestedDefinition in requestedSpace.BuildDefinitions)
+					foreach (var requestedDefinition in requestedSpace.BuildDefinitions ?? Enumerable.Empty<Web.Models.BuildDefinitionRequest>())
 					{
 						var bd = index.GetOrDefault(requestedDefinition.Id);
 						if (bd != null)
@@ -272,7 +281,7 @@ namespace Web.Services.JalrivanProtocol
 			request.Spaces = stateRequest.Spaces.Select(s => new Jalrivan.Protocol.V1.Requests.SpaceStateRequest
 			{
 				Id = s.Id,
-				BuildDefinitions = s.BuildDefinitions.Select(d => new Jalrivan.Protocol.V1.Requests.BuildDefinitionRequest
+				BuildDefinitions = (s.BuildDefinitions ?? Enumerable.Empty<Web.Models.BuildDefinitionRequest>()).Select(d => new Jalrivan.Protocol.V1.Requests.BuildDefinitionRequest
 				{
 					Id = d.Id,
 				}).ToList()
@@ -327,7 +336,7 @@ namespace Web.Services.JalrivanProtocol
 			object body, CompatibleServerConnectionSettings settings, string etag) where T : class
 		{
 			var httpClient = cachedHttpClient.GetHttpClient(settings);
-			var httpRequestMessage = new HttpRequestMessage(method, uri);
+			using var httpRequestMessage = new HttpRequestMessage(method, uri);
 			if (body != null)
 			{
 				var json = JsonConvert.SerializeObject(body, JsonSerializerUtils.FormattedSettings);
@@ -339,7 +348,7 @@ namespace Web.Services.JalrivanProtocol
 			{
 				httpRequestMessage.Headers.IfNoneMatch.Add(new EntityTagHeaderValue(etag));
 			}
-			var response = await httpClient.SendAsync(httpRequestMessage);
+			using var response = await httpClient.SendAsync(httpRequestMessage);
 			// 304 passes this check, and the check above it returns a flagged response with no
 			// body to deserialize.
 			EnsureResponseSuccess(response);

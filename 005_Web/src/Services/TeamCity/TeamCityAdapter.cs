@@ -79,9 +79,13 @@ namespace Web.Services.TeamCity
             if (settings == null)
                 throw new ArgumentNullException(nameof(settings));
 
-            // The cached instance id, version and user are not reset here, so they keep values
-            // from earlier settings once loaded.
+            // The cached instance id, version and user belong to the earlier settings, so they are
+            // reset and loaded again from the server these settings name.
             connectionSettings = settings;
+            instanceId = null;
+            teamCityVersion = null;
+            currentUser = null;
+            isV10OrNewer = true;
             
             configuredHttpClient = null;
             
@@ -401,7 +405,7 @@ namespace Web.Services.TeamCity
 
         private async Task EnsureServerInfoIsLoaded()
         {
-            // Runs once per adapter, since instanceId is set on the first success.
+            // Runs once per connection settings, since instanceId is set on the first success.
             if (instanceId == null)
             {
                 var serverInfo = await ApiGet<Server>("server");

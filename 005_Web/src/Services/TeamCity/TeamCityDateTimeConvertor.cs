@@ -20,7 +20,8 @@ namespace Web.Services.TeamCity
 
         public override void WriteJson(JsonWriter writer, object value, JsonSerializer serializer)
         {
-            writer.WriteValue(((DateTime) value).ToString(DateFormat));
+            // zzz writes the offset as "+01:00"; the compact form has no colon.
+            writer.WriteValue(((DateTime) value).ToString(DateFormat, DateTimeFormatInfo.InvariantInfo).Replace(":", ""));
         }
     }
 }

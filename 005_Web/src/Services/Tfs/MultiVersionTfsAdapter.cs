@@ -187,17 +187,15 @@ namespace Web.Services.Tfs
             OnSettingsUpdatedByAdapter(valueEventArgs.Value);
         }
 
-        /// <summary>
-        /// Unlike the other calls this does not initialise the adapter, so it throws if no request
-        /// has run since settings were set.
-        /// </summary>
         public override async Task EnableNotifications(List<SpaceUri> spaceUris, List<Guid> teamIds)
         {
+            await EnsureAdapterInitialized();
             await versionAdapter.EnableNotifications(spaceUris, teamIds);
         }
 
         public override async Task DisableNotifications(List<SpaceUri> spaceUris)
         {
+            await EnsureAdapterInitialized();
             await versionAdapter.DisableNotifications(spaceUris);
         }
     }

@@ -36,8 +36,8 @@ namespace Web.Services.Tfs
                             .GetSubKeyNames()                                   // names of instances
                             .Select((sk) => instancesKey.OpenSubKey(sk + @"\Collections"))   // TFS and TFS-like web services
                             .Where(ck => ck != null)
-                            .SelectMany((ck) => ck.GetSubKeyNames().Select(ck.OpenSubKey))
-                            .Select((subCk) => subCk.GetValue("Uri") as string)
+                            .SelectMany((ck) => { using (ck) return ck.GetSubKeyNames().Select(ck.OpenSubKey).ToList(); })
+                            .Select((subCk) => { using (subCk) return subCk.GetValue("Uri") as string; })
                             .Where(uri => !string.IsNullOrEmpty(uri))
                             .Select(uri => new Uri(uri));
                         if (collectionsUris != null)

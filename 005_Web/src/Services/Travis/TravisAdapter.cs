@@ -69,7 +69,7 @@ namespace Web.Services.Travis
                         id: fullRepoName.LocalRepoName,
                         name: localRepoName,
                         webUrl: WebUiAddressBase + repo.Slug,
-                        category: fullRepoName.AccountName
+                        category: repo.Slug
                     );
                     buildDefinitions.Add(buildDefinition);
                 }

@@ -12,5 +12,11 @@ namespace Web.Services.Appveyor.Entities
 
         [JsonProperty("projectSlug")]
         public string ProjectSlug { get; set; }
+
+        /// <summary>
+        /// Left out when null, so the project's default branch is built.
+        /// </summary>
+        [JsonProperty("branch", NullValueHandling = NullValueHandling.Ignore)]
+        public string Branch { get; set; }
     }
 }

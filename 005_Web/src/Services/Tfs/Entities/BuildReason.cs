@@ -10,9 +10,6 @@ namespace Web.Services.Tfs.Entities
         IndividualCI        = 0x00000002,  // The build was started for an individual in the case of gated check-in.  This is used internally when there are queued CI builds.
         BatchedCI           = 0x00000004,  // The build was started for batched changes in the case of gated check-in.  This is used internally when there are queued CI builds.
         Schedule            = 0x00000008,  // The build was started by a schedule.
-        /// <summary>
-        /// UserCreated is 0x20, so bit 0x10 has no name of its own here.
-        /// </summary>
         UserCreated         = 0x00000020,  // The build was created by a user.
         ValidateShelveset   = 0x00000040,  // The build was started to validate a user's shelveset.  This is used internally when there are queued shelveset builds.
         CheckInShelveset    = 0x00000080,  // The build was started to validate and check-in a user's shelveset.  This is used internally when there are queued check-in shelveset builds.
@@ -24,6 +21,6 @@ namespace Web.Services.Tfs.Entities
         /// Triggered is All without ValidateShelveset, which gives 0xAF.
         /// </summary>
         Triggered           = Manual | IndividualCI | BatchedCI | Schedule | UserCreated | CheckInShelveset,
-        ScheduleForced = 0x000000B4
+        ScheduleForced = 0x00000010
     }
 }
