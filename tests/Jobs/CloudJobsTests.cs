@@ -1,7 +1,11 @@
 using System.Net;
 using System.Text.RegularExpressions;
+using Jalrivan.Entities.Common.V1;
 using Jalrivan.Entities.Uri.V1;
+using Jalrivan.Tests.Libraries;
+using Microsoft.AspNetCore.DataProtection;
 using Newtonsoft.Json.Linq;
+using Web.Services;
 using Xunit;
 using static Jalrivan.Tests.Jobs.AppJobsTests;
 
@@ -246,6 +250,43 @@ public class CloudJobsTests : IClassFixture<StandInsFixture>
                 return standIns.Output.Any(line => line?.Contains($"from client {bobClient}") == true);
             }
         }, Arrival, "Bob's diagnostic report");
+    }
+
+    [Fact]
+    public async Task TheHubReplaysEverySubscriptionPastARefusedOneAndIsNotConnectedWhileItReconnects()
+    {
+        TestJson.EnsureInitialized();
+        var port = RunningProgram.FreePort();
+        using var service = RunningProgram.StandIns(port);
+        var configuration = new ConfigurationManager(new EphemeralDataProtectionProvider(), Directory.CreateTempSubdirectory("jalrivan-test").FullName);
+        configuration.Initialize(0, $"http://127.0.0.1:{port}/", true);
+        configuration.Start();
+        var app = configuration.GetOrCreateSettings<AppSettings>();
+        app.ClientSecret = new ProtectedString("secret");
+        configuration.SaveSettings(app);
+        service.Client.DefaultRequestHeaders.TryAddWithoutValidation("Authorization", $"ClientToken clientId={configuration.ClientId},clientSecret=secret");
+        (await service.Client.PostAsync("api/v1.0/clients/UpdateRegistration", Json(new { clientId = configuration.ClientId }))).EnsureSuccessStatusCode();
+
+        var hub = new ClientHubConnection(configuration);
+        var (refuse, replays, connects) = (false, 0, 0);
+        hub.Reconnected += (_, _) => connects++;
+        hub.Start();
+        await hub.SubscribeAndWatchEvent<object>(_ => refuse ? throw new InvalidOperationException("Refused") : Task.CompletedTask, "A", _ => Task.CompletedTask);
+        await hub.SubscribeAndWatchEvent<object>(_ => Task.FromResult(++replays), "B", _ => Task.CompletedTask);
+        RunningProgram.WaitUntil(() => connects == 1 && replays > 0, Arrival, "the connection");
+
+        // A team change connects anew; the refused subscription keeps the other from no replay.
+        refuse = true;
+        var replayed = replays;
+        app.TeamId = Guid.NewGuid();
+        configuration.SaveSettings(app);
+        RunningProgram.WaitUntil(() => connects == 2 && replays > replayed, TimeSpan.FromSeconds(15), "the replay");
+
+        // With the service gone the hub reconnects, and meanwhile runs nothing on the connection.
+        service.Dispose();
+        RunningProgram.WaitUntil(() => !hub.IsConnected, TimeSpan.FromSeconds(15), "the drop");
+        Assert.False(await hub.ExecuteIfConnected(_ => Task.CompletedTask));
+        hub.Stop();
     }
 
     [Fact]

@@ -3,10 +3,16 @@ using Jalrivan.Entities;
 using Jalrivan.Entities.Connector.V1;
 using Jalrivan.Entities.ServerApi;
 using Jalrivan.Entities.Uri.V1;
+using Jalrivan.Entities.Events.V1;
+using Jalrivan.Entities.Monitoring.V2;
+using Jalrivan.Service.Clients.Events;
 using Newtonsoft.Json;
 using Web.Services;
 using Web.Services.Exporter;
 using Web.ViewModels;
+using Web.Models;
+using Web.Services.PushMonitoring;
+using Web.Services.Teams;
 using Xunit;
 
 namespace Jalrivan.Tests.Web;
@@ -92,5 +98,110 @@ public class ConfigurationTests
         Assert.False(again.IsFirstStart);
         var read = again.GetOrCreateSettings<AppSettings>();
         Assert.Equal(("s3cret", "http://proxy.local:8080/", host.Configuration.ClientId), (read.ClientSecret.GetValue(), read.ProxyUrl, again.ClientId));
+    }
+}
+
+/// <summary>
+/// Space events from the hub reach the listeners of the space; team presence is read from the team
+/// state of the service.
+/// </summary>
+public class PushMonitoringTests
+{
+    private sealed class FakeHub : IClientHubConnection, IHubSender, IDisposable
+    {
+        public Func<Event<IMonitoringEventContent>, Task> Handler { get; private set; }
+        public List<string> Sent { get; } = new();
+        public bool Disposed { get; private set; }
+        public bool IsConnected => true;
+        public event EventHandler<EventArgs> Reconnected;
+        public void Reconnect() => Reconnected?.Invoke(this, EventArgs.Empty);
+
+        public async Task<bool> ExecuteIfConnected(Func<IHubSender, Task> action)
+        {
+            await action(this);
+            return true;
+        }
+
+        public Task<IDisposable> SubscribeAndWatchEvent<TEvent>(Func<IHubSender, Task> subscribeHandler, string eventReceiverMethodName, Func<TEvent, Task> handler)
+        {
+            Handler = e => handler((TEvent)(object)e);
+            return Task.FromResult<IDisposable>(this);
+        }
+
+        public Task SendAsyncCore(string methodName, object[] args) => SendAsync(methodName);
+        public Task SendAsync(string methodName)
+        {
+            Sent.Add(methodName);
+            return Task.CompletedTask;
+        }
+
+        public Task SendAsync<T1>(string methodName, T1 arg1) => SendAsync(methodName);
+        public Task SendAsync<T1, T2>(string methodName, T1 arg1, T2 arg2) => SendAsync(methodName);
+        public void Dispose() => Disposed = true;
+    }
+
+    private sealed class Listener(Func<Task> onChanged = null) : ISpaceEventListener
+    {
+        public int Changes { get; private set; }
+
+        public Task OnEntityChanged(EntityUri uri)
+        {
+            Changes++;
+            return onChanged?.Invoke() ?? Task.CompletedTask;
+        }
+
+        public Task OnSpaceNotificationLevelChanged(SpaceUri spaceUri, MonitorableEntityType[] typesWithNotifications) => Task.CompletedTask;
+    }
+
+    private sealed class NoTeamState : IJalrivanServiceClient
+    {
+        public Task<T> ApiGet<T>(string uri) => Task.FromResult(default(T));
+        public Task<T> ApiGet<T>(string uri, CancellationToken cancellationToken) => Task.FromResult(default(T));
+        public Task ApiPost(string uri, object body) => Task.CompletedTask;
+        public Task<T> ApiPost<T>(string uri, object body) => Task.FromResult(default(T));
+        public Task<T> ApiPost<T>(string uri, object body, CancellationToken cancellationToken) => Task.FromResult(default(T));
+    }
+
+    [Fact]
+    public async Task AChangeReachesEachListenerOfItsSpaceUntilItsSubscriptionEndsAndStopLetsGoOfTheHub()
+    {
+        var hub = new FakeHub();
+        var manager = new SpaceNotificationManager(hub);
+        var restarts = 0;
+        manager.MonitoringRestarted += (_, _) => restarts++;
+        manager.Start();
+        var space = new ServerTypeUri("tfs").AddServer("s").AddSpace("p");
+        Task Change() => hub.Handler(new Event<IMonitoringEventContent>(1, EventAction.Updated, new ChangedEntity { EntityUri = space.AddBuildDefinitionSection().AddBuildDefinition("1") }));
+
+        // A space named twice is watched once: one disposal ends it and tells the hub.
+        var twice = new Listener();
+        await (await manager.SubscribeToSpaceEvents([space, space], twice)).DisposeAsync();
+        await Change();
+        Assert.Equal((0, "SubscribeToMonitoringEvents,UnsubscribeFromMonitoringEvents"), (twice.Changes, string.Join(",", hub.Sent)));
+
+        // A listener that ends its subscription on the change keeps it from no other listener.
+        IAsyncDisposable leavingSubscription = null;
+        Listener leaving = new(() => leavingSubscription.DisposeAsync().AsTask()), staying = new();
+        leavingSubscription = await manager.SubscribeToSpaceEvents([space], leaving);
+        await manager.SubscribeToSpaceEvents([space], staying);
+        await Change();
+        Assert.Equal((1, 1), (leaving.Changes, staying.Changes));
+
+        manager.Stop();
+        hub.Reconnect();
+        Assert.Equal((true, 0), (hub.Disposed, restarts));
+    }
+
+    [Fact]
+    public async Task TeamMembersWithoutAnyTeamStateYetHaveNoClient()
+    {
+        var teamId = Guid.NewGuid();
+        var member = Guid.NewGuid().ToString("N");
+        var request = new ServerStateRequest { Spaces = [new SpaceStateRequest { Id = teamId.ToString("N"), TeamMembers = [new TeamMemberRequest { Id = member }] }] };
+
+        var state = await new JalrivanServiceAdapter(new NoTeamState(), null).GetState(request, CancellationToken.None);
+
+        var only = Assert.Single(Assert.Single(state.Spaces).TeamMembers);
+        Assert.Equal((member, Guid.Empty), (only.Id, only.PrimaryClient.ClientId));
     }
 }

@@ -30,6 +30,7 @@ namespace Web.Services
         private DateTime startTime;
         private DateTime? lastClientRegistrationUpdate;
         private Timer updateClientRegistrationTimer;
+        private int clientRegistrationRunning;
 
         private IJalrivanAccountManager accountManager;
         private IServerCollectionManager serverCollectionManager;
@@ -182,15 +183,22 @@ namespace Web.Services
         /// <summary>
         /// Runs once at start-up and then every 10 seconds from the timer, but only does work once
         /// 30 minutes have passed since the last success. A failed attempt leaves the timestamp
-        /// unchanged, so it is retried on the next 10-second tick.
+        /// unchanged, so it is retried on the next 10-second tick. A tick that comes while an
+        /// earlier one is still running returns at once, so slow calls never overlap.
         /// </summary>
         private void OnUpdateClientRegistrationTimer(object state)
         {
+            if (Interlocked.Exchange(ref this.clientRegistrationRunning, 1) == 1)
+            {
+                return;
+            }
+
             if (this.lastClientRegistrationUpdate != null)
             {
                 var delay = this.systemClock.UtcNow.DateTime - this.lastClientRegistrationUpdate;
                 if (delay < ClientRegistrationInterval)
                 {
+                    Volatile.Write(ref this.clientRegistrationRunning, 0);
                     return;
                 }
             }
@@ -217,6 +225,10 @@ namespace Web.Services
             catch (Exception exc)
             {
                 Log.Error(exc, "Client regisration update error");
+            }
+            finally
+            {
+                Volatile.Write(ref this.clientRegistrationRunning, 0);
             }
         }
 

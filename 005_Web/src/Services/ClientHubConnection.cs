@@ -111,8 +111,10 @@ public class ClientHubConnection : IClientHubConnection, IService
             .Build();
 
         // Reconnected and the first connect in ConnectWithRetries share HubOnConnected, so
-        // server-side subscriptions are replayed after every reconnect.
+        // server-side subscriptions are replayed after every reconnect. A drop that starts the
+        // automatic reconnect counts as not connected, as a close does.
         hub.Reconnected += HubOnConnected;
+        hub.Reconnecting += HubOnClosed;
         hub.Closed += HubOnClosed;
         configurationManager.SettingsChanged += ConfigurationManagerOnSettingsChanged;
 
@@ -127,7 +129,7 @@ public class ClientHubConnection : IClientHubConnection, IService
     /// <summary>
     /// Re-sends every subscribe handler because the server side does not keep them across
     /// connections. Iterates a snapshot so subscriptions added or disposed meanwhile do not break
-    /// the loop.
+    /// the loop; a handler that fails does not keep the later ones from being replayed.
     /// </summary>
     private async Task HubOnConnected(string? arg)
     {
@@ -137,7 +139,14 @@ public class ClientHubConnection : IClientHubConnection, IService
         {
             if (subscription.Value.SubscribeHandler is not null)
             {
-                await subscription.Value.SubscribeHandler(new HubSender(hub!));
+                try
+                {
+                    await subscription.Value.SubscribeHandler(new HubSender(hub!));
+                }
+                catch (Exception ex)
+                {
+                    Log.Warn(ex, "Cannot subscribe to '{0}'", subscription.Value.EventReceiverMethodName);
+                }
             }
         }
 
@@ -178,7 +187,12 @@ public class ClientHubConnection : IClientHubConnection, IService
             {
                 try
                 {
-                    await hub.StartAsync();
+                    // A failure after the start is retried without starting the connected hub again.
+                    if (hub.State == HubConnectionState.Disconnected)
+                    {
+                        await hub.StartAsync();
+                    }
+
                     await HubOnConnected(null);
                     Log.Debug("Initial event hub connection established");
                     break;

@@ -194,11 +194,14 @@ public class ConfigurationManager : ConfigurationManagerBase
     public override string AppVersion { get; protected set; }
     /// <summary>
     /// Built once and cached until the next save. An empty or non-absolute ProxyUrl means no proxy.
+    /// Built under syncRoot, so a save that resets the flag cannot fall between the read of the
+    /// settings and the setting of the flag.
     /// </summary>
     public override IWebProxy? WebProxy
     {
         get
         {
+            lock (syncRoot)
             if (!loadedWebProxy)
             {
                 var appSettings = this.GetOrCreateSettings<AppSettings>("App");

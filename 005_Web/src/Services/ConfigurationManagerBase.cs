@@ -54,9 +54,12 @@ namespace Web.Services
                 if (url.Contains("localhost") || url.Contains("127.0.0.1"))
                 {
                     var hostEntry = Dns.GetHostEntry(Dns.GetHostName());
+                    // With no interface that has a gateway (offline), the loopback address is used.
                     var activeInterface = NetworkInterface.GetAllNetworkInterfaces()
-                        .First(i => i.GetIPProperties().GatewayAddresses.Any());
-                    var hostAddress = activeInterface.GetIPProperties().UnicastAddresses.First().Address.ToString();
+                        .FirstOrDefault(i => i.GetIPProperties().GatewayAddresses.Any());
+                    var address = activeInterface?.GetIPProperties().UnicastAddresses.FirstOrDefault()?.Address ?? IPAddress.Loopback;
+                    // An IPv6 address goes into a URL in brackets.
+                    var hostAddress = address.AddressFamily == System.Net.Sockets.AddressFamily.InterNetworkV6 ? "[" + address + "]" : address.ToString();
 
                     string updated = url.Replace("localhost", hostAddress);
                     updated = updated.Replace("127.0.0.1", hostAddress);

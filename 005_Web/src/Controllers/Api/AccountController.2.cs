@@ -31,12 +31,19 @@ namespace Web.Controllers.Api
                 UserEmail = accountManager.UserEmail
             };
 
+            // The task only returns the team name, so a late finish cannot touch the model; a
+            // failure is logged and leaves no team name.
             var loadTeamTask = Task.Run(async () =>
             {
-                var team = await teamManager.GetMyTeam();
-                if (team != null)
+                try
                 {
-                    accountInfoModel.TeamName = team.Name;
+                    var team = await teamManager.GetMyTeam();
+                    return team?.Name;
+                }
+                catch (System.Exception ex)
+                {
+                    Log.Warn(ex, "Cannot load team info");
+                    return null;
                 }
             });
 
@@ -45,6 +52,10 @@ namespace Web.Controllers.Api
             {
                 Log.Warn("Timed out loading team info");
                 accountInfoModel.TeamName = "[Timeout. Check your internet connection.]";
+            }
+            else
+            {
+                accountInfoModel.TeamName = loadTeamTask.Result;
             }
 
             return Json(accountInfoModel);

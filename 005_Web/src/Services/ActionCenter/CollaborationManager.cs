@@ -216,8 +216,18 @@ namespace Web.Services.ActionCenter
         private void StreamedRepositoryOnChanged(object sender, RevisionEventArgs e)
         {
             // The rebuild runs on the thread pool so the thread raising Changed is not held up by
-            // repository reads.
-            Task.Run(async () => { await BuildTeamState(); });
+            // repository reads; a failed rebuild is logged and the previous state stays.
+            Task.Run(async () =>
+            {
+                try
+                {
+                    await BuildTeamState();
+                }
+                catch (Exception ex)
+                {
+                    Log.Error(ex, "Cannot rebuild team state");
+                }
+            });
         }
 
         public async Task<TeamState> GetTeamState()
@@ -260,9 +270,9 @@ namespace Web.Services.ActionCenter
 
             // A fresh source is put in place before the old one is cancelled. Cancelling tells
             // holders of the old token that the tracked spaces changed, while later readers get a
-            // live token.
-            var spaceUpdates = spaceUpdatesCts;
-            spaceUpdatesCts = new CancellationTokenSource();
+            // live token. The swap is atomic, so concurrent callers each cancel the source they
+            // replaced.
+            var spaceUpdates = Interlocked.Exchange(ref spaceUpdatesCts, new CancellationTokenSource());
             spaceUpdates.Cancel();
         }
 

@@ -35,7 +35,7 @@ public class SpaceNotificationManager : ISpaceNotificationManager, IService
             var newWatchedSpaces = new List<SpaceUri>();
             using (await asyncLock.LockAsync())
             {
-                foreach (SpaceUri spaceUri in spaceUris)
+                foreach (SpaceUri spaceUri in subscription.SpaceUris)
                 {
                     var spaceListeners = watchedSpaces.GetOrAdd(spaceUri, _ => new List<Subscription>());
                     spaceListeners.Add(subscription);
@@ -126,9 +126,10 @@ public class SpaceNotificationManager : ISpaceNotificationManager, IService
 
         public void Stop()
         {
-            // Disposes the task, not the subscription it produces; Start must have run first or
-            // this throws.
-            hubEventSubscription.Dispose();
+            // Detaches what Start attached: the reconnect handler, and the hub event subscription
+            // once the task produces it. Start must have run first or this throws.
+            clientHubConnection.Reconnected -= ClientHubOnReconnected;
+            hubEventSubscription.ContinueWith(t => t.Result.Dispose(), TaskContinuationOptions.OnlyOnRanToCompletion | TaskContinuationOptions.ExecuteSynchronously);
         }
 
         private async Task HandleMonitoringEvent([NotNull] Event<IMonitoringEventContent> ev)
@@ -180,11 +181,11 @@ public class SpaceNotificationManager : ISpaceNotificationManager, IService
             // Change events are routed by the enclosing space of the changed entity.
             var spaceUri = changedEntity.EntityUri.GetAncestorOfType<SpaceUri>();
             List<Subscription> subscriptions;
-            // The same list instance is used outside the lock, so a concurrent subscribe or
-            // unsubscribe can change it while this loop runs.
+            // A copy is taken under the lock, so a concurrent subscribe or unsubscribe cannot
+            // change the list while this loop runs.
             using (await asyncLock.LockAsync())
             {
-                subscriptions = watchedSpaces.GetValueOrDefault(spaceUri);
+                subscriptions = watchedSpaces.GetValueOrDefault(spaceUri)?.ToList();
             }
 
             if (subscriptions != null)
@@ -226,8 +227,8 @@ public class SpaceNotificationManager : ISpaceNotificationManager, IService
             public Subscription(SpaceNotificationManager owner, SpaceUri[] spaceUris, ISpaceEventListener listener)
             {
                 this.owner = owner;
-                // Duplicate URIs collapse here, but SubscribeToSpaceEvents iterates the raw array,
-                // so a duplicate adds the subscription twice to the same list.
+                // Duplicate URIs collapse here; SubscribeToSpaceEvents and UnsubscribeFromSpaceEvents
+                // both iterate this set, so each space holds the subscription once.
                 SpaceUris  = spaceUris.ToHashSet();
                 Listener   = listener;
             }

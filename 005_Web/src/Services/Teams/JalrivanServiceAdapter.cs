@@ -101,8 +101,8 @@ namespace Web.Services.Teams
 				Revision = cachedTeamState?.Revision ?? 0,
 			};
 
-			// A null reply keeps the previous cache; if no state was ever cached, the read of
-			// Users below throws.
+			// A null reply keeps the previous cache; if no state was ever cached, no member has
+			// client info yet.
 			var teamState = await jalrivanServiceClient.ApiPost<TeamState>("/api/v2.0/teamState/GetTeamState", stateRequestParams, cancellationToken);
 			if (teamState != null)
 			{
@@ -112,7 +112,7 @@ namespace Web.Services.Teams
 
 			// Only members the caller asked for are reported; others in the team state are
 			// ignored.
-			var members = cachedTeamState.Users
+			var members = (cachedTeamState?.Users ?? new Dictionary<Guid, TeamUserState>())
 				.Where(u => requestedUsers.Contains(u.Key))
 				.Select(u => new TeamMemberState(u.Key.ToString("N"), u.Value.PrimaryClient))
 				.ToList();
