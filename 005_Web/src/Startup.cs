@@ -122,7 +122,9 @@ namespace Web
 			{
 				s.AddPolicy(AppCorsPolicy, delegate(global::Microsoft.AspNetCore.Cors.Infrastructure.CorsPolicyBuilder builder)
 				{
-					builder.WithOrigins("*").AllowAnyMethod().AllowAnyHeader();
+					// Only the app's own pages (its loopback address at its port) may call it cross-origin.
+					int port = (serverPort > 0) ? serverPort : 5010;
+					builder.WithOrigins("http://127.0.0.1:" + port, "http://localhost:" + port).AllowAnyMethod().AllowAnyHeader();
 				});
 			});
 			IMvcBuilder iMvcBuilder = global::Microsoft.Extensions.DependencyInjection.NewtonsoftJsonMvcBuilderExtensions.AddNewtonsoftJson(global::Microsoft.Extensions.DependencyInjection.MvcServiceCollectionExtensions.AddMvc(services, delegate(MvcOptions options)

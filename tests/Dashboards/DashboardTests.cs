@@ -4,6 +4,7 @@ using Jalrivan.Service.Clients.Events;
 using Jalrivan.Tests.Libraries;
 using Microsoft.AspNetCore.Authentication;
 using Microsoft.AspNetCore.DataProtection;
+using Web.Models;
 using Web.Services;
 using Web.Services.ActionCenter;
 using Web.Services.Builds;
@@ -127,6 +128,17 @@ public class DashboardTests : IDisposable
         await WaitFor(() => notifications.GetStatistics().Total == 2);
         Assert.Empty(notifications.GetNotificationsSinceRevision(list.Revision).Notifications);
         notifications.Stop();
+    }
+
+    [Fact]
+    public void AStateRequestKeepsASpaceWhoseOnlyMatchesAreTeamMembers()
+    {
+        var metadata = new ServerMetadata("tfs", "s", "S", null, null,
+            new[] { new SpaceMetadata("p", "P", null, teamMembers: new[] { new TeamMemberMetadata("ann", "Ann", null, null) }) }, true, "1");
+
+        var request = StateUtils.ConvertToRequest(metadata, teamMemberFilter: m => true);
+
+        Assert.Equal("ann", Assert.Single(Assert.Single(request.Spaces).TeamMembers).Id);
     }
 
     private static async Task WaitFor(Func<bool> condition)

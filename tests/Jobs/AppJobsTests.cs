@@ -117,6 +117,20 @@ public class AppJobsTests
     }
 
     [Fact]
+    public async Task TheTravisFormIsTakenOnlyWithTheTokenOfItsPage()
+    {
+        using var program = RunningProgram.Jalrivan(NoService);
+        var page = await program.Client.GetAsync("Home/AddModule?moduleType=travis");
+        var action = page.RequestMessage!.RequestUri!.AbsolutePath.Replace("EditConnectionSettings", "UpdateConnectionSettings");
+        var form = new Dictionary<string, string> { ["ServerType"] = "OpenSource" };
+        Assert.Equal(HttpStatusCode.BadRequest, (await program.Client.PostAsync(action, new FormUrlEncodedContent(form))).StatusCode);
+
+        form["__RequestVerificationToken"] = System.Text.RegularExpressions.Regex.Match(await page.Content.ReadAsStringAsync(), "name=\"__RequestVerificationToken\" type=\"hidden\" value=\"([^\"]+)\"").Groups[1].Value;
+        var posted = await program.Client.PostAsync(action, new FormUrlEncodedContent(form));
+        Assert.Equal("/Workflow/ShowProgress", posted.RequestMessage!.RequestUri!.AbsolutePath);
+    }
+
+    [Fact]
     public async Task EveryPageRenders()
     {
         using var program = RunningProgram.Jalrivan(NoService);

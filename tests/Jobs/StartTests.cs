@@ -16,6 +16,12 @@ public class StartTests
         var swagger = JObject.Parse(await program.Client.GetStringAsync("swagger/v1/swagger.json"));
         Assert.NotNull(swagger["paths"]!["/api/app/GetAppStatus"]);
         (await program.Client.GetAsync("swagger-ui/index.html")).EnsureSuccessStatusCode();
+        foreach (var origin in new[] { "http://evil.example", $"http://127.0.0.1:{program.Port}" })
+        {
+            var request = new HttpRequestMessage(HttpMethod.Get, "api/app/GetAppStatus") { Headers = { { "Origin", origin } } };
+            var allowed = (await program.Client.SendAsync(request)).Headers.TryGetValues("Access-Control-Allow-Origin", out var values) ? values.Single() : null;
+            Assert.Equal(origin.Contains("evil") ? null : origin, allowed);
+        }
 
         var data = Path.Combine(program.Home, ".config", "Jalrivan", "Data");
         Assert.Equal(program.Port.ToString(), File.ReadAllText(Path.Combine(data, "app.port")).Trim());

@@ -58,9 +58,9 @@ using Web.Models
 #line 24 "/Views/Travis/EditConnectionSettings.cshtml"
             // Model?. lets the form render with no model, for example on a first visit. Null route
             // values are left out of the action URL, so the form then posts without instanceId or
-            // afterUpdateAction. The false argument turns off the antiforgery hidden field, so the
-            // receiving action must not require an antiforgery token or every post fails.
-            using (Html.BeginForm("UpdateConnectionSettings", "Travis", new {instanceId = Model?.InstanceId, afterUpdateAction = Model?.AfterUpdateAction}, FormMethod.Post, false, new { enctype = "multipart/form-data", @class = "form-horizontal" }))
+            // afterUpdateAction. The true argument renders the antiforgery hidden field, which the
+            // receiving action requires.
+            using (Html.BeginForm("UpdateConnectionSettings", "Travis", new {instanceId = Model?.InstanceId, afterUpdateAction = Model?.AfterUpdateAction}, FormMethod.Post, true, new { enctype = "multipart/form-data", @class = "form-horizontal" }))
             {
 
 #line default

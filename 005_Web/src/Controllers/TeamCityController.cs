@@ -87,9 +87,9 @@ namespace Web.Controllers
 
                 EventLogger.Log("TeamCity.FailedToUpdateSettings", new { Error = lastException });
                 ModelState.AddModelError("ConnectionError", lastException);
-                // This may pass a null model when the failure happened before the clone or inside
-                // it.
-                return View("EditConnectionSettings", fixedSettings);
+                // Falls back to the posted model when the failure happened before the clone or
+                // inside it.
+                return View("EditConnectionSettings", fixedSettings ?? connectionSettingsModel);
             }
         }
 

@@ -123,6 +123,8 @@ namespace Web.Controllers
                     returnModel.AutoDetectSettings = false;
                     returnModel.CredentialsType = CredentialsType.Password;
                 }
+                // The URL options are rebuilt because the posted model does not carry them back.
+                returnModel.UrlOptions = GetUrlOptions();
                 return View("EditConnectionSettings", returnModel);
             }
         }

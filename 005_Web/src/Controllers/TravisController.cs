@@ -133,6 +133,7 @@ namespace Web.Controllers
         }
 
         [HttpPost]
+        [ValidateAntiForgeryToken]
         public async Task<IActionResult> UpdateConnectionSettings(
             Guid instanceId,
             TravisConnectionSettingsModel connectionSettingsModel)

@@ -82,6 +82,7 @@ namespace Web.Models
                 if (ss.BuildDefinitions?.Count > 0 ||
                     ss.WorkItemQueries?.Count > 0 ||
                     ss.ReleaseDefinitions?.Count > 0 ||
+                    ss.TeamMembers?.Count > 0 ||
                     ss.PullRequest != null)
                 {
                     result.Spaces.Add(ss);

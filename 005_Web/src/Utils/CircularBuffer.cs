@@ -49,6 +49,9 @@ public class CircularBuffer<T> : ICollection<T>, ICollection
 
                 buffer = dst;
                 capacity = value;
+                // The items now start at index zero of the new array.
+                Head = 0;
+                RollingTail = Size;
             }
         }
     }
@@ -243,7 +246,7 @@ public class CircularBuffer<T> : ICollection<T>, ICollection
         int bufferIndex;
         if (RollingTail == 0)
         {
-            bufferIndex = Size - 1;
+            bufferIndex = Capacity - 1;
         }
         else
         {
@@ -302,9 +305,11 @@ public class CircularBuffer<T> : ICollection<T>, ICollection
 
     public void Skip(int count)
     {
+        count = Math.Min(count, Size);
         Head += count;
         if (Head >= Capacity)
             Head -= Capacity;
+        Size -= count;
     }
 
     public T[] ToArray()

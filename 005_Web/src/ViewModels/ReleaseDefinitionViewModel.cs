@@ -42,7 +42,7 @@ namespace Web.ViewModels
 			}
 			else
 			{
-				UniqueName = Name + "($" + Category + ")";
+				UniqueName = Name + " (" + Category + ")";
 			}
 
 			Releases = ImmutableList<ReleaseViewModel>.Empty;

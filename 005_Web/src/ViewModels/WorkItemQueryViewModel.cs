@@ -31,7 +31,7 @@ namespace Web.ViewModels
             }
             else
             {
-                UniqueName = Name + "($" + Category + ")";
+                UniqueName = Name + " (" + Category + ")";
             }
 
             var section = uri.GetAncestorOfType<SpaceUri>().AddWorkItemSection();

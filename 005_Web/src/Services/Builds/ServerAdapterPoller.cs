@@ -45,6 +45,7 @@ namespace Web.Services.Builds
 
 		private ServerMetadata cachedMetadata;
 		private IAsyncDisposable? spacesNotificationSubscription;
+		private EventHandler<EventArgs> monitoringRestartedHandler;
 
 		private ServerState cachedState;
 		private CancellationTokenSource cancellationTokenSource;
@@ -223,6 +224,8 @@ namespace Web.Services.Builds
 		protected override void DoStop()
 		{
 			cancellationTokenSource.Cancel();
+			spaceNotificationManager.MonitoringRestarted -= monitoringRestartedHandler;
+			monitoringRestartedHandler = null;
 
 			if (spacesNotificationSubscription != null)
 				Task.Run(async () =>
@@ -239,13 +242,14 @@ namespace Web.Services.Builds
 			if (this.serverMonitoringSettings == null)
 				return;
 
-			// The restart handler is attached only on the first subscription, so repeated
+			// The restart handler is attached once per start and removed on stop, so repeated
 			// resubscribes do not stack handlers.
-			if (this.spacesNotificationSubscription == null)
+			if (this.monitoringRestartedHandler == null)
 			{
-				spaceNotificationManager.MonitoringRestarted += (sender, args) => { Task.Run(async () => OnNotificationMonitoringRestarted()); };
+				monitoringRestartedHandler = (sender, args) => { Task.Run(async () => OnNotificationMonitoringRestarted()); };
+				spaceNotificationManager.MonitoringRestarted += monitoringRestartedHandler;
 			}
-			else
+			if (this.spacesNotificationSubscription != null)
 			{
 				await this.spacesNotificationSubscription.DisposeAsync();
 			}
@@ -291,10 +295,10 @@ namespace Web.Services.Builds
 
 		private void SetModuleError(ModuleStatusCode code, Exception exception)
 		{
-			// This returns early when the status code is unchanged, or when the exception matches
-			// the stored one by type and message. Either way the event does not fire again for a
-			// repeated failure.
-			if (code == moduleStatusCode || lastException?.GetType() == exception?.GetType() && lastException?.Message == exception?.Message)
+			// This returns early when the status code is unchanged and the exception matches the
+			// stored one by type and message, so the event does not fire again for a repeated
+			// failure.
+			if (code == moduleStatusCode && lastException?.GetType() == exception?.GetType() && lastException?.Message == exception?.Message)
 				return;
 
 			moduleStatusCode = code;
@@ -342,12 +346,15 @@ namespace Web.Services.Builds
 			var hasChanges = false;
 
 			ServerState newState;
+			ServerState oldState = null;
 			using (await adapterLock.LockAsync())
 			{
+				// Read once, since SetMonitoringSettings may drop the cache meanwhile.
+				var baseState = cachedState;
 				ServerStateRequest stateRequest;
 				// A missing cache always gets a full request, even when the caller asked for
 				// changes only, since there is nothing to merge into.
-				if (fullUpdate || cachedState == null)
+				if (fullUpdate || baseState == null)
 				{
 					// Get all state
 					stateRequest = await GetStateRequestFullRefresh();
@@ -372,25 +379,25 @@ namespace Web.Services.Builds
 					newState = new ServerState(serverMonitoringSettings.ServerUri.Id, serverMonitoringSettings.ServerUri.ServerType.ToString(), new SpaceState[0]);
 
 
-				if (fullUpdate || cachedState == null)
+				if (fullUpdate || baseState == null)
 					newState = newState;
 				else
-					newState = cachedState.ApplyChanges(newState);
+					newState = baseState.ApplyChanges(newState);
 
 				if (!ComparisonUtils.DeepEqualsSlow(cachedState, newState))
 				{
 					LogStateChange(newState);
 					hasChanges = true;
+					oldState = cachedState;
+					cachedState = newState;
 				}
 			}
 
-			// The cache is replaced and the event is raised outside adapterLock, so handlers may
-			// call back into the adapter methods without waiting on this lock.
+			// The cache is replaced inside adapterLock, so a concurrent update cannot overwrite it
+			// with an older state; the event is raised outside it, so handlers may call back into
+			// the adapter methods without waiting on this lock.
 			if (hasChanges)
 			{
-				var oldState = cachedState;
-				cachedState = newState;
-
 				ServerStateChanged?.Invoke(this, new ValueChangedEvent<ServerState>(oldState, newState));
 			}
 		}
@@ -411,6 +418,7 @@ namespace Web.Services.Builds
 		public async Task UpdateServerMetadata()
 		{
 			ServerMetadata newMetadata = null;
+			ServerMetadata oldMetadata = null;
 
 			bool hasChanges = false;
 			using (await adapterLock.LockAsync())
@@ -432,6 +440,8 @@ namespace Web.Services.Builds
 						Log.Debug("Metadata changed. Old: '{0}'. New: '{1}'", cachedMetadata, newMetadata);
 					}
 					hasChanges = true;
+					oldMetadata = cachedMetadata;
+					cachedMetadata = newMetadata;
 				}
 
 				// This schedules the next metadata poll from the end of this fetch. It is skipped
@@ -442,9 +452,6 @@ namespace Web.Services.Builds
 
 			if (hasChanges)
 			{
-				var oldMetadata = cachedMetadata;
-				cachedMetadata = newMetadata;
-
 				ServerMetadataChanged?.Invoke(this, new ValueChangedEvent<ServerMetadata>(oldMetadata, cachedMetadata));
 			}
 		}
