@@ -125,8 +125,7 @@ public class AppJobsTests
         var form = new Dictionary<string, string> { ["ServerType"] = "OpenSource" };
         Assert.Equal(HttpStatusCode.BadRequest, (await program.Client.PostAsync(action, new FormUrlEncodedContent(form))).StatusCode);
 
-        form["__RequestVerificationToken"] = System.Text.RegularExpressions.Regex.Match(await page.Content.ReadAsStringAsync(), "name=\"__RequestVerificationToken\" type=\"hidden\" value=\"([^\"]+)\"").Groups[1].Value;
-        var posted = await program.Client.PostAsync(action, new FormUrlEncodedContent(form));
+        var posted = await program.PostForm(page.RequestMessage.RequestUri.PathAndQuery, action, form);
         Assert.Equal("/Workflow/ShowProgress", posted.RequestMessage!.RequestUri!.AbsolutePath);
     }
 

@@ -157,15 +157,15 @@ public class CiServerJobsTests : IClassFixture<StandInsFixture>
         return Guid.Parse(form.Segments[2].TrimEnd('/'));
     }
 
-    private static FormUrlEncodedContent Form(string url, string credentials, string user = "", string password = "") =>
-        new(new Dictionary<string, string> { ["Url"] = url, ["CredentialsType"] = credentials, ["Username"] = user, ["Password"] = password, ["AutoDetectSettings"] = "false" });
+    private static Dictionary<string, string> Form(string url, string credentials, string user = "", string password = "") =>
+        new() { ["Url"] = url, ["CredentialsType"] = credentials, ["Username"] = user, ["Password"] = password, ["AutoDetectSettings"] = "false" };
 
     /// <summary>
     /// Posts the connection form: the page it ends on and its path ("/" once saved).
     /// </summary>
-    private static async Task<(string Page, string Path)> Post(RunningProgram program, string type, Guid module, HttpContent form)
+    private static async Task<(string Page, string Path)> Post(RunningProgram program, string type, Guid module, Dictionary<string, string> form)
     {
-        var response = await program.Client.PostAsync($"{type}/{module}/UpdateConnectionSettings", form);
+        var response = await program.PostForm($"{type}/{module}/EditConnectionSettings", $"{type}/{module}/UpdateConnectionSettings", form);
         return (await response.Content.ReadAsStringAsync(), response.RequestMessage!.RequestUri!.AbsolutePath);
     }
 
@@ -175,7 +175,7 @@ public class CiServerJobsTests : IClassFixture<StandInsFixture>
     /// </summary>
     private static async Task<System.Collections.Specialized.NameValueCollection> StartAuthorization(RunningProgram program, Guid module)
     {
-        var response = await program.Client.PostAsync($"vsts/{module}/UpdateConnectionSettings", new FormUrlEncodedContent(new Dictionary<string, string> { ["AccountName"] = "DefaultCollection" }));
+        var response = await program.PostForm($"vsts/{module}/EditConnectionSettings", $"vsts/{module}/UpdateConnectionSettings", new Dictionary<string, string> { ["AccountName"] = "DefaultCollection" });
         var progress = HttpUtility.ParseQueryString(response.RequestMessage!.RequestUri!.Query);
         Assert.Contains(progress["openExternalUrl"]!, await response.Content.ReadAsStringAsync());
         return progress;

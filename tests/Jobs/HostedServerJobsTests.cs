@@ -175,10 +175,7 @@ public class HostedServerJobsTests : IClassFixture<StandInsFixture>
     {
         var added = await program.Client.GetAsync($"Home/AddModule?moduleType={type}");
         var module = Guid.Parse(added.RequestMessage!.RequestUri!.Segments[2].TrimEnd('/'));
-        // As a browser does, the form's antiforgery token (where the page has one) goes with the post.
-        var token = System.Text.RegularExpressions.Regex.Match(await added.Content.ReadAsStringAsync(), "name=\"__RequestVerificationToken\" type=\"hidden\" value=\"([^\"]+)\"");
-        var saved = await program.Client.PostAsync($"{controller}/{module}/UpdateConnectionSettings",
-            new FormUrlEncodedContent(form.Select(f => KeyValuePair.Create(f.Name, f.Value)).Concat(token.Success ? [KeyValuePair.Create("__RequestVerificationToken", token.Groups[1].Value)] : [])));
+        var saved = await program.PostForm(added.RequestMessage.RequestUri.PathAndQuery, $"{controller}/{module}/UpdateConnectionSettings", form.Select(f => KeyValuePair.Create(f.Name, f.Value)));
         saved.EnsureSuccessStatusCode();
         return (module, saved);
     }

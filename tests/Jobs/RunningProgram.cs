@@ -66,6 +66,15 @@ internal sealed class RunningProgram : IDisposable
         new(Path.Combine("stubs", "StandIns"), "StandIns.dll", p => $"--urls http://127.0.0.1:{p}", null, "", port: port);
 
     /// <summary>
+    /// Posts fields to action as a browser posts the form of page: with the page's antiforgery token.
+    /// </summary>
+    public async Task<HttpResponseMessage> PostForm(string page, string action, IEnumerable<KeyValuePair<string, string>> fields)
+    {
+        var token = System.Text.RegularExpressions.Regex.Match(await Client.GetStringAsync(page), "name=\"__RequestVerificationToken\" type=\"hidden\" value=\"([^\"]+)\"").Groups[1].Value;
+        return await Client.PostAsync(action, new FormUrlEncodedContent(fields.Append(KeyValuePair.Create("__RequestVerificationToken", token))));
+    }
+
+    /// <summary>
     /// Waits for a printed line that matches pattern and returns the first group of the last such line.
     /// </summary>
     public string WaitForOutput(string pattern)

@@ -64,9 +64,9 @@ using Web.Models
 #nullable restore
 #line 36 "/Views/Vsts/EditConnectionSettings.cshtml"
             // Same contract as the Travis form. A null model posts without instanceId or
-            // afterUpdateAction, and with antiforgery turned off the action must not demand a
-            // token.
-            using (Html.BeginForm("UpdateConnectionSettings", "Vsts", new {instanceId = Model?.InstanceId, afterUpdateAction = Model?.AfterUpdateAction}, FormMethod.Post, false, new { enctype = "multipart/form-data", @class = "form-horizontal" }))
+            // afterUpdateAction, and the antiforgery hidden field goes with the post, which the
+            // receiving action requires.
+            using (Html.BeginForm("UpdateConnectionSettings", "Vsts", new {instanceId = Model?.InstanceId, afterUpdateAction = Model?.AfterUpdateAction}, FormMethod.Post, true, new { enctype = "multipart/form-data", @class = "form-horizontal" }))
             {
 
 #line default

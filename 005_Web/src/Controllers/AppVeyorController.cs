@@ -31,6 +31,7 @@ namespace Web.Controllers
         /// only if the check succeeds; on any failure the form is shown again with the error.
         /// </summary>
         [HttpPost]
+        [ValidateAntiForgeryToken]
         public async Task<IActionResult> UpdateConnectionSettings(Guid instanceId, AppVeyorConnectionSettingsModel connectionSettingsModel)
         {
             if (!ModelState.IsValid)

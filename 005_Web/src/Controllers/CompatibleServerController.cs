@@ -31,6 +31,7 @@ namespace Web.Controllers
         /// and saves them only after a successful check.
         /// </summary>
         [HttpPost]
+        [ValidateAntiForgeryToken]
         public async Task<IActionResult> UpdateConnectionSettings(Guid instanceId, CompatibleServerConnectionSettingsModel connectionSettingsModel)
         {
             if (!ModelState.IsValid)

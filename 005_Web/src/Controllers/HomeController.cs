@@ -167,6 +167,7 @@ namespace Web.Controllers
 			return View(model);
 		}
 
+		[ValidateAntiForgeryToken]
 		public IActionResult SaveSettings(SettingsViewModel model)
 		{
 			if (!ModelState.IsValid)

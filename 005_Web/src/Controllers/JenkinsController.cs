@@ -32,6 +32,7 @@ namespace Web.Controllers
 		/// with the cleaned-up values.
 		/// </summary>
 		[HttpPost]
+		[ValidateAntiForgeryToken]
 		public async Task<IActionResult> UpdateConnectionSettings(Guid instanceId,
 			JenkinsConnectionSettingsModel connectionSettingsModel)
 		{

@@ -29,6 +29,7 @@ namespace Web.Controllers
 		}
 
 		[HttpPost]
+		[ValidateAntiForgeryToken]
 		public async Task<IActionResult> UpdateConnectionSettings(Guid instanceId,
 			JiraConnectionSettingsModel connectionSettingsModel)
 		{

@@ -26,6 +26,7 @@ namespace Web.Controllers
         }
 
         [HttpPost]
+        [ValidateAntiForgeryToken]
         public async Task<IActionResult> UpdateConnectionSettings(Guid instanceId, TeamCityConnectionSettingsModel connectionSettingsModel)
         {
             // Invalid input goes back to the form unchanged, and nothing is saved.

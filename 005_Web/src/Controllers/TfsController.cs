@@ -38,6 +38,7 @@ namespace Web.Controllers
         }
 
         [HttpPost]
+        [ValidateAntiForgeryToken]
         public async Task<IActionResult> UpdateConnectionSettings(Guid instanceId, TfsConnectionSettingsModel connectionSettingsModel)
         {
             // The URL options are rebuilt because the posted model does not carry them back.

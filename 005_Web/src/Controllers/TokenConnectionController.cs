@@ -34,6 +34,7 @@ namespace Web.Controllers
         protected abstract void SetUrlAndToken(TSettings settings, string url, TokenCredentials token);
 
         [HttpPost]
+        [ValidateAntiForgeryToken]
         public async Task<IActionResult> UpdateConnectionSettings(Guid instanceId, TokenConnectionSettingsModel connectionSettingsModel)
         {
             try

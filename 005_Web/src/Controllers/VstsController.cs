@@ -127,6 +127,7 @@ namespace Web.Controllers
     }
     
     [HttpPost]
+    [ValidateAntiForgeryToken]
     public async Task<IActionResult> UpdateConnectionSettings(Guid instanceId, VstsConnectionSettingsModel connectionSettingsModel)
     {
       if (!ModelState.IsValid)

@@ -31,14 +31,14 @@ namespace Web.ViewModels
             ServerContext = serverContext;
 
             // The category suffix is added only when the name alone is ambiguous, e.g. "Nightly"
-            // in category "Core" becomes "Nightly($Core)".
+            // in category "Core" becomes "Nightly (Core)".
             if (HasUniqueName || string.IsNullOrEmpty(Category))
             {
                 UniqueName = Name;
             }
             else
             {
-                UniqueName = Name + "($" + Category + ")";
+                UniqueName = Name + " (" + Category + ")";
             }
 
             // Must run before GetBuilds, which appends BranchDisplayName to every notification
