@@ -12,22 +12,11 @@ public class CompatibleServerAdapterTests
     [Fact]
     public async Task AnUnchangedStateComesBackAs304AndTheKeptStateIsUsed()
     {
-        await using var server = await LocalServer.Start(context =>
-        {
-            if (context.Request.Headers.IfNoneMatch == "\"v1\"")
-            {
-                context.Response.StatusCode = 304;
-                return Task.CompletedTask;
-            }
-            context.Response.Headers.ETag = "\"v1\"";
-            return context.Response.WriteAsync("""
+        await using var server = await Serve("""
                 {"protocol":"https://cib-protocol.example/protocol/v1.0/basic","id":"cs1","name":"CS","spaces":[
                  {"id":"s","name":"S","buildDefinitions":[{"id":"d","name":"D","branches":[{"id":"main","builds":[{"id":"1","status":"failed"}]}]}]}]}
                 """);
-        });
-        var (configuration, httpClients) = LocalServer.AdapterServices();
-        var adapter = new CompatibleServerAdapter(configuration, "cs-test", httpClients);
-        adapter.SetConnectionSettings(new CompatibleServerConnectionSettings { Url = server.Url + "state" });
+        var adapter = Adapter(server);
         var request = StateUtils.GetSingleBuildDefintionRequest("cs1", "s", "d");
 
         var first = await adapter.GetState(request, CancellationToken.None);
@@ -41,22 +30,11 @@ public class CompatibleServerAdapterTests
     [Fact]
     public async Task ADynamicServerGetsEachChangedRequestInFullAndASpaceWithoutDefinitionsIsNoFault()
     {
-        await using var server = await LocalServer.Start(context =>
-        {
-            if (context.Request.Headers.IfNoneMatch == "\"v1\"")
-            {
-                context.Response.StatusCode = 304;
-                return Task.CompletedTask;
-            }
-            context.Response.Headers.ETag = "\"v1\"";
-            return context.Response.WriteAsync("""
+        await using var server = await Serve("""
                 {"protocol":"https://cib-protocol.example/protocol/v1.0/dynamic","id":"cs1","name":"CS","spaces":[
                  {"id":"s","name":"S","buildDefinitions":[{"id":"d","name":"D"},{"id":"e","name":"E"}]},{"id":"t","name":"T","buildDefinitions":[]}]}
                 """);
-        });
-        var (configuration, httpClients) = LocalServer.AdapterServices();
-        var adapter = new CompatibleServerAdapter(configuration, "cs-test", httpClients);
-        adapter.SetConnectionSettings(new CompatibleServerConnectionSettings { Url = server.Url + "state" });
+        var adapter = Adapter(server);
         ServerStateRequest Request(params string[] definitions) => new()
         {
             Id = "cs1",
@@ -68,5 +46,27 @@ public class CompatibleServerAdapterTests
 
         Assert.Equal(new[] { "d", "e" }, state.Spaces.Single(s => s.Id == "s").BuildDefinitions.Select(d => d.Id));
         Assert.Equal(new[] { "GET /state", "POST /state", "POST /state" }, server.Requests);
+    }
+
+    /// <summary>
+    /// A server that answers document with ETag "v1", and 304 to a request that names it.
+    /// </summary>
+    private static Task<LocalServer> Serve(string document) => LocalServer.Start(context =>
+    {
+        if (context.Request.Headers.IfNoneMatch == "\"v1\"")
+        {
+            context.Response.StatusCode = 304;
+            return Task.CompletedTask;
+        }
+        context.Response.Headers.ETag = "\"v1\"";
+        return context.Response.WriteAsync(document);
+    });
+
+    private static CompatibleServerAdapter Adapter(LocalServer server)
+    {
+        var (configuration, httpClients) = LocalServer.AdapterServices();
+        var adapter = new CompatibleServerAdapter(configuration, "cs-test", httpClients);
+        adapter.SetConnectionSettings(new CompatibleServerConnectionSettings { Url = server.Url + "state" });
+        return adapter;
     }
 }
