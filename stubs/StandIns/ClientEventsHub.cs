@@ -1,5 +1,5 @@
 // The SignalR hub of the cloud-service stand-in (CloudService.cs), at api/v1.0/ClientEvents: stands in for
-// the service's client event hub (002 Events/V1/IClientEventHub.cs; events per IClientEventApi.cs). A
+// the service's client event hub (Jalrivan.Entities Events/V1/IClientEventHub.cs; events per IClientEventApi.cs). A
 // connection names its client with the same ClientToken header as REST calls, and joins groups: its
 // team's (ReceiveTeamEvent), its own client's (ReceiveDiagnosticEvent) and each watched space's
 // (ReceiveMonitoringEvent).
