@@ -1,5 +1,5 @@
 // Stand-in for the maker's cloud service (by default https://service.jalrivan.io/): the REST api under
-// /api that the program's cloud clients call (003 WebApiClients.cs, 005 JalrivanAccountManager,
+// /api that the program's cloud clients call (Jalrivan.Service.Clients WebApiClients.cs, 005 JalrivanAccountManager,
 // JalrivanTeamManager, SharedStateManager, ClientStateReporter, Teams/JalrivanServiceAdapter, HttpTarget,
 // ClientDiagnosticService), api/v1/authenticate, the OAuth broker that the Azure DevOps and Travis
 // connections open in the browser, and the SignalR hub api/v1.0/ClientEvents (ClientEventsHub.cs).
