@@ -56,7 +56,7 @@ internal sealed class RunningProgram : IDisposable
     /// The program, as the tray app starts it, talking to the cloud service at serviceUrl.
     /// </summary>
     public static RunningProgram Jalrivan(string serviceUrl, string home = null, string extra = "", IDictionary<string, string> environment = null) =>
-        new("005_Web", "Web.dll", port => $"--port {port} --in-test-mode --service-base-url {serviceUrl} {extra}", home, "api/app/GetAppStatus", environment);
+        new("Web", "Web.dll", port => $"--port {port} --in-test-mode --service-base-url {serviceUrl} {extra}", home, "api/app/GetAppStatus", environment);
 
     /// <summary>
     /// The stand-ins of the outside servers (stubs/StandIns), the cloud service among them, on port
