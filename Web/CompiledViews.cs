@@ -2,7 +2,7 @@ using Microsoft.AspNetCore.Razor.Hosting;
 
 // MVC finds a precompiled view only through an assembly-level RazorCompiledItem naming its class
 // and path. The views written as .cshtml under Views/ are registered by the Razor SDK itself.
-// Old set (006_AspNetCore): the layout's _ViewStart and Home/FeatureHighlights.
+// Old set (AspNetCore): the layout's _ViewStart and Home/FeatureHighlights.
 [assembly: RazorCompiledItem(typeof(AspNetCore.Views__ViewStart), "mvc.1.0.view", "/Views/_ViewStart.cshtml")]
 [assembly: RazorCompiledItem(typeof(AspNetCore.Views_Home_FeatureHighlights), "mvc.1.0.view", "/Views/Home/FeatureHighlights.cshtml")]
 // New set (AspNetCoreGeneratedDocument).
