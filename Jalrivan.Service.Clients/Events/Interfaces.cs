@@ -29,7 +29,7 @@ namespace Jalrivan.Service.Clients.Events
 
     public interface IHubSender
     {
-        Task SendAsyncCore(string methodName, object[] args);
+        Task SendCoreAsync(string methodName, object[] args);
 
         Task SendAsync(string methodName);
 

@@ -18,7 +18,7 @@ public class HubSender : IHubSender
         this.hub = hub;
     }
 
-    public Task SendAsyncCore(string methodName, object[] args) => hub.InvokeCoreAsync(methodName, args);
+    public Task SendCoreAsync(string methodName, object[] args) => hub.InvokeCoreAsync(methodName, args);
 
     public Task SendAsync(string methodName) => hub.InvokeAsync(methodName);
 

@@ -128,7 +128,7 @@ public class PushMonitoringTests
             return Task.FromResult<IDisposable>(this);
         }
 
-        public Task SendAsyncCore(string methodName, object[] args) => SendAsync(methodName);
+        public Task SendCoreAsync(string methodName, object[] args) => SendAsync(methodName);
         public Task SendAsync(string methodName)
         {
             Sent.Add(methodName);
