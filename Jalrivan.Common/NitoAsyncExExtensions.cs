@@ -5,7 +5,7 @@ using System.Threading.Tasks;
 
 namespace Jalrivan.Common
 {
-    public static class NitroAsyncExExtensions
+    public static class NitoAsyncExExtensions
     {
         /// <summary>
         /// Returns false when waitTime passes before the event is set, and true when it is set in
