@@ -20,8 +20,7 @@ namespace Jalrivan.Common
                 Formatting = formatting,
             };
 
-            var json = JsonConvert.SerializeObject(obj, settings);
-            return json;
+            return JsonConvert.SerializeObject(obj, settings);
         }
     }
 }

@@ -29,8 +29,7 @@ namespace Jalrivan.Common
 
         private static string FormatMessage(string baseMessage, int exitCode, string output)
         {
-            var formattedString = $"{baseMessage}, {nameof(ExitCode)}: {exitCode}, {nameof(Output)}: {output}";
-            return formattedString;
+            return $"{baseMessage}, {nameof(ExitCode)}: {exitCode}, {nameof(Output)}: {output}";
         }
     }
 }
