@@ -12,9 +12,9 @@ namespace Jalrivan.Common
         /// </summary>
         public static string GetSha256(this string text)
         {
-            using (SHA256 SHA256 = SHA256.Create())
+            using (SHA256 sha256 = SHA256.Create())
             {
-                return BitConverter.ToString(SHA256.ComputeHash(Encoding.ASCII.GetBytes(text))).Replace("-", string.Empty);
+                return BitConverter.ToString(sha256.ComputeHash(Encoding.ASCII.GetBytes(text))).Replace("-", string.Empty);
             }
         }
     }
