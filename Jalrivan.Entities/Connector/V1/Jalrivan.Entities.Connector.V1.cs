@@ -177,7 +177,7 @@ namespace Jalrivan.Entities.Connector.V1
             // ArgumentOutOfRangeException.
             return settingType switch
             {
-                ConnectionSettingType.Tfs => (IConnectionSettings)new TfsConnectionSettings(),
+                ConnectionSettingType.Tfs => new TfsConnectionSettings(),
                 ConnectionSettingType.AppVeyor => new AppVeyorConnectionSettings(),
                 ConnectionSettingType.Jenkins => new JenkinsConnectionSettings(),
                 ConnectionSettingType.Travis => new TravisConnectionSettings(),
