@@ -175,7 +175,7 @@ namespace Web.Controllers
 				return View("Settings", model);
 			}
 
-			var server = this.configurationManager.GetOrCreateSettings<AppSettings>("App");
+			var appSettings = this.configurationManager.GetOrCreateSettings<AppSettings>("App");
 			if (model.ManualProxyConfiguration)
 			{
 				Uri proxyUrlUri = null;
@@ -191,7 +191,7 @@ namespace Web.Controllers
 					ModelState.AddModelError("proxy-url-scheme", "Only http and https proxies are supported");
 					return View("Settings", model);
 				}
-				server.ProxyUrl = model.ProxyUrl?.Trim();
+				appSettings.ProxyUrl = model.ProxyUrl?.Trim();
 
 				// A user name without a password keeps the stored credentials, so the password
 				// need not be retyped; clearing the user name removes them.
@@ -199,30 +199,30 @@ namespace Web.Controllers
 				{
 					if (!string.IsNullOrEmpty(model.ProxyPassword))
 					{
-						server.ProxyCredentials = new PasswordCredentials(model.ProxyUserName, model.ProxyPassword);
+						appSettings.ProxyCredentials = new PasswordCredentials(model.ProxyUserName, model.ProxyPassword);
 					}
 				}
 				else
 				{
-					server.ProxyCredentials = null;
+					appSettings.ProxyCredentials = null;
 				}
 			}
 			else
 			{
-				server.ProxyUrl = null;
-				server.ProxyCredentials = null;
+				appSettings.ProxyUrl = null;
+				appSettings.ProxyCredentials = null;
 			}
 
 			// Values from the form are whole seconds; 60 becomes one minute.
-			server.DefaultPollingPeriod = TimeSpan.FromSeconds(model.StatusPollingInterval);
-			server.MetadataPollingPeriod = TimeSpan.FromSeconds(model.MetadataPollingInterval);
+			appSettings.DefaultPollingPeriod = TimeSpan.FromSeconds(model.StatusPollingInterval);
+			appSettings.MetadataPollingPeriod = TimeSpan.FromSeconds(model.MetadataPollingInterval);
 
-			server.Eap = model.Eap;
-			server.ExtendedLogging = model.ExtendedLogging;
+			appSettings.Eap = model.Eap;
+			appSettings.ExtendedLogging = model.ExtendedLogging;
 
 			// App settings are saved before notification and UI settings; a failure partway leaves
 			// the earlier ones stored.
-			this.configurationManager.SaveSettings("App", server);
+			this.configurationManager.SaveSettings("App", appSettings);
 
 			this.configurationManager.SaveSettings("Notifications", model.NotificationSettings);
 			this.configurationManager.SaveSettings("UI", model.UiSettings);

@@ -85,13 +85,13 @@ namespace Web.Controllers
 				return RedirectToAction("ServerConnectionUpdated", "Home",
 					new { afterUpdateAction = connectionSettingsModel.AfterUpdateAction });
 			}
-			catch (Exception exx)
+			catch (Exception ex)
 			{
-				Log.Warn(exx, "Cannot save settings");
+				Log.Warn(ex, "Cannot save settings");
 
 				// Validation errors are cleared so only the connection error is shown.
 				ModelState.Clear();
-				var message = exx.GetBaseException().Message;
+				var message = ex.GetBaseException().Message;
 				// Certificate failures get a hint about trusting the server certificate; the match
 				// ignores case.
 				if (message.ToLower().Contains("security error"))
@@ -113,21 +113,21 @@ namespace Web.Controllers
 			EventLogger.Log("Jenkins.EditConnectionSettings");
 
 			// The cast throws if the stored settings are not Jenkins settings.
-			var appIdentitySettings = (JenkinsConnectionSettings)serverManager.GetConnectionSettings();
+			var connectionSettings = (JenkinsConnectionSettings)serverManager.GetConnectionSettings();
 			var model = new JenkinsConnectionSettingsModel
 			{
 				InstanceId = instanceId,
 				AfterUpdateAction = afterUpdateAction,
 			};
 
-			if (appIdentitySettings != null)
+			if (connectionSettings != null)
 			{
-				model.Url = appIdentitySettings.ServerUrl;
+				model.Url = connectionSettings.ServerUrl;
 				// Stored credentials mean HTTP auth; only whether a password exists is shown,
 				// never the password.
-				if (appIdentitySettings.Credentials != null)
+				if (connectionSettings.Credentials != null)
 				{
-					var passwordCredentials = appIdentitySettings.Credentials;
+					var passwordCredentials = connectionSettings.Credentials;
 					model.CredentialsType = CredentialsType.Password;
 					model.Username = passwordCredentials.UserName;
 					model.HasPassword = passwordCredentials.Password != null;

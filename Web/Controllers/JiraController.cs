@@ -70,13 +70,13 @@ namespace Web.Controllers
 
 				return RedirectToAction("ServerConnectionUpdated", "Home", new { afterUpdateAction = connectionSettingsModel.AfterUpdateAction});
 			}
-			catch (Exception exx)
+			catch (Exception ex)
 			{
-				Log.Warn(exx, "Cannot save settings");
+				Log.Warn(ex, "Cannot save settings");
 
 				// Validation errors are cleared so only the connection error is shown.
 				ModelState.Clear();
-				var message = exx.GetBaseException().Message;
+				var message = ex.GetBaseException().Message;
 				// Certificate failures get a trust hint; the match ignores case.
 				if (message.ToLower().Contains("security error"))
 				{
@@ -94,19 +94,19 @@ namespace Web.Controllers
 
 			EventLogger.Log("Jira.EditConnectionSettings");
 
-			var appIdentitySettings = (JiraConnectionSettings) serverManager.GetConnectionSettings();
+			var connectionSettings = (JiraConnectionSettings) serverManager.GetConnectionSettings();
 			var model = new JiraConnectionSettingsModel
 			{
 				InstanceId = instanceId,
 				AfterUpdateAction = afterUpdateAction
 			};
 
-			if (appIdentitySettings != null)
+			if (connectionSettings != null)
 			{
-				model.Url = appIdentitySettings.ServerUrl;
+				model.Url = connectionSettings.ServerUrl;
 				// Stored Jira settings are expected to always hold password credentials; null
 				// credentials would throw on UserName.
-				var passwordCredentials = (PasswordCredentials)appIdentitySettings.Credentials;
+				var passwordCredentials = (PasswordCredentials)connectionSettings.Credentials;
 				model.CredentialsType = CredentialsType.Password;
 				model.Username = passwordCredentials.UserName;
 				model.HasPassword = passwordCredentials.Password != null;

@@ -78,16 +78,16 @@ namespace Web.Controllers
                 // shown.
                 ModelState.Clear();
 
-                string lastException = ex.GetBaseException().Message;
+                string message = ex.GetBaseException().Message;
                 // Only this text match adds the certificate hint; other messages are shown as they
                 // are.
-                if (lastException.ToLower().Contains("security error"))
+                if (message.ToLower().Contains("security error"))
                 {
-                    lastException += " Make sure that server SSL certificate is trusted on this computer.";
+                    message += " Make sure that server SSL certificate is trusted on this computer.";
                 }
 
-                EventLogger.Log("TeamCity.FailedToUpdateSettings", new { Error = lastException });
-                ModelState.AddModelError("ConnectionError", lastException);
+                EventLogger.Log("TeamCity.FailedToUpdateSettings", new { Error = message });
+                ModelState.AddModelError("ConnectionError", message);
                 // Falls back to the posted model when the failure happened before the clone or
                 // inside it.
                 return View("EditConnectionSettings", fixedSettings ?? connectionSettingsModel);

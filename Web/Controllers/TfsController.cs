@@ -100,20 +100,20 @@ namespace Web.Controllers
                 Log.Warn(ex, "Cannot save settings");
                 ModelState.Clear();
 
-                string lastException = ex.GetBaseException().Message;
+                string message = ex.GetBaseException().Message;
                 // A 404 or "not found" usually means the URL points above the project collection,
                 // so a hint is added. Both hints can be added together.
-                if (lastException.Contains("404") || lastException.ToLower().Contains("not found"))
+                if (message.Contains("404") || message.ToLower().Contains("not found"))
                 {
-                    lastException += " Make sure that you provide a TFS project collection url. It usually ends with '/DefaultCollection'";
+                    message += " Make sure that you provide a TFS project collection url. It usually ends with '/DefaultCollection'";
                 }
-                if (lastException.ToLower().Contains("security error"))
+                if (message.ToLower().Contains("security error"))
                 {
-                    lastException += " Make sure that server SSL certificate is trusted on this computer.";
+                    message += " Make sure that server SSL certificate is trusted on this computer.";
                 }
 
-                EventLogger.Log("Tfs.FailedToUpdateSettings", new { Error = lastException });
-                ModelState.AddModelError("ConnectionError", lastException);
+                EventLogger.Log("Tfs.FailedToUpdateSettings", new { Error = message });
+                ModelState.AddModelError("ConnectionError", message);
                 // Falls back to the posted model when GetFixedSettings itself threw, for example
                 // on a malformed URL.
                 TfsConnectionSettingsModel returnModel = fixedSettings ?? connectionSettingsModel;

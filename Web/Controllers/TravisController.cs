@@ -183,9 +183,9 @@ namespace Web.Controllers
                 Log.Warn(ex, "Cannot save settings");
                 ModelState.Clear();
 
-                string lastException = ex.GetBaseException().Message;
-                EventLogger.Log("Travis.FailedToUpdateSettings", new { Error = lastException });
-                ModelState.AddModelError("ConnectionError", lastException);
+                string message = ex.GetBaseException().Message;
+                EventLogger.Log("Travis.FailedToUpdateSettings", new { Error = message });
+                ModelState.AddModelError("ConnectionError", message);
                 return View("EditConnectionSettings", connectionSettingsModel);
             }
         }

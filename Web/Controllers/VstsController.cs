@@ -86,12 +86,12 @@ namespace Web.Controllers
 
         try
         {
-          var x = await GetVstsUserInfo(tokenResponse.AccessToken);
-          if (x != null)
+          var userInfo = await GetVstsUserInfo(tokenResponse.AccessToken);
+          if (userInfo != null)
           {
-            resolvedUserId = x.Value.id;
-            resolvedUserName = x.Value.displayName;
-            resolvedUserEmail = x.Value.email;
+            resolvedUserId = userInfo.Value.id;
+            resolvedUserName = userInfo.Value.displayName;
+            resolvedUserEmail = userInfo.Value.email;
           }
         }
         catch (Exception ex2)
@@ -183,14 +183,12 @@ namespace Web.Controllers
 
       if (uri.Host.ToLower().Contains(".visualstudio.com"))
       {
-        var name = uri.Host.Split('.').First().ToLower();
-        return name;
+        return uri.Host.Split('.').First().ToLower();
       }
 
       if (collectionUrl.StartsWith(HostSettings.AzureDevOpsUrl, StringComparison.OrdinalIgnoreCase))
       {
-        var name = collectionUrl.Substring(HostSettings.AzureDevOpsUrl.Length).Split('/', StringSplitOptions.RemoveEmptyEntries).First().ToLower();
-        return name;
+        return collectionUrl.Substring(HostSettings.AzureDevOpsUrl.Length).Split('/', StringSplitOptions.RemoveEmptyEntries).First().ToLower();
       }
 
       throw new InvalidOperationException("Not an Azure DevOps account: " + uri);

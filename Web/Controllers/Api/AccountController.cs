@@ -10,12 +10,9 @@ using Jalrivan.Common;
 using Jalrivan.Entities;
 using Jalrivan.Service.Clients;
 using System;
-using System.Threading.Tasks;
 using System.Security.Principal;
 using System.Web;
 using Web.Models.Services;
-using Web.Services;
-using Web.Services;
 
 namespace Web.Controllers.Api
 {

@@ -12,7 +12,6 @@ using Web.Models.App;
 using Web.Services;
 using System.Net.Http;
 using System.Net.Http.Headers;
-using Web.Services;
 using Jalrivan.Common;
 using System.IO;
 using Web.Common;
