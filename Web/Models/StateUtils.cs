@@ -58,7 +58,7 @@ namespace Web.Models
             {
                 // The "?." calls leave a category null when the space's metadata has no list for
                 // it, even if a filter is given.
-                var ss = new SpaceStateRequest
+                var spaceRequest = new SpaceStateRequest
                 {
                     Id = space.Id,
                     BuildDefinitions = buildDefinitionFilter == null ? null :
@@ -79,13 +79,13 @@ namespace Web.Models
                 // A space is kept only when at least one of these lists is non-empty or a pull
                 // request is asked for, so a server with no matches yields an empty Spaces list
                 // rather than null.
-                if (ss.BuildDefinitions?.Count > 0 ||
-                    ss.WorkItemQueries?.Count > 0 ||
-                    ss.ReleaseDefinitions?.Count > 0 ||
-                    ss.TeamMembers?.Count > 0 ||
-                    ss.PullRequest != null)
+                if (spaceRequest.BuildDefinitions?.Count > 0 ||
+                    spaceRequest.WorkItemQueries?.Count > 0 ||
+                    spaceRequest.ReleaseDefinitions?.Count > 0 ||
+                    spaceRequest.TeamMembers?.Count > 0 ||
+                    spaceRequest.PullRequest != null)
                 {
-                    result.Spaces.Add(ss);
+                    result.Spaces.Add(spaceRequest);
                 }
             }
             return result;
