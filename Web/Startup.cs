@@ -78,16 +78,15 @@ namespace Web
 			checked
 			{
 				IConfigurationBuilder configurationBuilder = global::Microsoft.Extensions.Configuration.FileConfigurationExtensions.SetBasePath(new ConfigurationBuilder(), env.ContentRootPath).AddJsonFile("appsettings.json").AddJsonFile("appsettings." + env.EnvironmentName + ".json", true);
-				Type typeFromHandle = typeof(Environment);
-				MethodInfo method = typeFromHandle.GetMethod("GetCommandLineArgs", BindingFlags.Static | BindingFlags.Public);
-				string[] array = (string[])(method?.Invoke(null, null));
-				if (array == null || array.Length == 1)
+				MethodInfo method = typeof(Environment).GetMethod("GetCommandLineArgs", BindingFlags.Static | BindingFlags.Public);
+				string[] commandLineArgs = (string[])(method?.Invoke(null, null));
+				if (commandLineArgs == null || commandLineArgs.Length == 1)
 				{
-					array = Environment.GetEnvironmentVariable("JALRIVAN_PARAMS")?.Split(new char[1]
+					commandLineArgs = Environment.GetEnvironmentVariable("JALRIVAN_PARAMS")?.Split(new char[1]
 					{
 						' '
 					}, StringSplitOptions.RemoveEmptyEntries);
-					if (array == null)
+					if (commandLineArgs == null)
 					{
 						Console.WriteLine("environment variable not detected");
 					}
@@ -102,9 +101,9 @@ namespace Web
 					global::Microsoft.Extensions.Configuration.UserSecretsConfigurationExtensions.AddUserSecrets(configurationBuilder, typeof(Startup).Assembly);
 				}
 				global::Microsoft.Extensions.Configuration.EnvironmentVariablesExtensions.AddEnvironmentVariables(configurationBuilder);
-				if (array != null)
+				if (commandLineArgs != null)
 				{
-					ConfigureCommandLineOverrides(array);
+					ConfigureCommandLineOverrides(commandLineArgs);
 				}
 				Configuration = configurationBuilder.Build();
 				HostSettings.Load(Configuration.GetSection("Hosts"));
@@ -127,7 +126,7 @@ namespace Web
 					builder.WithOrigins("http://127.0.0.1:" + port, "http://localhost:" + port).AllowAnyMethod().AllowAnyHeader();
 				});
 			});
-			IMvcBuilder iMvcBuilder = global::Microsoft.Extensions.DependencyInjection.NewtonsoftJsonMvcBuilderExtensions.AddNewtonsoftJson(global::Microsoft.Extensions.DependencyInjection.MvcServiceCollectionExtensions.AddMvc(services, delegate(MvcOptions options)
+			IMvcBuilder mvcBuilder = global::Microsoft.Extensions.DependencyInjection.NewtonsoftJsonMvcBuilderExtensions.AddNewtonsoftJson(global::Microsoft.Extensions.DependencyInjection.MvcServiceCollectionExtensions.AddMvc(services, delegate(MvcOptions options)
 			{
 				options.SuppressImplicitRequiredAttributeForNonNullableReferenceTypes = true;
 			}), delegate(MvcNewtonsoftJsonOptions s)
@@ -136,7 +135,7 @@ namespace Web
 			});
 			if (Debugger.IsAttached)
 			{
-				global::Microsoft.Extensions.DependencyInjection.RazorRuntimeCompilationMvcBuilderExtensions.AddRazorRuntimeCompilation(iMvcBuilder);
+				global::Microsoft.Extensions.DependencyInjection.RazorRuntimeCompilationMvcBuilderExtensions.AddRazorRuntimeCompilation(mvcBuilder);
 			}
 			global::Microsoft.Extensions.DependencyInjection.ServiceCollectionServiceExtensions.AddSingleton<global::Web.Services.IConfigurationManager,global::Web.Services.ConfigurationManager>(services);
 			global::Microsoft.Extensions.DependencyInjection.ServiceCollectionServiceExtensions.AddSingleton<global::Web.Services.IWorkflowManager,global::Web.Services.WorkflowManager>(services);
@@ -194,7 +193,7 @@ namespace Web
 					// Actions that answer any verb (pages and forms) have no single operation to describe.
 					options.DocInclusionPredicate((string documentName, global::Microsoft.AspNetCore.Mvc.ApiExplorer.ApiDescription description) => description.HttpMethod != null);
 					global::Microsoft.Extensions.DependencyInjection.SwaggerGenOptionsExtensions.SelectDiscriminatorValueUsing(options, KnownTypesBinder.GetSerializedTypeName);
-					global::Microsoft.Extensions.DependencyInjection.SwaggerGenOptionsExtensions.CustomSchemaIds(options, (Type type) => ((MemberInfo)type).Name);
+					global::Microsoft.Extensions.DependencyInjection.SwaggerGenOptionsExtensions.CustomSchemaIds(options, (Type type) => type.Name);
 					Lazy<Type[]> assemblyTypes = new Lazy<Type[]>(() => typeof(Program).Assembly.GetTypes().Union(typeof(JalrivanUser).Assembly.GetTypes()).ToArray());
 					global::Microsoft.Extensions.DependencyInjection.SwaggerGenOptionsExtensions.SelectSubTypesUsing(options, delegate(Type baseType)
 					{
@@ -236,7 +235,7 @@ namespace Web
 				}
 				if (serverPort != 0)
 				{
-					IServerAddressesFeature serverAddressesFeature = (IServerAddressesFeature)(object)serverFeatures[typeof(IServerAddressesFeature)];
+					IServerAddressesFeature serverAddressesFeature = (IServerAddressesFeature)serverFeatures[typeof(IServerAddressesFeature)];
 					serverAddressesFeature.Addresses.Clear();
 					serverAddressesFeature.Addresses.Add("http://127.0.0.1:" + serverPort);
 					Log.Debug($"Listening on port {serverPort}");
@@ -266,11 +265,11 @@ namespace Web
 				{
 					if (appService == null)
 					{
-						IConfigurationManager service = global::Microsoft.Extensions.DependencyInjection.ServiceProviderServiceExtensions.GetService<IConfigurationManager>(app.ApplicationServices);
-						service.Initialize((serverPort > 0) ? serverPort : 5010, serviceUrlOverride, inTestMode);
+						IConfigurationManager configurationManager = global::Microsoft.Extensions.DependencyInjection.ServiceProviderServiceExtensions.GetService<IConfigurationManager>(app.ApplicationServices);
+						configurationManager.Initialize((serverPort > 0) ? serverPort : 5010, serviceUrlOverride, inTestMode);
 						appService = global::Microsoft.Extensions.DependencyInjection.ServiceProviderServiceExtensions.GetService<ApplicationService>(app.ApplicationServices);
 						appService.Start();
-						HttpTarget.ConfigurationManager = service;
+						HttpTarget.ConfigurationManager = configurationManager;
 					}
 				}
 			}
@@ -310,17 +309,17 @@ namespace Web
 		{
 			checked
 			{
-				string text = commandLineArgs.SkipWhile((string a) => a != "--port").Skip(1).FirstOrDefault();
-				string text2 = commandLineArgs.SkipWhile((string a) => a != "--tray-pid").Skip(1).FirstOrDefault();
+				string port = commandLineArgs.SkipWhile((string a) => a != "--port").Skip(1).FirstOrDefault();
+				string trayPid = commandLineArgs.SkipWhile((string a) => a != "--tray-pid").Skip(1).FirstOrDefault();
 				serviceUrlOverride = commandLineArgs.SkipWhile((string a) => a != "--service-base-url").Skip(1).FirstOrDefault();
 				inTestMode = commandLineArgs.Contains("--in-test-mode");
-				if (text != null)
+				if (port != null)
 				{
-					serverPort = int.Parse(text);
+					serverPort = int.Parse(port);
 				}
-				if (text2 != null)
+				if (trayPid != null)
 				{
-					trayProcessId = int.Parse(text2);
+					trayProcessId = int.Parse(trayPid);
 				}
 			}
 		}
@@ -328,33 +327,33 @@ namespace Web
 		private void InitLogging(string webRootPath)
 		{
 			LogManager.Setup().SetupExtensions(extensions => extensions.RegisterTarget<HttpTarget>("HttpTarget"));
-			XmlLoggingConfiguration logFactory = new XmlLoggingConfiguration(Path.Combine(webRootPath, "NLog.config"));
-			LogManager.Configuration = logFactory;
+			XmlLoggingConfiguration loggingConfiguration = new XmlLoggingConfiguration(Path.Combine(webRootPath, "NLog.config"));
+			LogManager.Configuration = loggingConfiguration;
 			string appVersion = AppVersionProvider.GetVersion(typeof(Startup).Assembly);
-			string environmentVariable;
-			string arg;
+			string logFolder;
+			string osInfo;
 			OsType osType = EnvironmentUtils.GetOsType();
 			Console.WriteLine("OS: '{0}'", osType.ToString());
 			if (osType == OsType.Windows)
 			{
-				string environmentVariable3 = Environment.GetEnvironmentVariable("APPDATA");
-				Console.WriteLine("AppData path: '{0}'", environmentVariable3);
-				environmentVariable = Path.Combine(environmentVariable3, "Jalrivan", "Logs");
-				arg = "win";
+				string appDataPath = Environment.GetEnvironmentVariable("APPDATA");
+				Console.WriteLine("AppData path: '{0}'", appDataPath);
+				logFolder = Path.Combine(appDataPath, "Jalrivan", "Logs");
+				osInfo = "win";
 			}
 			else
 			{
-				string environmentVariable4 = Environment.GetEnvironmentVariable("HOME");
-				Console.WriteLine("AppData path: '{0}'", environmentVariable4);
+				string homePath = Environment.GetEnvironmentVariable("HOME");
+				Console.WriteLine("AppData path: '{0}'", homePath);
 				if (osType == OsType.Mac)
 				{
-					environmentVariable = Path.Combine(environmentVariable4, "Library", "Application Support", "Jalrivan", "Logs");
-					arg = "mac";
+					logFolder = Path.Combine(homePath, "Library", "Application Support", "Jalrivan", "Logs");
+					osInfo = "mac";
 				}
 				else if (osType == OsType.Linux)
 				{
-					environmentVariable = Path.Combine(environmentVariable4, ".config", "Jalrivan", "Logs");
-					arg = "linux";
+					logFolder = Path.Combine(homePath, ".config", "Jalrivan", "Logs");
+					osInfo = "linux";
 				}
 				else
 				{
@@ -363,25 +362,25 @@ namespace Web
 			}
 			checked
 			{
-				string environmentVariable2 = Environment.GetEnvironmentVariable("OSVERSION");
-				if (environmentVariable2 != null)
+				string osVersion = Environment.GetEnvironmentVariable("OSVERSION");
+				if (osVersion != null)
 				{
-					arg += "-" + environmentVariable2;
+					osInfo += "-" + osVersion;
 				}
-				GlobalDiagnosticsContext.Set("logFolder", environmentVariable);
+				GlobalDiagnosticsContext.Set("logFolder", logFolder);
 				GlobalDiagnosticsContext.Set("appVersion", appVersion);
-				GlobalDiagnosticsContext.Set("osInfo", arg);
+				GlobalDiagnosticsContext.Set("osInfo", osInfo);
 				Log = LogManager.GetCurrentClassLogger();
 				Log.Info("=======================================================================================");
 				Log.Info("Initializing app v{0}. OS:{1}. OsVer:{2}. Is64bit: {3}", new object[]
 				{
 					appVersion,
 					osType.ToString(),
-					environmentVariable2,
+					osVersion,
 					Environment.Is64BitOperatingSystem
 				});
-				GCMemoryInfo gCMemoryInfo = GC.GetGCMemoryInfo();
-				Log.Info("CPU count: {0}. Total Memory: {1}MB", Environment.ProcessorCount, gCMemoryInfo.TotalAvailableMemoryBytes / 1048576);
+				GCMemoryInfo memoryInfo = GC.GetGCMemoryInfo();
+				Log.Info("CPU count: {0}. Total Memory: {1}MB", Environment.ProcessorCount, memoryInfo.TotalAvailableMemoryBytes / 1048576);
 				System.Threading.Tasks.TaskScheduler.UnobservedTaskException += TaskSchedulerOnUnobservedTaskException;
 			}
 		}
