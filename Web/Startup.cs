@@ -217,8 +217,8 @@ namespace Web
 
 		private T GenerateServiceClient<T>(IServiceProvider provider) where T : ServiceClientBase
 		{
-			IJalrivanServiceClientFactory service = global::Microsoft.Extensions.DependencyInjection.ServiceProviderServiceExtensions.GetService<IJalrivanServiceClientFactory>(provider);
-			return service.CreateClient<T>();
+			IJalrivanServiceClientFactory clientFactory = global::Microsoft.Extensions.DependencyInjection.ServiceProviderServiceExtensions.GetService<IJalrivanServiceClientFactory>(provider);
+			return clientFactory.CreateClient<T>();
 		}
 
 		public void Configure(IApplicationBuilder app, IWebHostEnvironment env, ILoggerFactory loggerFactory)

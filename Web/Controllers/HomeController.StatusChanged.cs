@@ -14,7 +14,7 @@ namespace Web.Controllers
             var previousRevision = string.IsNullOrEmpty(statusToken) ? -1 : long.Parse(statusToken);
             var revision = 0L;
             var changed = false;
-            var remainigWaitTime = TimeSpan.FromMilliseconds(waitTime);
+            var remainingWaitTime = TimeSpan.FromMilliseconds(waitTime);
 
             do
             {
@@ -26,13 +26,13 @@ namespace Web.Controllers
                     break;
                 }
 
-                if (remainigWaitTime > TimeSpan.Zero)
+                if (remainingWaitTime > TimeSpan.Zero)
                 {
                     await Task.Delay(1000);
                 }
 
-                remainigWaitTime -= TimeSpan.FromSeconds(1);
-            } while (remainigWaitTime > TimeSpan.Zero);
+                remainingWaitTime -= TimeSpan.FromSeconds(1);
+            } while (remainingWaitTime > TimeSpan.Zero);
 
             return Json(new {changed, newStatusToken = revision.ToString()});
         }
