@@ -147,19 +147,19 @@ namespace Web.ViewModels
                         var buildDefinition = (BuildDefinitionViewModel)entity;
                         // Branches are reduced to their build definition uri. All branches of one
                         // definition therefore use a single slot of the BuildDefinition budget.
-                        uri = ((EntityUri)buildDefinition.Uri).GetAncestorOfType<BuildDefinitionUri>();
+                        uri = buildDefinition.Uri.GetAncestorOfType<BuildDefinitionUri>();
                         break;
                     case MonitorableEntityType.WorkItemQuery:
-                        var workItem = (WorkItemQueryViewModel)entity;
-                        uri = workItem.Uri;
+                        var workItemQuery = (WorkItemQueryViewModel)entity;
+                        uri = workItemQuery.Uri;
                         break;
                     case MonitorableEntityType.ReleaseDefinition:
                         var releaseDefinition = (ReleaseDefinitionViewModel)entity;
                         uri = releaseDefinition.Uri;
                         break;
                     case MonitorableEntityType.TeamMember:
-                        var changeset = (TeamMemberViewModel)entity;
-                        uri = changeset.Uri;
+                        var teamMember = (TeamMemberViewModel)entity;
+                        uri = teamMember.Uri;
                         break;
                     case MonitorableEntityType.PullRequest:
                         var pr = (PullRequestViewModel)entity;
@@ -242,7 +242,7 @@ namespace Web.ViewModels
 
             // Duplicate names are worked out once across all spaces, so a name used in two spaces
             // is flagged in both.
-            var duplicateBuildDefinitions = GetDuplicateTrackedNames();
+            var duplicateNames = GetDuplicateTrackedNames();
             var entities = new List<MonitorableEntityViewModelBase>();
             foreach (SpaceState space in this.state.Spaces)
             {
@@ -262,7 +262,7 @@ namespace Web.ViewModels
                     if (space.BuildDefinitions != null && spaceMetadata.BuildDefinitions != null)
                     {
                         var buildDefinitions = GetBuildDefinitions(space, spaceSettings, spaceMetadata,
-                            duplicateBuildDefinitions,
+                            duplicateNames,
                             serverContext,
                             branchTrackingSettings);
                         entities.AddRange(buildDefinitions);
@@ -271,7 +271,7 @@ namespace Web.ViewModels
                     if (space.WorkItemQueries != null && spaceMetadata.WorkItemQueries != null)
                     {
                         var workItemQueries = GetWorkItemQueries(space, spaceSettings, spaceMetadata,
-                            duplicateBuildDefinitions,
+                            duplicateNames,
                             serverContext);
                         entities.AddRange(workItemQueries);
                     }
@@ -281,7 +281,7 @@ namespace Web.ViewModels
                         spaceSettings.ReleaseDefinitions != null)
                     {
                         List<MonitorableEntityViewModelBase> releaseDefinitions = this.GetReleaseDefinitions(
-                            space, spaceSettings, spaceMetadata, duplicateBuildDefinitions, serverContext);
+                            space, spaceSettings, spaceMetadata, duplicateNames, serverContext);
 
                         entities.AddRange(releaseDefinitions);
                     }
@@ -353,9 +353,9 @@ namespace Web.ViewModels
                 }
                 else
                 {
-                    var buildDefinitionUri = wiqSectionUri.AddWorkItemQuery(workItemQuery.Id);
-                    WorkItemQueryViewModel buildDefinition = new WorkItemQueryViewModel(
-                        buildDefinitionUri,
+                    var workItemQueryUri = wiqSectionUri.AddWorkItemQuery(workItemQuery.Id);
+                    WorkItemQueryViewModel workItemQueryViewModel = new WorkItemQueryViewModel(
+                        workItemQueryUri,
                         workItemQuery,
                         workItemQueryMetadata,
                         workItemQuerySettings,
@@ -366,7 +366,7 @@ namespace Web.ViewModels
                         this.teamState,
                         DashboardContext);
 
-                    entities.Add(buildDefinition);
+                    entities.Add(workItemQueryViewModel);
                 }
             }
 
@@ -476,13 +476,13 @@ namespace Web.ViewModels
 
                 // Holds the Ids of branches whose IsTracked is false. A null Branches setting
                 // gives a null set, so no branch is hidden.
-                var trackedBranchNames = buildDefinitionSettings.Branches?.Where(b => b.IsTracked == false).Select(b => b.Id).ToHashSet();
+                var untrackedBranchNames = buildDefinitionSettings.Branches?.Where(b => b.IsTracked == false).Select(b => b.Id).ToHashSet();
 
-                foreach (var buildBranchMetadata in buildDefinitionState.Branches)
+                foreach (var branchState in buildDefinitionState.Branches)
                 {
                     // The == true comparison also covers a null set. Skipped branches are counted
                     // rather than shown.
-                    if (trackedBranchNames?.Contains(buildBranchMetadata.Id) == true)
+                    if (untrackedBranchNames?.Contains(branchState.Id) == true)
                     {
                         this.HiddenBranchesCount++;
                         continue;
@@ -490,10 +490,10 @@ namespace Web.ViewModels
                     // Each shown branch becomes its own entity, with a uri of the form definition
                     // then branch.
                     var buildDefinitionUri = buildDefinitionSectionUri.AddBuildDefinition(buildDefinitionState.Id);
-                    BuildBranchUri branchUri = buildDefinitionUri.AddBranch(buildBranchMetadata.Id);
+                    BuildBranchUri branchUri = buildDefinitionUri.AddBranch(branchState.Id);
                     BuildDefinitionViewModel buildDefinition = new BuildDefinitionViewModel(
                         branchUri,
-                        buildBranchMetadata,
+                        branchState,
                         buildDefinitionMetadata,
                         this.teamState.EntityExtensions.GetValueOrDefault(branchUri, EntityExtensions.Empty),
                         !duplicateNames.Contains(buildDefinitionMetadata.Name),
@@ -565,19 +565,19 @@ namespace Web.ViewModels
             var entities = new List<MonitorableEntityViewModelBase>();
             SpaceUri spaceUri = this.Uri.AddSpace(space.Id);
             PullRequestSectionUri pullRequestSectionUri = spaceUri.AddPullRequestSection();
-            foreach (PullRequestState teamMemberState in space.PullRequests)
+            foreach (PullRequestState pullRequestState in space.PullRequests)
             {
-                var teamMemberUri = pullRequestSectionUri.AddPullRequest(teamMemberState.Id);
-                var teamMember = new PullRequestViewModel(
-                    teamMemberUri,
+                var pullRequestUri = pullRequestSectionUri.AddPullRequest(pullRequestState.Id);
+                var pullRequest = new PullRequestViewModel(
+                    pullRequestUri,
                     spaceMetadata,
-                    teamMemberState,
-                    this.teamState.EntityExtensions.GetValueOrDefault(teamMemberUri, EntityExtensions.Empty),
+                    pullRequestState,
+                    this.teamState.EntityExtensions.GetValueOrDefault(pullRequestUri, EntityExtensions.Empty),
                     this.DashboardContext,
                     entityLocalStates
                 );
 
-                entities.Add(teamMember);
+                entities.Add(pullRequest);
             }
 
             return entities;
@@ -631,21 +631,20 @@ namespace Web.ViewModels
                     {
                         if (workItemQuery.IsTracked == true)
                         {
-                            WorkItemQueryMetadata bdm = spaceMetadata.WorkItemQueries.SingleOrDefault(q => q.Id == workItemQuery.Id);
-                            if (bdm != null)
+                            WorkItemQueryMetadata queryMetadata = spaceMetadata.WorkItemQueries.SingleOrDefault(q => q.Id == workItemQuery.Id);
+                            if (queryMetadata != null)
                             {
-                                names.Add(bdm.Name);
+                                names.Add(queryMetadata.Name);
                             }
                         }
                     }
                 }
             }
 
-            HashSet<string> duplicateBuildDefinitions = new HashSet<string>(
+            return new HashSet<string>(
                 names.ToLookup(s => s, StringComparer.OrdinalIgnoreCase).Where(g => g.Count() > 1).Select(p => p.Key),
                 StringComparer.OrdinalIgnoreCase
             );
-            return duplicateBuildDefinitions;
         }
     }
 }
