@@ -49,7 +49,7 @@ namespace Web.ViewModels
             LastBuild = Builds.LastOrDefault();
             LastCompletedBuild = Builds.LastOrDefault(b => b.IsCompleted);
             
-            bool needsAttention = false;
+            bool isRebuildingAfterFailure = false;
             if (LastCompletedBuild != null)
             {
                 Severity lastCompletedBuildSeverity = GetSeverity(LastCompletedBuild);
@@ -58,7 +58,7 @@ namespace Web.ViewModels
                 if (lastCompletedBuildSeverity >= Severity.Warning && LastBuild.IsRunningOrQueued)
                 {
                     Severity = Severity.Warning;
-                    needsAttention = true;
+                    isRebuildingAfterFailure = true;
                 }
                 else
                 {
@@ -128,7 +128,7 @@ namespace Web.ViewModels
 
             // When the failure is already being rebuilt, the definition is kept out of the
             // attention list even though Severity is Warning.
-            if (needsAttention)
+            if (isRebuildingAfterFailure)
             {
                 NeedsAttention = false;
             }
@@ -228,11 +228,11 @@ namespace Web.ViewModels
             BuildState latestSuccessfulBuild = builds.LastOrDefault(b => b.Status == BuildStatus.Succeeded) ?? builds.LastOrDefault(b => b.Status == BuildStatus.PartiallySucceeded);
             if (latestSuccessfulBuild != null)
             {
-                DateTime? estimatedEndTime = latestSuccessfulBuild.FinishTime;
+                DateTime? finishTime = latestSuccessfulBuild.FinishTime;
                 DateTime? startTime = latestSuccessfulBuild.StartTime;
-                if (estimatedEndTime != null && startTime != null)
+                if (finishTime != null && startTime != null)
                 {
-                    return estimatedEndTime.Value - startTime.Value;
+                    return finishTime.Value - startTime.Value;
                 }
             }
             return null;
@@ -357,7 +357,7 @@ namespace Web.ViewModels
 
         private static string GetMessageWhenBuildIsRunning(BuildState build, IList<BuildState> builds, EntityExtensions entityExtensions, DateTime? estimatedCompletionTime, bool forNotification)
         {
-            string m;
+            string message;
             if (!forNotification && entityExtensions.GetActivitiesInProgress(ActivityType.WorkOn).Any())
             {
                 // Fix activities are shown only when the last completed build did not succeed, so
@@ -368,22 +368,22 @@ namespace Web.ViewModels
                     return GetActivitiesMessage(entityExtensions);
                 }
             }
-            m = "";
+            message = "";
             if (build.TriggeredByUser?.DisplayName != null)
             {
-                m = m + build.TriggeredByUser?.DisplayName;
+                message = message + build.TriggeredByUser?.DisplayName;
             }
             else
             {
-                m = "Running";
+                message = "Running";
             }
             if (forNotification && estimatedCompletionTime != null)
             {
                 // The estimate is converted to local time and shown in short time format, e.g.
                 // "Alice. ETA: 10:12".
-                m = (m + ". ETA: ") + estimatedCompletionTime.Value.ToLocalTime().ToString("t");
+                message = (message + ". ETA: ") + estimatedCompletionTime.Value.ToLocalTime().ToString("t");
             }
-            return m;
+            return message;
         }
 
         /// <summary>
@@ -425,8 +425,7 @@ namespace Web.ViewModels
 
         private static string GetMessageWhenBuildSucceeded(BuildState build)
         {
-            string statusMessage = build.TriggeredByUser?.DisplayName ?? "";
-            return statusMessage;
+            return build.TriggeredByUser?.DisplayName ?? "";
         }
 
         private static string GetMessageWhenBuildFailed(BuildState build, IList<BuildState> builds, EntityExtensions entityExtensions, bool forNotification)
@@ -459,8 +458,7 @@ namespace Web.ViewModels
             }
             if (forNotification)
             {
-                string statusMessage0 = build?.TriggeredByUser?.DisplayName;
-                string statusMessage = statusMessage0 ?? "";
+                string statusMessage = build?.TriggeredByUser?.DisplayName ?? "";
                 if (!string.IsNullOrEmpty(earliestFailedBuildRequestedByDisplayName))
                 {
                     if (!string.IsNullOrEmpty(statusMessage))

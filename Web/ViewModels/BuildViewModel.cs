@@ -34,9 +34,7 @@ namespace Web.ViewModels
                 DateTime? startTime = StartTime;
                 if (startTime != null)
                 {
-                    startTime = StartTime;
-                    TimeSpan? estimatedDuration = estimatedBuildDuration;
-                    estimatedEndTime = startTime.HasValue & estimatedDuration.HasValue ? (DateTime?)(startTime.GetValueOrDefault() + estimatedDuration.GetValueOrDefault()) : null;
+                    estimatedEndTime = startTime.HasValue & estimatedBuildDuration.HasValue ? (DateTime?)(startTime.GetValueOrDefault() + estimatedBuildDuration.GetValueOrDefault()) : null;
                 }
                 this.EstimatedCompletionTime = estimatedEndTime;
             }
