@@ -44,7 +44,7 @@ namespace Web.ViewModels
             HasFocusBreaker = Servers.Where(s => s.State != null).Any(s => s.State.HasFocusBreaker);
             InFocusMode = currentUserState.FocusModeSinceDate.HasValue;
             SetSeverity();
-            IconType = GetDashdoardStatusIcon(Severity);
+            IconType = GetDashboardStatusIcon(Severity);
 
             // Only entities carrying some severity become active alerts; servers without state or
             // entities are skipped.
@@ -82,7 +82,7 @@ namespace Web.ViewModels
         /// <summary>
         /// Maps the final severity to an icon; an unlisted severity throws.
         /// </summary>
-        private DashboardIconType GetDashdoardStatusIcon(Jalrivan.Entities.Severity severity)
+        private DashboardIconType GetDashboardStatusIcon(Jalrivan.Entities.Severity severity)
         {
             switch (severity)
             {

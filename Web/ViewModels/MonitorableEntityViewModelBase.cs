@@ -136,12 +136,12 @@ namespace Web.ViewModels
         protected static string GetActivitiesMessage(EntityExtensions entityExtensions)
         {
             string message = "";
-            var inactivities = entityExtensions.Activities.Where(a => a.InProgress).ToArray();
-            var lastActivity = inactivities.OrderByDescending(i => i.Started).First();
+            var activitiesInProgress = entityExtensions.Activities.Where(a => a.InProgress).ToArray();
+            var lastActivity = activitiesInProgress.OrderByDescending(i => i.Started).First();
             message += lastActivity.User.DisplayName;
-            var allActivitiesFromTheSameUser = inactivities.All(i => i.User.Id == lastActivity.User.Id);
+            var allActivitiesFromTheSameUser = activitiesInProgress.All(i => i.User.Id == lastActivity.User.Id);
             // Several activities by the same user still read as singular "is".
-            if (inactivities.Length > 1 && !allActivitiesFromTheSameUser) {message += " & others are ";} else {message += " is ";}
+            if (activitiesInProgress.Length > 1 && !allActivitiesFromTheSameUser) {message += " & others are ";} else {message += " is ";}
 
             message += GetActivityInProgressText(lastActivity.Type);
 

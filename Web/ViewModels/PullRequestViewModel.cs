@@ -4,7 +4,7 @@ using Jalrivan.Entities.Monitoring.V2;
 using Web.Models;
 using Web.Services;
 using Web.Services.ActionCenter;
-using PullRequestDetailsEntityUri = Jalrivan.Entities.Uri.V1.PullRequestUri;
+using Jalrivan.Entities.Uri.V1;
 
 namespace Web.ViewModels
 {
@@ -14,7 +14,7 @@ namespace Web.ViewModels
         /// The pull request title serves as both the display name and the unique name.
         /// </summary>
         public PullRequestViewModel(
-            PullRequestDetailsEntityUri uri, 
+            PullRequestUri uri, 
             SpaceMetadata spaceMetadata, 
             PullRequestState state,
             EntityExtensions entityExtensions,

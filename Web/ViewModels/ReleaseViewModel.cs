@@ -28,20 +28,20 @@ namespace Web.ViewModels
 			Environments = ImmutableList<ReleaseEnvironmentViewModel>.Empty;
 			Environments = Environments.AddRange(state.Environments.Select(e => new ReleaseEnvironmentViewModel(Uri, e.Id, e, currentUser)));
 
-			var grouped = Environments.GroupBy(GetEnvironmentPrioiryOrder);
+			var grouped = Environments.GroupBy(GetEnvironmentPriorityOrder);
 			// Lower keys win, so a failure in any environment outranks successes elsewhere.
 			// First() throws when the release has no environments.
-			IGrouping<int, ReleaseEnvironmentViewModel> middlePriorityOrEmpty = grouped.OrderBy(p => p.Key).First();
+			IGrouping<int, ReleaseEnvironmentViewModel> topPriorityGroup = grouped.OrderBy(p => p.Key).First();
 
 			// When nothing has started, the first environment is shown, as the next one to run;
 			// otherwise the last in the winning group, e.g. of two succeeded stages the later one.
-			if (middlePriorityOrEmpty.Key == DefaultEnvironmentPriority)
+			if (topPriorityGroup.Key == DefaultEnvironmentPriority)
 			{
-				ActiveEnvironment = middlePriorityOrEmpty.First();
+				ActiveEnvironment = topPriorityGroup.First();
 			}
 			else
 			{
-				ActiveEnvironment = middlePriorityOrEmpty.Last();
+				ActiveEnvironment = topPriorityGroup.Last();
 			}
 
 			Status = ActiveEnvironment.Status;
@@ -54,7 +54,7 @@ namespace Web.ViewModels
 		/// Order runs from most to least urgent, e.g. Failed 100 before InProgress 500. An approval
 		/// for the current user, 400, ranks above one for others, 410.
 		/// </summary>
-		private int GetEnvironmentPrioiryOrder(ReleaseEnvironmentViewModel env)
+		private int GetEnvironmentPriorityOrder(ReleaseEnvironmentViewModel env)
 		{
 			switch (env.Status)
 			{

@@ -33,7 +33,7 @@ public class DashboardViewModel
         Tags = tags.ToImmutableDictionary();
         SetSeverity();
 
-        IconType = GetDashdoardStatusIcon(Severity);
+        IconType = GetDashboardStatusIcon(Severity);
     }
 
     public Guid Id { get; }
@@ -46,7 +46,7 @@ public class DashboardViewModel
     public ImmutableList<DashboardPanelViewModel> Panels { get; }
     public ImmutableDictionary<string, string> Tags { get; set; }
 
-    private DashboardIconType GetDashdoardStatusIcon(Severity severity)
+    private DashboardIconType GetDashboardStatusIcon(Severity severity)
     {
         return severity switch
         {
@@ -64,11 +64,11 @@ public class DashboardViewModel
             .Where(p => p.Mode == EntityListPanelMode.WatchList)
             .SelectMany(p => p.Entities);
 
-        var item = DashboardStatusAggregator.Aggregate(GetEntitiesAffectingStatus(trackedEntities), entity => entity.Severity,
+        var status = DashboardStatusAggregator.Aggregate(GetEntitiesAffectingStatus(trackedEntities), entity => entity.Severity,
             entity => entity.NeedsAttention && !entity.IsAcknowledged && !entity.IsWorkedOn);
 
-        Severity = item.Severity;
-        NeedsAttention = item.NeedsAttention;
+        Severity = status.Severity;
+        NeedsAttention = status.NeedsAttention;
     }
 
     private static IEnumerable<IMonitorableEntityViewModel> GetEntitiesAffectingStatus(IEnumerable<IMonitorableEntityViewModel> trackedEntities)
