@@ -7,9 +7,8 @@ namespace Web.Utils
     {
         public static string GetVersion(Assembly assembly)
         {
-            var version = assembly.GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion
+            return assembly.GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion
             ?? assembly.GetName().Version?.ToString() ?? "unknown";
-            return version;
         }
     }
 }

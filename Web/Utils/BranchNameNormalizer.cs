@@ -11,8 +11,7 @@ namespace Web.Utils
                 return name;
             }
 
-            var result = Regex.Replace(name, @"^(refs\/)?(remotes\/)?(heads\/|origin\/)?(.+)?$", "$4", RegexOptions.IgnoreCase);
-            return result;
+            return Regex.Replace(name, @"^(refs\/)?(remotes\/)?(heads\/|origin\/)?(.+)?$", "$4", RegexOptions.IgnoreCase);
         }
     }
 }

@@ -223,8 +223,7 @@ public class CircularBuffer<T> : ICollection<T>, ICollection
         if (IsEmpty)
             throw new InvalidOperationException("The buffer is empty.");
 
-        var item = buffer[Head];
-        return item;
+        return buffer[Head];
     }
 
     public virtual T[] Peek(int count)
@@ -241,8 +240,6 @@ public class CircularBuffer<T> : ICollection<T>, ICollection
     {
         if (IsEmpty)
             throw new InvalidOperationException("The buffer is empty.");
-        T item;
-
         int bufferIndex;
         if (RollingTail == 0)
         {
@@ -253,8 +250,7 @@ public class CircularBuffer<T> : ICollection<T>, ICollection
             bufferIndex = RollingTail - 1;
         }
 
-        item = buffer[bufferIndex];
-        return item;
+        return buffer[bufferIndex];
     }
 
     public int Put(T[] array)

@@ -39,12 +39,10 @@ namespace Web.Utils
 
             // Deferred query: projection runs on enumeration, and a missing side gets defaultA or
             // defaultB.
-            var join = from key in keys
+            return from key in keys
                        from xa in alookup[key].DefaultIfEmpty(defaultA)
                        from xb in blookup[key].DefaultIfEmpty(defaultB)
                        select projection(xa, xb, key);
-
-            return join;
         }
 
         /// <summary>
