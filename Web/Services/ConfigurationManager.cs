@@ -148,7 +148,7 @@ public class ConfigurationManager : ConfigurationManagerBase
             }
 
             // Hands out a clone so callers cannot change the cached instance.
-            return (T)((T)genericSettings).Clone();
+            return (T)genericSettings.Clone();
         }
 
     }
@@ -162,8 +162,7 @@ public class ConfigurationManager : ConfigurationManagerBase
 
     private string GetSettingsFile(string key)
     {
-        var settingsPath = Path.Combine(settingsFolder, key + ".json");
-        return settingsPath;
+        return Path.Combine(settingsFolder, key + ".json");
     }
 
     public override bool SettingsExist(string key)
@@ -239,8 +238,7 @@ public class ConfigurationManager : ConfigurationManagerBase
             var appSettings = this.GetOrCreateSettings<AppSettings>("App");
             // Priority: the saved setting, then the override given to Initialize, then the default
             // service address.
-            var serviceBaseUrl = appSettings.ServiceBaseUrl ?? serviceUrlOverride ?? "https://service.jalrivan.io/";
-            return serviceBaseUrl;
+            return appSettings.ServiceBaseUrl ?? serviceUrlOverride ?? "https://service.jalrivan.io/";
         }
         set => throw new NotSupportedException();
     }

@@ -82,8 +82,7 @@ namespace Web.Services.ActionCenter
                 activity.ExpiresAt = clock.UtcNow.DateTime.Add(expireAfter.Value);
             }
 
-            var activityCreated = await activitiesClient.CreateActivityAsync(activity);
-            return activityCreated;
+            return await activitiesClient.CreateActivityAsync(activity);
         }
 
         private async Task<Activity> GetActivityClone(EntityUri targetUri, Guid activityId)
@@ -101,8 +100,7 @@ namespace Web.Services.ActionCenter
                 throw new InvalidOperationException("Activity not found: " + activityId);
             }
 
-            var activityClone = activity.DeepCloneUsingSerialization();
-            return activityClone;
+            return activity.DeepCloneUsingSerialization();
         }
 
         public async Task StopActivity(EntityUri targetUri, Guid activityId)
@@ -136,13 +134,12 @@ namespace Web.Services.ActionCenter
         public async Task<Comment> CreateComment(EntityUri targetUri, string message, Guid? activityId)
         {
             EventLogger.Log("Collaboration.CreateComment", null);
-            var commentCreated = await commentsClient.CreateCommentAsync(new Comment
+            return await commentsClient.CreateCommentAsync(new Comment
                                                                          {
                                                                              TargetUri = targetUri,
                                                                              Message = message,
                                                                              ActivityId = activityId,
                                                                          });
-            return commentCreated;
         }
 
         public async Task DeleteComment(EntityUri targetUri, Guid commentId)

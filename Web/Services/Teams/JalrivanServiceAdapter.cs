@@ -76,9 +76,7 @@ namespace Web.Services.Teams
 				spaces.Add(space);
 			}
 
-			var serverMetadata = new ServerMetadata("jalrivan", "jalrivan.io", "Jalrivan", null, null, spaces, true, null);
-
-			return serverMetadata;
+			return new ServerMetadata("jalrivan", "jalrivan.io", "Jalrivan", null, null, spaces, true, null);
 		}
 
 		public async Task<ServerState> GetState(ServerStateRequest stateRequest, CancellationToken cancellationToken)
@@ -127,8 +125,7 @@ namespace Web.Services.Teams
 
 			var state = new SpaceState(teamSpaceRequest.Id, null, null, null, members, null);
 
-			var serverState = new ServerState("jalrivan.io", "jalrivan", new[] { state });
-			return serverState;
+			return new ServerState("jalrivan.io", "jalrivan", new[] { state });
 		}
 
 		public Task QueueNewBuild(string spaceName, string buildDefinitionId, string branchName = null)
