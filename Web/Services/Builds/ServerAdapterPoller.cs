@@ -519,35 +519,32 @@ namespace Web.Services.Builds
 			// Changed spaces - directly requested + dependent (active teams etc.)
 			var changedSpaces = changedUris.Select(u => u.GetAncestorOrSelfOfType<SpaceUri>()).ToHashSet();
 
-			ServerStateRequest stateRequest = await BuildServerStateRequest(
+			return await BuildServerStateRequest(
 				spaceUri => changedSpaces.Contains(spaceUri),
 				(spaceUri, sectionUri, entityUri, hasSpaceSectionNotifications) => normalizedChangedUris.Contains(sectionUri) || normalizedChangedUris.Contains(entityUri) || normalizedChangedUris.Contains(spaceUri));
-			return stateRequest;
 		}
 
 		private async Task<ServerStateRequest> GetStateRequestExceptNotifiedSections()
 		{
-			ServerStateRequest stateRequest = await BuildServerStateRequest(spaceUri => true,
+			return await BuildServerStateRequest(spaceUri => true,
 				(spaceUri, sectionUri, entityUri, hasSpaceSectionNotifications) => !hasSpaceSectionNotifications);
-			return stateRequest;
 		}
 
 		private async Task<ServerStateRequest> GetStateRequestFullRefresh()
 		{
-			ServerStateRequest stateRequest = await BuildServerStateRequest(spaceUri => true,
+			return await BuildServerStateRequest(spaceUri => true,
 				(spaceUri, sectionUri, entityUri, hasSpaceSectionNotifications) => true);
-			return stateRequest;
 		}
 
 		private bool GetSpaceHasNotificationsInLock(SpaceUri spaceUri, MonitorableEntityType entityType)
 		{
 			// A space that never reported a notification level counts as having no notifications,
 			// so it stays in the periodic poll.
-			var hasActivityNotifications = spaceTypesWithNotifications.GetValueOrDefault(spaceUri);
-			if (hasActivityNotifications == null)
+			var typesWithNotifications = spaceTypesWithNotifications.GetValueOrDefault(spaceUri);
+			if (typesWithNotifications == null)
 				return false;
 
-			return hasActivityNotifications.Any(t => t == entityType);
+			return typesWithNotifications.Any(t => t == entityType);
 		}
 
 		private delegate bool SpaceFilter(SpaceUri spaceUri);
@@ -721,11 +718,11 @@ namespace Web.Services.Builds
 						Log.LogOnce(TimeSpan.FromMinutes(30), LogLevel.Warn, ex, "Authentication needed. Next status check will be delayed by polling time x 10");
 						SetModuleError(ModuleStatusCode.NeedConfiguration, ex);
 
-						var inc = GetStatePollingPeriod();
+						var statePollingPeriod = GetStatePollingPeriod();
 						// Only the full refresh is delayed, to ten times the state period; for
 						// example, 30 s becomes 300 s. Metadata and the partial poll keep their
 						// own schedules.
-						nextServerStateFullUpdate = systemClock.UtcNow.UtcDateTime.Add(TimeSpan.FromSeconds(inc.TotalSeconds * 10)); // Do not make excess requests
+						nextServerStateFullUpdate = systemClock.UtcNow.UtcDateTime.Add(TimeSpan.FromSeconds(statePollingPeriod.TotalSeconds * 10)); // Do not make excess requests
 					}
 					catch (Exception ex)
 					{
