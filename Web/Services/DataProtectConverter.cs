@@ -29,20 +29,20 @@ namespace Web.Services
 
         public override object ReadJson(JsonReader reader, Type objectType, object existingValue, JsonSerializer serializer)
         {
-            var obj = serializer.Deserialize<string>(reader);
+            var protectedData = serializer.Deserialize<string>(reader);
 
-            if (obj == null)
+            if (protectedData == null)
             {
                 return null;
             }
 
             // Runs before Unprotect so an older key file naming the data can be rewritten first;
             // it logs and swallows its own failures.
-            DataProtectorKeyFixer.TryFixKeyForData(obj);
+            DataProtectorKeyFixer.TryFixKeyForData(protectedData);
             // Throws if the payload cannot be unprotected, failing deserialization of the whole
             // object.
-            var val = this.dataProtector.Unprotect(obj);
-            return new ProtectedString(val);
+            var plainText = this.dataProtector.Unprotect(protectedData);
+            return new ProtectedString(plainText);
         }
 
         public override void WriteJson(JsonWriter writer, object value, JsonSerializer serializer)

@@ -18,28 +18,28 @@ namespace Web.Services
         {
             public static byte[] Base64UrlDecode(string input)
             {
-                var num = DataProtectorKeyFixer.WebEncoders.GetNumBase64PaddingCharsToAddForDecode(input.Length);
-                var array = new char[checked(input.Length + num)];
-                input.CopyTo(0, array, 0, input.Length);
-                for (var i = 1; i <= num; i++)
+                var paddingCharsToAdd = DataProtectorKeyFixer.WebEncoders.GetNumBase64PaddingCharsToAddForDecode(input.Length);
+                var buffer = new char[checked(input.Length + paddingCharsToAdd)];
+                input.CopyTo(0, buffer, 0, input.Length);
+                for (var i = 1; i <= paddingCharsToAdd; i++)
                 {
-                    array[array.Length - i] = '=';
+                    buffer[buffer.Length - i] = '=';
                 }
 
-                for (var j = 0; j < array.Length; j++)
+                for (var j = 0; j < buffer.Length; j++)
                 {
-                    switch (array[j])
+                    switch (buffer[j])
                     {
                         case '-':
-                            array[j] = '+';
+                            buffer[j] = '+';
                             break;
                         case '_':
-                            array[j] = '/';
+                            buffer[j] = '/';
                             break;
                     }
                 }
 
-                return Convert.FromBase64CharArray(array, 0, array.Length);
+                return Convert.FromBase64CharArray(buffer, 0, buffer.Length);
             }
 
             public static string Base64UrlEncode(byte[] input)
@@ -49,26 +49,26 @@ namespace Web.Services
                     return string.Empty;
                 }
 
-                var array = new char[DataProtectorKeyFixer.WebEncoders.GetNumBase64CharsRequiredForInput(input.Length)];
-                var num = Convert.ToBase64CharArray(input, 0, input.Length, array, 0);
-                for (var i = 0; i < num; i++)
+                var buffer = new char[DataProtectorKeyFixer.WebEncoders.GetNumBase64CharsRequiredForInput(input.Length)];
+                var numBase64Chars = Convert.ToBase64CharArray(input, 0, input.Length, buffer, 0);
+                for (var i = 0; i < numBase64Chars; i++)
                 {
-                    switch (array[i])
+                    switch (buffer[i])
                     {
                         case '+':
-                            array[i] = '-';
+                            buffer[i] = '-';
                             break;
                         case '/':
-                            array[i] = '_';
+                            buffer[i] = '_';
                             break;
                         case '=':
                             // Padding only occurs at the end, so the string is cut at the first
                             // '='.
-                            return new string(array, 0, i);
+                            return new string(buffer, 0, i);
                     }
                 }
 
-                return new string(array, 0, num);
+                return new string(buffer, 0, numBase64Chars);
             }
 
             private static int GetNumBase64CharsRequiredForInput(int inputLength)
