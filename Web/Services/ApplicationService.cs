@@ -351,19 +351,19 @@ namespace Web.Services
         /// </summary>
         private void FixBranchTrackingSettings()
         {
-            var textSettings = this.configurationManager.GetOrCreateSettings<BranchTrackingSettings>("BranchTracking");
-            if (textSettings.BranchDisplayNameTransforms != null)
+            var branchTrackingSettings = this.configurationManager.GetOrCreateSettings<BranchTrackingSettings>("BranchTracking");
+            if (branchTrackingSettings.BranchDisplayNameTransforms != null)
             {
                 // Duplicates are detected by Match alone. The first entry for each Match is kept
                 // and the later ones are dropped.
-                var count1 = textSettings.BranchDisplayNameTransforms.Select(t => t.Match).Distinct().Count();
-                var count2 = textSettings.BranchDisplayNameTransforms.Count;
-                if (count1 != count2)
+                var distinctMatchCount = branchTrackingSettings.BranchDisplayNameTransforms.Select(t => t.Match).Distinct().Count();
+                var transformCount = branchTrackingSettings.BranchDisplayNameTransforms.Count;
+                if (distinctMatchCount != transformCount)
                 {
                     Log.Info("Fixing branch tracking settings");
-                    textSettings.BranchDisplayNameTransforms = textSettings.BranchDisplayNameTransforms
+                    branchTrackingSettings.BranchDisplayNameTransforms = branchTrackingSettings.BranchDisplayNameTransforms
                         .Distinct(new KeyEqualityComparer<RegexTransform, string>(t => t.Match)).ToList();
-                    this.configurationManager.SaveSettings("BranchTracking", textSettings);
+                    this.configurationManager.SaveSettings("BranchTracking", branchTrackingSettings);
                 }
             }
         }

@@ -34,7 +34,7 @@ public class ClientStateReporter : IClientStateReporter, IService
 
     public void Start()
     {
-        reporterTask = Task.Run(async () => await Handler());
+        reporterTask = Task.Run(async () => await ReportLoop());
     }
 
     public void Stop()
@@ -57,9 +57,9 @@ public class ClientStateReporter : IClientStateReporter, IService
 
         foreach (var dashboard in dashboardCollection.Dashboards)
         {
-            IEnumerable<IMonitorableEntityViewModel> monitoredPropertyMonitors = dashboard.Panels.OfType<EntityListPanelViewModel>()
+            IEnumerable<IMonitorableEntityViewModel> monitors = dashboard.Panels.OfType<EntityListPanelViewModel>()
                 .SelectMany(p => p.Entities).Where(e => e.Type != MonitorableEntityType.TeamMember);
-            foreach (var monitor in monitoredPropertyMonitors)
+            foreach (var monitor in monitors)
             {
                 MonitorCounter counter;
                 switch (monitor.Severity)
@@ -146,7 +146,7 @@ public class ClientStateReporter : IClientStateReporter, IService
     /// Polls every 10 s while nothing changed, waits 40-59 s after a send, and 60-119 s after a
     /// failure to back off. Cancellation ends the loop by throwing before the delay.
     /// </summary>
-    private async Task Handler()
+    private async Task ReportLoop()
     {
         var random = new Random();
         while (!cancellationTokenSource.IsCancellationRequested)
@@ -155,9 +155,9 @@ public class ClientStateReporter : IClientStateReporter, IService
 
             try
             {
-                var sendReportIfChanged = await SendReportIfChanged();
+                var sent = await SendReportIfChanged();
 
-                if (sendReportIfChanged)
+                if (sent)
                 {
                     delay = TimeSpan.FromSeconds(random.Next(40, 60));
                 }

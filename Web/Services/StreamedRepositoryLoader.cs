@@ -21,7 +21,7 @@ namespace Web.Services
         private readonly IStreamedRepository<Activity> activityRepository;
         private readonly IStreamedRepository<Comment> commentRepository;
         private static readonly Logger Log = LogManager.GetCurrentClassLogger();
-        private CancellationTokenSource cancelled;
+        private CancellationTokenSource cancellationTokenSource;
         /// <summary>
         /// Auto-reset, so several signals that arrive before the loop waits again collapse into a
         /// single reload.
@@ -46,19 +46,19 @@ namespace Web.Services
         {
             // Start is expected to run once before Stop; Stop cancels this source, so calling Stop
             // without Start would dereference null.
-            cancelled = new CancellationTokenSource();
+            cancellationTokenSource = new CancellationTokenSource();
             configurationManager.SettingsChanged += ConfigurationManagerOnSettingsChanged;
             clientHubConnection.Reconnected += ClientHubConnectionOnReconnected;
 
             _ = Task.Run(async () =>
             {
                 await ReloadFullStateInBackground();
-            }, cancelled.Token);
+            }, cancellationTokenSource.Token);
         }
 
         public void Stop()
         {
-            cancelled.Cancel();
+            cancellationTokenSource.Cancel();
             configurationManager.SettingsChanged -= ConfigurationManagerOnSettingsChanged;
             clientHubConnection.Reconnected -= ClientHubConnectionOnReconnected;
         }
@@ -92,7 +92,7 @@ namespace Web.Services
         private async Task ReloadFullStateInBackground()
         {
             int attempt = 0;
-            while(!cancelled.IsCancellationRequested)
+            while(!cancellationTokenSource.IsCancellationRequested)
             {
                 // Parks until a team exists and the hub is connected; each signal re-checks both
                 // conditions before loading.
@@ -100,7 +100,7 @@ namespace Web.Services
                 {
                     // Cancellation throws here, ending the background task instead of exiting the
                     // loop normally.
-                    await needToReloadRepositories.WaitAsync(cancelled.Token);
+                    await needToReloadRepositories.WaitAsync(cancellationTokenSource.Token);
                 }
 
                 try
@@ -119,13 +119,13 @@ namespace Web.Services
                     attempt = 0;
                     // Cancellation here throws inside the try, and the catch returns on the
                     // cancelled token.
-                    await needToReloadRepositories.WaitAsync(cancelled.Token);
+                    await needToReloadRepositories.WaitAsync(cancellationTokenSource.Token);
                 }
                 catch (Exception e)
                 {
                     // Cancellation also surfaces as an exception, so it exits quietly rather than
                     // being logged and retried.
-                    if (cancelled.IsCancellationRequested) return;
+                    if (cancellationTokenSource.IsCancellationRequested) return;
                     
                     Log.Warn(e, "Cannot load team state");
                     TimeSpan timeToWaitBeforeNextTry;
