@@ -454,7 +454,6 @@ namespace Web.Services.Gitlab
             string id = mergeRequest.Iid;
             string name = mergeRequest.Title;
             var status = PullRequestStatus.Active;
-            var isIncominLocal = isIncoming;
             var isOutgoing = !isIncoming;
             User? createdBy = ConvertUser(mergeRequest.Author);
             DateTime creationTime = mergeRequest.CreatedAt.UtcDateTime;
@@ -467,7 +466,7 @@ namespace Web.Services.Gitlab
                 prUrl,
                 createdBy: createdBy,
                 reviewers!,
-                isIncoming: isIncominLocal,
+                isIncoming: isIncoming,
                 isOutgoing: isOutgoing,
                 hasReviews: hasVote,
                 myVote: PullRequestVote.None);

@@ -407,8 +407,8 @@ namespace Web.Services.Jira
 
             this.jiraServerInfo = await this.jiraClient.GetAsync<JiraServerInfoDto>("rest/api/2/serverInfo", CancellationToken.None);
 
-            var serverVersion = this.jiraServerInfo.DeploymentType ?? "unknown";
-            Log.Info("Loaded Jira server info. Server version: {0}. Deployment: {1}. Url: {2}", this.jiraServerInfo.Version, serverVersion, connectionSettings.ServerUrl);
+            var deploymentType = this.jiraServerInfo.DeploymentType ?? "unknown";
+            Log.Info("Loaded Jira server info. Server version: {0}. Deployment: {1}. Url: {2}", this.jiraServerInfo.Version, deploymentType, connectionSettings.ServerUrl);
 
             jiraUser = await this.jiraClient.GetAsync<JiraUserDto>("rest/api/2/myself", CancellationToken.None);
         }

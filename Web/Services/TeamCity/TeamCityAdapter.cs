@@ -215,7 +215,7 @@ namespace Web.Services.TeamCity
         /// </summary>
         public override async Task QueueNewBuild(string spaceName, string buildDefinitionId, string branchName = null)
         {
-            var reqeust = new BuildStartRequest
+            var request = new BuildStartRequest
             {
                 BuildConfigs = new BuildConfig
                 {
@@ -223,7 +223,7 @@ namespace Web.Services.TeamCity
                 }
             };
 
-            await ApiPost<EmptyDto>("buildQueue", reqeust, connectionSettings);
+            await ApiPost<EmptyDto>("buildQueue", request, connectionSettings);
         }
 
         /// <summary>

@@ -289,25 +289,25 @@ public abstract class TfsAdapterBase : ServerAdapterBase<TfsConnectionSettings>
 
 	protected async Task<ConnectionInfo> LoadConnectionInfo(TfsConnectionSettings settings)
 	{
-		ConnectionInfo connectinInforMation = null;
+		ConnectionInfo connectionInfo = null;
 
 		// Sources are tried in a fixed order: connection data, then the profile endpoint (Azure
 		// DevOps only), then collection properties. Each source returns null on failure instead of
 		// throwing, so the next one is tried. Null from all three makes
 		// EnsureInstanceIdAndUserLoaded throw.
-		connectinInforMation = await LoadConnectionInfoUsingConnectionData(settings);
+		connectionInfo = await LoadConnectionInfoUsingConnectionData(settings);
 
-		if (connectinInforMation == null && IsAzureDevops(settings))
+		if (connectionInfo == null && IsAzureDevops(settings))
 		{
-			connectinInforMation = await LoadConnectionInfoUsingAzureDevopsApps(settings);
+			connectionInfo = await LoadConnectionInfoUsingAzureDevopsApps(settings);
 		}
 
-		if (connectinInforMation == null)
+		if (connectionInfo == null)
 		{
-			connectinInforMation = await LoadConnectionInfoUsingCollectionProperties(settings);
+			connectionInfo = await LoadConnectionInfoUsingCollectionProperties(settings);
 		}
 
-		return connectinInforMation;
+		return connectionInfo;
 	}
 
 	private async Task<ConnectionInfo> LoadConnectionInfoUsingCollectionProperties(TfsConnectionSettings settings)
