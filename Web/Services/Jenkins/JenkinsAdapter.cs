@@ -308,7 +308,7 @@ namespace Web.Services.Jenkins
             {
                 if (branchName != null)
                 {
-                    Log.Debug(ex, "Cannot start job for the branch. Starting top-level job", Array.Empty<object>());
+                    Log.Debug(ex, "Cannot start job for the branch. Starting top-level job");
                     await ApiPost<EmptyDto>(GetJobStartUrl(null, job), new EmptyDto(), connectionSettings);
                 }
                 else
@@ -372,9 +372,9 @@ namespace Web.Services.Jenkins
                     if (job.Jobs != null && job.Jobs.Length > 0)
                     {
                         var newContainerPath = (containerPath != null ? containerPath + "/" : "") + job.Name;
-                        foreach (var jobMetadata1 in GetMetadata(job.Jobs, newContainerPath))
+                        foreach (var childJobMetadata in GetMetadata(job.Jobs, newContainerPath))
                         {
-                            yield return jobMetadata1;
+                            yield return childJobMetadata;
                         }
                     }
                 }
@@ -477,7 +477,7 @@ namespace Web.Services.Jenkins
             }
             catch (Exception ex)
             {
-                Log.Warn(ex, "cannot load current user", Array.Empty<object>());
+                Log.Warn(ex, "cannot load current user");
             }
         }
 
@@ -499,7 +499,7 @@ namespace Web.Services.Jenkins
             }
             catch (Exception ex)
             {
-                Log.Debug(ex, "Cannot load crumb", Array.Empty<object>());
+                Log.Debug(ex, "Cannot load crumb");
             }
         }
 
