@@ -104,8 +104,8 @@ namespace Web.Services.Demo
             // queries are always filtered.
             if (requestForAllSpaces.ReleaseDefinitions != null)
             {
-                var requestedReleaseDefinitions2 = requestForAllSpaces.ReleaseDefinitions.Select(d => d.Id).ToList();
-                requestedReleaseDefinitions.RemoveAll(d => !requestedReleaseDefinitions2.Contains(d.Id));
+                var requestedReleaseDefinitionIds = requestForAllSpaces.ReleaseDefinitions.Select(d => d.Id).ToList();
+                requestedReleaseDefinitions.RemoveAll(d => !requestedReleaseDefinitionIds.Contains(d.Id));
             }
             
             var spaceState = new SpaceState("fabricat", buildDefinitions, queries, requestedReleaseDefinitions, null, null);
@@ -150,7 +150,7 @@ namespace Web.Services.Demo
                     GetBuild(103, BuildStatus.PartiallySucceeded, currentUser),
                     GetBuild(104, BuildStatus.Succeeded, currentUser)),
                 new BuildBranchState("origin/features/new-feature",
-                    GetBuild(GeneratedReleaseCount, BuildStatus.Succeeded, currentUser),
+                    GetBuild(200, BuildStatus.Succeeded, currentUser),
                     GetBuild(201, BuildStatus.Succeeded, currentUser),
                     GetBuild(202, BuildStatus.Succeeded, currentUser),
                     GetBuild(203, BuildStatus.PartiallySucceeded, currentUser),
