@@ -232,8 +232,7 @@ namespace Web.Services.Jenkins
             // Cleanup must run before the cache lookup, or stale entries would be returned for
             // this request.
             await RemoveOutdatedJobsFromCache();
-            var jobs = await GetJobsWithCachingWithoutCleanup(jobIds);
-            return jobs;
+            return await GetJobsWithCachingWithoutCleanup(jobIds);
         }
 
         private async Task<Dictionary<string, JenkinsJobDto>> GetJobsWithCachingWithoutCleanup(IEnumerable<string> jobIds)
@@ -280,8 +279,7 @@ namespace Web.Services.Jenkins
             // because each folder level in a Jenkins URL is prefixed by "job/".
             var projectStrings = jobPath.Split(new[] { '/' }, StringSplitOptions.RemoveEmptyEntries).Select(p => "/job/" + Uri.EscapeUriString(p));
             var jenkinsUrlPath = string.Join("", projectStrings).TrimStart('/');
-            var jobDto = await ApiGet<JenkinsJobDto>(jenkinsUrlPath + "/api/json?tree=" + HttpUtility.UrlEncode(GetJobFilterForState()));
-            return jobDto;
+            return await ApiGet<JenkinsJobDto>(jenkinsUrlPath + "/api/json?tree=" + HttpUtility.UrlEncode(GetJobFilterForState()));
         }
 
         public override async Task<User> GetCurrentUser()
@@ -364,8 +362,7 @@ namespace Web.Services.Jenkins
             {
                 if (job.Buildable || job.IsMultiBranchJob)
                 {
-                    var jobMetadata = GetJobMetadata(job, containerPath);
-                    yield return jobMetadata;
+                    yield return GetJobMetadata(job, containerPath);
                 }
                 else
                 {
@@ -388,8 +385,7 @@ namespace Web.Services.Jenkins
                 var job = jobPair.Value;
                 if (job.Buildable || job.IsMultiBranchJob)
                 {
-                    BuildDefinitionState jobState = ConvertJobDto(jobPair.Key, job);
-                    yield return jobState;
+                    yield return ConvertJobDto(jobPair.Key, job);
                 }
             }
         }
@@ -413,8 +409,7 @@ namespace Web.Services.Jenkins
             // only the top level keeps it; the single "@subJob" then becomes a nested copy of the
             // raw template, whose own "$buildsPerJob" is later set to the per-branch limit. The
             // nested copy's ",@subJob" is stripped, so the tree goes exactly one level deep.
-            var fullFilter = jobTreeTemplate.Replace("$buildsPerJob", adapterSettings.MaximumBuildsPerJob.ToString()).Replace("@subJob", "jobs[" + jobTreeTemplate + "]").Replace(",@subJob", "").Replace("$buildsPerJob", adapterSettings.MaximumBuildsPerBranchJob.ToString());
-            return fullFilter;
+            return jobTreeTemplate.Replace("$buildsPerJob", adapterSettings.MaximumBuildsPerJob.ToString()).Replace("@subJob", "jobs[" + jobTreeTemplate + "]").Replace(",@subJob", "").Replace("$buildsPerJob", adapterSettings.MaximumBuildsPerBranchJob.ToString());
         }
 
         private string GetTreeFilterForMetadata()
@@ -601,7 +596,7 @@ namespace Web.Services.Jenkins
         {
             var status = GetBuildStatus(buildDto);
             var triggeredBy = GetTriggeredByUser(buildDto);
-            var buildState = new BuildState(
+            return new BuildState(
                 buildDto.Number.ToString(),
                 status,
                 queueTime: null,
@@ -612,7 +607,6 @@ namespace Web.Services.Jenkins
                 isPrivateBuild: false,
                 webUrl: buildDto.Url,
                 contributors: GetContributors(buildDto));
-            return buildState;
         }
 
         private static BuildStatus GetBuildStatus(JenkinsBuildDto buildDto)
@@ -710,8 +704,7 @@ namespace Web.Services.Jenkins
 
             var response = await httpClient.SendAsync(requestMessage);
             EnsureResponseSuccess(response);
-            var result = await GetJson<T>(response.Content);
-            return result;
+            return await GetJson<T>(response.Content);
         }
 
         private async Task<T> ApiGet<T>(string uri, JenkinsConnectionSettings settings)
@@ -719,8 +712,7 @@ namespace Web.Services.Jenkins
             var httpClient = cachedHttpClient.GetHttpClient(settings);
             var response = await httpClient.GetAsync(uri);
             EnsureResponseSuccess(response);
-            var result = await GetJson<T>(response.Content);
-            return result;
+            return await GetJson<T>(response.Content);
         }
 
         private static void EnsureResponseSuccess(HttpResponseMessage response)

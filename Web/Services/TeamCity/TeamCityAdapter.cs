@@ -231,13 +231,12 @@ namespace Web.Services.TeamCity
         /// </summary>
         public override async Task<ServerConnectionInfo> GetServerConnectionInfo()
         {
-            var res = new ServerConnectionInfo
+            return new ServerConnectionInfo
             {
                 ServerType = "teamcity", 
                 ServerVersion = teamCityVersion?.ToString(2), AuthenticationType = connectionSettings?.Credentials?.Type.ToString(),
                 Url = connectionSettings?.ServerUrl
             };
-            return res;
         }
 
         public override string DisplayName
@@ -456,8 +455,7 @@ namespace Web.Services.TeamCity
             var json = JsonConvert.SerializeObject(body, jsonSettings);
             var response = await httpClient.PostAsync(uri, new StringContent(json, Encoding.UTF8, "application/json"));
             EnsureResponseSuccess(response);
-            var val = await GetJson<T>(response.Content);
-            return val;
+            return await GetJson<T>(response.Content);
         }
 
         private async Task<T> ApiGet<T>(string uri, TeamCityConnectionSettings settings)
@@ -465,8 +463,7 @@ namespace Web.Services.TeamCity
             var httpClient = cachedHttpClient.GetHttpClient(settings);
             var response = await httpClient.GetAsync(uri);
             EnsureResponseSuccess(response);
-            var val = await GetJson<T>(response.Content);
-            return val;
+            return await GetJson<T>(response.Content);
         }
 
         /// <summary>

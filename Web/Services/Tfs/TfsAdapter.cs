@@ -177,7 +177,7 @@ public abstract class TfsAdapterBase : ServerAdapterBase<TfsConnectionSettings>
 			serverDisplayAddress = collectionUrl.Host;
 		}
 
-		var metadata = new ServerMetadata(
+		return new ServerMetadata(
 			ServerType,
 			id: InstanceId,
 			name: serverDisplayAddress,
@@ -186,8 +186,6 @@ public abstract class TfsAdapterBase : ServerAdapterBase<TfsConnectionSettings>
 			spaces: spaces,
 			canDetectUsers: true,
 			serverVersion: GetServerVersion());
-
-		return metadata;
 	}
 
 	public override async Task<ServerState> GetState(ServerStateRequest stateRequest, CancellationToken cancellationToken)
@@ -242,8 +240,7 @@ public abstract class TfsAdapterBase : ServerAdapterBase<TfsConnectionSettings>
 			pullRequests = null;
 		}
 
-		var state = new ServerState(InstanceId, ServerType, spaces);
-		return state;
+		return new ServerState(InstanceId, ServerType, spaces);
 	}
 
 	public static bool IsAzureDevops(TfsConnectionSettings connectionSettings)
@@ -407,8 +404,7 @@ public abstract class TfsAdapterBase : ServerAdapterBase<TfsConnectionSettings>
 
 	protected async Task<T[]> TfsGetMultiple<T>(string uri, bool onlyFirstBatch = false)
 	{
-		var entities = await TfsGetMultiple<T>(uri, settings: null, onlyFirstBatch: onlyFirstBatch);
-		return entities;
+		return await TfsGetMultiple<T>(uri, settings: null, onlyFirstBatch: onlyFirstBatch);
 	}
 
 	protected class TfsResponseWithHeaders<T>
@@ -448,7 +444,7 @@ public abstract class TfsAdapterBase : ServerAdapterBase<TfsConnectionSettings>
 
 	protected async Task<TfsResponseWithHeaders<T>> TfsGetWithHeaders<T>(string uri, TfsConnectionSettings settings)
 	{
-		var result = await InvokeWithAuthRetryAndLimiting(async () =>
+		return await InvokeWithAuthRetryAndLimiting(async () =>
 		{
 			var httpClient = CachedHttpClient.GetHttpClient(settings ?? ConnectionSettings);
 			var response = await httpClient.GetAsync(uri);
@@ -466,8 +462,6 @@ public abstract class TfsAdapterBase : ServerAdapterBase<TfsConnectionSettings>
 				ResponseHeaders = response.Headers,
 			};
 		});
-
-		return result;
 	}
 
 	private void ValidateAzureDevopsResponseUserMatch(HttpResponseMessage response)
@@ -495,17 +489,14 @@ public abstract class TfsAdapterBase : ServerAdapterBase<TfsConnectionSettings>
 
 	protected async Task<T> TfsPost<T>(string uri, object body, TfsConnectionSettings settings = null)
 	{
-		var result = await InvokeWithAuthRetryAndLimiting(async () =>
+		return await InvokeWithAuthRetryAndLimiting(async () =>
 		{
 			var httpClient = CachedHttpClient.GetHttpClient(settings ?? ConnectionSettings);
 			var json = JsonConvert.SerializeObject(body, jsonSettings);
 			var response = await httpClient.PostAsync(uri, new StringContent(json, Encoding.UTF8, "application/json"));
 			EnsureSuccessfulResponse(response);
-			var jsonString = await GetJson<T>(response.Content);
-			return jsonString;
+			return await GetJson<T>(response.Content);
 		});
-
-		return result;
 	}
 
 	protected async Task TfsDelete(string uri, TfsConnectionSettings settings = null)
@@ -524,13 +515,10 @@ public abstract class TfsAdapterBase : ServerAdapterBase<TfsConnectionSettings>
 		try
 		{
 			await serverConnectionLimiter.WaitAsync();
-			var result = await InvokeWithAuthRetry(async () =>
+			return await InvokeWithAuthRetry(async () =>
 			{
-				var response = await func.Invoke();
-
-				return response;
+				return await func.Invoke();
 			});
-			return result;
 		}
 		finally
 		{
