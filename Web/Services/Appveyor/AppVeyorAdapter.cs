@@ -194,9 +194,8 @@ namespace Web.Services.Appveyor
         private static BuildDefinitionMetadata ConvertProjectMetadata(AppVeyorProject projectDto)
         {
             var projectUrl = "https://ci.appveyor.com/project/" + projectDto.AccountName + "/" + projectDto.Slug;
-            var buildDefinitionMetadata = new BuildDefinitionMetadata(projectDto.Slug, projectDto.Name, projectUrl,
+            return new BuildDefinitionMetadata(projectDto.Slug, projectDto.Name, projectUrl,
                 projectDto.AccountName);
-            return buildDefinitionMetadata;
         }
 
         private BuildDefinitionState ConvertProjectState(AppVeyorProject projectDto, IEnumerable<AppVeyorBuild> builds)
@@ -232,8 +231,7 @@ namespace Web.Services.Appveyor
                 branches.Add(new BuildBranchState("~default", Array.Empty<BuildState>()));
             }
 
-            var result = new BuildDefinitionState(projectDto.Slug, branches);
-            return result;
+            return new BuildDefinitionState(projectDto.Slug, branches);
         }
 
         private static User GetUser(AppVeyorBuild buildDto)
@@ -312,8 +310,7 @@ namespace Web.Services.Appveyor
             var response = await httpClient.PostAsync(uri, new StringContent(bodyString, Encoding.UTF8, "application/json"));
             EnsureResponseSuccess(response);
 
-            var results = await GetJson<T>(response.Content);
-            return results;
+            return await GetJson<T>(response.Content);
         }
 
         private async Task<T> ApiGet<T>(string uri, AppVeyorConnectionSettings settings)
@@ -322,8 +319,7 @@ namespace Web.Services.Appveyor
             var response = await httpClient.GetAsync(uri);
             EnsureResponseSuccess(response);
 
-            var results = await GetJson<T>(response.Content);
-            return results;
+            return await GetJson<T>(response.Content);
         }
 
         private static void EnsureResponseSuccess(HttpResponseMessage response)

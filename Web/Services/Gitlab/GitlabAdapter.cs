@@ -124,11 +124,9 @@ namespace Web.Services.Gitlab
             // project for merge requests; it is added after all pages have been read.
             var buildSpace = new SpaceMetadata(BuildSpaceId, "gitlab", null, null, buildDefinitions, null, null, null, false);
             spaces.Add(buildSpace);
-            string serverId = ServerId;
             // The user and version come from the last page's response; every page fetches them
             // again.
-            var metadata = new ServerMetadata(ServerType, serverId, "gitlab", connectionSettings.ServerUrl, ConvertUser(response.Data.CurrentUser), spaces, true, response.Data.Metadata.Version);
-            return metadata;
+            return new ServerMetadata(ServerType, ServerId, "gitlab", connectionSettings.ServerUrl, ConvertUser(response.Data.CurrentUser), spaces, true, response.Data.Metadata.Version);
         }
 
         User? ConvertUser(GitlabUser? user)
@@ -273,8 +271,7 @@ namespace Web.Services.Gitlab
                 }
             }
 
-            var state = new ServerState(ServerId, ServerType, spaces);
-            return state;
+            return new ServerState(ServerId, ServerType, spaces);
         }
 
         async Task<SpaceState> GetBuildState(ServerStateRequest stateRequest)
@@ -385,9 +382,7 @@ namespace Web.Services.Gitlab
                 }
             } while (response.Data.Projects?.PageInfo?.HasNextPage == true);
 
-            var space = new SpaceState(BuildSpaceId, buildDefinitions: buildDefinitions, null, null, null, null);
-
-            return space;
+            return new SpaceState(BuildSpaceId, buildDefinitions: buildDefinitions, null, null, null, null);
         }
 
         async Task<List<SpaceState>> GetPullRequestStates(ServerStateRequest stateRequest)
@@ -460,7 +455,7 @@ namespace Web.Services.Gitlab
             string prUrl = mergeRequest.WebUrl;
             IEnumerable<User?> reviewers = mergeRequest.Reviewers?.Nodes?.Select(r => ConvertUser(r)).ToList() ?? Enumerable.Empty<User>();
             bool hasVote = mergeRequest.UpVotes > 0 || mergeRequest.DownVotes > 0;
-            var pr = new PullRequestState(id, name,
+            return new PullRequestState(id, name,
                 status,
                 created: creationTime,
                 prUrl,
@@ -470,8 +465,6 @@ namespace Web.Services.Gitlab
                 isOutgoing: isOutgoing,
                 hasReviews: hasVote,
                 myVote: PullRequestVote.None);
-
-            return pr;
         }
 
         async Task<GitlabQueryResponse> RunGraphQLQuery(string query, GitlabConnectionSettings connectionSettings)
@@ -482,9 +475,7 @@ namespace Web.Services.Gitlab
             string queryTransformed = Regex.Replace(query, @"\s*\r?\n\s+", " ", RegexOptions.Compiled).Trim();
 
             string requestUrl = "api/graphql?query=" + queryTransformed;
-            GitlabQueryResponse response;
-
-            response = await ApiGet<GitlabQueryResponse>(requestUrl, connectionSettings);
+            GitlabQueryResponse response = await ApiGet<GitlabQueryResponse>(requestUrl, connectionSettings);
             ThrowIfResponseHasErrors(response);
             return response;
         }
@@ -577,8 +568,7 @@ namespace Web.Services.Gitlab
             // which follows the ordering in GetBuildState: a pipeline still running on that branch
             // is picked before finished ones. This throws when the project has no pipelines, since
             // the placeholder branch holds no builds.
-            var lastBuild = definitionState.Branches.First().Builds.Last();
-            return lastBuild;
+            return definitionState.Branches.First().Builds.Last();
         }
 
         private Task<T> ApiGet<T>(string uri)
@@ -595,8 +585,7 @@ namespace Web.Services.Gitlab
             HttpResponseMessage response = await httpClient.PostAsync(uri, new StringContent(bodyAsString, Encoding.UTF8, "application/json"));
             EnsureResponseSuccess(response);
 
-            T contentAsJson = await GetJson<T>(response.Content);
-            return contentAsJson;
+            return await GetJson<T>(response.Content);
         }
 
         private async Task<T> ApiGet<T>(string uri, GitlabConnectionSettings settings)
@@ -606,8 +595,7 @@ namespace Web.Services.Gitlab
             HttpResponseMessage response = await httpClient.GetAsync(uri);
             EnsureResponseSuccess(response);
 
-            T contentAsJson = await GetJson<T>(response.Content);
-            return contentAsJson;
+            return await GetJson<T>(response.Content);
         }
 
         private static void EnsureResponseSuccess(HttpResponseMessage response)
@@ -684,14 +672,12 @@ namespace Web.Services.Gitlab
 
         public override async Task<ServerConnectionInfo> GetServerConnectionInfo()
         {
-            var info = new ServerConnectionInfo()
+            return new ServerConnectionInfo()
             {
                 ServerType = ServerType,
                 AuthenticationType = CredentialsType.Token.ToString(),
                 Url = connectionSettings.ServerUrl
             };
-
-            return info;
         }
 
         static string ServerType => "gitlab";

@@ -227,11 +227,10 @@ namespace Web.Services.JalrivanProtocol
 					spaceStates.Add(new SpaceState(requestedSpace.Id, buildDefinitionStates));
 				}
 			}
-			var serverState = new ServerState(
+			return new ServerState(
 				id: stateRequest.Id,
 				serverType: ServerType,
 				spaces: spaceStates);
-			return serverState;
 		}
 
 		private BuildDefinitionState ConvertBuildDefinitionState(BuildDefinition buildDefinition)
@@ -253,7 +252,7 @@ namespace Web.Services.JalrivanProtocol
 		private BuildState ConvertBuildState(Build build)
 		{
 			var contributors = build.Contributors?.Select(ConvertUser) ?? Enumerable.Empty<User>();
-			var buildState = new BuildState(
+			return new BuildState(
 				id: build.Id,
 				status: (BuildStatus) Enum.Parse(typeof(BuildStatus), build.Status.ToString()),
 				queueTime: build.QueueTime,
@@ -263,7 +262,6 @@ namespace Web.Services.JalrivanProtocol
 				isPrivateBuild: false,
 				webUrl: build.WebUrl,
 				contributors: contributors);
-			return buildState;
 		}
 
 		private User ConvertUser(Jalrivan.Protocol.V1.Responses.User user)
@@ -370,8 +368,7 @@ namespace Web.Services.JalrivanProtocol
 		private async Task<ServerResponse<T>> ApiGet<T>(string uri, CompatibleServerConnectionSettings settings,
 			string etag) where T : class
 		{
-			var response = await ApiSend<T>(HttpMethod.Get, uri, null, settings, etag);
-			return response;
+			return await ApiSend<T>(HttpMethod.Get, uri, null, settings, etag);
 		}
 
 		private static void EnsureResponseSuccess(HttpResponseMessage response)

@@ -93,9 +93,7 @@ namespace Web.Services.Jira
             }
 
             // filter out duplicates
-            var uniqueFilters = filters.GroupBy(f => f.Id).Select(g => g.First()).ToList();
-
-            return uniqueFilters;
+            return filters.GroupBy(f => f.Id).Select(g => g.First()).ToList();
         }
 
         public override async Task<ServerState> GetState(ServerStateRequest stateRequest, CancellationToken cancellationToken)

@@ -64,10 +64,9 @@ namespace Web.Services.Travis
                 foreach (var repo in @group)
                 {
                     FullRepoName fullRepoName = SplitRepoName(repo.Slug);
-                    var localRepoName = fullRepoName.LocalRepoName;
                     var buildDefinition = new BuildDefinitionMetadata(
                         id: fullRepoName.LocalRepoName,
-                        name: localRepoName,
+                        name: fullRepoName.LocalRepoName,
                         webUrl: WebUiAddressBase + repo.Slug,
                         category: repo.Slug
                     );
@@ -84,7 +83,7 @@ namespace Web.Services.Travis
                 spaces.Add(space);
             }
 
-            ServerMetadata serverMetadata = new(
+            return new ServerMetadata(
                 serverType: ServerType,
                 id: ServerId,
                 name: "Travis CI",
@@ -94,8 +93,6 @@ namespace Web.Services.Travis
                 canDetectUsers: currentUser != null,
                 serverVersion: null
             );
-
-            return serverMetadata;
         }
 
         /// <summary>
@@ -209,9 +206,7 @@ namespace Web.Services.Travis
                 spaces.Add(spaceState);
             }
 
-            var serverState = new ServerState(ServerId, ServerType, spaces);
-
-            return serverState;
+            return new ServerState(ServerId, ServerType, spaces);
         }
 
         private static User GetTriggeredBy(CommitDto commit)
@@ -270,7 +265,7 @@ namespace Web.Services.Travis
             // Last is the highest id because GetState sorts ascending. Throws if that branch is
             // the empty "~default" placeholder.
             BuildState lastBuildOnBranch = lastBranchState.Builds.Last();
-            var restartedBuild = await ApiPost<EmptyDto>("builds/" + lastBuildOnBranch.Id + "/restart", new EmptyDto(), connectionSettings, false);
+            await ApiPost<EmptyDto>("builds/" + lastBuildOnBranch.Id + "/restart", new EmptyDto(), connectionSettings, false);
         }
 
         public async Task<string> GetTravisAuthenticationToken(TravisServerType serverType, string githubToken)
@@ -360,8 +355,7 @@ namespace Web.Services.Travis
             var json = JsonConvert.SerializeObject(body, jsonSettings);
             var response = await httpClient.PostAsync(uri, new StringContent(json, System.Text.Encoding.UTF8, "application/json"));
             EnsureResponseSuccess(response);
-            var result = await GetJson<T>(response.Content);
-            return result;
+            return await GetJson<T>(response.Content);
         }
 
         private async Task<T> ApiGet<T>(string uri, TravisConnectionSettings settings)
@@ -369,8 +363,7 @@ namespace Web.Services.Travis
             var httpClient = cachedHttpClient.GetHttpClient(settings);
             var response = await httpClient.GetAsync(uri);
             EnsureResponseSuccess(response);
-            var result = await GetJson<T>(response.Content);
-            return result;
+            return await GetJson<T>(response.Content);
         }
 
         private static void EnsureResponseSuccess(HttpResponseMessage response)
