@@ -228,7 +228,7 @@ namespace Web.Services.Appveyor
             // definition has at least one branch.
             if (branches.Any() == false)
             {
-                branches.Add(new BuildBranchState("~default", Array.Empty<BuildState>()));
+                branches.Add(new BuildBranchState(BuildBranchState.DefaultBranchId, Array.Empty<BuildState>()));
             }
 
             return new BuildDefinitionState(projectDto.Slug, branches);

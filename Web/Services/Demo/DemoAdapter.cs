@@ -118,7 +118,7 @@ namespace Web.Services.Demo
         {
             var result = new List<BuildDefinitionState>();
             result.Add(new BuildDefinitionState("gated", 
-                new BuildBranchState("~all",
+                new BuildBranchState(BuildBranchState.AllBranchesId,
                     GetBuild(100, BuildStatus.Succeeded, currentUser), 
                     GetBuild(101, BuildStatus.Succeeded, currentUser),
                     GetBuild(102, BuildStatus.PartiallySucceeded, currentUser),
@@ -126,7 +126,7 @@ namespace Web.Services.Demo
                     GetBuild(104, BuildStatus.Running, currentUser))));
 
             result.Add(new BuildDefinitionState("web", 
-                new BuildBranchState("~all",
+                new BuildBranchState(BuildBranchState.AllBranchesId,
                     GetBuild(100, BuildStatus.Succeeded, currentUser), 
                     GetBuild(101, BuildStatus.Succeeded, currentUser),
                     GetBuild(102, BuildStatus.Succeeded, currentUser),
@@ -162,7 +162,7 @@ namespace Web.Services.Demo
 
 
             result.Add(new BuildDefinitionState("ext", 
-                new BuildBranchState("~all",
+                new BuildBranchState(BuildBranchState.AllBranchesId,
                     GetBuild(100, BuildStatus.PartiallySucceeded, currentUser), 
                     GetBuild(101, BuildStatus.Succeeded, currentUser),
                     GetBuild(102, BuildStatus.Succeeded, currentUser),

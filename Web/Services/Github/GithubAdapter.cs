@@ -116,11 +116,11 @@ namespace Web.Services.Github
         static List<BuildBranchState> GroupByBranch(IEnumerable<(string Branch, BuildState Build)> builds)
         {
             var branches = builds.GroupBy(b => b.Branch)
-                .Select(grp => new BuildBranchState(string.IsNullOrWhiteSpace(grp.Key) ? "~default" : grp.Key, grp.Select(b => b.Build).OrderBy(b => b.FinishTime ?? DateTime.MaxValue)))
+                .Select(grp => new BuildBranchState(string.IsNullOrWhiteSpace(grp.Key) ? BuildBranchState.DefaultBranchId : grp.Key, grp.Select(b => b.Build).OrderBy(b => b.FinishTime ?? DateTime.MaxValue)))
                 .ToList();
             if (branches.Count == 0)
             {
-                branches.Add(new BuildBranchState("~default", new BuildState[0]));
+                branches.Add(new BuildBranchState(BuildBranchState.DefaultBranchId, new BuildState[0]));
             }
 
             return branches;

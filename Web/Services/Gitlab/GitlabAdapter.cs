@@ -365,7 +365,7 @@ namespace Web.Services.Gitlab
                         // pipeline if one exists, otherwise the one that finished latest.
                         var builds = states.OrderBy(b => b.FinishTime ?? DateTime.MaxValue);
                         // A null or blank ref is reported under the name "~default".
-                        var branch = new BuildBranchState(id: string.IsNullOrWhiteSpace(grp.Key) ? "~default" : grp.Key, builds);
+                        var branch = new BuildBranchState(id: string.IsNullOrWhiteSpace(grp.Key) ? BuildBranchState.DefaultBranchId : grp.Key, builds);
                         branches.Add(branch);
                     }
 
@@ -374,7 +374,7 @@ namespace Web.Services.Gitlab
                     if (branches.Count == 0)
                     {
                         // Api fix, so I don't have to change state check logic
-                        branches.Add(new BuildBranchState("~default", new BuildState[0]));
+                        branches.Add(new BuildBranchState(BuildBranchState.DefaultBranchId, new BuildState[0]));
                     }
 
                     var buildDefinition = new BuildDefinitionState(id: GetShortId(project.Id), branches);
@@ -515,7 +515,7 @@ namespace Web.Services.Gitlab
         private string GetBranchName(BuildDto build, Dictionary<int, CommitDto> commitsById)
         {
             if (build.CommitId == 0)
-                return "~default";
+                return BuildBranchState.DefaultBranchId;
 
             var commit = commitsById[build.CommitId];
             var normalized = BranchNameNormalizer.GetNormalizedBranchName(commit.Branch);

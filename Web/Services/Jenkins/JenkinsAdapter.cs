@@ -526,8 +526,8 @@ namespace Web.Services.Jenkins
 
             // A single unnamed branch is shown as "~default", so single-branch jobs do not display
             // an unknown marker.
-            var showBranchName = buildBranches.Count == 1 && buildBranches.First().Key == "~unknown-branch";
-            var defaultBranchName = "~default";
+            var showBranchName = buildBranches.Count == 1 && buildBranches.First().Key == BuildBranchState.UnknownBranchId;
+            var defaultBranchName = BuildBranchState.DefaultBranchId;
 
             foreach (var branchBuild in buildBranches)
             {
@@ -589,7 +589,7 @@ namespace Web.Services.Jenkins
             // For a multi-branch job, its display name is preferred when it is among the reported
             // branches, because a build can list several revisions' branches.
             var possibleBranchName = isMultiBranch && branchNames.Any(n => n == jobDto.DisplayName) ? jobDto.DisplayName : branchNames.FirstOrDefault();
-            return BranchNameNormalizer.GetNormalizedBranchName(possibleBranchName) ?? "~unknown-branch";
+            return BranchNameNormalizer.GetNormalizedBranchName(possibleBranchName) ?? BuildBranchState.UnknownBranchId;
         }
 
         private static BuildState GetBuildState(JenkinsBuildDto buildDto)

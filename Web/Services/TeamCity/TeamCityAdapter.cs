@@ -170,7 +170,7 @@ namespace Web.Services.TeamCity
                     foreach (var definitionRequest in spaceRequest.BuildDefinitions)
                     {
                         // Builds with no normalized branch name are grouped under "~default".
-                        var buildsByBranch = buildByConfig[definitionRequest.Id].ToLookup(b => BranchNameNormalizer.GetNormalizedBranchName(b.BranchName) ?? "~default");
+                        var buildsByBranch = buildByConfig[definitionRequest.Id].ToLookup(b => BranchNameNormalizer.GetNormalizedBranchName(b.BranchName) ?? BuildBranchState.DefaultBranchId);
 
                         var branchStates = new List<BuildBranchState>();
 
@@ -191,7 +191,7 @@ namespace Web.Services.TeamCity
                         {
                             // A definition with no cached builds still gets a single empty
                             // "~default" branch.
-                            definitionStates.Add(new BuildDefinitionState(definitionRequest.Id, new BuildBranchState("~default", Array.Empty<BuildState>())));
+                            definitionStates.Add(new BuildDefinitionState(definitionRequest.Id, new BuildBranchState(BuildBranchState.DefaultBranchId, Array.Empty<BuildState>())));
                         }
                     }
 

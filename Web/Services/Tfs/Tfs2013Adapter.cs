@@ -103,7 +103,7 @@ namespace Web.Services.Tfs
                                 webUrl);
                         }).ToList();
 
-                        var branch = new BuildBranchState("~all", buildStates);
+                        var branch = new BuildBranchState(BuildBranchState.AllBranchesId, buildStates);
                         var buildDefinition = new BuildDefinitionState(definitionRequest.Id, branch);
 
                         buildDefinitions.Add(buildDefinition);
@@ -113,7 +113,7 @@ namespace Web.Services.Tfs
                 //need to fill up empty build states not covered above (e.g. definitions w/o any build queued yet)
                 var requestedDefinitions = buildDefinitionRequests.Select(b => b.Id).ToList();
                 var emptyBuildDefinitions = requestedDefinitions.Except(buildDefinitions.Select(d => d.Id))
-                    .Select(id => new BuildDefinitionState(id, new BuildBranchState("~all", new List<BuildState>()))).ToList();
+                    .Select(id => new BuildDefinitionState(id, new BuildBranchState(BuildBranchState.AllBranchesId, new List<BuildState>()))).ToList();
 
                 buildDefinitions.AddRange(emptyBuildDefinitions);
             }

@@ -183,7 +183,7 @@ namespace Web.Services.Travis
                             // branch, so later code always finds a branch.
                             if (!branches.Any())
                             {
-                                branches.Add(new BuildBranchState("~default", Array.Empty<BuildState>()));
+                                branches.Add(new BuildBranchState(BuildBranchState.DefaultBranchId, Array.Empty<BuildState>()));
                             }
 
                             var buildDefinitionState = new BuildDefinitionState(buildDefinitionRequest.Id, branches);
@@ -235,7 +235,7 @@ namespace Web.Services.Travis
         private string GetBranchName(BuildDto build, Dictionary<int, CommitDto> commitsById)
         {
             // A commit id of 0 means no linked commit; these builds go to "~default".
-            if (build.CommitId == 0) return "~default";
+            if (build.CommitId == 0) return BuildBranchState.DefaultBranchId;
 
             // Indexer throws if the build refers to a commit absent from the response.
             var commit = commitsById[build.CommitId];
