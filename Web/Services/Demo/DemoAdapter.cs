@@ -19,7 +19,7 @@ namespace Web.Services.Demo
     {
         const int GeneratedReleaseCount = 200;
         private readonly User currentUser;
-        private readonly User user2;
+        private readonly User otherUser;
         private readonly InstanceLogger Log;
         private List<ReleaseDefinitionState> allReleaseDefinitionStates;
         /// <summary>
@@ -34,7 +34,7 @@ namespace Web.Services.Demo
             Log.InstanceId = loggingInstanceId;
 
             currentUser = new User("demo-user", "Tim Drake");
-            user2 = new User("demo-user-2", "James Gordon");
+            otherUser = new User("demo-user-2", "James Gordon");
         }
 
         /// <summary>
@@ -166,8 +166,8 @@ namespace Web.Services.Demo
                     GetBuild(100, BuildStatus.PartiallySucceeded, currentUser), 
                     GetBuild(101, BuildStatus.Succeeded, currentUser),
                     GetBuild(102, BuildStatus.Succeeded, currentUser),
-                    GetBuild(103, BuildStatus.PartiallySucceeded, user2),
-                    GetBuild(104, BuildStatus.Failed, user2))));
+                    GetBuild(103, BuildStatus.PartiallySucceeded, otherUser),
+                    GetBuild(104, BuildStatus.Failed, otherUser))));
             
             return result;
         }

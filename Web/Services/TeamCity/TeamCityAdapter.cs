@@ -217,7 +217,7 @@ namespace Web.Services.TeamCity
         {
             var request = new BuildStartRequest
             {
-                BuildConfigs = new BuildConfig
+                BuildConfig = new BuildConfig
                 {
                     Id = buildDefinitionId
                 }

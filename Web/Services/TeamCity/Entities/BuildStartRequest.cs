@@ -8,6 +8,6 @@ namespace Web.Services.TeamCity.Entities
     public class BuildStartRequest
     {
         [JsonProperty("buildType")]
-        public BuildConfig BuildConfigs { get; set; }
+        public BuildConfig BuildConfig { get; set; }
     }
 }
