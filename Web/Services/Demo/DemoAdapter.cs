@@ -19,7 +19,7 @@ namespace Web.Services.Demo
     {
         const int GeneratedReleaseCount = 200;
         private readonly User currentUser;
-        private readonly User user2;
+        private readonly User otherUser;
         private readonly InstanceLogger Log;
         private List<ReleaseDefinitionState> allReleaseDefinitionStates;
         /// <summary>
@@ -34,7 +34,7 @@ namespace Web.Services.Demo
             Log.InstanceId = loggingInstanceId;
 
             currentUser = new User("demo-user", "Tim Drake");
-            user2 = new User("demo-user-2", "James Gordon");
+            otherUser = new User("demo-user-2", "James Gordon");
         }
 
         /// <summary>
@@ -104,8 +104,8 @@ namespace Web.Services.Demo
             // queries are always filtered.
             if (requestForAllSpaces.ReleaseDefinitions != null)
             {
-                var requestedReleaseDefinitions2 = requestForAllSpaces.ReleaseDefinitions.Select(d => d.Id).ToList();
-                requestedReleaseDefinitions.RemoveAll(d => !requestedReleaseDefinitions2.Contains(d.Id));
+                var requestedReleaseDefinitionIds = requestForAllSpaces.ReleaseDefinitions.Select(d => d.Id).ToList();
+                requestedReleaseDefinitions.RemoveAll(d => !requestedReleaseDefinitionIds.Contains(d.Id));
             }
             
             var spaceState = new SpaceState("fabricat", buildDefinitions, queries, requestedReleaseDefinitions, null, null);
@@ -118,7 +118,7 @@ namespace Web.Services.Demo
         {
             var result = new List<BuildDefinitionState>();
             result.Add(new BuildDefinitionState("gated", 
-                new BuildBranchState("~all",
+                new BuildBranchState(BuildBranchState.AllBranchesId,
                     GetBuild(100, BuildStatus.Succeeded, currentUser), 
                     GetBuild(101, BuildStatus.Succeeded, currentUser),
                     GetBuild(102, BuildStatus.PartiallySucceeded, currentUser),
@@ -126,7 +126,7 @@ namespace Web.Services.Demo
                     GetBuild(104, BuildStatus.Running, currentUser))));
 
             result.Add(new BuildDefinitionState("web", 
-                new BuildBranchState("~all",
+                new BuildBranchState(BuildBranchState.AllBranchesId,
                     GetBuild(100, BuildStatus.Succeeded, currentUser), 
                     GetBuild(101, BuildStatus.Succeeded, currentUser),
                     GetBuild(102, BuildStatus.Succeeded, currentUser),
@@ -150,7 +150,7 @@ namespace Web.Services.Demo
                     GetBuild(103, BuildStatus.PartiallySucceeded, currentUser),
                     GetBuild(104, BuildStatus.Succeeded, currentUser)),
                 new BuildBranchState("origin/features/new-feature",
-                    GetBuild(GeneratedReleaseCount, BuildStatus.Succeeded, currentUser),
+                    GetBuild(200, BuildStatus.Succeeded, currentUser),
                     GetBuild(201, BuildStatus.Succeeded, currentUser),
                     GetBuild(202, BuildStatus.Succeeded, currentUser),
                     GetBuild(203, BuildStatus.PartiallySucceeded, currentUser),
@@ -162,12 +162,12 @@ namespace Web.Services.Demo
 
 
             result.Add(new BuildDefinitionState("ext", 
-                new BuildBranchState("~all",
+                new BuildBranchState(BuildBranchState.AllBranchesId,
                     GetBuild(100, BuildStatus.PartiallySucceeded, currentUser), 
                     GetBuild(101, BuildStatus.Succeeded, currentUser),
                     GetBuild(102, BuildStatus.Succeeded, currentUser),
-                    GetBuild(103, BuildStatus.PartiallySucceeded, user2),
-                    GetBuild(104, BuildStatus.Failed, user2))));
+                    GetBuild(103, BuildStatus.PartiallySucceeded, otherUser),
+                    GetBuild(104, BuildStatus.Failed, otherUser))));
             
             return result;
         }

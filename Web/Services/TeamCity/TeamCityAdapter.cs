@@ -170,7 +170,7 @@ namespace Web.Services.TeamCity
                     foreach (var definitionRequest in spaceRequest.BuildDefinitions)
                     {
                         // Builds with no normalized branch name are grouped under "~default".
-                        var buildsByBranch = buildByConfig[definitionRequest.Id].ToLookup(b => BranchNameNormalizer.GetNormalizedBranchName(b.BranchName) ?? "~default");
+                        var buildsByBranch = buildByConfig[definitionRequest.Id].ToLookup(b => BranchNameNormalizer.GetNormalizedBranchName(b.BranchName) ?? BuildBranchState.DefaultBranchId);
 
                         var branchStates = new List<BuildBranchState>();
 
@@ -191,7 +191,7 @@ namespace Web.Services.TeamCity
                         {
                             // A definition with no cached builds still gets a single empty
                             // "~default" branch.
-                            definitionStates.Add(new BuildDefinitionState(definitionRequest.Id, new BuildBranchState("~default", Array.Empty<BuildState>())));
+                            definitionStates.Add(new BuildDefinitionState(definitionRequest.Id, new BuildBranchState(BuildBranchState.DefaultBranchId, Array.Empty<BuildState>())));
                         }
                     }
 
@@ -215,15 +215,15 @@ namespace Web.Services.TeamCity
         /// </summary>
         public override async Task QueueNewBuild(string spaceName, string buildDefinitionId, string branchName = null)
         {
-            var reqeust = new BuildStartRequest
+            var request = new BuildStartRequest
             {
-                BuildConfigs = new BuildConfig
+                BuildConfig = new BuildConfig
                 {
                     Id = buildDefinitionId
                 }
             };
 
-            await ApiPost<EmptyDto>("buildQueue", reqeust, connectionSettings);
+            await ApiPost<EmptyDto>("buildQueue", request, connectionSettings);
         }
 
         /// <summary>
@@ -231,13 +231,12 @@ namespace Web.Services.TeamCity
         /// </summary>
         public override async Task<ServerConnectionInfo> GetServerConnectionInfo()
         {
-            var res = new ServerConnectionInfo
+            return new ServerConnectionInfo
             {
                 ServerType = "teamcity", 
                 ServerVersion = teamCityVersion?.ToString(2), AuthenticationType = connectionSettings?.Credentials?.Type.ToString(),
                 Url = connectionSettings?.ServerUrl
             };
-            return res;
         }
 
         public override string DisplayName
@@ -456,8 +455,7 @@ namespace Web.Services.TeamCity
             var json = JsonConvert.SerializeObject(body, jsonSettings);
             var response = await httpClient.PostAsync(uri, new StringContent(json, Encoding.UTF8, "application/json"));
             EnsureResponseSuccess(response);
-            var val = await GetJson<T>(response.Content);
-            return val;
+            return await GetJson<T>(response.Content);
         }
 
         private async Task<T> ApiGet<T>(string uri, TeamCityConnectionSettings settings)
@@ -465,8 +463,7 @@ namespace Web.Services.TeamCity
             var httpClient = cachedHttpClient.GetHttpClient(settings);
             var response = await httpClient.GetAsync(uri);
             EnsureResponseSuccess(response);
-            var val = await GetJson<T>(response.Content);
-            return val;
+            return await GetJson<T>(response.Content);
         }
 
         /// <summary>

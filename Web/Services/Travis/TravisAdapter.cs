@@ -64,10 +64,9 @@ namespace Web.Services.Travis
                 foreach (var repo in @group)
                 {
                     FullRepoName fullRepoName = SplitRepoName(repo.Slug);
-                    var localRepoName = fullRepoName.LocalRepoName;
                     var buildDefinition = new BuildDefinitionMetadata(
                         id: fullRepoName.LocalRepoName,
-                        name: localRepoName,
+                        name: fullRepoName.LocalRepoName,
                         webUrl: WebUiAddressBase + repo.Slug,
                         category: repo.Slug
                     );
@@ -84,7 +83,7 @@ namespace Web.Services.Travis
                 spaces.Add(space);
             }
 
-            ServerMetadata serverMetadata = new(
+            return new ServerMetadata(
                 serverType: ServerType,
                 id: ServerId,
                 name: "Travis CI",
@@ -94,8 +93,6 @@ namespace Web.Services.Travis
                 canDetectUsers: currentUser != null,
                 serverVersion: null
             );
-
-            return serverMetadata;
         }
 
         /// <summary>
@@ -186,7 +183,7 @@ namespace Web.Services.Travis
                             // branch, so later code always finds a branch.
                             if (!branches.Any())
                             {
-                                branches.Add(new BuildBranchState("~default", Array.Empty<BuildState>()));
+                                branches.Add(new BuildBranchState(BuildBranchState.DefaultBranchId, Array.Empty<BuildState>()));
                             }
 
                             var buildDefinitionState = new BuildDefinitionState(buildDefinitionRequest.Id, branches);
@@ -209,9 +206,7 @@ namespace Web.Services.Travis
                 spaces.Add(spaceState);
             }
 
-            var serverState = new ServerState(ServerId, ServerType, spaces);
-
-            return serverState;
+            return new ServerState(ServerId, ServerType, spaces);
         }
 
         private static User GetTriggeredBy(CommitDto commit)
@@ -240,7 +235,7 @@ namespace Web.Services.Travis
         private string GetBranchName(BuildDto build, Dictionary<int, CommitDto> commitsById)
         {
             // A commit id of 0 means no linked commit; these builds go to "~default".
-            if (build.CommitId == 0) return "~default";
+            if (build.CommitId == 0) return BuildBranchState.DefaultBranchId;
 
             // Indexer throws if the build refers to a commit absent from the response.
             var commit = commitsById[build.CommitId];
@@ -270,7 +265,7 @@ namespace Web.Services.Travis
             // Last is the highest id because GetState sorts ascending. Throws if that branch is
             // the empty "~default" placeholder.
             BuildState lastBuildOnBranch = lastBranchState.Builds.Last();
-            var restartedBuild = await ApiPost<EmptyDto>("builds/" + lastBuildOnBranch.Id + "/restart", new EmptyDto(), connectionSettings, false);
+            await ApiPost<EmptyDto>("builds/" + lastBuildOnBranch.Id + "/restart", new EmptyDto(), connectionSettings, false);
         }
 
         public async Task<string> GetTravisAuthenticationToken(TravisServerType serverType, string githubToken)
@@ -360,8 +355,7 @@ namespace Web.Services.Travis
             var json = JsonConvert.SerializeObject(body, jsonSettings);
             var response = await httpClient.PostAsync(uri, new StringContent(json, System.Text.Encoding.UTF8, "application/json"));
             EnsureResponseSuccess(response);
-            var result = await GetJson<T>(response.Content);
-            return result;
+            return await GetJson<T>(response.Content);
         }
 
         private async Task<T> ApiGet<T>(string uri, TravisConnectionSettings settings)
@@ -369,8 +363,7 @@ namespace Web.Services.Travis
             var httpClient = cachedHttpClient.GetHttpClient(settings);
             var response = await httpClient.GetAsync(uri);
             EnsureResponseSuccess(response);
-            var result = await GetJson<T>(response.Content);
-            return result;
+            return await GetJson<T>(response.Content);
         }
 
         private static void EnsureResponseSuccess(HttpResponseMessage response)
