@@ -11,74 +11,74 @@ namespace Jalrivan.Service.Clients
     /// <summary>
     /// Typed client for the account endpoints: account details, sign-in, sign-out, admin switching
     /// and access codes. Every method has an overload that takes a cancellation token, and server
-    /// errors surface as MyApiException.
+    /// errors surface as ServiceException.
     /// </summary>
     [global::System.CodeDom.Compiler.GeneratedCodeAttribute("NSwag", "13.17.0.0 (NJsonSchema v10.8.0.0 (Newtonsoft.Json v13.0.0.0))")]
     public interface IAccountApi30Client : IServiceClient
     {
     
         /// <returns>OK</returns>
-        /// <exception cref="MyApiException">A server side error occurred.</exception>
+        /// <exception cref="Jalrivan.Entities.ServerApi.ServiceException">A server side error occurred.</exception>
         System.Threading.Tasks.Task<JalrivanUser> GetAccountAsync();
         
         /// <returns>OK</returns>
-        /// <exception cref="MyApiException">A server side error occurred.</exception>
+        /// <exception cref="Jalrivan.Entities.ServerApi.ServiceException">A server side error occurred.</exception>
         System.Threading.Tasks.Task<JalrivanUser> GetAccountAsync(System.Threading.CancellationToken cancellationToken);
         
         /// <returns>User was updated</returns>
-        /// <exception cref="MyApiException">A server side error occurred.</exception>
+        /// <exception cref="Jalrivan.Entities.ServerApi.ServiceException">A server side error occurred.</exception>
         System.Threading.Tasks.Task UpdateAccountAsync(UpdateAccountRequest body);
         
         /// <returns>User was updated</returns>
-        /// <exception cref="MyApiException">A server side error occurred.</exception>
+        /// <exception cref="Jalrivan.Entities.ServerApi.ServiceException">A server side error occurred.</exception>
         System.Threading.Tasks.Task UpdateAccountAsync(UpdateAccountRequest body, System.Threading.CancellationToken cancellationToken);
         
         /// <returns>OK</returns>
-        /// <exception cref="MyApiException">A server side error occurred.</exception>
+        /// <exception cref="Jalrivan.Entities.ServerApi.ServiceException">A server side error occurred.</exception>
         System.Threading.Tasks.Task StartSignInAsync(SignInRequest body);
         
         /// <returns>OK</returns>
-        /// <exception cref="MyApiException">A server side error occurred.</exception>
+        /// <exception cref="Jalrivan.Entities.ServerApi.ServiceException">A server side error occurred.</exception>
         System.Threading.Tasks.Task StartSignInAsync(SignInRequest body, System.Threading.CancellationToken cancellationToken);
         
         /// <returns>OK</returns>
-        /// <exception cref="MyApiException">A server side error occurred.</exception>
+        /// <exception cref="Jalrivan.Entities.ServerApi.ServiceException">A server side error occurred.</exception>
         System.Threading.Tasks.Task<CompleteSignInResponse> CompleteSignInAsync(CompleteSignInRequest body);
         
         /// <returns>OK</returns>
-        /// <exception cref="MyApiException">A server side error occurred.</exception>
+        /// <exception cref="Jalrivan.Entities.ServerApi.ServiceException">A server side error occurred.</exception>
         System.Threading.Tasks.Task<CompleteSignInResponse> CompleteSignInAsync(CompleteSignInRequest body, System.Threading.CancellationToken cancellationToken);
         
         /// <returns>OK</returns>
-        /// <exception cref="MyApiException">A server side error occurred.</exception>
+        /// <exception cref="Jalrivan.Entities.ServerApi.ServiceException">A server side error occurred.</exception>
         System.Threading.Tasks.Task SignOutAsync();
         
         /// <returns>OK</returns>
-        /// <exception cref="MyApiException">A server side error occurred.</exception>
+        /// <exception cref="Jalrivan.Entities.ServerApi.ServiceException">A server side error occurred.</exception>
         System.Threading.Tasks.Task SignOutAsync(System.Threading.CancellationToken cancellationToken);
         
         /// <returns>OK</returns>
-        /// <exception cref="MyApiException">A server side error occurred.</exception>
+        /// <exception cref="Jalrivan.Entities.ServerApi.ServiceException">A server side error occurred.</exception>
         System.Threading.Tasks.Task SwitchToAdminAsync();
         
         /// <returns>OK</returns>
-        /// <exception cref="MyApiException">A server side error occurred.</exception>
+        /// <exception cref="Jalrivan.Entities.ServerApi.ServiceException">A server side error occurred.</exception>
         System.Threading.Tasks.Task SwitchToAdminAsync(System.Threading.CancellationToken cancellationToken);
         
         /// <returns>OK</returns>
-        /// <exception cref="MyApiException">A server side error occurred.</exception>
+        /// <exception cref="Jalrivan.Entities.ServerApi.ServiceException">A server side error occurred.</exception>
         System.Threading.Tasks.Task AdminSignOutAsync();
         
         /// <returns>OK</returns>
-        /// <exception cref="MyApiException">A server side error occurred.</exception>
+        /// <exception cref="Jalrivan.Entities.ServerApi.ServiceException">A server side error occurred.</exception>
         System.Threading.Tasks.Task AdminSignOutAsync(System.Threading.CancellationToken cancellationToken);
         
         /// <returns>OK</returns>
-        /// <exception cref="MyApiException">A server side error occurred.</exception>
+        /// <exception cref="Jalrivan.Entities.ServerApi.ServiceException">A server side error occurred.</exception>
         System.Threading.Tasks.Task<AccessCodeResponse> GetAccessCodeAsync(string expiration);
         
         /// <returns>OK</returns>
-        /// <exception cref="MyApiException">A server side error occurred.</exception>
+        /// <exception cref="Jalrivan.Entities.ServerApi.ServiceException">A server side error occurred.</exception>
         System.Threading.Tasks.Task<AccessCodeResponse> GetAccessCodeAsync(string expiration, System.Threading.CancellationToken cancellationToken);
     }
     
@@ -91,35 +91,35 @@ namespace Jalrivan.Service.Clients
     {
     
         /// <returns>OK</returns>
-        /// <exception cref="MyApiException">A server side error occurred.</exception>
+        /// <exception cref="Jalrivan.Entities.ServerApi.ServiceException">A server side error occurred.</exception>
         System.Threading.Tasks.Task<Activity> CreateActivityAsync(Activity body);
         
         /// <returns>OK</returns>
-        /// <exception cref="MyApiException">A server side error occurred.</exception>
+        /// <exception cref="Jalrivan.Entities.ServerApi.ServiceException">A server side error occurred.</exception>
         System.Threading.Tasks.Task<Activity> CreateActivityAsync(Activity body, System.Threading.CancellationToken cancellationToken);
         
         /// <returns>OK</returns>
-        /// <exception cref="MyApiException">A server side error occurred.</exception>
+        /// <exception cref="Jalrivan.Entities.ServerApi.ServiceException">A server side error occurred.</exception>
         System.Threading.Tasks.Task UpdateActivityAsync(Activity body);
         
         /// <returns>OK</returns>
-        /// <exception cref="MyApiException">A server side error occurred.</exception>
+        /// <exception cref="Jalrivan.Entities.ServerApi.ServiceException">A server side error occurred.</exception>
         System.Threading.Tasks.Task UpdateActivityAsync(Activity body, System.Threading.CancellationToken cancellationToken);
         
         /// <returns>OK</returns>
-        /// <exception cref="MyApiException">A server side error occurred.</exception>
+        /// <exception cref="Jalrivan.Entities.ServerApi.ServiceException">A server side error occurred.</exception>
         System.Threading.Tasks.Task DeleteActivityAsync(System.Guid? activityId);
         
         /// <returns>OK</returns>
-        /// <exception cref="MyApiException">A server side error occurred.</exception>
+        /// <exception cref="Jalrivan.Entities.ServerApi.ServiceException">A server side error occurred.</exception>
         System.Threading.Tasks.Task DeleteActivityAsync(System.Guid? activityId, System.Threading.CancellationToken cancellationToken);
         
         /// <returns>OK</returns>
-        /// <exception cref="MyApiException">A server side error occurred.</exception>
+        /// <exception cref="Jalrivan.Entities.ServerApi.ServiceException">A server side error occurred.</exception>
         System.Threading.Tasks.Task<RevisionedActivityArray> GetTeamActivitiesAsync(string includeInactiveSince);
         
         /// <returns>OK</returns>
-        /// <exception cref="MyApiException">A server side error occurred.</exception>
+        /// <exception cref="Jalrivan.Entities.ServerApi.ServiceException">A server side error occurred.</exception>
         System.Threading.Tasks.Task<RevisionedActivityArray> GetTeamActivitiesAsync(string includeInactiveSince, System.Threading.CancellationToken cancellationToken);
     }
     
@@ -132,11 +132,11 @@ namespace Jalrivan.Service.Clients
     {
     
         /// <returns>OK</returns>
-        /// <exception cref="MyApiException">A server side error occurred.</exception>
+        /// <exception cref="Jalrivan.Entities.ServerApi.ServiceException">A server side error occurred.</exception>
         System.Threading.Tasks.Task<DashboardSettings> EchoDashboardSettingsAsync(DashboardSettings body);
         
         /// <returns>OK</returns>
-        /// <exception cref="MyApiException">A server side error occurred.</exception>
+        /// <exception cref="Jalrivan.Entities.ServerApi.ServiceException">A server side error occurred.</exception>
         System.Threading.Tasks.Task<DashboardSettings> EchoDashboardSettingsAsync(DashboardSettings body, System.Threading.CancellationToken cancellationToken);
     }
     
@@ -148,18 +148,18 @@ namespace Jalrivan.Service.Clients
     public interface IClientDiagnosticsClient : IServiceClient
     {
 
-        /// <exception cref="MyApiException">A server side error occurred.</exception>
+        /// <exception cref="Jalrivan.Entities.ServerApi.ServiceException">A server side error occurred.</exception>
         System.Threading.Tasks.Task<ClientDiagnosticReportInfo> UploadReportAsync(string tag, FileParameter content);
 
-        /// <exception cref="MyApiException">A server side error occurred.</exception>
+        /// <exception cref="Jalrivan.Entities.ServerApi.ServiceException">A server side error occurred.</exception>
         System.Threading.Tasks.Task<ClientDiagnosticReportInfo> UploadReportAsync(string tag, FileParameter content, System.Threading.CancellationToken cancellationToken);
 
         /// <returns>OK</returns>
-        /// <exception cref="MyApiException">A server side error occurred.</exception>
+        /// <exception cref="Jalrivan.Entities.ServerApi.ServiceException">A server side error occurred.</exception>
         System.Threading.Tasks.Task RequestReportAsync(string clientId, string extendedLogPeriod);
         
         /// <returns>OK</returns>
-        /// <exception cref="MyApiException">A server side error occurred.</exception>
+        /// <exception cref="Jalrivan.Entities.ServerApi.ServiceException">A server side error occurred.</exception>
         System.Threading.Tasks.Task RequestReportAsync(string clientId, string extendedLogPeriod, System.Threading.CancellationToken cancellationToken);
     }
     
@@ -172,35 +172,35 @@ namespace Jalrivan.Service.Clients
     {
     
         /// <returns>OK</returns>
-        /// <exception cref="MyApiException">A server side error occurred.</exception>
+        /// <exception cref="Jalrivan.Entities.ServerApi.ServiceException">A server side error occurred.</exception>
         System.Threading.Tasks.Task UpdateRegistrationAsync(UpdateClientRegistrationMessage body);
         
         /// <returns>OK</returns>
-        /// <exception cref="MyApiException">A server side error occurred.</exception>
+        /// <exception cref="Jalrivan.Entities.ServerApi.ServiceException">A server side error occurred.</exception>
         System.Threading.Tasks.Task UpdateRegistrationAsync(UpdateClientRegistrationMessage body, System.Threading.CancellationToken cancellationToken);
         
         /// <returns>OK</returns>
-        /// <exception cref="MyApiException">A server side error occurred.</exception>
+        /// <exception cref="Jalrivan.Entities.ServerApi.ServiceException">A server side error occurred.</exception>
         System.Threading.Tasks.Task AttachClientAsync(AttachClientRequest body);
         
         /// <returns>OK</returns>
-        /// <exception cref="MyApiException">A server side error occurred.</exception>
+        /// <exception cref="Jalrivan.Entities.ServerApi.ServiceException">A server side error occurred.</exception>
         System.Threading.Tasks.Task AttachClientAsync(AttachClientRequest body, System.Threading.CancellationToken cancellationToken);
         
         /// <returns>OK</returns>
-        /// <exception cref="MyApiException">A server side error occurred.</exception>
+        /// <exception cref="Jalrivan.Entities.ServerApi.ServiceException">A server side error occurred.</exception>
         System.Threading.Tasks.Task DetachClientAsync(DetachClientFromUserRequest body);
         
         /// <returns>OK</returns>
-        /// <exception cref="MyApiException">A server side error occurred.</exception>
+        /// <exception cref="Jalrivan.Entities.ServerApi.ServiceException">A server side error occurred.</exception>
         System.Threading.Tasks.Task DetachClientAsync(DetachClientFromUserRequest body, System.Threading.CancellationToken cancellationToken);
         
         /// <returns>OK</returns>
-        /// <exception cref="MyApiException">A server side error occurred.</exception>
+        /// <exception cref="Jalrivan.Entities.ServerApi.ServiceException">A server side error occurred.</exception>
         System.Threading.Tasks.Task DeleteClientAsync(DeleteClientRequest body);
         
         /// <returns>OK</returns>
-        /// <exception cref="MyApiException">A server side error occurred.</exception>
+        /// <exception cref="Jalrivan.Entities.ServerApi.ServiceException">A server side error occurred.</exception>
         System.Threading.Tasks.Task DeleteClientAsync(DeleteClientRequest body, System.Threading.CancellationToken cancellationToken);
     }
     
@@ -213,35 +213,35 @@ namespace Jalrivan.Service.Clients
     {
     
         /// <returns>OK</returns>
-        /// <exception cref="MyApiException">A server side error occurred.</exception>
+        /// <exception cref="Jalrivan.Entities.ServerApi.ServiceException">A server side error occurred.</exception>
         System.Threading.Tasks.Task<Comment> CreateCommentAsync(Comment body);
         
         /// <returns>OK</returns>
-        /// <exception cref="MyApiException">A server side error occurred.</exception>
+        /// <exception cref="Jalrivan.Entities.ServerApi.ServiceException">A server side error occurred.</exception>
         System.Threading.Tasks.Task<Comment> CreateCommentAsync(Comment body, System.Threading.CancellationToken cancellationToken);
         
         /// <returns>OK</returns>
-        /// <exception cref="MyApiException">A server side error occurred.</exception>
+        /// <exception cref="Jalrivan.Entities.ServerApi.ServiceException">A server side error occurred.</exception>
         System.Threading.Tasks.Task UpdateCommentAsync(Comment body);
         
         /// <returns>OK</returns>
-        /// <exception cref="MyApiException">A server side error occurred.</exception>
+        /// <exception cref="Jalrivan.Entities.ServerApi.ServiceException">A server side error occurred.</exception>
         System.Threading.Tasks.Task UpdateCommentAsync(Comment body, System.Threading.CancellationToken cancellationToken);
         
         /// <returns>OK</returns>
-        /// <exception cref="MyApiException">A server side error occurred.</exception>
+        /// <exception cref="Jalrivan.Entities.ServerApi.ServiceException">A server side error occurred.</exception>
         System.Threading.Tasks.Task DeleteCommentAsync(System.Guid? commentId);
         
         /// <returns>OK</returns>
-        /// <exception cref="MyApiException">A server side error occurred.</exception>
+        /// <exception cref="Jalrivan.Entities.ServerApi.ServiceException">A server side error occurred.</exception>
         System.Threading.Tasks.Task DeleteCommentAsync(System.Guid? commentId, System.Threading.CancellationToken cancellationToken);
         
         /// <returns>OK</returns>
-        /// <exception cref="MyApiException">A server side error occurred.</exception>
+        /// <exception cref="Jalrivan.Entities.ServerApi.ServiceException">A server side error occurred.</exception>
         System.Threading.Tasks.Task<RevisionedCommentArray> GetTeamCommentsAsync();
         
         /// <returns>OK</returns>
-        /// <exception cref="MyApiException">A server side error occurred.</exception>
+        /// <exception cref="Jalrivan.Entities.ServerApi.ServiceException">A server side error occurred.</exception>
         System.Threading.Tasks.Task<RevisionedCommentArray> GetTeamCommentsAsync(System.Threading.CancellationToken cancellationToken);
     }
     
@@ -254,53 +254,53 @@ namespace Jalrivan.Service.Clients
     {
     
         /// <returns>OK</returns>
-        /// <exception cref="MyApiException">A server side error occurred.</exception>
+        /// <exception cref="Jalrivan.Entities.ServerApi.ServiceException">A server side error occurred.</exception>
         [System.Obsolete]
         System.Threading.Tasks.Task<VersionedDashboardInfoArray> GetSharedDashboardsAsync(string currentVersionTag);
         
         /// <returns>OK</returns>
-        /// <exception cref="MyApiException">A server side error occurred.</exception>
+        /// <exception cref="Jalrivan.Entities.ServerApi.ServiceException">A server side error occurred.</exception>
         [System.Obsolete]
         System.Threading.Tasks.Task<VersionedDashboardInfoArray> GetSharedDashboardsAsync(string currentVersionTag, System.Threading.CancellationToken cancellationToken);
         
         /// <returns>OK</returns>
-        /// <exception cref="MyApiException">A server side error occurred.</exception>
+        /// <exception cref="Jalrivan.Entities.ServerApi.ServiceException">A server side error occurred.</exception>
         System.Threading.Tasks.Task<RevisionedDashboardInfoArray> GetSharedDashboardInfosAsync();
         
         /// <returns>OK</returns>
-        /// <exception cref="MyApiException">A server side error occurred.</exception>
+        /// <exception cref="Jalrivan.Entities.ServerApi.ServiceException">A server side error occurred.</exception>
         System.Threading.Tasks.Task<RevisionedDashboardInfoArray> GetSharedDashboardInfosAsync(System.Threading.CancellationToken cancellationToken);
         
         /// <returns>OK</returns>
-        /// <exception cref="MyApiException">A server side error occurred.</exception>
+        /// <exception cref="Jalrivan.Entities.ServerApi.ServiceException">A server side error occurred.</exception>
         System.Threading.Tasks.Task<DashboardSettings> GetDashboardSettingsAsync(System.Guid? id);
         
         /// <returns>OK</returns>
-        /// <exception cref="MyApiException">A server side error occurred.</exception>
+        /// <exception cref="Jalrivan.Entities.ServerApi.ServiceException">A server side error occurred.</exception>
         System.Threading.Tasks.Task<DashboardSettings> GetDashboardSettingsAsync(System.Guid? id, System.Threading.CancellationToken cancellationToken);
         
         /// <returns>OK</returns>
-        /// <exception cref="MyApiException">A server side error occurred.</exception>
+        /// <exception cref="Jalrivan.Entities.ServerApi.ServiceException">A server side error occurred.</exception>
         System.Threading.Tasks.Task<DashboardInfo> CreateSharedDashboardAsync(DashboardSettings body);
         
         /// <returns>OK</returns>
-        /// <exception cref="MyApiException">A server side error occurred.</exception>
+        /// <exception cref="Jalrivan.Entities.ServerApi.ServiceException">A server side error occurred.</exception>
         System.Threading.Tasks.Task<DashboardInfo> CreateSharedDashboardAsync(DashboardSettings body, System.Threading.CancellationToken cancellationToken);
         
         /// <returns>OK</returns>
-        /// <exception cref="MyApiException">A server side error occurred.</exception>
+        /// <exception cref="Jalrivan.Entities.ServerApi.ServiceException">A server side error occurred.</exception>
         System.Threading.Tasks.Task<DashboardInfo> UpdateDashboardAsync(DashboardSettings body);
         
         /// <returns>OK</returns>
-        /// <exception cref="MyApiException">A server side error occurred.</exception>
+        /// <exception cref="Jalrivan.Entities.ServerApi.ServiceException">A server side error occurred.</exception>
         System.Threading.Tasks.Task<DashboardInfo> UpdateDashboardAsync(DashboardSettings body, System.Threading.CancellationToken cancellationToken);
         
         /// <returns>OK</returns>
-        /// <exception cref="MyApiException">A server side error occurred.</exception>
+        /// <exception cref="Jalrivan.Entities.ServerApi.ServiceException">A server side error occurred.</exception>
         System.Threading.Tasks.Task DeleteDashboardAsync(System.Guid? id);
         
         /// <returns>OK</returns>
-        /// <exception cref="MyApiException">A server side error occurred.</exception>
+        /// <exception cref="Jalrivan.Entities.ServerApi.ServiceException">A server side error occurred.</exception>
         System.Threading.Tasks.Task DeleteDashboardAsync(System.Guid? id, System.Threading.CancellationToken cancellationToken);
     }
     
@@ -313,35 +313,35 @@ namespace Jalrivan.Service.Clients
     {
 
         /// <returns>OK</returns>
-        /// <exception cref="MyApiException">A server side error occurred.</exception>
+        /// <exception cref="Jalrivan.Entities.ServerApi.ServiceException">A server side error occurred.</exception>
         System.Threading.Tasks.Task StartAsync(CreateInvestigationRequest body);
         
         /// <returns>OK</returns>
-        /// <exception cref="MyApiException">A server side error occurred.</exception>
+        /// <exception cref="Jalrivan.Entities.ServerApi.ServiceException">A server side error occurred.</exception>
         System.Threading.Tasks.Task StartAsync(CreateInvestigationRequest body, System.Threading.CancellationToken cancellationToken);
         
         /// <returns>OK</returns>
-        /// <exception cref="MyApiException">A server side error occurred.</exception>
+        /// <exception cref="Jalrivan.Entities.ServerApi.ServiceException">A server side error occurred.</exception>
         System.Threading.Tasks.Task ResumeAsync(ResumeInvestigationRequest body);
         
         /// <returns>OK</returns>
-        /// <exception cref="MyApiException">A server side error occurred.</exception>
+        /// <exception cref="Jalrivan.Entities.ServerApi.ServiceException">A server side error occurred.</exception>
         System.Threading.Tasks.Task ResumeAsync(ResumeInvestigationRequest body, System.Threading.CancellationToken cancellationToken);
         
         /// <returns>OK</returns>
-        /// <exception cref="MyApiException">A server side error occurred.</exception>
+        /// <exception cref="Jalrivan.Entities.ServerApi.ServiceException">A server side error occurred.</exception>
         System.Threading.Tasks.Task SetCommentAsync(SetInvestigationCommentRequest body);
         
         /// <returns>OK</returns>
-        /// <exception cref="MyApiException">A server side error occurred.</exception>
+        /// <exception cref="Jalrivan.Entities.ServerApi.ServiceException">A server side error occurred.</exception>
         System.Threading.Tasks.Task SetCommentAsync(SetInvestigationCommentRequest body, System.Threading.CancellationToken cancellationToken);
         
         /// <returns>OK</returns>
-        /// <exception cref="MyApiException">A server side error occurred.</exception>
+        /// <exception cref="Jalrivan.Entities.ServerApi.ServiceException">A server side error occurred.</exception>
         System.Threading.Tasks.Task StopAsync(DeleteInvestigationRequest body);
         
         /// <returns>OK</returns>
-        /// <exception cref="MyApiException">A server side error occurred.</exception>
+        /// <exception cref="Jalrivan.Entities.ServerApi.ServiceException">A server side error occurred.</exception>
         System.Threading.Tasks.Task StopAsync(DeleteInvestigationRequest body, System.Threading.CancellationToken cancellationToken);
     }
     
@@ -354,11 +354,11 @@ namespace Jalrivan.Service.Clients
     {
     
         /// <returns>OK</returns>
-        /// <exception cref="MyApiException">A server side error occurred.</exception>
+        /// <exception cref="Jalrivan.Entities.ServerApi.ServiceException">A server side error occurred.</exception>
         System.Threading.Tasks.Task SetEnabledTypesAsync(string uri, string types, string teamIds);
 
         /// <returns>OK</returns>
-        /// <exception cref="MyApiException">A server side error occurred.</exception>
+        /// <exception cref="Jalrivan.Entities.ServerApi.ServiceException">A server side error occurred.</exception>
         System.Threading.Tasks.Task SetEnabledTypesAsync(string uri, string types, string teamIds, System.Threading.CancellationToken cancellationToken);
     }
     
@@ -370,11 +370,11 @@ namespace Jalrivan.Service.Clients
     {
     
         /// <returns>OK</returns>
-        /// <exception cref="MyApiException">A server side error occurred.</exception>
+        /// <exception cref="Jalrivan.Entities.ServerApi.ServiceException">A server side error occurred.</exception>
         System.Threading.Tasks.Task Get_space_updatesAsync(SpaceUpdatesRequest body);
         
         /// <returns>OK</returns>
-        /// <exception cref="MyApiException">A server side error occurred.</exception>
+        /// <exception cref="Jalrivan.Entities.ServerApi.ServiceException">A server side error occurred.</exception>
         System.Threading.Tasks.Task Get_space_updatesAsync(SpaceUpdatesRequest body, System.Threading.CancellationToken cancellationToken);
     }
     
@@ -386,19 +386,19 @@ namespace Jalrivan.Service.Clients
     {
     
         /// <returns>OK</returns>
-        /// <exception cref="MyApiException">A server side error occurred.</exception>
+        /// <exception cref="Jalrivan.Entities.ServerApi.ServiceException">A server side error occurred.</exception>
         System.Threading.Tasks.Task SetUserStateAsync(SetUserStateRequest body);
         
         /// <returns>OK</returns>
-        /// <exception cref="MyApiException">A server side error occurred.</exception>
+        /// <exception cref="Jalrivan.Entities.ServerApi.ServiceException">A server side error occurred.</exception>
         System.Threading.Tasks.Task SetUserStateAsync(SetUserStateRequest body, System.Threading.CancellationToken cancellationToken);
         
         /// <returns>OK</returns>
-        /// <exception cref="MyApiException">A server side error occurred.</exception>
+        /// <exception cref="Jalrivan.Entities.ServerApi.ServiceException">A server side error occurred.</exception>
         System.Threading.Tasks.Task<TeamState> GetTeamStateAsync(GetTeamStateRequest body);
         
         /// <returns>OK</returns>
-        /// <exception cref="MyApiException">A server side error occurred.</exception>
+        /// <exception cref="Jalrivan.Entities.ServerApi.ServiceException">A server side error occurred.</exception>
         System.Threading.Tasks.Task<TeamState> GetTeamStateAsync(GetTeamStateRequest body, System.Threading.CancellationToken cancellationToken);
     }
 }
