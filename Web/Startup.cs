@@ -38,6 +38,7 @@ using Web.Services.Builds;
 using Web.Services.Exporter;
 using Web.Services.Notification;
 using Web.Services.PushMonitoring;
+using Web.Services.Spaces;
 using Web.Services.Tfs;
 using Web.Utils;
 using Web.Common;
@@ -77,7 +78,7 @@ namespace Web
 		{
 			checked
 			{
-				IConfigurationBuilder configurationBuilder = global::Microsoft.Extensions.Configuration.FileConfigurationExtensions.SetBasePath(new ConfigurationBuilder(), env.ContentRootPath).AddJsonFile("appsettings.json").AddJsonFile("appsettings." + env.EnvironmentName + ".json", true);
+				IConfigurationBuilder configurationBuilder = new ConfigurationBuilder().SetBasePath(env.ContentRootPath).AddJsonFile("appsettings.json").AddJsonFile("appsettings." + env.EnvironmentName + ".json", true);
 				MethodInfo method = typeof(Environment).GetMethod("GetCommandLineArgs", BindingFlags.Static | BindingFlags.Public);
 				string[] commandLineArgs = (string[])(method?.Invoke(null, null));
 				if (commandLineArgs == null || commandLineArgs.Length == 1)
@@ -96,11 +97,11 @@ namespace Web
 					typeof(Program).Assembly,
 					typeof(JalrivanUser).Assembly
 				});
-				if (global::Microsoft.AspNetCore.Hosting.HostingEnvironmentExtensions.IsDevelopment(env))
+				if (env.IsDevelopment())
 				{
-					global::Microsoft.Extensions.Configuration.UserSecretsConfigurationExtensions.AddUserSecrets(configurationBuilder, typeof(Startup).Assembly);
+					configurationBuilder.AddUserSecrets(typeof(Startup).Assembly);
 				}
-				global::Microsoft.Extensions.Configuration.EnvironmentVariablesExtensions.AddEnvironmentVariables(configurationBuilder);
+				configurationBuilder.AddEnvironmentVariables();
 				if (commandLineArgs != null)
 				{
 					ConfigureCommandLineOverrides(commandLineArgs);
@@ -112,90 +113,90 @@ namespace Web
 
 		public void ConfigureServices(IServiceCollection services)
 		{
-			global::Microsoft.Extensions.DependencyInjection.DataProtectionServiceCollectionExtensions.AddDataProtection(services).SetApplicationName("Jalrivan");
-			global::Microsoft.Extensions.DependencyInjection.OptionsServiceCollectionExtensions.Configure(services, delegate(FormOptions options)
+			services.AddDataProtection().SetApplicationName("Jalrivan");
+			services.Configure(delegate(FormOptions options)
 			{
 				options.ValueCountLimit = 1024000;
 			});
-			global::Microsoft.Extensions.DependencyInjection.CorsServiceCollectionExtensions.AddCors(services, delegate(CorsOptions s)
+			services.AddCors(delegate(CorsOptions s)
 			{
-				s.AddPolicy(AppCorsPolicy, delegate(global::Microsoft.AspNetCore.Cors.Infrastructure.CorsPolicyBuilder builder)
+				s.AddPolicy(AppCorsPolicy, delegate(CorsPolicyBuilder builder)
 				{
 					// Only the app's own pages (its loopback address at its port) may call it cross-origin.
 					int port = (serverPort > 0) ? serverPort : 5010;
 					builder.WithOrigins("http://127.0.0.1:" + port, "http://localhost:" + port).AllowAnyMethod().AllowAnyHeader();
 				});
 			});
-			IMvcBuilder mvcBuilder = global::Microsoft.Extensions.DependencyInjection.NewtonsoftJsonMvcBuilderExtensions.AddNewtonsoftJson(global::Microsoft.Extensions.DependencyInjection.MvcServiceCollectionExtensions.AddMvc(services, delegate(MvcOptions options)
+			IMvcBuilder mvcBuilder = services.AddMvc(delegate(MvcOptions options)
 			{
 				options.SuppressImplicitRequiredAttributeForNonNullableReferenceTypes = true;
-			}), delegate(MvcNewtonsoftJsonOptions s)
+			}).AddNewtonsoftJson(delegate(MvcNewtonsoftJsonOptions s)
 			{
 				JsonSerializerUtils.ApplyDefaultSettings(s.SerializerSettings);
 			});
 			if (Debugger.IsAttached)
 			{
-				global::Microsoft.Extensions.DependencyInjection.RazorRuntimeCompilationMvcBuilderExtensions.AddRazorRuntimeCompilation(mvcBuilder);
+				mvcBuilder.AddRazorRuntimeCompilation();
 			}
-			global::Microsoft.Extensions.DependencyInjection.ServiceCollectionServiceExtensions.AddSingleton<global::Web.Services.IConfigurationManager,global::Web.Services.ConfigurationManager>(services);
-			global::Microsoft.Extensions.DependencyInjection.ServiceCollectionServiceExtensions.AddSingleton<global::Web.Services.IWorkflowManager,global::Web.Services.WorkflowManager>(services);
-			global::Microsoft.Extensions.DependencyInjection.ServiceCollectionServiceExtensions.AddSingleton<global::Web.Services.IServerCollectionManager,global::Web.Services.ServerCollectionManager>(services);
-			global::Microsoft.Extensions.DependencyInjection.ServiceCollectionServiceExtensions.AddSingleton<global::Web.Services.Tfs.ITfsServersDiscoverer,global::Web.Services.Tfs.TfsServersDiscoverer>(services);
-			global::Microsoft.Extensions.DependencyInjection.ServiceCollectionServiceExtensions.AddSingleton<global::Web.Services.Notification.INotificationManager,global::Web.Services.Notification.NotificationManager>(services);
-			global::Microsoft.Extensions.DependencyInjection.ServiceCollectionServiceExtensions.AddSingleton<global::Web.Services.Notification.INotificationFilter,global::Web.Services.Notification.NotificationFilter>(services);
-			global::Microsoft.Extensions.DependencyInjection.ServiceCollectionServiceExtensions.AddSingleton<global::Web.Services.Notification.INotificationBuilder,global::Web.Services.Notification.NotificationBuilder>(services);
-			global::Microsoft.Extensions.DependencyInjection.ServiceCollectionServiceExtensions.AddSingleton<global::Web.Services.ActionCenter.ICollaborationManager,global::Web.Services.ActionCenter.CollaborationManager>(services);
-			global::Microsoft.Extensions.DependencyInjection.ServiceCollectionServiceExtensions.AddSingleton<global::Web.Services.Builds.IInvestigationCompleterService,global::Web.Services.Builds.InvestigationCompleterService>(services);
-			global::Microsoft.Extensions.DependencyInjection.ServiceCollectionServiceExtensions.AddSingleton<global::Web.Services.IDashboardService,global::Web.Services.DashboardService>(services);
-			global::Microsoft.Extensions.DependencyInjection.ServiceCollectionServiceExtensions.AddSingleton<global::Web.Services.Builds.IServerAdapterFactory,global::Web.Services.Builds.ServerAdapterFactory>(services);
-			global::Microsoft.Extensions.DependencyInjection.ServiceCollectionServiceExtensions.AddSingleton<global::Web.Services.Builds.ISelfUpdatingServerAdapterFactory,global::Web.Services.Builds.SelfUpdatingServerAdapterFactory>(services);
-			global::Microsoft.Extensions.DependencyInjection.ServiceCollectionServiceExtensions.AddSingleton<global::Web.Services.ISubscriptionManager,global::Web.Services.SubscriptionManager>(services);
-			global::Microsoft.Extensions.DependencyInjection.ServiceCollectionServiceExtensions.AddSingleton<global::Web.Services.IHttpClientFactory,global::Web.Services.HttpClientFactory>(services);
-			global::Microsoft.Extensions.DependencyInjection.ServiceCollectionServiceExtensions.AddSingleton<global::Microsoft.AspNetCore.Authentication.ISystemClock,global::Microsoft.AspNetCore.Authentication.SystemClock>(services);
-			global::Microsoft.Extensions.DependencyInjection.ServiceCollectionServiceExtensions.AddSingleton<global::Web.Services.ILogManagementService,global::Web.Services.LogManagementService>(services);
-			global::Microsoft.Extensions.DependencyInjection.ServiceCollectionServiceExtensions.AddSingleton<global::Web.Services.ApplicationService>(services);
-			global::Microsoft.Extensions.DependencyInjection.ServiceCollectionServiceExtensions.AddSingleton<global::Web.Services.IJalrivanAccountManager,global::Web.Services.JalrivanAccountManager>(services);
-			global::Microsoft.Extensions.DependencyInjection.ServiceCollectionServiceExtensions.AddSingleton<global::Web.Services.IJalrivanTeamManager,global::Web.Services.JalrivanTeamManager>(services);
-			global::Microsoft.Extensions.DependencyInjection.ServiceCollectionServiceExtensions.AddSingleton<global::Web.Services.IClientStateReporter,global::Web.Services.ClientStateReporter>(services);
-			global::Microsoft.Extensions.DependencyInjection.ServiceCollectionServiceExtensions.AddSingleton<global::Web.Services.Exporter.ISettingsExporter,global::Web.Services.Exporter.SettingsExporter>(services);
-			global::Microsoft.Extensions.DependencyInjection.ServiceCollectionServiceExtensions.AddSingleton<global::Web.Services.ActionCenter.IEntityRuleFilter,global::Web.Services.ActionCenter.EntityRuleFilter>(services);
-			global::Microsoft.Extensions.DependencyInjection.ServiceCollectionServiceExtensions.AddSingleton<global::Web.Services.ActionCenter.IActionCenter,global::Web.Services.ActionCenter.ActionCenter>(services);
-			global::Microsoft.Extensions.DependencyInjection.ServiceCollectionServiceExtensions.AddSingleton<global::Web.Services.IClientDiagnosticService,global::Web.Services.ClientDiagnosticService>(services);
-			global::Microsoft.Extensions.DependencyInjection.ServiceCollectionServiceExtensions.AddSingleton<global::Web.Services.PushMonitoring.ISpaceNotificationManager,global::Web.Services.PushMonitoring.SpaceNotificationManager>(services);
-			global::Microsoft.Extensions.DependencyInjection.ServiceCollectionServiceExtensions.AddSingleton<global::Web.Services.IDashboardContextManager,global::Web.Services.DashboardContextManager>(services);
-			global::Microsoft.Extensions.DependencyInjection.ServiceCollectionServiceExtensions.AddSingleton<global::Web.Services.Spaces.ISharedStateManager,global::Web.Services.Spaces.SharedStateManager>(services);
-			global::Microsoft.Extensions.DependencyInjection.ServiceCollectionServiceExtensions.AddSingleton<global::Web.Services.IDashboardManager>(services, (IServiceProvider p) => (global::Web.Services.IDashboardManager)global::Microsoft.Extensions.DependencyInjection.ServiceProviderServiceExtensions.GetService<global::Web.Services.IDashboardService>(p));
-			global::Microsoft.Extensions.DependencyInjection.ServiceCollectionServiceExtensions.AddSingleton<global::Web.Services.Builds.IFocusEnderService,global::Web.Services.Builds.FocusEnderService>(services);
-			global::Microsoft.Extensions.DependencyInjection.ServiceCollectionServiceExtensions.AddSingleton<global::Web.Services.IJalrivanServiceClientFactory,global::Web.Services.JalrivanServiceClientFactory>(services);
-			global::Microsoft.Extensions.DependencyInjection.ServiceCollectionServiceExtensions.AddSingleton<global::Web.Services.IJalrivanServiceClient>(services, (IServiceProvider p) => global::Microsoft.Extensions.DependencyInjection.ServiceProviderServiceExtensions.GetService<global::Web.Services.IJalrivanServiceClientFactory>(p).CreateGenericClient());
-			global::Microsoft.Extensions.DependencyInjection.ServiceCollectionServiceExtensions.AddSingleton<IDashboardsClient>(services, GenerateServiceClient<DashboardsClient>);
-			global::Microsoft.Extensions.DependencyInjection.ServiceCollectionServiceExtensions.AddSingleton<IClientsClient>(services, GenerateServiceClient<ClientsClient>);
-			global::Microsoft.Extensions.DependencyInjection.ServiceCollectionServiceExtensions.AddSingleton<IInvestigationsClient>(services, GenerateServiceClient<InvestigationsClient>);
-			global::Microsoft.Extensions.DependencyInjection.ServiceCollectionServiceExtensions.AddSingleton<ISpaceUpdatesClient>(services, GenerateServiceClient<SpaceUpdatesClient>);
-			global::Microsoft.Extensions.DependencyInjection.ServiceCollectionServiceExtensions.AddSingleton<ISpaceUpdatesClient>(services, GenerateServiceClient<SpaceUpdatesClient>);
-			global::Microsoft.Extensions.DependencyInjection.ServiceCollectionServiceExtensions.AddSingleton<ITeamStateClient>(services, GenerateServiceClient<TeamStateClient>);
-			global::Microsoft.Extensions.DependencyInjection.ServiceCollectionServiceExtensions.AddSingleton<IAccountApi30Client>(services, GenerateServiceClient<AccountApi30Client>);
-			global::Microsoft.Extensions.DependencyInjection.ServiceCollectionServiceExtensions.AddSingleton<IActivitiesClient>(services, GenerateServiceClient<ActivitiesClient>);
-			global::Microsoft.Extensions.DependencyInjection.ServiceCollectionServiceExtensions.AddSingleton<ICommentsClient>(services, GenerateServiceClient<CommentsClient>);
-			global::Microsoft.Extensions.DependencyInjection.ServiceCollectionServiceExtensions.AddSingleton<IClientDiagnosticsClient>(services, GenerateServiceClient<ClientDiagnosticsClient>);
-			global::Microsoft.Extensions.DependencyInjection.ServiceCollectionServiceExtensions.AddSingleton<INotificationSpaceClient>(services, GenerateServiceClient<NotificationSpaceClient>);
-			global::Microsoft.Extensions.DependencyInjection.ServiceCollectionServiceExtensions.AddSingleton<global::Web.Services.ClientHubConnection>(services);
-			global::Microsoft.Extensions.DependencyInjection.ServiceCollectionServiceExtensions.AddSingleton<IClientHubConnection>(services, (IServiceProvider p) => global::Microsoft.Extensions.DependencyInjection.ServiceProviderServiceExtensions.GetService<global::Web.Services.ClientHubConnection>(p));
-			global::Microsoft.Extensions.DependencyInjection.ServiceCollectionServiceExtensions.AddSingleton<IStreamedRepository<Jalrivan.Entities.ActionCenter.V1.DashboardInfo>,DashboardInfoStreamedRepository>(services);
-			global::Microsoft.Extensions.DependencyInjection.ServiceCollectionServiceExtensions.AddSingleton<IStreamedRepository<Jalrivan.Entities.ActionCenter.V1.Activity>,ActivityStreamedRepository>(services);
-			global::Microsoft.Extensions.DependencyInjection.ServiceCollectionServiceExtensions.AddSingleton<IStreamedRepository<Jalrivan.Entities.ActionCenter.V1.Comment>,CommentsStreamedRepository>(services);
-			global::Microsoft.Extensions.DependencyInjection.ServiceCollectionServiceExtensions.AddSingleton<global::Web.Services.IStreamedRepositoryLoader,global::Web.Services.StreamedRepositoryLoader>(services);
-			global::Microsoft.Extensions.DependencyInjection.SwaggerGenServiceCollectionExtensions.AddSwaggerGen(services, delegate(SwaggerGenOptions options)
+			services.AddSingleton<IConfigurationManager,Web.Services.ConfigurationManager>();
+			services.AddSingleton<IWorkflowManager,WorkflowManager>();
+			services.AddSingleton<IServerCollectionManager,ServerCollectionManager>();
+			services.AddSingleton<ITfsServersDiscoverer,TfsServersDiscoverer>();
+			services.AddSingleton<INotificationManager,NotificationManager>();
+			services.AddSingleton<INotificationFilter,NotificationFilter>();
+			services.AddSingleton<INotificationBuilder,NotificationBuilder>();
+			services.AddSingleton<ICollaborationManager,CollaborationManager>();
+			services.AddSingleton<IInvestigationCompleterService,InvestigationCompleterService>();
+			services.AddSingleton<IDashboardService,DashboardService>();
+			services.AddSingleton<IServerAdapterFactory,ServerAdapterFactory>();
+			services.AddSingleton<ISelfUpdatingServerAdapterFactory,SelfUpdatingServerAdapterFactory>();
+			services.AddSingleton<ISubscriptionManager,SubscriptionManager>();
+			services.AddSingleton<Web.Services.IHttpClientFactory,HttpClientFactory>();
+			services.AddSingleton<ISystemClock,SystemClock>();
+			services.AddSingleton<ILogManagementService,LogManagementService>();
+			services.AddSingleton<ApplicationService>();
+			services.AddSingleton<IJalrivanAccountManager,JalrivanAccountManager>();
+			services.AddSingleton<IJalrivanTeamManager,JalrivanTeamManager>();
+			services.AddSingleton<IClientStateReporter,ClientStateReporter>();
+			services.AddSingleton<ISettingsExporter,SettingsExporter>();
+			services.AddSingleton<IEntityRuleFilter,EntityRuleFilter>();
+			services.AddSingleton<IActionCenter,ActionCenter>();
+			services.AddSingleton<IClientDiagnosticService,ClientDiagnosticService>();
+			services.AddSingleton<ISpaceNotificationManager,SpaceNotificationManager>();
+			services.AddSingleton<IDashboardContextManager,DashboardContextManager>();
+			services.AddSingleton<ISharedStateManager,SharedStateManager>();
+			services.AddSingleton<IDashboardManager>((IServiceProvider p) => (IDashboardManager)p.GetService<IDashboardService>());
+			services.AddSingleton<IFocusEnderService,FocusEnderService>();
+			services.AddSingleton<IJalrivanServiceClientFactory,JalrivanServiceClientFactory>();
+			services.AddSingleton<IJalrivanServiceClient>((IServiceProvider p) => p.GetService<IJalrivanServiceClientFactory>().CreateGenericClient());
+			services.AddSingleton<IDashboardsClient>(GenerateServiceClient<DashboardsClient>);
+			services.AddSingleton<IClientsClient>(GenerateServiceClient<ClientsClient>);
+			services.AddSingleton<IInvestigationsClient>(GenerateServiceClient<InvestigationsClient>);
+			services.AddSingleton<ISpaceUpdatesClient>(GenerateServiceClient<SpaceUpdatesClient>);
+			services.AddSingleton<ISpaceUpdatesClient>(GenerateServiceClient<SpaceUpdatesClient>);
+			services.AddSingleton<ITeamStateClient>(GenerateServiceClient<TeamStateClient>);
+			services.AddSingleton<IAccountApi30Client>(GenerateServiceClient<AccountApi30Client>);
+			services.AddSingleton<IActivitiesClient>(GenerateServiceClient<ActivitiesClient>);
+			services.AddSingleton<ICommentsClient>(GenerateServiceClient<CommentsClient>);
+			services.AddSingleton<IClientDiagnosticsClient>(GenerateServiceClient<ClientDiagnosticsClient>);
+			services.AddSingleton<INotificationSpaceClient>(GenerateServiceClient<NotificationSpaceClient>);
+			services.AddSingleton<ClientHubConnection>();
+			services.AddSingleton<IClientHubConnection>((IServiceProvider p) => p.GetService<ClientHubConnection>());
+			services.AddSingleton<IStreamedRepository<Jalrivan.Entities.ActionCenter.V1.DashboardInfo>,DashboardInfoStreamedRepository>();
+			services.AddSingleton<IStreamedRepository<Jalrivan.Entities.ActionCenter.V1.Activity>,ActivityStreamedRepository>();
+			services.AddSingleton<IStreamedRepository<Jalrivan.Entities.ActionCenter.V1.Comment>,CommentsStreamedRepository>();
+			services.AddSingleton<IStreamedRepositoryLoader,StreamedRepositoryLoader>();
+			services.AddSwaggerGen(delegate(SwaggerGenOptions options)
 			{
 				checked
 				{
-					global::Microsoft.Extensions.DependencyInjection.SwaggerGenOptionsExtensions.UseOneOfForPolymorphism(options);
+					options.UseOneOfForPolymorphism();
 					// Actions that answer any verb (pages and forms) have no single operation to describe.
-					options.DocInclusionPredicate((string documentName, global::Microsoft.AspNetCore.Mvc.ApiExplorer.ApiDescription description) => description.HttpMethod != null);
-					global::Microsoft.Extensions.DependencyInjection.SwaggerGenOptionsExtensions.SelectDiscriminatorValueUsing(options, KnownTypesBinder.GetSerializedTypeName);
-					global::Microsoft.Extensions.DependencyInjection.SwaggerGenOptionsExtensions.CustomSchemaIds(options, (Type type) => type.Name);
+					options.DocInclusionPredicate((string documentName, Microsoft.AspNetCore.Mvc.ApiExplorer.ApiDescription description) => description.HttpMethod != null);
+					options.SelectDiscriminatorValueUsing(KnownTypesBinder.GetSerializedTypeName);
+					options.CustomSchemaIds((Type type) => type.Name);
 					Lazy<Type[]> assemblyTypes = new Lazy<Type[]>(() => typeof(Program).Assembly.GetTypes().Union(typeof(JalrivanUser).Assembly.GetTypes()).ToArray());
-					global::Microsoft.Extensions.DependencyInjection.SwaggerGenOptionsExtensions.SelectSubTypesUsing(options, delegate(Type baseType)
+					options.SelectSubTypesUsing(delegate(Type baseType)
 					{
 						checked
 						{
@@ -209,15 +210,15 @@ namespace Web
 							select t.Type).ToArray();
 						}
 					});
-					global::Microsoft.Extensions.DependencyInjection.SwaggerGenOptionsExtensions.DocumentFilter<ReferenceNullabilityDocumentFilter>(options, new object[0]);
+					options.DocumentFilter<ReferenceNullabilityDocumentFilter>();
 				}
 			});
-			global::Microsoft.Extensions.DependencyInjection.NewtonsoftServiceCollectionExtensions.AddSwaggerGenNewtonsoftSupport(services);
+			services.AddSwaggerGenNewtonsoftSupport();
 		}
 
 		private T GenerateServiceClient<T>(IServiceProvider provider) where T : ServiceClientBase
 		{
-			IJalrivanServiceClientFactory clientFactory = global::Microsoft.Extensions.DependencyInjection.ServiceProviderServiceExtensions.GetService<IJalrivanServiceClientFactory>(provider);
+			IJalrivanServiceClientFactory clientFactory = provider.GetService<IJalrivanServiceClientFactory>();
 			return clientFactory.CreateClient<T>();
 		}
 
@@ -245,29 +246,29 @@ namespace Web
 				{
 					Log.Debug("Running with debugger");
 				}
-				global::Microsoft.AspNetCore.Builder.DeveloperExceptionPageExtensions.UseDeveloperExceptionPage(app);
-				global::Microsoft.AspNetCore.Builder.StatusCodePagesExtensions.UseStatusCodePages(app);
-				global::Microsoft.AspNetCore.Builder.StaticFileExtensions.UseStaticFiles(app);
-				global::Microsoft.AspNetCore.Builder.UseMiddlewareExtensions.UseMiddleware<ApiErrorHandlingMiddleware>(app, new object[0]);
-				global::Microsoft.AspNetCore.Builder.SwaggerBuilderExtensions.UseSwagger(app);
-				global::Microsoft.AspNetCore.Builder.SwaggerUIBuilderExtensions.UseSwaggerUI(app, delegate(SwaggerUIOptions opt)
+				app.UseDeveloperExceptionPage();
+				app.UseStatusCodePages();
+				app.UseStaticFiles();
+				app.UseMiddleware<ApiErrorHandlingMiddleware>();
+				app.UseSwagger();
+				app.UseSwaggerUI(delegate(SwaggerUIOptions opt)
 				{
 					opt.RoutePrefix = "swagger-ui";
-					global::Microsoft.AspNetCore.Builder.SwaggerUIOptionsExtensions.SwaggerEndpoint(opt, "/swagger/v1/swagger.json", "JalriVan Desktop API");
+					opt.SwaggerEndpoint("/swagger/v1/swagger.json", "JalriVan Desktop API");
 				});
-				global::Microsoft.AspNetCore.Builder.EndpointRoutingApplicationBuilderExtensions.UseRouting(app);
-				global::Microsoft.AspNetCore.Builder.CorsMiddlewareExtensions.UseCors(app, AppCorsPolicy);
-				global::Microsoft.AspNetCore.Builder.EndpointRoutingApplicationBuilderExtensions.UseEndpoints(app, delegate(global::Microsoft.AspNetCore.Routing.IEndpointRouteBuilder endpoints)
+				app.UseRouting();
+				app.UseCors(AppCorsPolicy);
+				app.UseEndpoints(delegate(Microsoft.AspNetCore.Routing.IEndpointRouteBuilder endpoints)
 				{
-					global::Microsoft.AspNetCore.Builder.ControllerEndpointRouteBuilderExtensions.MapControllerRoute(endpoints, "default", "{controller=Home}/{action=Index}");
+					endpoints.MapControllerRoute("default", "{controller=Home}/{action=Index}");
 				});
 				lock (syncRoot)
 				{
 					if (appService == null)
 					{
-						IConfigurationManager configurationManager = global::Microsoft.Extensions.DependencyInjection.ServiceProviderServiceExtensions.GetService<IConfigurationManager>(app.ApplicationServices);
+						IConfigurationManager configurationManager = app.ApplicationServices.GetService<IConfigurationManager>();
 						configurationManager.Initialize((serverPort > 0) ? serverPort : 5010, serviceUrlOverride, inTestMode);
-						appService = global::Microsoft.Extensions.DependencyInjection.ServiceProviderServiceExtensions.GetService<ApplicationService>(app.ApplicationServices);
+						appService = app.ApplicationServices.GetService<ApplicationService>();
 						appService.Start();
 						HttpTarget.ConfigurationManager = configurationManager;
 					}

@@ -83,7 +83,7 @@ namespace Web.Services
                 catch (Exception ex)
                 {
                     Log.LogOnce(TimeSpan.FromMinutes(30), LogLevel.Warn, ex,
-                        "Cannot check if DNS name maps to local IP", Array.Empty<object>());
+                        "Cannot check if DNS name maps to local IP");
                 }
             }
 
