@@ -34,7 +34,7 @@ namespace Web.ViewModels
                 DateTime? startTime = StartTime;
                 if (startTime != null)
                 {
-                    estimatedEndTime = startTime.HasValue & estimatedBuildDuration.HasValue ? (DateTime?)(startTime.GetValueOrDefault() + estimatedBuildDuration.GetValueOrDefault()) : null;
+                    estimatedEndTime = startTime + estimatedBuildDuration;
                 }
                 this.EstimatedCompletionTime = estimatedEndTime;
             }
